@@ -1,0 +1,73 @@
+namespace LycansMods.Shared;
+
+public enum CanMoveDecision
+{
+    /// <summary>
+    /// The numbers are explicit so values kept or sent as integers keep their meaning.
+    /// </summary>
+    NoOpinion = 0,
+    Allow = 1,
+    Deny = 2,
+}
+
+public enum ExtendedRole
+{
+    Villager = 0,
+    Alchemist = 1,
+    Hunter = 2,
+    Wolf = 3,
+    Porcupines = 4,
+    Knight = 5,
+    Alpha = 6,
+    Snake = 7,
+    LittleGirl = 8,
+    Rat = 9,
+    /// <summary>
+    /// The value 10 sits amid the roles; new roles go at the end, not after it.
+    /// </summary>
+    None = 10,
+    Maire = 11,
+    BigWolf = 12,
+    Chef = 13,
+    Judge = 14,
+    Hermit = 15,
+    Saboteur = 16,
+    Carpenter = 17,
+    Merchant = 18,
+    Necromancer = 19,
+    Beast = 20,
+}
+
+public enum HookPhase
+{
+    Before = 0,
+    After = 1,
+}
+
+public enum ModConfigFieldType
+{
+    Bool = 0,
+    Int = 1,
+    Float = 2,
+    Choice = 3,
+}
+
+public enum ProposalStatus
+{
+    /// <summary>
+    /// Zero is the default, so a new value reads as Empty.
+    /// </summary>
+    Empty = 0,
+    PendingHost = 1,
+    Voting = 2,
+    Accepted = 3,
+    Rejected = 4,
+}
+
+public enum VictoryDecision
+{
+    NoOpinion = 0,
+    Continue = 1,
+    Village = 2,
+    Wolves = 3,
+}

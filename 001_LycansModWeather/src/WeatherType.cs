@@ -1,0 +1,4 @@
+namespace LycansMod.Weather;
+
+// Kinds of weather
+public enum WeatherType { Clear, Rain, Storm, Fog, Snow, Cloudy }

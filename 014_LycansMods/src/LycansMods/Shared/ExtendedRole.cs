@@ -1,0 +1,31 @@
+namespace LycansMods.Shared
+{
+    /// <summary>
+    /// Values are explicit; None is 10 in the middle, not at the end, so the numbers must not be
+    /// renumbered.
+    /// </summary>
+    public enum ExtendedRole
+    {
+        Villager = 0,
+        Alchemist = 1,
+        Hunter = 2,
+        Wolf = 3,
+        Porcupines = 4,
+        Knight = 5,
+        Alpha = 6,
+        Snake = 7,
+        LittleGirl = 8,
+        Rat = 9,
+        None = 10,
+        Maire = 11,
+        BigWolf = 12,
+        Chef = 13,
+        Judge = 14,
+        Hermit = 15,
+        Saboteur = 16,
+        Carpenter = 17,
+        Merchant = 18,
+        Necromancer = 19,
+        Beast = 20,
+    }
+}

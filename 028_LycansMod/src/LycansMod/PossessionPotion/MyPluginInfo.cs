@@ -1,0 +1,46 @@
+namespace LycansMod.PossessionPotion
+{
+    public static class MyPluginInfo
+    {
+        /// <summary>
+        /// This metadata is separate from Plugin.Guid and Plugin.Version, which are the values used
+        /// in the BepInPlugin attribute.
+        /// </summary>
+        public const string PLUGIN_GUID = "LycansMod.PossessionPotion";
+
+        public const string PLUGIN_NAME = "LycansMod.PossessionPotion";
+
+        public const string PLUGIN_VERSION = "1.0.0";
+    }
+}
+namespace LycansMods.Shared
+{
+    /// <summary>
+    /// The underlying values follow declaration order, so inserting or reordering members changes
+    /// the numbers of later roles.
+    /// </summary>
+    public enum ExtendedRole
+    {
+        Villager,
+        Alchemist,
+        Hunter,
+        Wolf,
+        Porcupines,
+        Knight,
+        Alpha,
+        Snake,
+        LittleGirl,
+        Rat,
+        None,
+        Maire,
+        BigWolf,
+        Chef,
+        Judge,
+        Hermit,
+        Saboteur,
+        Carpenter,
+        Merchant,
+        Necromancer,
+        Beast
+    }
+}

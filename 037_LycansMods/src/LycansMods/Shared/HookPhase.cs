@@ -1,0 +1,8 @@
+namespace LycansMods.Shared
+{
+	public enum HookPhase
+	{
+		Before,
+		After
+	}
+}

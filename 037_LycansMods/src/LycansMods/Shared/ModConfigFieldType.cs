@@ -1,0 +1,10 @@
+namespace LycansMods.Shared
+{
+	public enum ModConfigFieldType
+	{
+		Bool,
+		Int,
+		Float,
+		Choice
+	}
+}

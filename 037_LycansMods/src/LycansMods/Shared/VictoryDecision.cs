@@ -1,0 +1,13 @@
+namespace LycansMods.Shared
+{
+	public enum VictoryDecision
+	{
+		/// <summary>
+		/// NoOpinion is the default value 0.
+		/// </summary>
+		NoOpinion,
+		Continue,
+		Village,
+		Wolves
+	}
+}

@@ -1,0 +1,7 @@
+namespace LycansMods.Shared
+{
+    /// <summary>
+    /// Whether a hook runs before or after the hooked call.
+    /// </summary>
+    public enum HookPhase { Before, After }
+}

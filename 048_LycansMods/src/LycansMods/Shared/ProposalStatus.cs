@@ -1,0 +1,7 @@
+namespace LycansMods.Shared
+{
+    /// <summary>
+    /// Empty means there is no proposal.
+    /// </summary>
+    public enum ProposalStatus { Empty, PendingHost, Voting, Accepted, Rejected }
+}
