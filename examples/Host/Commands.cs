@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+
+namespace Host
+{
+    /// <summary>
+    /// Plain typed commands, one a line, standing for what players do in the game. Each calls what the
+    /// player's action calls in the game; none calls mod code directly.
+    /// </summary>
+    public static class Commands
+    {
+        public static readonly Dictionary<string, Action<string[]>> All = new Dictionary<string, Action<string[]>>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["frames"] = a => Engine.Frames(a.Length > 0 ? int.Parse(a[0], CultureInfo.InvariantCulture) : 1),
+            ["key"] = a => { Input.Press(Key(a[0])); Engine.Frame(); },
+            ["hold"] = a => Input.HoldKey(Key(a[0]), a.Length < 2 || a[1] != "off"),
+            ["click"] = a => { GUI.Click(string.Join(" ", a)); Engine.Frame(); },
+        };
+
+        private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+
+        /// <summary>Runs one line; false for "quit".</summary>
+        public static bool Run(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return true;
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words[0].Equals("quit", StringComparison.OrdinalIgnoreCase)) return false;
+            if (!All.TryGetValue(words[0], out Action<string[]> command))
+            {
+                Console.WriteLine("? Commande inconnue : " + words[0] + " (" + string.Join(", ", All.Keys.OrderBy(k => k)) + ", quit)");
+                return true;
+            }
+            try { command(words.Skip(1).ToArray()); }
+            catch (Exception e) { Console.WriteLine("? " + line + " : " + e.Message); }
+            return true;
+        }
+    }
+}

@@ -1,0 +1,214 @@
+// Stand-in for Fusion's NetworkRunner: one local peer that is host (server) and player at once.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+namespace Fusion
+{
+    public unsafe class NetworkRunner : SimulationBehaviour
+    {
+        private readonly List<NetworkObject> _objects = new List<NetworkObject>();
+        private readonly List<PlayerRef> _players = new List<PlayerRef>();
+        private readonly Dictionary<PlayerRef, INetworkInput> _inputs = new Dictionary<PlayerRef, INetworkInput>();
+        private readonly HashSet<PlayerRef> _remote = new HashSet<PlayerRef>();
+
+        public static IEnumerable<NetworkRunner> Instances => FindObjectsOfType<NetworkRunner>();
+
+        public bool IsServer => IsRunning;
+        public bool IsClient => false;
+        public bool IsPlayer => IsRunning;
+        public bool IsHostPlayer(PlayerRef player) => player == LocalPlayer;
+        public bool IsSinglePlayer => false;
+        public bool IsSharedModeMasterClient => false;
+        public bool IsRunning { get; private set; }
+        public bool IsShutdown => !IsRunning;
+        public GameMode GameMode => GameMode.Host;
+        public PlayerRef LocalPlayer { get; private set; }
+        public int Tick { get; private set; }
+        public float DeltaTime => Time.fixedDeltaTime;
+        public float SimulationTime { get; private set; }
+        public float LocalRenderTime => SimulationTime;
+        public SimulationStages Stage => SimulationStages.Forward;
+        public bool IsForward => true;
+        public bool IsResimulation => false;
+        public bool IsFirstTick => true;
+        public SessionInfo SessionInfo { get; } = new SessionInfo();
+        public Simulation Simulation { get; } = new Simulation();
+        public IEnumerable<PlayerRef> ActivePlayers => _players;
+        public IReadOnlyList<NetworkObject> Objects => _objects;
+
+        /// <summary>Stand-in: starts the session as host, the local player being the first to join.</summary>
+        public PlayerRef StartHost()
+        {
+            IsRunning = true;
+            LocalPlayer = AddPlayer(false);
+            return LocalPlayer;
+        }
+
+        /// <summary>Stand-in: a player joins; remote ones stand for other machines' players.</summary>
+        public PlayerRef AddPlayer(bool remote = true)
+        {
+            PlayerRef player = PlayerRef.FromIndex(_players.Count == 0 ? 0 : _players.Max(p => p.PlayerId) + 1);
+            _players.Add(player);
+            if (remote) _remote.Add(player);
+            SessionInfo.PlayerCount = _players.Count;
+            return player;
+        }
+
+        /// <summary>Stand-in: the input that a player's machine sends for the next ticks.</summary>
+        public void SetInput(PlayerRef player, INetworkInput input) { _inputs[player] = input; }
+        internal bool TryGetInput<T>(PlayerRef player, out T input) where T : struct, INetworkInput
+        {
+            if (_inputs.TryGetValue(player, out INetworkInput value) && value is T typed) { input = typed; return true; }
+            input = default;
+            return false;
+        }
+
+        public bool HasAnyActiveConnections() => _remote.Count > 0;
+
+        public event Action<NetworkRunner, PlayerRef> PlayerLeft;
+
+        public void Disconnect(PlayerRef player)
+        {
+            if (!_players.Remove(player)) return;
+            _remote.Remove(player);
+            _inputs.Remove(player);
+            SessionInfo.PlayerCount = _players.Count;
+            PlayerLeft?.Invoke(this, player);
+        }
+
+        public void Shutdown(bool destroyGameObject = true, ShutdownReason shutdownReason = ShutdownReason.Ok, bool forceShutdownProcedure = false)
+        {
+            foreach (NetworkObject obj in _objects.ToArray()) Despawn(obj);
+            IsRunning = false;
+            _players.Clear();
+            _remote.Clear();
+            if (destroyGameObject) Destroy(gameObject);
+        }
+
+        public NetworkObject Spawn(NetworkObject prefab, Vector3? position = null, Quaternion? rotation = null,
+            PlayerRef? inputAuthority = null, OnBeforeSpawned onBeforeSpawned = null,
+            NetworkObjectPredictionKey? predictionKey = null, bool activate = true)
+        {
+            if (prefab == null) throw new ArgumentNullException(nameof(prefab));
+            GameObject copy = Instantiate(prefab.gameObject);
+            copy.name = prefab.gameObject.name;
+            copy.SetActive(false);
+            if (position.HasValue) copy.transform.position = position.Value;
+            if (rotation.HasValue) copy.transform.rotation = rotation.Value;
+            NetworkObject obj = copy.GetComponent<NetworkObject>();
+            obj.NetworkGuid = prefab.NetworkGuid;
+            Register(obj, inputAuthority ?? PlayerRef.None);
+            onBeforeSpawned?.Invoke(this, obj);
+            if (activate || onBeforeSpawned == null) copy.SetActive(true);
+            Spawned(obj);
+            return obj;
+        }
+
+        public NetworkObject Spawn(GameObject prefab, Vector3? position = null, Quaternion? rotation = null,
+            PlayerRef? inputAuthority = null, OnBeforeSpawned onBeforeSpawned = null,
+            NetworkObjectPredictionKey? predictionKey = null, bool activate = true)
+            => Spawn(prefab.GetComponent<NetworkObject>() ?? prefab.AddComponent<NetworkObject>(), position, rotation, inputAuthority, onBeforeSpawned, predictionKey, activate);
+
+        public NetworkObject Spawn(NetworkPrefabId typeId, Vector3? position = null, Quaternion? rotation = null,
+            PlayerRef? inputAuthority = null, OnBeforeSpawned onBeforeSpawned = null,
+            NetworkObjectPredictionKey? predictionKey = null, bool activate = true)
+        {
+            NetworkObject prefab = NetworkProjectConfig.Global.PrefabTable.Load(typeId, true);
+            return prefab == null ? null : Spawn(prefab, position, rotation, inputAuthority, onBeforeSpawned, predictionKey, activate);
+        }
+
+        public T Spawn<T>(T prefab, Vector3? position = null, Quaternion? rotation = null,
+            PlayerRef? inputAuthority = null, OnBeforeSpawned onBeforeSpawned = null,
+            NetworkObjectPredictionKey? predictionKey = null, bool activate = true) where T : SimulationBehaviour
+        {
+            NetworkObject obj = Spawn(prefab.GetComponent<NetworkObject>() ?? prefab.gameObject.AddComponent<NetworkObject>(),
+                position, rotation, inputAuthority, onBeforeSpawned, predictionKey, activate);
+            return obj.GetComponent<T>();
+        }
+
+        /// <summary>Stand-in: makes an object that is already in the scene a network object of this runner.</summary>
+        public NetworkObject Attach(GameObject sceneObject, PlayerRef inputAuthority = default)
+        {
+            NetworkObject obj = sceneObject.GetComponent<NetworkObject>() ?? sceneObject.AddComponent<NetworkObject>();
+            Register(obj, inputAuthority);
+            Spawned(obj);
+            return obj;
+        }
+
+        private void Register(NetworkObject obj, PlayerRef inputAuthority)
+        {
+            obj.Attach(this, inputAuthority);
+            _objects.Add(obj);
+        }
+
+        private static void Spawned(NetworkObject obj)
+        {
+            foreach (NetworkBehaviour behaviour in obj.NetworkedBehaviours)
+            {
+                try { behaviour.Spawned(); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+
+        public void Despawn(NetworkObject obj)
+        {
+            if (obj == null || !_objects.Remove(obj)) return;
+            foreach (NetworkBehaviour behaviour in obj.NetworkedBehaviours)
+            {
+                try { behaviour.Despawned(this, true); }
+                catch (Exception e) { Debug.LogException(e); }
+                behaviour.Detach();
+            }
+            obj.Runner = null;
+            Destroy(obj.gameObject);
+        }
+
+        public NetworkObject FindObject(NetworkId id) => _objects.FirstOrDefault(o => o.Id == id);
+        public bool TryFindObject(NetworkId id, out NetworkObject obj) { obj = FindObject(id); return obj != null; }
+
+        /// <summary>Delivers a hand-woven static RPC at once, through its weaved invoker.</summary>
+        public void SendRpc(SimulationMessage* message)
+        {
+            byte* data = SimulationMessage.GetData(message);
+            string key = NetworkBehaviourUtils.StaticRpcKey(RpcHeader.Read(data, out _).StaticRpcIndex);
+            MethodInfo invoker = key == null ? null : AppDomain.CurrentDomain.GetAssemblies()
+                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                .FirstOrDefault(m => m.GetCustomAttribute<NetworkRpcStaticWeavedInvokerAttribute>()?.Key == key);
+            try
+            {
+                if (invoker != null) invoker.Invoke(null, new object[] { this, Pointer.Box(message, typeof(SimulationMessage*)) });
+            }
+            finally { SimulationMessage.Free(message); }
+        }
+
+        private void FixedUpdate()
+        {
+            if (!IsRunning) return;
+            Tick++;
+            SimulationTime += DeltaTime;
+            foreach (NetworkObject obj in _objects.ToArray())
+                if (obj != null && obj.gameObject.activeInHierarchy)
+                    foreach (NetworkBehaviour behaviour in obj.NetworkedBehaviours)
+                        if (behaviour != null && behaviour.isActiveAndEnabled) Run(behaviour.FixedUpdateNetwork);
+        }
+
+        private void LateUpdate()
+        {
+            if (!IsRunning) return;
+            foreach (NetworkObject obj in _objects.ToArray())
+                if (obj != null && obj.gameObject.activeInHierarchy)
+                    foreach (NetworkBehaviour behaviour in obj.NetworkedBehaviours)
+                        if (behaviour != null && behaviour.isActiveAndEnabled) Run(behaviour.Render);
+        }
+
+        private static void Run(Action step)
+        {
+            try { step(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LycansMods.Tests
+{
+    /// <summary>
+    /// One game for all tests, as the host starts it: a fresh game folder with dev mode on in
+    /// lycans.core.cfg, every built plug-in loaded, a session with the default players.
+    /// </summary>
+    public static class Game
+    {
+        private static readonly List<string> Lines = new List<string>();
+        private static bool _started;
+
+        public static void Start()
+        {
+            if (_started) return;
+            _started = true;
+            Engine.GameRoot = Path.Combine(Path.GetTempPath(), "lycans-tests-" + Guid.NewGuid().ToString("N"));
+            SetDevMode(true);
+            BepInEx.Logging.Logger.Listeners.Add(new Capture());
+            Application.logMessageReceived += (text, stack, type) => Lines.Add(text);
+            Host.PluginHost.Start();
+        }
+
+        /// <summary>Writes ModeDev into Lycans Core's config file, as a player would.</summary>
+        public static void SetDevMode(bool on)
+        {
+            string path = Path.Combine(BepInEx.Paths.ConfigPath, "lycans.core.cfg");
+            Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
+            string text = File.Exists(path) ? File.ReadAllText(path) : "[Général]\n\nModeDev = false\n";
+            File.WriteAllText(path, System.Text.RegularExpressions.Regex.Replace(text, @"ModeDev = \w+", "ModeDev = " + (on ? "true" : "false")));
+            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(Lines.Count));
+        }
+
+        public static int Mark => Lines.Count;
+        public static IEnumerable<string> Since(int mark) => Lines.Skip(mark).ToList();
+        public static bool Logged(int mark, string text) => Since(mark).Any(l => l.Contains(text));
+
+        private sealed class Capture : ILogListener
+        {
+            public void LogEvent(object sender, LogEventArgs e) => Lines.Add(e.Source.SourceName + ": " + e.Data);
+        }
+    }
+}
