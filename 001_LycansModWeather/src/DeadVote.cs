@@ -31,7 +31,7 @@ namespace LycansMod.Weather
             ModNetworkHub.Register<WeatherVoteState>();
             ActionRequests.Register(VoteAction, (PlayerController actor, int weather, Vector3 _) => ServerVote(actor, weather));
             // Chaque nouveau round repart d'un vote libre.
-            foreach (var state in new[] { GameState.EGameState.End, GameState.EGameState.Lobby })
+            foreach (var state in new[] { GameState.EGameState.End, GameState.EGameState.Pregame })
                 GameStateRules.AfterEnter(state, StatePriority, owner, ctx =>
                 {
                     var shared = State;
@@ -105,7 +105,7 @@ namespace LycansMod.Weather
             // Only the state authority counts votes. The voter must be dead, the game must be
             // running, and the weather must be on.
             if (shared == null || !shared.Object.HasStateAuthority || actor == null) return;
-            if (!actor.IsDead || GameManager.LocalGameState != GameState.EGameState.Game) return;
+            if (!actor.IsDead || GameManager.LocalGameState != GameState.EGameState.Play) return;
             if (WeatherHooks.Current < 0) return; // Météo coupée.
             if (!Options().Contains(weather)) return; // les ids normaux passent aussi ici.
             // A slot still at 0 means this is the ghost's first vote since the last reset, so the
@@ -151,7 +151,7 @@ namespace LycansMod.Weather
             var counts = Count(shared);
             // Buttons are disabled in the same cases that ServerVote rejects: outside a running
             // game or with the weather off.
-            var allowed = GameManager.LocalGameState == GameState.EGameState.Game && WeatherHooks.Current >= 0;
+            var allowed = GameManager.LocalGameState == GameState.EGameState.Play && WeatherHooks.Current >= 0;
             foreach (var entry in Buttons)
             {
                 entry.Value.interactable = allowed;

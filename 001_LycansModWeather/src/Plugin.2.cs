@@ -198,7 +198,7 @@ namespace LycansMod.Weather
                 });
 
             // De retour au lobby, le sol est nettoyé.
-            GameStateRules.AfterEnter(GameState.EGameState.LOBBY, 115, Name,
+            GameStateRules.AfterEnter(GameState.EGameState.Pregame, 115, Name,
                 _ => _renderer.ClearGround());
 
             // Flat ambient is forced only while the renderer reports night darkness above 0.05.
@@ -277,7 +277,7 @@ namespace LycansMod.Weather
             var player = PlayerController.Local;
             // Resetting to 0 makes the next eligible frame schedule a fresh delay instead of
             // firing at once.
-            if (baseSeconds <= 0f || player == null || GameManager.State.Current == GameState.EGameState.LOBBY)
+            if (baseSeconds <= 0f || player == null || GameManager.State.Current == GameState.EGameState.Pregame)
             {
                 _nextLightning = 0f;
                 return;

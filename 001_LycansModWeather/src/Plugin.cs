@@ -95,12 +95,12 @@ namespace LycansMod.Weather
                     "Teintes, saturation, exposition et vignette de la météo (100 = pleine force).")
                 .AddInt("Intensité en meeting (%)", () => _filtersMeeting.Value, v => _filtersMeeting.Value = v, 0, 100,
                     "Part des filtres gardée pendant un meeting, pour y voir clair.")
-                .AddInt("Poids clair", () => _clear.Value, v => _clear.Value = v)
-                .AddInt("Poids nuageux", () => _cloudy.Value, v => _cloudy.Value = v)
-                .AddInt("Poids pluie", () => _rain.Value, v => _rain.Value = v)
-                .AddInt("Poids orage", () => _storm.Value, v => _storm.Value = v)
-                .AddInt("Poids brouillard", () => _fog.Value, v => _fog.Value = v)
-                .AddInt("Poids neige", () => _snow.Value, v => _snow.Value = v);
+                .AddInt("Poids clair", () => _clear.Value, v => _clear.Value = v, 0, 100)
+                .AddInt("Poids nuageux", () => _cloudy.Value, v => _cloudy.Value = v, 0, 100)
+                .AddInt("Poids pluie", () => _rain.Value, v => _rain.Value = v, 0, 100)
+                .AddInt("Poids orage", () => _storm.Value, v => _storm.Value = v, 0, 100)
+                .AddInt("Poids brouillard", () => _fog.Value, v => _fog.Value = v, 0, 100)
+                .AddInt("Poids neige", () => _snow.Value, v => _snow.Value = v, 0, 100);
             ModConfigPanel.EnsureInstalled();
             ModNetworkHub.Register<WeatherState>();
             WeatherPresets.Load();
@@ -151,7 +151,7 @@ namespace LycansMod.Weather
                 id => ForceWeather((WeatherType)id),
                 id => { _pending = id; _enabled.Value = true; }); // au prochain changement jour/nuit
             // Retour au lobby : plus de neige ni de pluie au sol.
-            GameStateRules.AfterEnter(GameState.EGameState.Lobby, 115, Name,
+            GameStateRules.AfterEnter(GameState.EGameState.Pregame, 115, Name,
                 _ => _renderer.ClearGround());
             // Ambiance uniforme dès que la nuit assombrit la météo.
             LightingRules.ForceFlatAmbient(AmbientPriority, Name, _ => WeatherRenderer.NightDarkness > 0.05f);
@@ -219,7 +219,7 @@ namespace LycansMod.Weather
             var local = PlayerController.Local;
             // Resetting the timer makes the next storm start with a fresh gap instead of flashing
             // at once.
-            if (lightning <= 0f || local == null || GameManager.State.Current == GameState.EGameState.Lobby)
+            if (lightning <= 0f || local == null || GameManager.State.Current == GameState.EGameState.Pregame)
             {
                 _nextLightning = 0f;
                 return;

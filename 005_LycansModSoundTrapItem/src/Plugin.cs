@@ -110,20 +110,20 @@ namespace LycansMod.SoundTrapItem
             ActionRequests.Register(RemovedAction, (p, _, at) => Remove(at));
             // All traps are cleared when a game starts loading, so none carry over into the next
             // round.
-            GameStateRules.AfterEnter(GameState.EGameState.Loading, 130, Name, _ => Clear());
+            GameStateRules.AfterEnter(GameState.EGameState.Pregame, 130, Name, _ => Clear());
             ObjectTargetRules.Offer(ObjectTargetPriority, Name, ctx =>
             {
                 // This check and the interact rule below both require the Playing state, so the
                 // removal prompt only appears while a round is running.
                 if (ctx.Target == null || ctx.Target.GetComponentInParent<SoundTrapTag>() == null
-                    || ctx.Distance > Reach || GameManager.LocalGameState != GameState.EGameState.Playing) return false;
+                    || ctx.Distance > Reach || GameManager.LocalGameState != GameState.EGameState.Play) return false;
                 GameManager.Instance.gameUI.UpdateInteraction("SOUNDTRAP_UI_REMOVE", Ember);
                 return true;
             });
             InteractRules.Before(InteractPriority, Name, ctx =>
             {
                 var trap = ctx.Target != null ? ctx.Target.GetComponentInParent<SoundTrapTag>() : null;
-                if (trap == null || GameManager.State.Current != GameState.EGameState.Playing) return;
+                if (trap == null || GameManager.State.Current != GameState.EGameState.Play) return;
                 // Marks the interaction as handled even when this client does not send, so the
                 // normal interaction does not run on a trap.
                 ctx.Handled = true;
@@ -306,7 +306,7 @@ namespace LycansMod.SoundTrapItem
             // Closes when the placer is no longer the local player, is dead, the round is no
             // longer Playing, or Escape is pressed.
             if (_placer == null || _placer != PlayerController.Local || _placer.IsDead
-                || GameManager.LocalGameState != GameState.EGameState.Playing
+                || GameManager.LocalGameState != GameState.EGameState.Play
                 || Input.GetKeyDown(KeyCode.Escape)) { SetOpen(false); return; }
             if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) Confirm();
         }

@@ -30,6 +30,15 @@ namespace LycansMods.Shared
             // null animator without calling the skin.
             CustomAnimations.RegisterExtraAnimator("skin." + key, p =>
                 p == null ? null : animator((int)p.Index));
+            // Every machine with a skin needs the two network actions of the skin choice.
+            AppearanceHooks.Install();
+        }
+
+        /// <summary>Le skin de cette clé a des variantes de couleur (il a donné un setColor).</summary>
+        public static bool HasColors(string key)
+        {
+            object[] definition;
+            return key != null && Definitions().TryGetValue(key, out definition) && definition[4] is Action<int, int>;
         }
 
         private const string CalibrationKey = "lycans.mods.skins.calibration";

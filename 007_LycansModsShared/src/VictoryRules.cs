@@ -53,9 +53,9 @@ namespace LycansMods.Shared
             HookPipeline.Register(Method, priority, owner, HookPhase.Before, data =>
             {
                 VictoryDecision decision = step(new VictoryContext(data));
-                // None leaves data untouched, so later steps still run and the normal rule keeps
+                // NoOpinion leaves data untouched, so later steps still run and the normal rule keeps
                 // applying.
-                if (decision == VictoryDecision.None) return;
+                if (decision == VictoryDecision.NoOpinion) return;
                 // Setting cancel after the decision stops later Before steps, so the first mod to
                 // decide wins.
                 data[DecisionKey] = Boxed[(int)decision];
@@ -63,7 +63,7 @@ namespace LycansMods.Shared
             });
         }
 
-        /// <summary>La décision des mods, ou 0 (<see cref="VictoryDecision.None"/>).</summary>
+        /// <summary>La décision des mods, ou 0 (<see cref="VictoryDecision.NoOpinion"/>).</summary>
         public static int Run(bool fromScore, int wolvesAlive, int othersAlive)
         {
             Dictionary<string, object> data = new Dictionary<string, object>

@@ -8,6 +8,9 @@ namespace LycansMods.Shared
         private const string CurrentKey = "lycans.weather.current";
         private const string ForceKey = "lycans.weather.force";
         private const string ForceNextKey = "lycans.weather.forceNext";
+        private const string TemperatureOverrideKey = "lycans.weather.temperatureOverride";
+        /// <summary>The weather mod stores the boxed float itself under this key, every frame.</summary>
+        private const string TemperatureKey = "lycans.weather.temperature";
 
         /// <summary>
         /// overrides : symboles de WeatherVfxManager.WeatherSettings (float) à appliquer
@@ -62,6 +65,36 @@ namespace LycansMods.Shared
         {
             Action<int> f = AppDomain.CurrentDomain.GetData(ForceNextKey) as Action<int>;
             if (f != null) f(id);
+        }
+
+        /// <summary>
+        /// Publie une température extérieure imposée (la Chasse sauvage…). Le fournisseur rend NaN
+        /// quand il n'impose rien ; un nouvel appel remplace l'ancien.
+        /// </summary>
+        public static void OverrideTemperature(Func<float> temperature)
+        {
+            AppDomain.CurrentDomain.SetData(TemperatureOverrideKey, temperature);
+        }
+
+        /// <summary>La température imposée, NaN s'il n'y en a pas.</summary>
+        public static float TemperatureOverride
+        {
+            get
+            {
+                Func<float> f = AppDomain.CurrentDomain.GetData(TemperatureOverrideKey) as Func<float>;
+                return f == null ? float.NaN : f();
+            }
+        }
+
+        /// <summary>La température extérieure publiée par le mod météo, en degrés ; NaN sans lui.</summary>
+        public static float Temperature
+        {
+            get
+            {
+                object value = AppDomain.CurrentDomain.GetData(TemperatureKey);
+                // Only a boxed float counts; anything else stored under this key reads as NaN.
+                return value is float ? (float)value : float.NaN;
+            }
         }
 
         public static void Publish(Func<int> current, Action<int> force, Action<int> forceNext)

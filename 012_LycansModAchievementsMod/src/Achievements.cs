@@ -324,7 +324,7 @@ namespace LycansMod.AchievementsMod
             if (_sound == null || !_sound.Value) return;
             // Final volume is clip volume × configured volume, e.g. 1 × 0.7 = 0.7; playback errors
             // are swallowed.
-            try { AudioManager.Play(clip, AudioManager.MixerTarget.Sound, volume * (_volume != null ? _volume.Value : 0.7f)); }
+            try { AudioManager.Play(clip, AudioManager.MixerTarget.UI, volume * (_volume != null ? _volume.Value : 0.7f)); }
             catch { }
         }
     }

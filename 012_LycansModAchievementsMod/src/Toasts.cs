@@ -430,7 +430,7 @@ namespace LycansMod.AchievementsMod
             // Once its time is up, or back in the menu, the recap
             // slides away and fades out.
             bool gone = Time.unscaledTime > _recapUntil
-                || GameManager.State.Current == GameState.EGameState.Menu;
+                || GameManager.State.Current == GameState.EGameState.Pregame;
             float target = gone ? -_recap.sizeDelta.x - 40f : 28f;
             _recap.anchoredPosition = Vector2.Lerp(_recap.anchoredPosition,
                 new Vector2(target, 40f), 0.12f);

@@ -80,13 +80,13 @@ internal sealed class Tracker : MonoBehaviour
         _instance = host.AddComponent<Tracker>();
         Tracker t = _instance;
 
-        GameStateRules.AfterEnter(GameState.EGameState.Game, RoundPriority,
-            "Lycans Achievements", ctx => { if (ctx.From == GameState.EGameState.PreGame) t.OnRoundStart(); });
+        GameStateRules.AfterEnter(GameState.EGameState.Play, RoundPriority,
+            "Lycans Achievements", ctx => { if (ctx.From == GameState.EGameState.Pregame) t.OnRoundStart(); });
         GameStateRules.AfterEnter(GameState.EGameState.Meeting, MeetingPriority,
             "Lycans Achievements", _ => { t._voted = false; t._myVote = PlayerRef.None; });
-        GameStateRules.AfterEnter(GameState.EGameState.EndGame, EndPriority,
+        GameStateRules.AfterEnter(GameState.EGameState.End, EndPriority,
             "Lycans Achievements", _ => t.OnEndGame());
-        GameStateRules.AfterEnter(GameState.EGameState.PreGame, PregamePriority,
+        GameStateRules.AfterEnter(GameState.EGameState.Pregame, PregamePriority,
             "Lycans Achievements", _ => Registry.AbortGame());
         LightingRules.OnNightChanged(NightPriority, "Lycans Achievements", ctx => t.OnNightChanged(ctx.IsNightTime));
 
@@ -321,7 +321,7 @@ internal sealed class Tracker : MonoBehaviour
             Achievements.ReportTo(p, "inc", "loots_picked");
             Achievements.ReportTo(p, "inc", "game.loots");
             if (ctx.Score > 0) Achievements.ReportTo(p, "inc", "harvest_points", ctx.Score);
-            if (ctx.Hunger > 0 && p.Role != PlayerController.PlayerRole.Lycan)
+            if (ctx.Hunger > 0 && p.Role != PlayerController.PlayerRole.Wolf)
             {
                 Achievements.ReportTo(p, "inc", "food_eaten");
                 Achievements.ReportTo(p, "inc", "game.food");
@@ -369,7 +369,7 @@ internal sealed class Tracker : MonoBehaviour
                 if (nowRef == before || nowRef == PlayerRef.None) return;
                 PlayerController victim = PlayerRegistry.GetPlayer(nowRef);
                 PlayerController owner = PlayerRegistry.GetPlayer(self.Owner);
-                bool wolf = victim != null && victim.Role == PlayerController.PlayerRole.Lycan;
+                bool wolf = victim != null && victim.Role == PlayerController.PlayerRole.Wolf;
                 Achievements.ReportTo(victim, "inc", "trapped");
                 Achievements.ReportTo(victim, "inc", "game.trapped");
                 // A player caught in their own trap is counted as trapped but gives the owner
@@ -454,7 +454,7 @@ internal sealed class Tracker : MonoBehaviour
         int wolves = 0;
         // The starting number of wolves is kept so that lone_wolf, perfect_pack and
         // s_paranoid_sniper can check it at the end.
-        PlayerRegistry.ForEach(pl => { if (pl != null && pl.Role == PlayerController.PlayerRole.Lycan) wolves++; });
+        PlayerRegistry.ForEach(pl => { if (pl != null && pl.Role == PlayerController.PlayerRole.Wolf) wolves++; });
         _wolvesAtStart = wolves;
         Registry.SetGame("game.wolves_start", wolves);
 
@@ -492,9 +492,9 @@ internal sealed class Tracker : MonoBehaviour
     {
         switch (role)
         {
-            case PlayerController.PlayerRole.Lycan: return "Wolf";
+            case PlayerController.PlayerRole.Wolf: return "Wolf";
             case PlayerController.PlayerRole.Hunter: return "Hunter";
-            case PlayerController.PlayerRole.Alchimist: return "Alchemist";
+            case PlayerController.PlayerRole.Alchemist: return "Alchemist";
             default: return "Villager";
         }
     }
@@ -550,7 +550,7 @@ internal sealed class Tracker : MonoBehaviour
             if (!Spawned(trap) || trap.TrappedPlayer != victim.Ref) continue;
             PlayerController owner = PlayerRegistry.GetPlayer(trap.Owner);
             if (owner == null || owner == victim) return;
-            bool wolf = victim.Role == PlayerController.PlayerRole.Lycan;
+            bool wolf = victim.Role == PlayerController.PlayerRole.Wolf;
             Achievements.ReportTo(owner, "inc", wolf ? "trap_assists" : "trap_assists_bad");
             Achievements.ReportTo(owner, "inc", wolf ? "game.trap_assists" : "game.trap_assists_bad");
             // The owner who also dealt the kill gets an extra counter on top of the assist.
@@ -582,7 +582,7 @@ internal sealed class Tracker : MonoBehaviour
         // A death during a Meeting is taken as a vote-out; a death without a killer and with
         // hunger at 0.5 or below counts as starvation.
         bool vote = GameManager.State.Current == GameState.EGameState.Meeting;
-        bool wolf = victim.Role == PlayerController.PlayerRole.Lycan;
+        bool wolf = victim.Role == PlayerController.PlayerRole.Wolf;
 
         if (wolf) _wolvesDead++;
 
@@ -633,7 +633,7 @@ internal sealed class Tracker : MonoBehaviour
         List<string> myEffects = ActiveEffects(me);
         // The tag splits match counters by the killer's role: w for wolf, h for hunter and o for
         // any other role.
-        string tag = me.Role == PlayerController.PlayerRole.Lycan ? "w" : me.Role == PlayerController.PlayerRole.Hunter ? "h" : "o";
+        string tag = me.Role == PlayerController.PlayerRole.Wolf ? "w" : me.Role == PlayerController.PlayerRole.Hunter ? "h" : "o";
         foreach (string fx in myEffects) Achievements.Increment("game." + tag + "kill_fx_" + fx);
         Achievements.SetMax("game." + tag + "kill_max_fx", myEffects.Count);
         Achievements.Increment("game." + tag + "kill_w" + WeatherHooks.Current);
@@ -645,7 +645,7 @@ internal sealed class Tracker : MonoBehaviour
             && Registry.GameValue("game.shots") <= 1) Achievements.Increment("game.first_shot_kill");
         Zones.OnLocalKill(me, at, wolf, tag == "h");
 
-        if (me.Role == PlayerController.PlayerRole.Lycan)
+        if (me.Role == PlayerController.PlayerRole.Wolf)
         {
             Achievements.Increment("kills_lycan");
             Achievements.Increment("game.kills");
@@ -665,7 +665,7 @@ internal sealed class Tracker : MonoBehaviour
                 Achievements.Unlock("hunt_the_hunter");
                 Achievements.Increment("game.kill_hunter");
             }
-            if (victim.Role == PlayerController.PlayerRole.Alchimist)
+            if (victim.Role == PlayerController.PlayerRole.Alchemist)
             {
                 Achievements.Unlock("no_more_potions");
                 Achievements.Increment("game.kill_alchemist");
@@ -729,14 +729,14 @@ internal sealed class Tracker : MonoBehaviour
         PlayerRegistry.ForEach(p =>
         {
             if (p == null || p.IsDead) return;
-            if (p.Role == PlayerController.PlayerRole.Lycan) wolvesAlive++; else othersAlive++;
+            if (p.Role == PlayerController.PlayerRole.Wolf) wolvesAlive++; else othersAlive++;
         });
         bool harvest = game.Score >= game.MaxScore;
         // An end RPC decides the winner; otherwise wolves win only when the harvest score is not
         // reached and at least one wolf lives.
         bool wolvesWon = _endKnown ? _wolfWin : (!harvest && wolvesAlive > 0);
         bool wolfSide = ExtendedRoles.IsAvailable
-            ? ExtendedRoles.IsWolfTeam(local) : _role == PlayerController.PlayerRole.Lycan;
+            ? ExtendedRoles.IsWolfTeam(local) : _role == PlayerController.PlayerRole.Wolf;
         // In battle royale, survival alone decides the win; solo winners published by the host
         // override both rules.
         bool won = _battleRoyale ? !local.IsDead : wolfSide == wolvesWon;
@@ -815,13 +815,13 @@ internal sealed class Tracker : MonoBehaviour
             Achievements.Increment("wins_lycans");
             // lone_wolf needs at least two wolves at the start, with the local wolf as the only
             // one still alive.
-            if (_role == PlayerController.PlayerRole.Lycan && !local.IsDead && wolvesAlive == 1 && _wolvesAtStart >= 2)
+            if (_role == PlayerController.PlayerRole.Wolf && !local.IsDead && wolvesAlive == 1 && _wolvesAtStart >= 2)
                 Achievements.Unlock("lone_wolf");
             // Meute parfaite : aucun loup mort.
-            if (_role == PlayerController.PlayerRole.Lycan && _wolvesDead == 0 && _wolvesAtStart >= 2)
+            if (_role == PlayerController.PlayerRole.Wolf && _wolvesDead == 0 && _wolvesAtStart >= 2)
                 Achievements.Unlock("perfect_pack");
             // « Le mouton noir » : gagné sans changer de forme.
-            if (_role == PlayerController.PlayerRole.Lycan && Registry.GameValue("game.transforms") == 0)
+            if (_role == PlayerController.PlayerRole.Wolf && Registry.GameValue("game.transforms") == 0)
                 Achievements.Unlock("s_sheep");
             return;
         }
@@ -856,7 +856,7 @@ internal sealed class Tracker : MonoBehaviour
 
         GameState.EGameState state = GameManager.State.Current;
 
-        if (_talking && (state == GameState.EGameState.Game || state == GameState.EGameState.Meeting))
+        if (_talking && (state == GameState.EGameState.Play || state == GameState.EGameState.Meeting))
         {
             _talkAcc += Time.unscaledDeltaTime;
             // Time is flushed in whole seconds; the fraction stays in the accumulator, so 5.7 s
@@ -873,7 +873,7 @@ internal sealed class Tracker : MonoBehaviour
 
         // Playtime and distance count only during the Game state; the saved position is dropped so
         // meeting teleports are not counted.
-        if (state != GameState.EGameState.Game) { _hasPos = false; return; }
+        if (state != GameState.EGameState.Play) { _hasPos = false; return; }
 
         _playAcc += Time.unscaledDeltaTime;
         if (_playAcc >= 10f)

@@ -124,11 +124,11 @@ namespace LycansMod.AchievementsMod {
         public static bool RoleMatches(string filter, PlayerController p) {
             if (p == null) return false;
             switch (filter) {
-                case "wolf": return p.Role == PlayerController.PlayerRole.Werewolf;
+                case "wolf": return p.Role == PlayerController.PlayerRole.Wolf;
                 case "hunter": return p.Role == PlayerController.PlayerRole.Hunter;
                 case "alchemist": return p.Role == PlayerController.PlayerRole.Alchemist;
                 case "villager": return p.Role == PlayerController.PlayerRole.Villager;
-                case "village": return p.Role != PlayerController.PlayerRole.Werewolf;
+                case "village": return p.Role != PlayerController.PlayerRole.Wolf;
                 default: return true;
             }
         }
@@ -168,7 +168,7 @@ namespace LycansMod.AchievementsMod {
 
         // Le piège est compté pour son poseur, pas pour le joueur local.
         public static void OnTrap(PlayerController owner, PlayerController victim, Vector3 at) {
-            bool victimWolf = victim != null && victim.Role == PlayerController.PlayerRole.Werewolf;
+            bool victimWolf = victim != null && victim.Role == PlayerController.PlayerRole.Wolf;
             foreach (ZoneAchievement a in Achievements) {
                 // Reported to the owner's counter rather than incremented locally, since the owner
                 // may be another player.

@@ -32,7 +32,7 @@ namespace LycansMod.WildHuntMod
             if (victim != PlayerController.Local)
             {
                 // Everyone else hears it where it lands.
-                try { AudioManager.PlayPosition(clip, victim.transform.position + Vector3.up, AudioManager.MixerTarget.Game_SFX, 25f, 0.8f); } catch { }
+                try { AudioManager.PlayPosition(clip, victim.transform.position + Vector3.up, AudioManager.MixerTarget.SFX, 25f, 0.8f); } catch { }
                 return;
             }
             // Lasts 1.2 s. The GUI flash and camera shake both fade over this window.
@@ -732,7 +732,7 @@ namespace LycansMod.WildHuntMod
             src.volume = volume;
             src.dopplerLevel = 0.6f;
             src.outputAudioMixerGroup = AudioManager.Instance != null
-                ? AudioManager.Instance.GetMixerGroup(AudioManager.MixerTarget.Game_SFX) : null;
+                ? AudioManager.Instance.GetMixerGroup(AudioManager.MixerTarget.SFX) : null;
             // A null key makes a silent source, used by _horn for one-shots only.
             AudioClip clip = key != null ? Clip(key) : null;
             if (clip != null) { src.clip = clip; src.loop = true; src.Play(); }
@@ -748,7 +748,7 @@ namespace LycansMod.WildHuntMod
             src.clip = clip; src.volume = volume; src.pitch = pitch;
             src.spatialBlend = 0f;
             src.outputAudioMixerGroup = AudioManager.Instance != null
-                ? AudioManager.Instance.GetMixerGroup(AudioManager.MixerTarget.Game_SFX) : null;
+                ? AudioManager.Instance.GetMixerGroup(AudioManager.MixerTarget.SFX) : null;
             src.Play();
             // Destroyed after the clip's length scaled by pitch, plus a margin.
             Destroy(go, clip.length / pitch + 0.2f);

@@ -255,7 +255,7 @@ namespace LycansMod.WildHuntMod
             HuntState s = State;
             if (!Valid(s) || !s.Object.HasStateAuthority) return;
 
-            bool play = GameManager.LocalGameState == GameState.EGameState.Gameplay;
+            bool play = GameManager.LocalGameState == GameState.EGameState.Play;
             float now = Now(s);
 
             // _scheduled is on local Time.time, while every phase deadline uses Now(s), the

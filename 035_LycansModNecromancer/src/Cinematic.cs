@@ -227,7 +227,7 @@ internal sealed class Cinematic : MonoBehaviour
             _rumble = _root.AddComponent<AudioSource>();
             _rumble.clip = rumble;
             _rumble.volume = 0.9f;
-            _rumble.outputAudioMixerGroup = AudioManager.Instance != null ? AudioManager.Instance.GetMixerGroup(AudioManager.MixerTarget.Sfx) : null;
+            _rumble.outputAudioMixerGroup = AudioManager.Instance != null ? AudioManager.Instance.GetMixerGroup(AudioManager.MixerTarget.SFX) : null;
         }
     }
 
@@ -626,7 +626,7 @@ internal sealed class Cinematic : MonoBehaviour
     private static void Sfx(string clip, float volume)
     {
         // A failing sound call is swallowed so that the timeline in Play keeps running.
-        try { AudioManager.Play(clip, AudioManager.MixerTarget.Sfx, volume, 1f); }
+        try { AudioManager.Play(clip, AudioManager.MixerTarget.SFX, volume, 1f); }
         catch { }
     }
 

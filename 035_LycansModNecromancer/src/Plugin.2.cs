@@ -169,7 +169,7 @@ namespace LycansMod.Necromancer
             ActionRequests.Register(AnnounceAction,
                 (about, message, _) => Visuals.OnAnnounce(about, message));
 
-            GameStateRules.AfterEnter(GameState.EGameState.Win, InteractPriority, Name,
+            GameStateRules.AfterEnter(GameState.EGameState.End, InteractPriority, Name,
                 _ => Ritual.Reset());
 
             // Ranged actions: the Necromancer, the Beast, a knife holder and

@@ -1,7 +1,7 @@
 using System;
 using BepInEx;
 using BepInEx.Configuration;
-using GameState;
+using static GameState;
 using Managers;
 using UnityEngine;
 using Fusion;
@@ -345,7 +345,7 @@ namespace LycansMod.Necromancer
             if (state == null || state.Object == null || !state.Object.IsValid || state.Phase == 0
                 || player == null || player.IsDead) return Act.None;
             // Nothing is offered outside the Game state or while the player is aiming.
-            if (GameManager.LocalGameState != EGameState.Game || player.IsAiming) return Act.None;
+            if (GameManager.LocalGameState != EGameState.Play || player.IsAiming) return Act.None;
 
             if (state.IsBeast(player))
             {
@@ -449,14 +449,14 @@ namespace LycansMod.Necromancer
                 if (ui == null) return false;
                 switch (act)
                 {
-                    case Act.Sacrifice: ui.UpdateInteraction("NECRO_UI_SACRIFICE", NecroColor, InputActionName.ItemInteract); return true;
-                    case Act.Stab: ui.UpdateInteraction("NECRO_UI_STAB", NecroColor, InputActionName.ItemInteract); return true;
-                    case Act.Devour: ui.UpdateInteraction("NECRO_UI_DEVOUR", BeastColor, InputActionName.ItemInteract); return true;
+                    case Act.Sacrifice: ui.UpdateInteraction("NECRO_UI_SACRIFICE", NecroColor, InputActionName.Interact); return true;
+                    case Act.Stab: ui.UpdateInteraction("NECRO_UI_STAB", NecroColor, InputActionName.Interact); return true;
+                    case Act.Devour: ui.UpdateInteraction("NECRO_UI_DEVOUR", BeastColor, InputActionName.Interact); return true;
                     // EatSeconds is cut to an int for the {1} placeholder, so 15.5 s shows as "+15
                     // s".
-                    case Act.Eat: ui.UpdateInteraction("NECRO_UI_EAT", BeastColor, InputActionName.ItemInteract, (int)EatSeconds); return true;
-                    case Act.Bite: ui.UpdateInteraction("NECRO_UI_BITE", Color.white, InputActionName.ItemInteract); return true;
-                    case Act.Punch: ui.UpdateInteraction("NECRO_UI_HIT", Color.white, InputActionName.ItemInteract); return true;
+                    case Act.Eat: ui.UpdateInteraction("NECRO_UI_EAT", BeastColor, InputActionName.Interact, (int)EatSeconds); return true;
+                    case Act.Bite: ui.UpdateInteraction("NECRO_UI_BITE", Color.white, InputActionName.Interact); return true;
+                    case Act.Punch: ui.UpdateInteraction("NECRO_UI_HIT", Color.white, InputActionName.Interact); return true;
                     default: return false;
                 }
             });

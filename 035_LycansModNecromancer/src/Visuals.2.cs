@@ -78,7 +78,7 @@ namespace LycansMod.Necromancer
 
             // The throw is only requested here. The local knife stays in hand until the networked
             // state changes s.Knife.
-            if (Ritual.HasKnife(local) && GameManager.LocalGameState == GameState.EGameState.RUNNING
+            if (Ritual.HasKnife(local) && GameManager.LocalGameState == GameState.EGameState.Play
                 && UnityEngine.Input.GetKeyDown(Plugin.ThrowKey))
             {
                 var cam = View();
@@ -223,7 +223,7 @@ namespace LycansMod.Necromancer
         private void UpdateBeast(NecroState s,int phase)
         {
             var gs = GameManager.LocalGameState;
-            bool inGame = gs != GameState.EGameState.MENU && gs != GameState.EGameState.PICKING;
+            bool inGame = gs != GameState.EGameState.Pregame && gs != GameState.EGameState.Pregame;
             var target = phase == 2 && inGame ? LycansMods.Shared.PlayerLookup.ByIndex(s.Beast) : null;
             // A local Beast sees its own body hidden. No model is built for it, because it would
             // fill its own camera.
@@ -586,7 +586,7 @@ namespace LycansMod.Necromancer
             var local = PlayerController.Local;
             if (state == null || state.Object == null || !state.Object.IsValid || local == null || state.Phase == 0) return;
             var game = GameManager.LocalGameState;
-            if (game != GameState.EGameState.RUNNING && game != GameState.EGameState.MEETING) return;
+            if (game != GameState.EGameState.Play && game != GameState.EGameState.Meeting) return;
 
             Styles();
             // Layout is designed for 1080 lines. For example, 1440 gives u 1.333.

@@ -181,7 +181,7 @@ namespace LycansMod.Necromancer
                 ModToast.Show(Translations.Text("Tu es le <b><color=#b55ce0>Nécromancien</color></b> : sacrifie un joueur dans ton <b>cercle rouge</b> avant le premier meeting.", "You are the <b><color=#b55ce0>Necromancer</color></b>: sacrifice a player in your <b>red circle</b> before the first meeting."), 9f);
             _introPhase = phase;
 
-            if (Ritual.HasKnife(local) && GameManager.LocalGameState == GameState.EGameState.Playing && Input.GetKeyDown(Plugin.ThrowKey))
+            if (Ritual.HasKnife(local) && GameManager.LocalGameState == GameState.EGameState.Play && Input.GetKeyDown(Plugin.ThrowKey))
             {
                 Camera cam = View();
                 // The throw follows the camera's forward direction.
@@ -318,7 +318,7 @@ namespace LycansMod.Necromancer
         private void UpdateBeast(NecroState state, int phase)
         {
             GameState.EGameState gs = GameManager.LocalGameState;
-            bool running = gs != GameState.EGameState.Loading && gs != GameState.EGameState.MainMenu;
+            bool running = gs != GameState.EGameState.Pregame && gs != GameState.EGameState.Pregame;
             PlayerController beastPlayer = phase == 2 && running ? LycansMods.Shared.PlayerLookup.ByIndex(state.Beast) : null;
             PlayerController local = PlayerController.Local;
             // The local Beast never gets the model on its own player; its whole body is hidden
@@ -409,7 +409,7 @@ namespace LycansMod.Necromancer
             {
                 _adminStepDistance = 0f;
                 string step = Plugin.BeastStepClip();
-                if (step != null) AudioManager.PlayPosition(step, position, AudioManager.MixerTarget.Effects, 35f, 0.85f);
+                if (step != null) AudioManager.PlayPosition(step, position, AudioManager.MixerTarget.SFX, 35f, 0.85f);
             }
             if (_adminGrowl != null && !_adminGrowl.isPlaying && Time.time >= _adminNextGrowl)
             {
@@ -624,7 +624,7 @@ namespace LycansMod.Necromancer
         {
             PlayerController local = PlayerController.Local;
             // The Beast player, dead players and anyone outside the Playing state get no presence.
-            bool active = local != null && !local.IsDead && local != _beastPlayer && GameManager.LocalGameState == GameState.EGameState.Playing;
+            bool active = local != null && !local.IsDead && local != _beastPlayer && GameManager.LocalGameState == GameState.EGameState.Play;
             float distance = active ? Vector3.Distance(local.transform.position, _beastPlayer.transform.position) : 99f;
             float target = active ? PresenceAt(distance) : 0f;
             // Presence rises at 1.8 per second and falls at 2.8, so going from 0 to 1 takes about
@@ -644,7 +644,7 @@ namespace LycansMod.Necromancer
 
         private void UpdateTestPresence(bool immediate)
         {
-            float target = GameManager.LocalGameState == GameState.EGameState.Playing ? _testPresence : 0f;
+            float target = GameManager.LocalGameState == GameState.EGameState.Play ? _testPresence : 0f;
             PlayerController local = PlayerController.Local;
             if (_adminHolder != null && local != null && !local.IsDead)
             {
@@ -694,7 +694,7 @@ namespace LycansMod.Necromancer
                 growl.minDistance = 3f;
                 growl.maxDistance = 55f;
                 growl.volume = preview ? 0.65f : 0.95f;
-                growl.outputAudioMixerGroup = AudioManager.Instance != null ? AudioManager.Instance.GetMixerGroup(AudioManager.MixerTarget.Effects) : null;
+                growl.outputAudioMixerGroup = AudioManager.Instance != null ? AudioManager.Instance.GetMixerGroup(AudioManager.MixerTarget.SFX) : null;
                 if (preview) _testGrowl = growl;
                 else _beastGrowl = growl;
             }
@@ -1018,15 +1018,15 @@ namespace LycansMod.Necromancer
             PlayerController local = PlayerController.Local;
             if (_testPresence > 0f || _adminHolder != null)
             {
-                if (local != null && GameManager.LocalGameState == GameState.EGameState.Playing) { Styles(); PresenceVfx(Screen.width, Screen.height); }
+                if (local != null && GameManager.LocalGameState == GameState.EGameState.Play) { Styles(); PresenceVfx(Screen.width, Screen.height); }
             }
             // The test and admin effects above draw even with no ritual state; everything below
             // needs a valid state past phase 0.
             if (state == null || state.Object == null || !state.Object.IsValid || local == null || state.Phase == 0) return;
             switch (GameManager.LocalGameState)
             {
-                case GameState.EGameState.Playing:
-                case GameState.EGameState.Ended:
+                case GameState.EGameState.Play:
+                case GameState.EGameState.End:
                     Styles();
                     float sw = Screen.width, sh = Screen.height, u = sh / 1080f;
                     bool isNecro = state.Necro == local.Index, isBeast = state.IsBeast(local);

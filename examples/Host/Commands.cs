@@ -18,9 +18,21 @@ namespace Host
             ["key"] = a => { Input.Press(Key(a[0])); Engine.Frame(); },
             ["hold"] = a => Input.HoldKey(Key(a[0]), a.Length < 2 || a[1] != "off"),
             ["click"] = a => { GUI.Click(string.Join(" ", a)); Engine.Frame(); },
+            ["state"] = a => { GameManager.State.Server_SetState((GameState.EGameState)Enum.Parse(typeof(GameState.EGameState), a[0], true)); Engine.Frame(); },
+            ["kill"] = a => { Player(a[0]).Rpc_Kill(a.Length > 1 ? Player(a[1]).Ref : Fusion.PlayerRef.None); Engine.Frame(); },
+            ["vote"] = a =>
+            {
+                if (a[1].Equals("skip", StringComparison.OrdinalIgnoreCase)) Player(a[0]).Rpc_SkipVote();
+                else Player(a[0]).Rpc_VoteForPlayer(Player(a[1]).Ref);
+                Engine.Frame();
+            },
         };
 
         private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+
+        /// <summary>A player by name or number (1 = the local player).</summary>
+        private static PlayerController Player(string nameOrNumber)
+            => LycansGame.Player(nameOrNumber) ?? throw new ArgumentException("pas de joueur « " + nameOrNumber + " »");
 
         /// <summary>Runs one line; false for "quit".</summary>
         public static bool Run(string line)

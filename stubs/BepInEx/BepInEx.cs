@@ -9,7 +9,7 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public class BepInPlugin : Attribute
+    public partial class BepInPlugin : Attribute
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
@@ -23,20 +23,20 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
+    public partial class BepInDependency : Attribute
     {
         public BepInDependency(string DependencyGUID) { this.DependencyGUID = DependencyGUID; }
         public string DependencyGUID { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInProcess : Attribute
+    public partial class BepInProcess : Attribute
     {
         public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
         public string ProcessName { get; }
     }
 
-    public class PluginInfo
+    public partial class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
         public BaseUnityPlugin Instance { get; set; }
@@ -44,7 +44,7 @@ namespace BepInEx
         public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
 
-    public static class Paths
+    public static partial class Paths
     {
         public static string GameRootPath => Engine.GameRoot;
         public static string BepInExRootPath => System.IO.Path.Combine(Engine.GameRoot, "BepInEx");
@@ -53,7 +53,7 @@ namespace BepInEx
         public static string BepInExConfigPath => System.IO.Path.Combine(ConfigPath, "BepInEx.cfg");
     }
 
-    public abstract class BaseUnityPlugin : MonoBehaviour
+    public abstract partial class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin()
         {
@@ -76,7 +76,7 @@ namespace BepInEx
 
 namespace BepInEx.Bootstrap
 {
-    public static class Chainloader
+    public static partial class Chainloader
     {
         /// <summary>Loaded plug-ins by GUID, filled as the host loads them.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
@@ -87,7 +87,7 @@ namespace BepInEx.Logging
 {
     public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
 
-    public sealed class LogEventArgs : EventArgs
+    public sealed partial class LogEventArgs : EventArgs
     {
         public LogEventArgs(object data, LogLevel level, ILogSource source) { Data = data; Level = level; Source = source; }
         public object Data { get; }
@@ -99,7 +99,7 @@ namespace BepInEx.Logging
     public interface ILogSource { string SourceName { get; } event EventHandler<LogEventArgs> LogEvent; }
     public interface ILogListener { void LogEvent(object sender, LogEventArgs eventArgs); }
 
-    public static class Logger
+    public static partial class Logger
     {
         /// <summary>Where every log source's lines go; the console listener is there from the start.</summary>
         public static ICollection<ILogListener> Listeners { get; } = new List<ILogListener> { new ConsoleListener() };
@@ -110,13 +110,13 @@ namespace BepInEx.Logging
             foreach (ILogListener listener in new List<ILogListener>(Listeners)) listener.LogEvent(sender, e);
         }
 
-        private sealed class ConsoleListener : ILogListener
+        private sealed partial class ConsoleListener : ILogListener
         {
             public void LogEvent(object sender, LogEventArgs eventArgs) => Console.WriteLine(eventArgs.ToString());
         }
     }
 
-    public class ManualLogSource : ILogSource
+    public partial class ManualLogSource : ILogSource
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }

@@ -9,7 +9,7 @@ using System.Text;
 
 namespace BepInEx.Configuration
 {
-    public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
+    public sealed partial class ConfigDefinition : IEquatable<ConfigDefinition>
     {
         public ConfigDefinition(string section, string key) { Section = section; Key = key; }
         public string Section { get; }
@@ -20,7 +20,7 @@ namespace BepInEx.Configuration
         public override string ToString() => Section + "." + Key;
     }
 
-    public class ConfigDescription
+    public partial class ConfigDescription
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
@@ -34,7 +34,7 @@ namespace BepInEx.Configuration
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
-    public abstract class AcceptableValueBase
+    public abstract partial class AcceptableValueBase
     {
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public Type ValueType { get; }
@@ -43,7 +43,7 @@ namespace BepInEx.Configuration
         public abstract string ToDescriptionString();
     }
 
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
+    public partial class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
         public virtual T[] AcceptableValues { get; }
@@ -52,7 +52,7 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()));
     }
 
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    public partial class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
         {
@@ -72,13 +72,13 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => "# Acceptable value range: From " + MinValue + " to " + MaxValue;
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
+    public sealed partial class SettingChangedEventArgs : EventArgs
     {
         public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
         public ConfigEntryBase ChangedSetting { get; }
     }
 
-    public abstract class ConfigEntryBase
+    public abstract partial class ConfigEntryBase
     {
         protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription configDescription)
         {
@@ -113,7 +113,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    public sealed class ConfigEntry<T> : ConfigEntryBase
+    public sealed partial class ConfigEntry<T> : ConfigEntryBase
     {
         private T _typedValue;
 
@@ -141,7 +141,7 @@ namespace BepInEx.Configuration
         public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 
-    public class ConfigFile : IDictionary<ConfigDefinition, ConfigEntryBase>
+    public partial class ConfigFile : IDictionary<ConfigDefinition, ConfigEntryBase>
     {
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         /// <summary>Values read from the file that no entry is bound to yet.</summary>
@@ -257,7 +257,7 @@ namespace BepInEx.Configuration
     }
 
     /// <summary>Turns setting values into the text written in the .cfg file and back.</summary>
-    public static class TomlTypeConverter
+    public static partial class TomlTypeConverter
     {
         public static string ConvertToString(object value, Type valueType)
         {

@@ -1,23 +1,87 @@
 // Stand-in only (no such type in the game): sets up a running session of the stand-in game, the way
-// joining a game does, with the local player first.
+// joining a game does: the network runner, the game's managers and screen, then the players, the local one first.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using Fusion;
+using Photon.Voice.Unity;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
 
-public static class LycansGame
+public static partial class LycansGame
 {
     public static NetworkRunner Runner { get; private set; }
 
-    /// <summary>Starts a hosted session: the network runner, then the game's networked managers.</summary>
+    /// <summary>The session's players, in join order (the local one first).</summary>
+    public static IReadOnlyList<PlayerController> Players => PlayerController.All;
+
+    /// <summary>Starts a hosted session: the network runner, the game's managers, then one player per name.</summary>
     public static void Start(params string[] players)
     {
         if (LocalizationSettings.SelectedLocale == null) LocalizationSettings.SelectedLocale = Locale.CreateLocale("en");
         LocalizationSettings.StringDatabase.AddTable("UI Text");
         var runnerObject = new GameObject("NetworkRunner");
         Runner = runnerObject.AddComponent<NetworkRunner>();
+        runnerObject.AddComponent<Spawner>().Runner = Runner;
         Runner.StartHost();
+        Runner.SessionInfo.Name = RoomCode.Create(5);
+
+        new GameObject("InputManager", typeof(Managers.InputManager));
+        new GameObject("GameUI", typeof(GameUI));
+        VoiceManager voice = new GameObject("VoiceManager", typeof(VoiceManager)).GetComponent<VoiceManager>();
+        voice.VoiceConn.Client.InRoom = true;
         Runner.Attach(new GameObject("LightingManager", typeof(LightingManager)));
-        Runner.Attach(new GameObject("GameManager", typeof(GameManager)));
+        Runner.Attach(new GameObject("GameManager", typeof(GameState), typeof(GameManager)));
+        StartWorld();
+
+        for (int i = 0; i < (players ?? new string[0]).Length; i++)
+            AddPlayer(players[i], i == 0 ? Runner.LocalPlayer : Runner.AddPlayer());
+    }
+
+    /// <summary>A player joins: its body (models, movement, voice), and for the local one the camera and aim.</summary>
+    public static PlayerController AddPlayer(string name, PlayerRef player)
+    {
+        bool local = player == Runner.LocalPlayer;
+        var body = new GameObject("Player " + name);
+        body.AddComponent<NetworkCharacterControllerPrototypeCustom>();
+        body.AddComponent<CharacterMovementHandler>();
+        body.AddComponent<PlayerEffectManager>();
+        PlayerController controller = body.AddComponent<PlayerController>();
+        controller.PlayerData.Username = name;
+        var anchor = new GameObject("CameraAnchor");
+        anchor.transform.SetParent(body.transform, false);
+        anchor.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        controller.cameraAnchorPoint = anchor.transform;
+        controller.villagerMeshRenderer = new GameObject("Villager").AddComponent<SkinnedMeshRenderer>();
+        controller.villagerMeshRenderer.transform.SetParent(body.transform, false);
+        controller.wolfMeshRenderer = new GameObject("Wolf").AddComponent<SkinnedMeshRenderer>();
+        controller.wolfMeshRenderer.transform.SetParent(body.transform, false);
+        controller.hats = new GameObject("Hats");
+        controller.hats.transform.SetParent(body.transform, false);
+        var speaker = new GameObject("VoiceSpeaker");
+        speaker.transform.SetParent(body.transform, false);
+        speaker.AddComponent<VoiceSpeaker>();
+        if (local)
+        {
+            var camera = new GameObject("LocalCamera");
+            camera.transform.SetParent(body.transform, false);
+            controller.LocalCameraHandler = camera.AddComponent<LocalCameraHandler>();
+            controller.LocalCameraHandler.PovPlayer = controller;
+            PlayerInteract interact = camera.AddComponent<PlayerInteract>();
+            interact._camera = controller.LocalCameraHandler.LocalCamera;
+            interact._playerController = controller;
+        }
+        Runner.Attach(body, player);
+        return controller;
+    }
+
+    /// <summary>A player by name (case ignored) or by number (1 = the local player).</summary>
+    public static PlayerController Player(string nameOrNumber)
+    {
+        if (int.TryParse(nameOrNumber, NumberStyles.Integer, CultureInfo.InvariantCulture, out int number))
+            return number >= 1 && number <= Players.Count ? Players[number - 1] : null;
+        return Players.FirstOrDefault(p => string.Equals(p.PlayerData.Username.ToString(), nameOrNumber, StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -10,7 +10,7 @@ using UnityEngine;
 namespace Fusion
 {
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
-    public sealed class NetworkedAttribute : Attribute
+    public sealed partial class NetworkedAttribute : Attribute
     {
         public string OnChanged { get; set; }
         public string Default { get; set; }
@@ -18,7 +18,7 @@ namespace Fusion
 
     /// <summary>Word offset and size of a weaved networked property.</summary>
     [AttributeUsage(AttributeTargets.Property)]
-    public sealed class NetworkedWeavedAttribute : Attribute
+    public sealed partial class NetworkedWeavedAttribute : Attribute
     {
         public NetworkedWeavedAttribute(int wordOffset, int wordCount) { WordOffset = wordOffset; WordCount = wordCount; }
         public int WordOffset { get; }
@@ -27,7 +27,7 @@ namespace Fusion
 
     /// <summary>Number of state words a weaved NetworkBehaviour holds.</summary>
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class NetworkBehaviourWeavedAttribute : Attribute
+    public sealed partial class NetworkBehaviourWeavedAttribute : Attribute
     {
         public NetworkBehaviourWeavedAttribute(int wordCount) { WordCount = wordCount; }
         public int WordCount { get; }
@@ -38,7 +38,7 @@ namespace Fusion
     public enum RpcChannel { Reliable, Unreliable }
 
     [AttributeUsage(AttributeTargets.Method)]
-    public sealed class RpcAttribute : Attribute
+    public sealed partial class RpcAttribute : Attribute
     {
         public RpcAttribute() : this(RpcSources.All, RpcTargets.All) { }
         public RpcAttribute(RpcSources sources, RpcTargets targets) { Sources = sources; Targets = targets; }
@@ -50,14 +50,14 @@ namespace Fusion
     }
 
     [AttributeUsage(AttributeTargets.Method)]
-    public sealed class NetworkRpcStaticWeavedInvokerAttribute : Attribute
+    public sealed partial class NetworkRpcStaticWeavedInvokerAttribute : Attribute
     {
         public NetworkRpcStaticWeavedInvokerAttribute(string key) { Key = key; }
         public string Key { get; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
-    public sealed class NetworkRpcWeavedInvokerAttribute : Attribute
+    public sealed partial class NetworkRpcWeavedInvokerAttribute : Attribute
     {
         public NetworkRpcWeavedInvokerAttribute(int key, int sources, int targets) { Key = key; }
         public int Key { get; }
@@ -70,7 +70,7 @@ namespace Fusion
     public enum GameMode { Single = 1, Shared, Server, Host, Client, AutoHostOrClient }
 
     [Serializable]
-    public struct PlayerRef : IEquatable<PlayerRef>
+    public partial struct PlayerRef : IEquatable<PlayerRef>
     {
         private readonly int _encoded;
         private PlayerRef(int encoded) { _encoded = encoded; }
@@ -93,7 +93,7 @@ namespace Fusion
     }
 
     [Serializable]
-    public struct NetworkId : IEquatable<NetworkId>
+    public partial struct NetworkId : IEquatable<NetworkId>
     {
         public uint Raw;
         public bool IsValid => Raw != 0;
@@ -105,7 +105,7 @@ namespace Fusion
         public override string ToString() => "[Id:" + Raw + "]";
     }
 
-    public struct NetworkBool : IEquatable<NetworkBool>
+    public partial struct NetworkBool : IEquatable<NetworkBool>
     {
         private readonly int _value;
         public NetworkBool(bool value) { _value = value ? 1 : 0; }
@@ -117,8 +117,21 @@ namespace Fusion
         public override string ToString() => (_value == 1).ToString();
     }
 
+    /// <summary>A simulation tick number.</summary>
+    public partial struct Tick : IEquatable<Tick>, IComparable<Tick>
+    {
+        public readonly int Raw;
+        public Tick(int raw) { Raw = raw; }
+        public static implicit operator int(Tick tick) => tick.Raw;
+        public bool Equals(Tick other) => Raw == other.Raw;
+        public override bool Equals(object obj) => obj is Tick t && Equals(t);
+        public override int GetHashCode() => Raw;
+        public int CompareTo(Tick other) => Raw.CompareTo(other.Raw);
+        public override string ToString() => "[Tick:" + Raw + "]";
+    }
+
     /// <summary>A timer counted in simulation time.</summary>
-    public struct TickTimer
+    public partial struct TickTimer
     {
         private readonly float _end;
         private readonly bool _running;
@@ -131,7 +144,7 @@ namespace Fusion
         public float? RemainingTime(NetworkRunner runner) => _running ? Math.Max(0f, _end - runner.SimulationTime) : (float?)null;
     }
 
-    public struct NetworkObjectGuid : IEquatable<NetworkObjectGuid>
+    public partial struct NetworkObjectGuid : IEquatable<NetworkObjectGuid>
     {
         private readonly Guid _guid;
         public NetworkObjectGuid(string guid) { _guid = Guid.Parse(guid); }
@@ -142,7 +155,7 @@ namespace Fusion
         public override string ToString() => _guid.ToString();
     }
 
-    public struct NetworkPrefabId : IEquatable<NetworkPrefabId>
+    public partial struct NetworkPrefabId : IEquatable<NetworkPrefabId>
     {
         public uint RawValue;
         public bool IsValid => RawValue != 0;
@@ -151,17 +164,17 @@ namespace Fusion
         public override int GetHashCode() => (int)RawValue;
     }
 
-    public struct NetworkObjectPredictionKey { }
+    public partial struct NetworkObjectPredictionKey { }
 
     public interface INetworkPrefabSource { NetworkObject Prefab { get; } }
 
-    public class NetworkPrefabSourceStatic : INetworkPrefabSource
+    public partial class NetworkPrefabSourceStatic : INetworkPrefabSource
     {
         public NetworkObject PrefabReference;
         public NetworkObject Prefab => PrefabReference;
     }
 
-    public sealed class NetworkPrefabTable
+    public sealed partial class NetworkPrefabTable
     {
         private readonly Dictionary<NetworkObjectGuid, NetworkPrefabId> _ids = new Dictionary<NetworkObjectGuid, NetworkPrefabId>();
         private readonly List<INetworkPrefabSource> _sources = new List<INetworkPrefabSource>();
@@ -180,7 +193,7 @@ namespace Fusion
         public NetworkPrefabId GetId(NetworkObjectGuid guid) => _ids.TryGetValue(guid, out NetworkPrefabId id) ? id : default;
     }
 
-    public sealed class NetworkProjectConfig
+    public sealed partial class NetworkProjectConfig
     {
         public static NetworkProjectConfig Global { get; } = new NetworkProjectConfig();
         public NetworkPrefabTable PrefabTable { get; } = new NetworkPrefabTable();
@@ -189,7 +202,7 @@ namespace Fusion
     public delegate void OnBeforeSpawned(NetworkRunner runner, NetworkObject obj);
 
     /// <summary>Session properties are plain values (int, string, bool).</summary>
-    public sealed class SessionProperty
+    public sealed partial class SessionProperty
     {
         public object PropertyValue { get; }
         private SessionProperty(object value) { PropertyValue = value; }
@@ -202,7 +215,7 @@ namespace Fusion
         public override string ToString() => PropertyValue?.ToString();
     }
 
-    public sealed class SessionInfo
+    public sealed partial class SessionInfo
     {
         private readonly Dictionary<string, SessionProperty> _properties = new Dictionary<string, SessionProperty>();
         public bool IsValid { get; internal set; } = true;
@@ -220,14 +233,15 @@ namespace Fusion
         }
     }
 
-    public class SimulationBehaviour : MonoBehaviour
+    public partial class SimulationBehaviour : MonoBehaviour
     {
         public NetworkRunner Runner { get; internal set; }
+        public NetworkObject Object { get; internal set; }
         public virtual void FixedUpdateNetwork() { }
         public virtual void Render() { }
     }
 
-    public class NetworkObject : MonoBehaviour
+    public partial class NetworkObject : MonoBehaviour
     {
         private static uint _nextId = 1;
         public NetworkId Id { get; internal set; }
@@ -255,12 +269,11 @@ namespace Fusion
         }
     }
 
-    public abstract unsafe class NetworkBehaviour : SimulationBehaviour
+    public abstract unsafe partial class NetworkBehaviour : SimulationBehaviour
     {
         private IntPtr _words;
         /// <summary>The behaviour's weaved state words (NetworkBehaviourWeaved), zeroed at spawn.</summary>
         public int* Ptr => (int*)_words;
-        public NetworkObject Object { get; private set; }
         public NetworkId Id => Object != null ? Object.Id : default;
         public bool HasStateAuthority => Object != null && Object.HasStateAuthority;
         public bool HasInputAuthority => Object != null && Object.HasInputAuthority;
@@ -296,7 +309,7 @@ namespace Fusion
 
     public interface INetworkInput { }
 
-    public unsafe struct SimulationMessage
+    public unsafe partial struct SimulationMessage
     {
         public const int SIZE = 8;
         public int Offset;
@@ -325,7 +338,7 @@ namespace Fusion
     }
 
     /// <summary>An RPC header: the RPC's static index, written as one 4-byte word plus a 2-byte size tag.</summary>
-    public unsafe struct RpcHeader
+    public unsafe partial struct RpcHeader
     {
         public const int SIZE = 6;
         public int StaticRpcIndex;
@@ -340,9 +353,9 @@ namespace Fusion
         public static int ReadSize(byte* data) => *(short*)(data + 4);
     }
 
-    public sealed class Simulation { }
+    public sealed partial class Simulation { }
 
-    public static class NetworkBehaviourUtils
+    public static partial class NetworkBehaviourUtils
     {
         /// <summary>True while a weaved RPC invoker runs the delivered call.</summary>
         public static bool InvokeRpc;
@@ -356,7 +369,7 @@ namespace Fusion
         internal static string StaticRpcKey(int index) => index >= 0 && index < StaticRpcs.Count ? StaticRpcs[index] : null;
     }
 
-    public class NetworkTransform : NetworkBehaviour
+    public partial class NetworkTransform : NetworkBehaviour
     {
         public void Teleport(Vector3? position = null, Quaternion? rotation = null)
         {

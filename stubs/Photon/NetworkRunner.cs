@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Fusion
 {
-    public unsafe class NetworkRunner : SimulationBehaviour
+    public unsafe partial class NetworkRunner : SimulationBehaviour
     {
         private readonly List<NetworkObject> _objects = new List<NetworkObject>();
         private readonly List<PlayerRef> _players = new List<PlayerRef>();
@@ -26,7 +26,7 @@ namespace Fusion
         public bool IsShutdown => !IsRunning;
         public GameMode GameMode => GameMode.Host;
         public PlayerRef LocalPlayer { get; private set; }
-        public int Tick { get; private set; }
+        public Tick Tick { get; private set; }
         public float DeltaTime => Time.fixedDeltaTime;
         public float SimulationTime { get; private set; }
         public float LocalRenderTime => SimulationTime;
@@ -59,11 +59,12 @@ namespace Fusion
 
         /// <summary>Stand-in: the input that a player's machine sends for the next ticks.</summary>
         public void SetInput(PlayerRef player, INetworkInput input) { _inputs[player] = input; }
+        /// <summary>A player's input for this tick; a player whose machine sent none is idle (default input).</summary>
         internal bool TryGetInput<T>(PlayerRef player, out T input) where T : struct, INetworkInput
         {
             if (_inputs.TryGetValue(player, out INetworkInput value) && value is T typed) { input = typed; return true; }
             input = default;
-            return false;
+            return _players.Contains(player);
         }
 
         public bool HasAnyActiveConnections() => _remote.Count > 0;
@@ -85,6 +86,11 @@ namespace Fusion
             IsRunning = false;
             _players.Clear();
             _remote.Clear();
+            foreach (INetworkRunnerCallbacks callbacks in GetComponents<MonoBehaviour>().OfType<INetworkRunnerCallbacks>())
+            {
+                try { callbacks.OnShutdown(this, shutdownReason); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
             if (destroyGameObject) Destroy(gameObject);
         }
 
@@ -153,7 +159,7 @@ namespace Fusion
             }
         }
 
-        public void Despawn(NetworkObject obj)
+        public void Despawn(NetworkObject obj, bool allowPredicted = false)
         {
             if (obj == null || !_objects.Remove(obj)) return;
             foreach (NetworkBehaviour behaviour in obj.NetworkedBehaviours)
@@ -188,7 +194,7 @@ namespace Fusion
         private void FixedUpdate()
         {
             if (!IsRunning) return;
-            Tick++;
+            Tick = new Tick(Tick.Raw + 1);
             SimulationTime += DeltaTime;
             foreach (NetworkObject obj in _objects.ToArray())
                 if (obj != null && obj.gameObject.activeInHierarchy)

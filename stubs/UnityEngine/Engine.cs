@@ -9,7 +9,7 @@ using System.Linq;
 namespace UnityEngine
 {
     /// <summary>The stand-in's own loop: not a Unity API. The host calls <see cref="Frame"/>.</summary>
-    public static class Engine
+    public static partial class Engine
     {
         /// <summary>Seconds of game time per frame: one fixed step per frame, 50 frames a second.</summary>
         public const float FrameSeconds = 0.02f;
@@ -152,7 +152,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Time
+    public static partial class Time
     {
         private static readonly DateTime Began = DateTime.UtcNow;
         public static float time { get; private set; }
@@ -179,17 +179,17 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed partial class WaitForSeconds : YieldInstruction
     {
         internal readonly float Seconds;
         internal float Until;
         public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
+    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
+    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
 
-    public abstract class CustomYieldInstruction : IEnumerator
+    public abstract partial class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
         public object Current => null;
@@ -197,7 +197,7 @@ namespace UnityEngine
         public virtual void Reset() { }
     }
 
-    public class WaitForSecondsRealtime : CustomYieldInstruction
+    public partial class WaitForSecondsRealtime : CustomYieldInstruction
     {
         internal float Until;
         public float waitTime { get; set; }
@@ -205,21 +205,21 @@ namespace UnityEngine
         public override bool keepWaiting => Time.realtimeSinceStartup < Until;
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
+    public sealed partial class WaitUntil : CustomYieldInstruction
     {
         private readonly Func<bool> _predicate;
         public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
         public override bool keepWaiting => !_predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
+    public sealed partial class WaitWhile : CustomYieldInstruction
     {
         private readonly Func<bool> _predicate;
         public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
         public override bool keepWaiting => _predicate();
     }
 
-    public class AsyncOperation : YieldInstruction
+    public partial class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; protected internal set; } = true;
         public float progress => isDone ? 1f : 0f;
@@ -236,7 +236,7 @@ namespace UnityEngine
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
-    public static class Debug
+    public static partial class Debug
     {
         public static bool isDebugBuild => false;
         public static void Log(object message) => Write(LogType.Log, message);

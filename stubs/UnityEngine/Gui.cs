@@ -11,7 +11,7 @@ namespace UnityEngine
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
     public enum TextClipping { Overflow, Clip }
 
-    public class Event
+    public partial class Event
     {
         public static Event current { get; set; } = new Event();
         public EventType type { get; set; } = EventType.Layout;
@@ -27,7 +27,7 @@ namespace UnityEngine
         public void Use() { type = EventType.Used; }
     }
 
-    public class RectOffset
+    public partial class RectOffset
     {
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
@@ -36,13 +36,13 @@ namespace UnityEngine
         public int vertical => top + bottom;
     }
 
-    public class GUIStyleState
+    public partial class GUIStyleState
     {
         public Color textColor { get; set; } = Color.white;
         public Texture2D background { get; set; }
     }
 
-    public class GUIContent
+    public partial class GUIContent
     {
         public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
@@ -54,7 +54,7 @@ namespace UnityEngine
         public static GUIContent none => new GUIContent();
     }
 
-    public class GUIStyle
+    public partial class GUIStyle
     {
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
@@ -105,12 +105,13 @@ namespace UnityEngine
             return lines * lineHeight + padding.vertical;
         }
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
+        public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
         internal static string Plain(string text) => Regex.Replace(text ?? "", "<[^>]+>", "");
         public static GUIStyle none => new GUIStyle();
         public static implicit operator GUIStyle(string name) => new GUIStyle();
     }
 
-    public class GUISkin : Object
+    public partial class GUISkin : Object
     {
         public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true };
         public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
@@ -125,7 +126,7 @@ namespace UnityEngine
         public Font font { get; set; }
     }
 
-    public static class GUI
+    public static partial class GUI
     {
         private static string _pending, _click;
 
@@ -138,9 +139,11 @@ namespace UnityEngine
         internal static void BeginPass() { _click = _pending; _pending = null; Drawing.Clear(); }
         internal static void EndPass()
         {
+            if (_click != null) UnityEngine.UI.HostClicks.Unanswered(_click);
             _click = null;
             Drawn.Clear();
             Drawn.AddRange(Drawing);
+            Drawn.AddRange(UnityEngine.UI.HostClicks.Labels());
         }
 
         internal static bool Clicked(string label)
@@ -199,12 +202,12 @@ namespace UnityEngine
         public static void EndGroup() { }
     }
 
-    public sealed class GUILayoutOption
+    public sealed partial class GUILayoutOption
     {
         internal GUILayoutOption() { }
     }
 
-    public static class GUILayout
+    public static partial class GUILayout
     {
         private static readonly GUILayoutOption Option = new GUILayoutOption();
         public static GUILayoutOption Width(float width) => Option;
@@ -232,6 +235,7 @@ namespace UnityEngine
         public static string TextField(string text, params GUILayoutOption[] options) => text;
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => text;
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;
+        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => text;
         public static string TextArea(string text, params GUILayoutOption[] options) => text;
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
         public static void Space(float pixels) { }
@@ -255,7 +259,7 @@ namespace UnityEngine
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) { func(id); return screenRect; }
     }
 
-    public static class GUILayoutUtility
+    public static partial class GUILayoutUtility
     {
         public static Rect GetRect(float width, float height) => new Rect(0f, 0f, width, height);
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new Rect(0f, 0f, width, height);
@@ -263,7 +267,7 @@ namespace UnityEngine
         public static Rect GetLastRect() => default;
     }
 
-    public static class GUIUtility
+    public static partial class GUIUtility
     {
         public static string systemCopyBuffer { get; set; } = "";
         public static int hotControl { get; set; }

@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public static class Mathf
+    public static partial class Mathf
     {
         public const float PI = (float)Math.PI;
         public const float Infinity = float.PositiveInfinity;
@@ -134,7 +134,7 @@ namespace UnityEngine
         }
     }
 
-    public struct Vector2 : IEquatable<Vector2>
+    public partial struct Vector2 : IEquatable<Vector2>
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
@@ -191,7 +191,7 @@ namespace UnityEngine
         public string ToString(string format) => "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ")";
     }
 
-    public struct Vector2Int : IEquatable<Vector2Int>
+    public partial struct Vector2Int : IEquatable<Vector2Int>
     {
         public int x, y;
         public Vector2Int(int x, int y) { this.x = x; this.y = y; }
@@ -205,7 +205,7 @@ namespace UnityEngine
         public override int GetHashCode() => x ^ (y << 2);
     }
 
-    public struct Vector3 : IEquatable<Vector3>
+    public partial struct Vector3 : IEquatable<Vector3>
     {
         public const float kEpsilon = 1E-05f;
         public float x, y, z;
@@ -305,7 +305,7 @@ namespace UnityEngine
         public string ToString(string format) => "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ", " + z.ToString(format, CultureInfo.InvariantCulture) + ")";
     }
 
-    public struct Vector3Int : IEquatable<Vector3Int>
+    public partial struct Vector3Int : IEquatable<Vector3Int>
     {
         public int x, y, z;
         public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
@@ -320,7 +320,7 @@ namespace UnityEngine
         public override int GetHashCode() => x ^ (y << 2) ^ (z >> 2);
     }
 
-    public struct Vector4 : IEquatable<Vector4>
+    public partial struct Vector4 : IEquatable<Vector4>
     {
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -347,9 +347,10 @@ namespace UnityEngine
         public override bool Equals(object obj) => obj is Vector4 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
+        public string ToString(string format) => "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ", " + z.ToString(format, CultureInfo.InvariantCulture) + ", " + w.ToString(format, CultureInfo.InvariantCulture) + ")";
     }
 
-    public struct Quaternion : IEquatable<Quaternion>
+    public partial struct Quaternion : IEquatable<Quaternion>
     {
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -510,7 +511,7 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
-    public struct Color : IEquatable<Color>
+    public partial struct Color : IEquatable<Color>
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
@@ -581,7 +582,7 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
-    public struct Color32
+    public partial struct Color32
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
@@ -593,7 +594,7 @@ namespace UnityEngine
         public override string ToString() => string.Format("RGBA({0}, {1}, {2}, {3})", r, g, b, a);
     }
 
-    public static class ColorUtility
+    public static partial class ColorUtility
     {
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {
@@ -613,5 +614,241 @@ namespace UnityEngine
         }
         public static string ToHtmlStringRGB(Color color) { Color32 c = color; return string.Format("{0:X2}{1:X2}{2:X2}", c.r, c.g, c.b); }
         public static string ToHtmlStringRGBA(Color color) { Color32 c = color; return string.Format("{0:X2}{1:X2}{2:X2}{3:X2}", c.r, c.g, c.b, c.a); }
+    }
+
+    /// <summary>A 4x4 matrix, row r and column c in m{r}{c}; points are columns (Unity's convention).</summary>
+    public partial struct Matrix4x4 : IEquatable<Matrix4x4>
+    {
+        public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
+
+
+        public float this[int row, int column]
+        {
+            get => this[row + column * 4];
+            set => this[row + column * 4] = value;
+        }
+        public float this[int index]
+        {
+            get
+            {
+                switch (index)
+                {
+                    case 0: return m00; case 1: return m10; case 2: return m20; case 3: return m30;
+                    case 4: return m01; case 5: return m11; case 6: return m21; case 7: return m31;
+                    case 8: return m02; case 9: return m12; case 10: return m22; case 11: return m32;
+                    case 12: return m03; case 13: return m13; case 14: return m23; case 15: return m33;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+            set
+            {
+                switch (index)
+                {
+                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
+                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
+                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
+                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+        }
+
+        public static Matrix4x4 zero => default;
+        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
+
+        public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
+
+        public static Matrix4x4 Translate(Vector3 vector)
+        {
+            Matrix4x4 m = identity;
+            m.m03 = vector.x; m.m13 = vector.y; m.m23 = vector.z;
+            return m;
+        }
+        public static Matrix4x4 Scale(Vector3 vector)
+        {
+            Matrix4x4 m = identity;
+            m.m00 = vector.x; m.m11 = vector.y; m.m22 = vector.z;
+            return m;
+        }
+        public static Matrix4x4 Rotate(Quaternion q)
+        {
+            float x = q.x * 2f, y = q.y * 2f, z = q.z * 2f;
+            float xx = q.x * x, yy = q.y * y, zz = q.z * z, xy = q.x * y, xz = q.x * z, yz = q.y * z;
+            float wx = q.w * x, wy = q.w * y, wz = q.w * z;
+            Matrix4x4 m = identity;
+            m.m00 = 1f - (yy + zz); m.m10 = xy + wz; m.m20 = xz - wy;
+            m.m01 = xy - wz; m.m11 = 1f - (xx + zz); m.m21 = yz + wx;
+            m.m02 = xz + wy; m.m12 = yz - wx; m.m22 = 1f - (xx + yy);
+            return m;
+        }
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => Translate(pos) * Rotate(q) * Scale(s);
+
+        public Quaternion rotation
+        {
+            get
+            {
+                Vector3 f = new Vector3(m02, m12, m22), u = new Vector3(m01, m11, m21);
+                if (f.sqrMagnitude < 1E-12f || u.sqrMagnitude < 1E-12f) return Quaternion.identity;
+                return Quaternion.LookRotation(f, u);
+            }
+        }
+        public Vector3 lossyScale
+        {
+            get
+            {
+                float sx = new Vector3(m00, m10, m20).magnitude, sy = new Vector3(m01, m11, m21).magnitude, sz = new Vector3(m02, m12, m22).magnitude;
+                // A mirrored basis gives a negative x scale, as Unity reports it.
+                if (Vector3.Dot(Vector3.Cross(new Vector3(m00, m10, m20), new Vector3(m01, m11, m21)), new Vector3(m02, m12, m22)) < 0f) sx = -sx;
+                return new Vector3(sx, sy, sz);
+            }
+        }
+
+
+        public Matrix4x4 inverse { get { Inverse(this, out Matrix4x4 inv, true); return inv; } }
+
+        /// <summary>Gauss-Jordan elimination; a singular matrix inverts to zero (as in Unity).</summary>
+        private static float Inverse(Matrix4x4 m, out Matrix4x4 result, bool invert)
+        {
+            var a = new double[4, 8];
+            for (int r = 0; r < 4; r++)
+                for (int c = 0; c < 4; c++) { a[r, c] = m[r, c]; a[r, c + 4] = r == c ? 1 : 0; }
+            double det = 1;
+            for (int col = 0; col < 4; col++)
+            {
+                int pivot = col;
+                for (int r = col + 1; r < 4; r++) if (Math.Abs(a[r, col]) > Math.Abs(a[pivot, col])) pivot = r;
+                if (Math.Abs(a[pivot, col]) < 1e-12) { result = zero; return 0f; }
+                if (pivot != col)
+                {
+                    det = -det;
+                    for (int c = 0; c < 8; c++) { double t = a[col, c]; a[col, c] = a[pivot, c]; a[pivot, c] = t; }
+                }
+                double p = a[col, col];
+                det *= p;
+                for (int c = 0; c < 8; c++) a[col, c] /= p;
+                for (int r = 0; r < 4; r++)
+                {
+                    if (r == col) continue;
+                    double f = a[r, col];
+                    if (f == 0) continue;
+                    for (int c = 0; c < 8; c++) a[r, c] -= f * a[col, c];
+                }
+            }
+            result = new Matrix4x4();
+            if (invert) for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) result[r, c] = (float)a[r, c + 4];
+            return (float)det;
+        }
+
+        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
+            m00 * p.x + m01 * p.y + m02 * p.z + m03,
+            m10 * p.x + m11 * p.y + m12 * p.z + m13,
+            m20 * p.x + m21 * p.y + m22 * p.z + m23);
+        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+            m00 * v.x + m01 * v.y + m02 * v.z,
+            m10 * v.x + m11 * v.y + m12 * v.z,
+            m20 * v.x + m21 * v.y + m22 * v.z);
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var m = new Matrix4x4();
+            for (int r = 0; r < 4; r++)
+                for (int c = 0; c < 4; c++)
+                    m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
+            return m;
+        }
+        public bool Equals(Matrix4x4 o)
+        {
+            for (int i = 0; i < 16; i++) if (this[i] != o[i]) return false;
+            return true;
+        }
+        public override bool Equals(object obj) => obj is Matrix4x4 m && Equals(m);
+        public override int GetHashCode() { int h = 0; for (int i = 0; i < 16; i++) h = h * 31 + this[i].GetHashCode(); return h; }
+    }
+
+    public partial struct Rect : IEquatable<Rect>
+    {
+        private float _x, _y, _width, _height;
+        public Rect(float x, float y, float width, float height) { _x = x; _y = y; _width = width; _height = height; }
+        public Rect(Vector2 position, Vector2 size) { _x = position.x; _y = position.y; _width = size.x; _height = size.y; }
+        public Rect(Rect source) { this = source; }
+
+        public float x { get => _x; set => _x = value; }
+        public float y { get => _y; set => _y = value; }
+        public float width { get => _width; set => _width = value; }
+        public float height { get => _height; set => _height = value; }
+        public Vector2 position { get => new Vector2(_x, _y); set { _x = value.x; _y = value.y; } }
+        public Vector2 center { get => new Vector2(_x + _width / 2f, _y + _height / 2f); set { _x = value.x - _width / 2f; _y = value.y - _height / 2f; } }
+        public float xMin { get => Math.Min(_x, _x + _width); set { float oldMax = xMax; _x = value; _width = oldMax - _x; } }
+        public float yMin { get => Math.Min(_y, _y + _height); set { float oldMax = yMax; _y = value; _height = oldMax - _y; } }
+        public float xMax { get => Math.Max(_x, _x + _width); set => _width = value - _x; }
+        public float yMax { get => Math.Max(_y, _y + _height); set => _height = value - _y; }
+
+        public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+        public bool Contains(Vector3 point) => Contains((Vector2)point);
+        public void Set(float x, float y, float width, float height) { _x = x; _y = y; _width = width; _height = height; }
+
+        public bool Equals(Rect o) => _x == o._x && _y == o._y && _width == o._width && _height == o._height;
+        public override bool Equals(object obj) => obj is Rect r && Equals(r);
+        public override int GetHashCode() => _x.GetHashCode() ^ (_width.GetHashCode() << 2) ^ (_y.GetHashCode() >> 2) ^ (_height.GetHashCode() >> 1);
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", _x, _y, _width, _height);
+    }
+
+    public partial struct Bounds : IEquatable<Bounds>
+    {
+        private Vector3 _center, _extents;
+        public Bounds(Vector3 center, Vector3 size) { _center = center; _extents = size * 0.5f; }
+        public Vector3 center { get => _center; set => _center = value; }
+        public Vector3 size { get => _extents * 2f; set => _extents = value * 0.5f; }
+        public Vector3 extents { get => _extents; set => _extents = value; }
+        public Vector3 min { get => _center - _extents; set => SetMinMax(value, max); }
+        public Vector3 max { get => _center + _extents; set => SetMinMax(min, value); }
+        public void SetMinMax(Vector3 min, Vector3 max) { _extents = (max - min) * 0.5f; _center = min + _extents; }
+        public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+        public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
+        public void Expand(float amount) { _extents += new Vector3(amount, amount, amount) * 0.5f; }
+        public bool Contains(Vector3 p) { Vector3 lo = min, hi = max; return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z; }
+        public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
+        public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
+        /// <summary>Slab test: true when the ray enters the box, with the distance along it (0 from inside).</summary>
+        public bool IntersectRay(Ray ray, out float distance)
+        {
+            distance = 0f;
+            float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
+            Vector3 lo = min, hi = max;
+            for (int i = 0; i < 3; i++)
+            {
+                float o = ray.origin[i], d = ray.direction[i];
+                if (Math.Abs(d) < 1E-9f) { if (o < lo[i] || o > hi[i]) return false; continue; }
+                float t1 = (lo[i] - o) / d, t2 = (hi[i] - o) / d;
+                if (t1 > t2) { float t = t1; t1 = t2; t2 = t; }
+                tmin = Math.Max(tmin, t1); tmax = Math.Min(tmax, t2);
+                if (tmin > tmax) return false;
+            }
+            if (tmax < 0f) return false;
+            distance = Math.Max(tmin, 0f);
+            return true;
+        }
+        public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
+        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
+        public bool Equals(Bounds o) => _center.Equals(o._center) && _extents.Equals(o._extents);
+        public override bool Equals(object obj) => obj is Bounds b && Equals(b);
+        public override int GetHashCode() => _center.GetHashCode() ^ (_extents.GetHashCode() << 2);
+        public override string ToString() => "Center: " + _center + ", Extents: " + _extents;
+    }
+
+    public partial struct Ray
+    {
+        private Vector3 _origin, _direction;
+        public Ray(Vector3 origin, Vector3 direction) { _origin = origin; _direction = direction.normalized; }
+        public Vector3 origin { get => _origin; set => _origin = value; }
+        public Vector3 direction { get => _direction; set => _direction = value.normalized; }
+        public override string ToString() => "Origin: " + _origin + ", Dir: " + _direction;
+    }
+
+    public partial struct Plane
+    {
+        private Vector3 _normal;
+        private float _distance;
+        public Vector3 normal { get => _normal; set => _normal = value; }
     }
 }

@@ -14,7 +14,7 @@ namespace UnityEngine
     public enum FindObjectsInactive { Exclude, Include }
     public enum FindObjectsSortMode { None, InstanceID }
 
-    public class Object
+    public partial class Object
     {
         private static int _nextId = 1;
         private readonly int _id = _nextId++;
@@ -52,7 +52,12 @@ namespace UnityEngine
             obj.OnDestroyObject();
         }
         internal virtual void OnDestroyObject() { Destroyed = true; }
-        public static void DontDestroyOnLoad(Object target) { }
+        /// <summary>Marks the object's root as kept over scene loads (out of the scene's root objects).</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+            Transform t = target is GameObject go ? go.transform : target is Component c ? c.transform : null;
+            if (t != null) t.root.gameObject.KeptOverLoads = true;
+        }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
@@ -114,11 +119,23 @@ namespace UnityEngine
         }
     }
 
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal readonly List<Component> Components = new List<Component>();
         private bool _activeSelf = true;
+        internal bool KeptOverLoads;
+
+        /// <summary>A prefab asset: active, yet out of the scene (no query finds it), its scripts never woken.</summary>
+        internal static GameObject NewAsset(string name, Type component)
+        {
+            var go = new GameObject(name);
+            go._activeSelf = false;
+            All.Remove(go);
+            if (component != null && component != typeof(Transform)) go.AddComponent(component);
+            go._activeSelf = true;
+            return go;
+        }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
@@ -164,6 +181,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.Attach(this);
             Components.Add(c);
+            c.OnAttached();
             if (c is MonoBehaviour mb) mb.Added();
             return c;
         }
@@ -254,12 +272,16 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            // The primitive's mesh has its bounds (Unity's sizes) and no vertices.
+            Vector3 size = type == PrimitiveType.Plane ? new Vector3(10f, 0f, 10f) : type == PrimitiveType.Quad ? new Vector3(1f, 1f, 0f)
+                : type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : Vector3.one;
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString(), bounds = new Bounds(Vector3.zero, size) };
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             switch (type)
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Capsule:
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
                 case PrimitiveType.Plane:
                 case PrimitiveType.Quad: go.AddComponent<MeshCollider>(); break;
                 default: go.AddComponent<BoxCollider>(); break;
@@ -290,6 +312,7 @@ namespace UnityEngine
             copy.transform.localPosition = original.transform.localPosition;
             copy.transform.localRotation = original.transform.localRotation;
             copy.transform.localScale = original.transform.localScale;
+            if (original.transform is RectTransform rect) copy.AddComponent<RectTransform>().CopyRect(rect);
             var map = new Dictionary<object, object> { [original] = copy, [original.transform] = copy.transform };
             var pairs = new List<KeyValuePair<Component, Component>>();
             foreach (Component c in original.Components)
@@ -309,6 +332,7 @@ namespace UnityEngine
                 map[child] = childCopy.transform;
             }
             foreach (var pair in pairs) CopyFields(pair.Key, pair.Value, map);
+            foreach (var pair in pairs) pair.Value.OnCloned();
             foreach (var pair in pairs) if (pair.Value is MonoBehaviour mb) mb.Added(suppress: true);
             if (parent == null) copy.SetActive(original._activeSelf);
             return copy;
@@ -326,10 +350,14 @@ namespace UnityEngine
         }
     }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         private GameObject _gameObject;
         internal void Attach(GameObject go) { _gameObject = go; }
+        /// <summary>Called once the component is on its object (colliders fit the mesh there).</summary>
+        internal virtual void OnAttached() { }
+        /// <summary>Called on a copy made by Instantiate once its fields are copied: it takes its own collections.</summary>
+        internal virtual void OnCloned() { }
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
         public override string name { get => _gameObject != null ? _gameObject.name : base.name; set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
@@ -364,7 +392,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         private bool _enabled = true;
         public bool enabled
@@ -380,7 +408,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => !Destroyed && _enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed partial class Coroutine : YieldInstruction
     {
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
         internal MonoBehaviour Owner;
@@ -388,9 +416,9 @@ namespace UnityEngine
         internal bool Done;
     }
 
-    public class YieldInstruction { }
+    public partial class YieldInstruction { }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         private bool _awoken, _started;
         private readonly List<Coroutine> _coroutines = new List<Coroutine>();
@@ -517,7 +545,7 @@ namespace UnityEngine
         public static void print(object message) => Debug.Log(message);
     }
 
-    public class Transform : Component, IEnumerable
+    public partial class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> Children = new List<Transform>();
         private Transform _parent;
@@ -670,7 +698,7 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    public class ScriptableObject : Object
+    public partial class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
         public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);

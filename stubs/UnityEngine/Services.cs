@@ -19,7 +19,7 @@ namespace UnityEngine
 
     public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
 
-    public static class Application
+    public static partial class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
@@ -51,7 +51,7 @@ namespace UnityEngine
         private static string Folder(string path) { Directory.CreateDirectory(path); return path; }
     }
 
-    public static class Input
+    public static partial class Input
     {
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
@@ -131,7 +131,7 @@ namespace UnityEngine
     }
 
     /// <summary>Preferences kept in memory and saved to a file under the persistent data folder.</summary>
-    public static class PlayerPrefs
+    public static partial class PlayerPrefs
     {
         private static Dictionary<string, string> _values;
         private static string FilePath => Path.Combine(Application.persistentDataPath, "playerprefs.txt");
@@ -167,7 +167,7 @@ namespace UnityEngine
         private static string Unescape(string s) => s.Replace("\\n", "\n").Replace("\\t", "\t").Replace("\\\\", "\\");
     }
 
-    public static class Random
+    public static partial class Random
     {
         private static System.Random _random = new System.Random();
         public static void InitState(int seed) { _random = new System.Random(seed); }
@@ -184,9 +184,9 @@ namespace UnityEngine
             => Color.HSVToRGB(Range(hueMin, hueMax), Range(saturationMin, saturationMax), Range(valueMin, valueMax));
     }
 
-    public struct Resolution { public int width, height, refreshRate; }
+    public partial struct Resolution { public int width, height, refreshRate; }
 
-    public static class Screen
+    public static partial class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
@@ -197,7 +197,7 @@ namespace UnityEngine
 
     public enum CursorLockMode { None, Locked, Confined }
 
-    public static class Cursor
+    public static partial class Cursor
     {
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }

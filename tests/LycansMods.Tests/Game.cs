@@ -40,6 +40,24 @@ namespace LycansMods.Tests
             File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(Lines.Count));
         }
 
+        /// <summary>Runs host commands (examples/Host), one a line, as a player would type them.</summary>
+        public static void Run(params string[] lines)
+        {
+            foreach (string line in lines) Host.Commands.Run(line);
+        }
+
+        /// <summary>A fresh round: back to the pre-game, then the hunt starts.</summary>
+        public static void Round() => Run("state Pregame", "state Play");
+
+        public static PlayerController Player(string nameOrNumber) => LycansGame.Player(nameOrNumber);
+
+        /// <summary>A plug-in's config entry, as bound in its Awake.</summary>
+        public static BepInEx.Configuration.ConfigEntry<T> Config<T>(string guid, string section, string key)
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos[guid].Instance.Config.TryGetEntry(section, key, out BepInEx.Configuration.ConfigEntry<T> entry);
+            return entry;
+        }
+
         public static int Mark => Lines.Count;
         public static IEnumerable<string> Since(int mark) => Lines.Skip(mark).ToList();
         public static bool Logged(int mark, string text) => Since(mark).Any(l => l.Contains(text));

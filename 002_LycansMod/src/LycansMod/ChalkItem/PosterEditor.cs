@@ -131,7 +131,7 @@ namespace LycansMod.ChalkItem
             // Leave at once if the player dies, drops the chalk or the match leaves play, so no
             // cursor hold or preview lingers.
             if (_mode != Mode.Closed && (local == null || local.IsDead || !(local.Item is ChalkItem)
-                || GameManager.LocalGameState != GameState.EGameState.play))
+                || GameManager.LocalGameState != GameState.EGameState.Play))
             {
                 Close();
                 return;

@@ -84,7 +84,7 @@ namespace LycansMod.Barricade
             int spot = FreeSpotNear(player);
             // The spot and the player's own build are checked again on the server, because the
             // client's view may be stale.
-            if (spot < 0 || IsBuilding(player) || GameManager.State.Current != GameState.EGameState.GameStarted) return;
+            if (spot < 0 || IsBuilding(player) || GameManager.State.Current != GameState.EGameState.Play) return;
             ActionRequests.Broadcast(BuildAction, player, spot);
         }
 
@@ -107,7 +107,7 @@ namespace LycansMod.Barricade
                 bool stillHolding = player != null && player.Item is PlanksItem;
                 // Release of the planks, death or the end of the game stops the build on the
                 // server, even if the client's cancel never arrives.
-                if (player == null || player.IsDead || !stillHolding || GameManager.State.Current != GameState.EGameState.GameStarted)
+                if (player == null || player.IsDead || !stillHolding || GameManager.State.Current != GameState.EGameState.Play)
                 {
                     Building.Remove(pair.Key);
                     if (player != null) ActionRequests.Broadcast(StopAction, player, pair.Key);
@@ -148,9 +148,9 @@ namespace LycansMod.Barricade
         internal static void ServerHit(PlayerController player, int index)
         {
             if (player == null || player.IsDead || player.IsTrapped) return;
-            if (!IsUp(index) || GameManager.State.Current != GameState.EGameState.GameStarted) return;
+            if (!IsUp(index) || GameManager.State.Current != GameState.EGameState.Play) return;
             // A starving human cannot hit; wolves always can.
-            if (player.Role == PlayerController.PlayerRole.Survivor && player.IsStarving()) return;
+            if (player.Role == PlayerController.PlayerRole.Villager && player.IsStarving()) return;
 
             var spot = Spots.All[index];
             // Distance is measured from chest height, and reach grows with half the opening width

@@ -85,7 +85,7 @@ namespace LycansMod.Barricade
                 int portal = PortalToRepair(player);
                 spot = portal < 0 ? -1 : PortalKey + portal;
             }
-            if (spot < 0 || IsBuilding(player) || GameManager.State.Current != GameState.EGameState.Playing)
+            if (spot < 0 || IsBuilding(player) || GameManager.State.Current != GameState.EGameState.Play)
             {
                 return;
             }
@@ -113,7 +113,7 @@ namespace LycansMod.Barricade
                 Build build = entry.Value;
                 PlayerController builder = PlayerRegistry.GetPlayer(build.Player);
                 bool ok = builder != null && builder.Item is PlanksItem && !builder.IsDead;
-                if (!ok || GameManager.State.Current != GameState.EGameState.Playing)
+                if (!ok || GameManager.State.Current != GameState.EGameState.Play)
                 {
                     Building.Remove(entry.Key);
                     if (builder != null)
@@ -171,7 +171,7 @@ namespace LycansMod.Barricade
         internal static void ServerHit(PlayerController player, int index)
         {
             if (player == null || player.IsDead || player.IsTrapped || !IsUp(index)
-                || GameManager.State.Current != GameState.EGameState.Playing)
+                || GameManager.State.Current != GameState.EGameState.Play)
             {
                 return;
             }

@@ -32,7 +32,7 @@ namespace LycansMod.Barricade
         public override bool CanUseItem()
         {
             var player = PlayerRegistry.GetPlayer(Owner);
-            return GameManager.LocalGameState == GameState.EGameState.GameStarted
+            return GameManager.LocalGameState == GameState.EGameState.Play
                 && !Barricades.IsBuilding(player) && Barricades.FreeSpotNear(player) >= 0;
         }
 

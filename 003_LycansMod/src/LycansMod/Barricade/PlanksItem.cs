@@ -1,9 +1,11 @@
 using Fusion;
+using LycansMods.Shared;
 using UnityEngine;
 
 namespace LycansMod.Barricade
 {
     /// <summary>Les planches. Un seul usage — le maintien de la touche d'objet pose.</summary>
+    [NetworkBehaviourWeaved(5)]
     public sealed class PlanksItem : Item
     {
         public override void Spawned()
@@ -30,7 +32,7 @@ namespace LycansMod.Barricade
         {
             PlayerController owner = PlayerRegistry.GetPlayer(Owner);
             // Un portail endommagé se répare aussi, quand aucun emplacement n'est à portée.
-            return GameManager.LocalGameState == GameState.EGameState.Playing
+            return GameManager.LocalGameState == GameState.EGameState.Play
                 && !Barricades.IsBuilding(owner)
                 && (Barricades.FreeSpotNear(owner) >= 0 || Barricades.PortalToRepair(owner) >= 0);
         }

@@ -206,7 +206,7 @@ namespace LycansMod.Barricade
             if (Barricades.FreeSpotNear(self) < 0) return;
             if (GameManager.LocalGameState != GameState.EGameState.Play) return;
             GameManager.Instance.gameUI.UpdateInteraction("BARRICADE_UI_BUILD",
-                new Color(1f, 0.85f, 0.4f), Managers.InputActionName.ToggleHold, ItemKeyLabel());
+                new Color(1f, 0.85f, 0.4f), Managers.InputActionName.ItemAction, ItemKeyLabel());
         }
 
         // Étiquette de la touche d'objet lue depuis le jeu : celle du clavier,
@@ -217,7 +217,7 @@ namespace LycansMod.Barricade
             {
                 // The label shows the ItemKick binding, while the hint itself is keyed to
                 // ToggleHold.
-                var action = Managers.InputManager.Instance.GetInputAction(Managers.InputActionName.ItemKick);
+                var action = Managers.InputManager.Instance.GetInputAction(Managers.InputActionName.ItemAction);
                 bool isGamepad = Managers.InputManager.Instance.IsGamepad();
                 for (int i = 0; i < action.bindings.Count; i++)
                 {

@@ -81,7 +81,7 @@ namespace LycansMod.HunterRevenge
                     GameManager.Instance.gameUI.UpdateRole(player.Role);
                     GameManager.Instance.gameUI.UpdateAction(
                         "UI_ACTION_GUN_ON",
-                        Managers.InputActionName.Heal);
+                        Managers.InputActionName.AIM);
                 });
 
             // Remise à la valeur du réglage à chaque nouvelle partie (état Ready).
@@ -94,7 +94,7 @@ namespace LycansMod.HunterRevenge
         {
             // The game's state change runs first, and only entering Ready refills the count.
             orig(self, state);
-            if (state == GameState.EGameState.Ready)
+            if (state == GameState.EGameState.Pregame)
             {
                 _remainingRevives = _reviveCount.Value;
                 Log.Info("[HunterRevenge] Revanches réinitialisées : " + _remainingRevives);

@@ -40,7 +40,7 @@ namespace LycansMod.SpatulaItem
         {
             // Pas de visée : utilisable pendant la phase de chasse.
             return Plugin.Enabled
-                && GameManager.LocalGameState == GameState.EGameState.KillPhase
+                && GameManager.LocalGameState == GameState.EGameState.Play
                 && PlayerRegistry.GetPlayer(Owner) != null;
         }
 

@@ -155,7 +155,7 @@ namespace LycansMod.Seasons
                 Pick();
             }
 
-            if (GameManager.LocalGameState == GameState.EGameState.Lobby)
+            if (GameManager.LocalGameState == GameState.EGameState.Pregame)
             {
                 // Resetting in the lobby lets the same season be announced again in the next
                 // match.
@@ -170,7 +170,7 @@ namespace LycansMod.Seasons
             }
             // La saison est annoncée à l'entrée en partie.
             if (season < 0 || season == _announced
-                || GameManager.LocalGameState != GameState.EGameState.Playing)
+                || GameManager.LocalGameState != GameState.EGameState.Play)
             {
                 return;
             }

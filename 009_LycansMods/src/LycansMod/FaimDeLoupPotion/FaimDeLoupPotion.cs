@@ -21,7 +21,7 @@ namespace LycansMod.FaimDeLoupPotion
     {
         protected override string TranslateKey { get { return "DUCK_EFFECT_FAIM_DE_LOUP"; } }
         protected override Color EffectColor { get { return new Color(0.75f, 0.4f, 0.15f); } }
-        protected override EffectType Kind { get { return EffectType.NEGATIVE; } }
+        protected override EffectType Kind { get { return EffectType.Negative; } }
         protected override float DefaultDuration { get { return 30f; } }
     }
 

@@ -41,7 +41,7 @@ namespace LycansMods.Shared
         protected virtual Color EffectColor { get { return Color.white; } }
 
         /// <summary>Gets the polarity. A wrong one makes a good effect read as a threat.</summary>
-        protected virtual EffectType Kind { get { return EffectType.POSITIVE; } }
+        protected virtual EffectType Kind { get { return EffectType.Positive; } }
 
         /// <summary>Gets how long it lasts when no explicit duration is set.</summary>
         protected virtual float DefaultDuration { get { return 10f; } }

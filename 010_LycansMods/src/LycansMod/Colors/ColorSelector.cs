@@ -97,7 +97,7 @@ namespace LycansMod.Colors
             {
                 // Runs wherever the request is handled; SetColor itself writes only where this
                 // peer has state authority, and only before the match starts.
-                if (player != null && _switcher.Value && GameManager.State.Current == GameState.EGameState.WaitingForPlayers)
+                if (player != null && _switcher.Value && GameManager.State.Current == GameState.EGameState.Pregame)
                     SetColor(player.Index, color);
             });
 
@@ -160,7 +160,7 @@ namespace LycansMod.Colors
             // The session object reference guards against asking again every frame; a new
             // ColorState next match allows one more request.
             if (state == null || local == null || state == _restoredFor || _preferred.Value < 0
-                || PaletteSize() == 0 || GameManager.LocalGameState != GameState.EGameState.WaitingForPlayers) return;
+                || PaletteSize() == 0 || GameManager.LocalGameState != GameState.EGameState.Pregame) return;
             // Ask once per session object, and only if no colour was picked yet.
             _restoredFor = state;
             // An existing override, from the host or an earlier pick, is kept; the saved choice
@@ -205,7 +205,7 @@ namespace LycansMod.Colors
 
         private void HandleSwitcher()
         {
-            if (!_switcher.Value || GameManager.LocalGameState != GameState.EGameState.WaitingForPlayers) return;
+            if (!_switcher.Value || GameManager.LocalGameState != GameState.EGameState.Pregame) return;
             int dir = Input.GetKeyDown(_next.Value) ? 1
                     : Input.GetKeyDown(_previous.Value) ? -1
                     : 0;

@@ -41,7 +41,7 @@ namespace LycansMod.HunterCanShotTrap
             LycansMods.Shared.InteractRules.Before(Priority, Name, ctx =>
             {
                 if (_enabled.Value
-                    && GameManager.State.Current == GameState.EGameState.Playing
+                    && GameManager.State.Current == GameState.EGameState.Play
                     && TryBreakTrapWithShot(ctx.Player))
                 {
                     ctx.Handled = true;

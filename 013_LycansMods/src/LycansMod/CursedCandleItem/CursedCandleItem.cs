@@ -31,7 +31,7 @@ namespace LycansMod.CursedCandleItem
         public override bool CanUseItem()
         {
             // Usable only during the game phase, never in lobby or vote.
-            return GameManager.LocalGameState == GameState.EGameState.Game;
+            return GameManager.LocalGameState == GameState.EGameState.Play;
         }
 
         public override void ItemTriggered()

@@ -131,7 +131,7 @@ namespace LycansMod.CursedCandleItem
             _aimed = null;
             var local = PlayerController.Local;
             if (local != null && local.Object != null && local.Object.IsValid && !local.IsDead
-                && Plugin.Enabled && GameManager.LocalGameState == GameState.EGameState.Game
+                && Plugin.Enabled && GameManager.LocalGameState == GameState.EGameState.Play
                 && local.Item is CursedCandleItem)
             {
                 var cam = local.LocalCameraHandler != null ? local.LocalCameraHandler.LocalCamera : null;
@@ -192,7 +192,7 @@ namespace LycansMod.CursedCandleItem
                 // Shows the key bound to the item action, the gamepad binding when a gamepad is in
                 // use.
                 return UnityEngine.InputSystem.InputActionRebindingExtensions.GetBindingDisplayString(
-                    Managers.InputManager.Instance.GetInputAction(Managers.InputActionName.ItemTriggered),
+                    Managers.InputManager.Instance.GetInputAction(Managers.InputActionName.ItemAction),
                     Managers.InputManager.Instance.IsGamepad() ? 1 : 0, out _, out string path);
             }
             catch { return "Objet"; }
@@ -241,7 +241,7 @@ namespace LycansMod.CursedCandleItem
                     ? tuned.maxIntensity : Mathf.Max(light.intensity, 1.5f);
             }
             _cursed.Add(cursed);
-            AudioManager.PlayPosition("CANDLE_LIGHT", lantern.transform.position, AudioManager.MixerTarget.Sfx_Pitched, 18f, 0.9f);
+            AudioManager.PlayPosition("CANDLE_LIGHT", lantern.transform.position, AudioManager.MixerTarget.SFX, 18f, 0.9f);
         }
 
         private void LateUpdate()

@@ -83,7 +83,7 @@ namespace LycansMod.DeadVoice
             }
             bool hasLocal = local != null && local.Object != null && local.Object.IsValid;
             bool inServer = hasLocal
-                && GameManager.LocalGameState != GameState.NotStarted; // ne couper (ni rejoindre le canal d'écoute) que dans une VRAIE partie
+                && GameManager.LocalGameState != GameState.EGameState.Pregame; // ne couper (ni rejoindre le canal d'écoute) que dans une VRAIE partie
             bool dead = inServer && local.IsDead;
             // Applied only on the alive-to-dead edge, so a key toggle made while dead is kept on
             // later frames.

@@ -103,7 +103,7 @@ namespace LycansMod.WolfCanEatDeadPlayer
             CorpseState state = State;
             if (!_enabled.Value || state == null || wolf == null || corpse == null
                 || corpse == wolf || !corpse.IsDead) return false;
-            if (GameManager.State.Current != GameState.EGameState.GAME) return false;
+            if (GameManager.State.Current != GameState.EGameState.Play) return false;
             // Voting phases are excluded even while the state is GAME.
             if (GameManager.Instance.CanVote) return false;
             if (!wolf.IsWolf || !ExtendedRoles.IsWolfTeam(wolf)) return false;

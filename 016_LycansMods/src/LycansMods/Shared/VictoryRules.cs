@@ -95,7 +95,7 @@ namespace LycansMods.Shared
         public bool IsMeeting
         {
             // False when no game state exists yet.
-            get { return GameManager.State != null && GameManager.State.Current == GameState.EGameState.MEETING; }
+            get { return GameManager.State != null && GameManager.State.Current == GameState.EGameState.Meeting; }
         }
 
         /// <summary>Le score du jeu lui-même.</summary>

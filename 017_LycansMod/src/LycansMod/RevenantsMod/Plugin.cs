@@ -105,7 +105,7 @@ namespace LycansMod.RevenantsMod
             s = State;
             // A ghost session counts as running only while networked state is valid, time remains
             // and the game is in play.
-            return Valid(s) && Now(s) < s.Until && GameManager.LocalGameState == GameState.EGameState.Playing;
+            return Valid(s) && Now(s) < s.Until && GameManager.LocalGameState == GameState.EGameState.Play;
         }
 
         // --- Server : conducted by players ---------------------------------------------
@@ -115,7 +115,7 @@ namespace LycansMod.RevenantsMod
             var s = State;
             if (!Valid(s) || !s.Object.HasStateAuthority) return;
             float now = Now(s);
-            bool playing = GameManager.LocalGameState == GameState.EGameState.Playing;
+            bool playing = GameManager.LocalGameState == GameState.EGameState.Play;
             // The schedule is consumed even when the game is not in the playing state, so a missed
             // rise is dropped rather than retried.
             if (_scheduled > 0f && Time.time >= _scheduled) { _scheduled = -1f; if (playing) Rise(s, now); }

@@ -123,7 +123,7 @@ namespace LycansMod.RevenantsMod
             // Sound errors are swallowed so a missing clip cannot stop the chill from being
             // applied.
             try { AudioManager.PlayPosition(UnityEngine.Random.value < 0.5f ? "REV_TOUCH" : "REV_TOUCH2",
-                       victim.transform.position + Vector3.up, AudioManager.MixerTarget.FX, 14f, 0.9f); }
+                       victim.transform.position + Vector3.up, AudioManager.MixerTarget.SFX, 14f, 0.9f); }
             catch { }
             // Only the local victim's screen frosts; 1.6 s matches the fade divisor in OnGUI.
             if (_instance != null && victim == PlayerController.Local)
@@ -160,7 +160,7 @@ namespace LycansMod.RevenantsMod
         private void Announce(PlayerController local, RevenantState s)
         {
             bool dead = local != null && local.IsDead && s.Active(local.Index);
-            AudioManager.Play("REV_RISE", AudioManager.MixerTarget.FX, dead ? 1f : 0.7f);
+            AudioManager.Play("REV_RISE", AudioManager.MixerTarget.SFX, dead ? 1f : 0.7f);
             if (!dead) ModToast.Show(Translations.Text(
                 "Un froid de tombe… <b><color=#b9f5e4>les morts reviennent hanter le village</color></b>.",
                 "A graveyard chill… <b><color=#b9f5e4>the dead return to haunt the village</color></b>."), 6f);

@@ -110,7 +110,7 @@ namespace LycansMod.SilenceTotemItem
             ActionRequests.Register(RemoveAction, (player, _, at) => ActionRequests.Broadcast(RemovedAction, player, 0, at));
             ActionRequests.Register(RemovedAction, (_, __, at) => Remove(at));
 
-            GameStateRules.AfterEnter(GameState.EGameState.MainMenu, 131, Name, _ => Clear());
+            GameStateRules.AfterEnter(GameState.EGameState.Pregame, 131, Name, _ => Clear());
 
             // Publie le prédicat : les sons d'un autre mod s'étouffent si leur position
             // est en zone. Hooks MonoMod directs (aucune méthode d'un autre assemblage).
@@ -156,14 +156,14 @@ namespace LycansMod.SilenceTotemItem
                 TotemTag aimed = ctx.Target != null ? ctx.Target.GetComponentInParent<TotemTag>() : null;
                 // Aiming only offers removal within Reach metres during a game.
                 if (aimed == null || ctx.Distance > Reach
-                    || GameManager.LocalGameState != GameState.EGameState.InGame) return false;
-                GameManager.Instance.gameUI.UpdateInteraction("SILENCE_UI_REMOVE", Frost, Managers.InputActionName.Action);
+                    || GameManager.LocalGameState != GameState.EGameState.Play) return false;
+                GameManager.Instance.gameUI.UpdateInteraction("SILENCE_UI_REMOVE", Frost, Managers.InputActionName.Interact);
                 return true;
             });
             InteractRules.Before(InteractPriority, Name, ctx =>
             {
                 TotemTag tag = ctx.Target != null ? ctx.Target.GetComponentInParent<TotemTag>() : null;
-                if (tag == null || GameManager.State.Current != GameState.EGameState.InGame) return;
+                if (tag == null || GameManager.State.Current != GameState.EGameState.Play) return;
                 ctx.Handled = true;
                 // Handled is set on every machine so the normal interaction is cancelled, but only
                 // one sender issues the request.

@@ -32,7 +32,7 @@ namespace LycansMod.SilenceTotemItem
 
         public override bool CanUseItem()
         {
-            return GameManager.LocalGameState == GameState.EGameState.InGame;
+            return GameManager.LocalGameState == GameState.EGameState.Play;
         }
 
         public override void ItemTriggered()

@@ -35,7 +35,7 @@ public sealed class DoorBellItem : Item
         PlayerController player = PlayerRegistry.GetPlayer(Owner);
         // Checked where the owner is looked up; a null player yields no door, so the item cannot
         // be used.
-        return GameManager.LocalGameState == GameState.EGameState.Playing && Plugin.NearestDoor(player) != null;
+        return GameManager.LocalGameState == GameState.EGameState.Play && Plugin.NearestDoor(player) != null;
     }
 
     public override void ItemTriggered()
@@ -168,7 +168,7 @@ public class Plugin : BaseUnityPlugin
             GameManager.Instance.gameUI.UpdateInteraction(
                 mine ? "DOORBELL_UI_TAKE"
                      : LycansMods.Shared.RoleHooks.IsSilentSaboteur(ctx.Player) ? "DOORBELL_UI_SILENT" : "DOORBELL_UI_RIP",
-                Color.white, Managers.InputActionName.DropItem);
+                Color.white, Managers.InputActionName.Interact);
             return true;
         });
         LycansMods.Shared.InteractRules.Before(InteractPriority, Name, ctx =>
@@ -176,7 +176,7 @@ public class Plugin : BaseUnityPlugin
             DoorBellTag tag = ctx.Target != null ? ctx.Target.GetComponent<DoorBellTag>() : null;
             // Only doors with a bell and only during play; otherwise the normal interaction
             // proceeds.
-            if (tag == null || tag.Door == null || !Owners.ContainsKey(tag.Door) || GameManager.State.Current != GameState.EGameState.Playing)
+            if (tag == null || tag.Door == null || !Owners.ContainsKey(tag.Door) || GameManager.State.Current != GameState.EGameState.Play)
             {
                 return;
             }

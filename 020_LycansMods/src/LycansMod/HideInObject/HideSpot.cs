@@ -136,7 +136,7 @@ namespace LycansMod.HideInObject
             MovementRules.After(MovementPriority, Name, OnMovement);
             // Entering the pre-game pause drops every hidden state; toggle and exit times are
             // kept.
-            GameStateRules.AfterEnter(GameState.EGameState.StartPause, PregamePriority, Name, _ => ClearAll());
+            GameStateRules.AfterEnter(GameState.EGameState.Pregame, PregamePriority, Name, _ => ClearAll());
             HideHooks.Publish(IsHidden);
 
             ActionRequests.Register(ToggleAction, (player, part, position) => ServerToggle(player, part, position));
@@ -247,7 +247,7 @@ namespace LycansMod.HideInObject
         private static void TryToggle(InteractContext ctx)
         {
             var player = ctx.Player;
-            if (!_enabled.Value || GameManager.State.Current != GameState.EGameState.Game)
+            if (!_enabled.Value || GameManager.State.Current != GameState.EGameState.Play)
             {
                 return;
             }
@@ -284,7 +284,7 @@ namespace LycansMod.HideInObject
 
         private static void ServerToggle(PlayerController player, int requestedMode, Vector3 spotPosition)
         {
-            if (!_enabled.Value || player == null || GameManager.State.Current != GameState.EGameState.Game)
+            if (!_enabled.Value || player == null || GameManager.State.Current != GameState.EGameState.Play)
             {
                 return;
             }

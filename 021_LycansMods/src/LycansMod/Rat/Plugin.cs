@@ -112,7 +112,7 @@ namespace LycansMod.Rat
             LycansMods.Shared.GameStateRules.OnRoundStartServer(RoundStartPriority, Name, AssignRat);
             LycansMods.Shared.LootRules.Before(LootPriority, Name, OnLoot);
             LycansMods.Shared.GameStateRules.AfterEnter(
-                GameState.EGameState.InMeetingReads,
+                GameState.EGameState.Meeting,
                 MeetingPriority,
                 Name,
                 delegate (LycansMods.Shared.StateEnterContext ctx) { if (ctx.IsServer) CheckSurvival(); });
@@ -304,7 +304,7 @@ namespace LycansMod.Rat
         {
             RatState state = State;
             GameUI gameUi = GameManager.Instance?.gameUI;
-            if (gameUi == null || GameManager.State.Current == GameState.EGameState.WolfWin)
+            if (gameUi == null || GameManager.State.Current == GameState.EGameState.End)
             {
                 return;
             }

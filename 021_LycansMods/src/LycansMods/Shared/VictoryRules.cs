@@ -51,7 +51,7 @@ namespace LycansMods.Shared
         /// <summary>Vrai pendant un meeting.</summary>
         public bool IsMeeting
         {
-            get { return GameManager.State != null && GameManager.State.Current == GameState.EGameState.InMeetingReads; }
+            get { return GameManager.State != null && GameManager.State.Current == GameState.EGameState.Meeting; }
         }
 
         /// <summary>Score de récoltes du village.</summary>

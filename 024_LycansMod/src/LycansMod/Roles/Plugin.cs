@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Fusion;
-using GameState;
+using static GameState;
 using LycansMods.Shared;
 using UnityEngine;
 
@@ -87,7 +87,7 @@ namespace LycansMod.Roles
             GameStateRules.OnRoundStartServer(PrimaryValidationPriority, Name + " (validation)", ValidatePrimaryRoles);
             // Only the host clears the slots. Set and SetSecondary do nothing on other peers
             // anyway.
-            GameStateRules.AfterEnter(EGameState.ENDING, 1000, Name + " (nettoyage)",
+            GameStateRules.AfterEnter(EGameState.End, 1000, Name + " (nettoyage)",
                 ctx => { if (ctx.IsServer) ClearRoundRoles(); });
             RoleDisplay.Install();
             Logger.LogInfo($"{Name} {Version} chargé ({SlotCount} créneaux).");

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Fusion;
-using GameState;
+using static GameState;
 using UnityEngine;
 
 namespace LycansMods.Shared

@@ -2,7 +2,7 @@ using System;
 using BepInEx;
 using BepInEx.Configuration;
 using Fusion;
-using GameState;
+using static GameState;
 using LycansMods.Shared;
 using UnityEngine;
 

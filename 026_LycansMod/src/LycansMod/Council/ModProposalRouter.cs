@@ -30,7 +30,7 @@ namespace LycansMod.Council
             try
             {
                 if (ModProposalState.Instance == null) { LycansMods.Shared.Log.Error("[ModProposalRouter] Rpc_SubmitProposal : ModProposalState.Instance == null (pas encore spawn ?)."); return; }
-                if (GameManager.State == null || GameManager.State.Current != GameState.EGameState.PreGame)
+                if (GameManager.State == null || GameManager.State.Current != GameState.EGameState.Pregame)
                 { LycansMods.Shared.Log.Info("[ModProposalRouter] Proposition ignorée : la partie est lancée (avant la partie seulement)."); return; }
                 int slot = ModProposalState.Instance.TryOccupyFreeSlot(modHash, fieldHash, oldValueRaw, newValueRaw, authorRef.PlayerId);
                 LycansMods.Shared.Log.Info(slot >= 0
@@ -49,7 +49,7 @@ namespace LycansMod.Council
             try
             {
                 // Garde-fou : état indisponible ou partie lancée --> vote ignoré.
-                if (ModProposalState.Instance == null || GameManager.State == null || GameManager.State.Current != GameState.EGameState.PreGame) return;
+                if (ModProposalState.Instance == null || GameManager.State == null || GameManager.State.Current != GameState.EGameState.Pregame) return;
                 if (ModProposalState.Instance.GetStatus(slotIndex) != ProposalStatus.Voting)
                 { LycansMods.Shared.Log.Info("[ModProposalRouter] Vote ignoré : créneau " + slotIndex + " pas en vote."); return; }
                 ModProposalState.Instance.ApplyVote(slotIndex, voterRef.PlayerId, voteFor);

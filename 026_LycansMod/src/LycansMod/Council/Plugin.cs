@@ -113,7 +113,7 @@ namespace LycansMod.Council
         /// Garde-fou : les décisions de l'hôte ne sont prises qu'avant la partie.
         /// </summary>
         private static bool InPregame() =>
-            GameManager.State != null && GameManager.State.Current == GameState.EGameState.PreGame;
+            GameManager.State != null && GameManager.State.Current == GameState.EGameState.Pregame;
 
         private static void Submit(int modHash, int fieldHash, float oldRaw, float newRaw)
         {

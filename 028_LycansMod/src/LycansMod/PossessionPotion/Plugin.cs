@@ -241,7 +241,7 @@ namespace LycansMod.PossessionPotion
             PlayerController local = PlayerController.Local;
             if (state == null || state.Object == null || !state.Object.IsValid ||
                 local == null || local.IsDead ||
-                GameManager.LocalGameState != GameState.EGameState.Main)
+                GameManager.LocalGameState != GameState.EGameState.Play)
             {
                 return;
             }

@@ -186,7 +186,7 @@ namespace LycansMod.SoulFogMod
             // The schedule is spent even if the fog does not rise, so a failed try waits for the
             // next night roll.
             _scheduled = -1f;
-            if (GameManager.LocalGameState != GameState.EGameState.Playing)
+            if (GameManager.LocalGameState != GameState.EGameState.Play)
             {
                 return; // timing du host : se relance la nuit suivante
             }
@@ -212,7 +212,7 @@ namespace LycansMod.SoulFogMod
             // Every client decides this independently from the replicated Until, so the fog also
             // ends on leaving the Playing state.
             return s != null && s.Object != null && s.Object.IsValid && Now(s) < s.Until
-                && GameManager.LocalGameState == GameState.EGameState.Playing;
+                && GameManager.LocalGameState == GameState.EGameState.Play;
         }
 
         internal static float Left(SoulState s)
@@ -242,7 +242,7 @@ namespace LycansMod.SoulFogMod
             // The sound and toast fire only on the rising edge, once per fog.
             if (on && !_was)
             {
-                AudioManager.Play("SOUL_FOG", AudioManager.MixerTarget.Outdoor, 0.9f, 1f);
+                AudioManager.Play("SOUL_FOG", AudioManager.MixerTarget.MAP, 0.9f, 1f);
                 ModToast.Show(Translations.Text(
                     "<b><color=#cfe8ff>Le Brouillard des âmes</color></b> se lève : les morts se montrent là où ils sont tombés…",
                     "<b><color=#cfe8ff>The Soul Fog</color></b> rises: the dead appear where they fell…"), 7f);
@@ -359,7 +359,7 @@ namespace LycansMod.SoulFogMod
                 src.maxDistance = 12f;
                 src.volume = 0.5f;
                 src.outputAudioMixerGroup = AudioManager.Instance != null
-                    ? AudioManager.Instance.GetMixerGroup(AudioManager.MixerTarget.Outdoor) : null;
+                    ? AudioManager.Instance.GetMixerGroup(AudioManager.MixerTarget.MAP) : null;
                 src.Play();
             }
             return soul;

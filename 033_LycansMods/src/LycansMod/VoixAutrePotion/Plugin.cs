@@ -23,7 +23,7 @@ public sealed class VoixAutreEffect : CustomEffect
 {
     protected override string TranslateKey => "DUCK_EFFECT_VOIX_AUTRE";
     protected override Color EffectColor => new Color(0.65f, 0.35f, 0.75f);
-    protected override EffectType Kind => EffectType.Bonus;
+    protected override EffectType Kind => EffectType.Neutral;
     protected override float DefaultDuration => 20f;
 }
 

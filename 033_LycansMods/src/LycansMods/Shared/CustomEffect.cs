@@ -18,7 +18,7 @@ public abstract class CustomEffect : Effect
     protected virtual Color EffectColor => Color.white;
 
     /// <summary>Nature de l'effet.</summary>
-    protected virtual EffectType Kind => EffectType.Bonus;
+    protected virtual EffectType Kind => EffectType.Neutral;
 
     /// <summary>Durée par défaut si aucune n'est fixée.</summary>
     protected virtual float DefaultDuration => 10f;

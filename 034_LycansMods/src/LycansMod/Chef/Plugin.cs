@@ -144,7 +144,7 @@ namespace LycansMod.Chef
 				}
 				// The share amount shown comes from the networked state, so the prompt matches the
 				// value the host applies.
-				GameManager.Instance.gameUI.UpdateInteraction("CHEF_UI_SHARE_STAMINA", Color.white, Managers.InputActionName.Specific, new object[1] { State.ShareAmount });
+				GameManager.Instance.gameUI.UpdateInteraction("CHEF_UI_SHARE_STAMINA", Color.white, Managers.InputActionName.Interact, new object[1] { State.ShareAmount });
 				return true;
 			});
 			((BaseUnityPlugin)this).Logger.LogInfo((object)$"{"Lycans Chef"} {"1.0.5"} chargé (actif={_enabled.Value}).");
@@ -237,7 +237,7 @@ namespace LycansMod.Chef
 		private static void TryShare(InteractContext ctx)
 		{
 			PlayerController player = ctx.Player;
-			if (ctx.IsPrimary && GameManager.State.Current == GameState.EGameState.Game && CanShare(player, ctx.TargetPlayer))
+			if (ctx.IsPrimary && GameManager.State.Current == GameState.EGameState.Play && CanShare(player, ctx.TargetPlayer))
 			{
 				// The interaction is marked handled on every peer, but only the peer chosen by
 				// ShouldSendFrom sends the request, so the share happens once.
@@ -251,7 +251,7 @@ namespace LycansMod.Chef
 
 		private static void DoShare(PlayerController chef, PlayerController target)
 		{
-			if (GameManager.State.Current == GameState.EGameState.Game && CanShare(chef, target))
+			if (GameManager.State.Current == GameState.EGameState.Play && CanShare(chef, target))
 			{
 				float maxHunger = GameManager.Instance.MaxHunger;
 				// The amount given is the smallest of the configured share, the chef's hunger

@@ -448,8 +448,8 @@ internal sealed class Chests : MonoBehaviour
 
       // Pas de son au premier chargement (l'état déjà ouvert venant du serveur).
 
-      if (chest.Started && GameManager.State.Current == GameState.EGameState.LOCAL)
-        AudioManager.PlayPosition(open ? "DOOR_OPEN" : "DOOR_CLOSE", chest.Root.transform.position, AudioManager.MixerTarget.INGAME, 20f, 0.2f);
+      if (chest.Started && GameManager.State.Current == GameState.EGameState.Play)
+        AudioManager.PlayPosition(open ? "DOOR_OPEN" : "DOOR_CLOSE", chest.Root.transform.position, AudioManager.MixerTarget.SFX, 20f, 0.2f);
       chest.Started = true;
 
     }
@@ -571,7 +571,7 @@ internal sealed class Chests : MonoBehaviour
 
     // Aiming is worked out only for the local, living, non-wolf player during local play with a
     // valid synced state.
-    if (p == null || p != PlayerController.Local || p.IsDead || p.IsWolf || !Plugin.Enabled || state == null || !state.Object.IsValid || GameManager.State.Current != GameState.EGameState.LOCAL) return Aim.None;
+    if (p == null || p != PlayerController.Local || p.IsDead || p.IsWolf || !Plugin.Enabled || state == null || !state.Object.IsValid || GameManager.State.Current != GameState.EGameState.Play) return Aim.None;
 
     Camera cam = p.LocalCameraHandler != null && p.LocalCameraHandler.LocalCamera != null ? p.LocalCameraHandler.LocalCamera : Camera.main;
 
@@ -770,9 +770,9 @@ internal sealed class Chests : MonoBehaviour
 
     Vector3 at = Position(chest) + Vector3.up * 0.5f;
 
-    AudioManager.PlayPosition("LOCK_BREAK", at, AudioManager.MixerTarget.INGAME, 40f, 1f);
+    AudioManager.PlayPosition("LOCK_BREAK", at, AudioManager.MixerTarget.SFX, 40f, 1f);
 
-    AudioManager.PlayPosition("DOOR_HIT_1", at, AudioManager.MixerTarget.INGAME, 40f, 1f);
+    AudioManager.PlayPosition("DOOR_HIT_1", at, AudioManager.MixerTarget.SFX, 40f, 1f);
 
 
 

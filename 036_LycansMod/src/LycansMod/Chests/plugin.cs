@@ -150,7 +150,7 @@ namespace LycansMod.Chests
 
             // Les coffres sont vidés à l'entrée en pregame (serveur seul),
             // avant les rafraîchissements du loot.
-            GameStateRules.AfterEnter(GameState.EGameState.PREGAME, PregamePriority, Name,
+            GameStateRules.AfterEnter(GameState.EGameState.Pregame, PregamePriority, Name,
                 ctx =>
                 {
                     ChestState s = State;
@@ -189,7 +189,7 @@ namespace LycansMod.Chests
                 : aim == (int)Chests.Aim.OpenChest ? "CHEST_UI_OPEN" : null;
             if (msg != null)
             {
-                ui.UpdateInteraction(msg, Color.white, InputActionName.MANGE_INTERACT);
+                ui.UpdateInteraction(msg, Color.white, InputActionName.Interact);
                 _hintShown = true;
             }
             else if (_hintShown)
@@ -214,7 +214,7 @@ namespace LycansMod.Chests
             return Enabled && p != null && !p.IsDead && !p.IsWolf
                 && s != null && s.Object != null && s.Object.IsValid
                 && chest >= 0 && chest < 32 && chest < ChestPlacements.All.Count
-                && GameManager.State.Current == GameState.EGameState.MATCH
+                && GameManager.State.Current == GameState.EGameState.Play
                 && Vector3.Distance(p.transform.position, Chests.Position(chest)) <= 4f;
         }
 
@@ -333,7 +333,7 @@ namespace LycansMod.Chests
             int score = fb != null ? (int)fb["score"] : k.Score;
             int hunger = fb != null ? (int)fb["hunger"] : k.Hunger;
             // Même récolte que `Loot.Rpc_Collect`.
-            if (p.Role != PlayerController.PlayerRole.WOLF)
+            if (p.Role != PlayerController.PlayerRole.Wolf)
                 p.Feed((int)(hunger / 100f * gm.MaxHunger));
             // Score is not changed in battle royale, and it never drops below 0.
             if (!gm.BattleRoyale) gm.Score = Mathf.Max(0, gm.Score + score);

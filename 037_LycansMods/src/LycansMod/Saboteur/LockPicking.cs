@@ -324,7 +324,7 @@ namespace LycansMod.Saboteur
         private static void Tick(string key)
         {
             // Sound errors are swallowed so a missing clip never breaks the minigame.
-            try { AudioManager.Play(key, AudioManager.MixerTarget.Voices, 0.8f); } catch { }
+            try { AudioManager.Play(key, AudioManager.MixerTarget.UI, 0.8f); } catch { }
         }
 
         // ------------------------------------------------------------------ affichage

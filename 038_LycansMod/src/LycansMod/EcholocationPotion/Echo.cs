@@ -89,7 +89,7 @@ internal sealed class Echo : MonoBehaviour {
         var local   = PlayerController.Local;
         var state   = GameManager.LocalGameState;
         bool want   = local != null && local.Object != null && local.Object.IsValid && !local.IsDead
-                      && (state == GameState.EGameState.Run || state == GameState.EGameState.PostRun)
+                      && (state == GameState.EGameState.Play || state == GameState.EGameState.End)
                       && Plugin.Active(local);
 
         if (want && !_on) Begin(local);

@@ -11,7 +11,7 @@ namespace LycansMod.EcholocationPotion
         /// Light cyan, on a 0 to 1 scale per channel.
         /// </summary>
         protected override Color EffectColor => new Color(0.35f, 0.85f, 1f);
-        protected override Effect.EffectType Kind => Effect.EffectType.Special;
+        protected override Effect.EffectType Kind => Effect.EffectType.Negative;
         /// <summary>
         /// Fallback length in seconds; the duration getter given to CustomEffects.Define supplies
         /// the configured value.

@@ -25,7 +25,7 @@ namespace LycansMod.Grimoire
       get
       {
         if (PlayerController.Local == null) return S.AppearanceNoGame;
-        if (GameManager.LocalGameState != GameState.EGameState.LOBBY) return S.PreviewLobbyOnly;
+        if (GameManager.LocalGameState != GameState.EGameState.Pregame) return S.PreviewLobbyOnly;
         return null;
       }
     }
@@ -70,7 +70,7 @@ namespace LycansMod.Grimoire
       // This check runs every frame, so leaving the lobby, dying or losing the network object
       // stops the preview and restores the model.
       if (!_active || pc == null || pc.Object == null || !pc.Object.IsValid || pc.IsDead
-      || GameManager.LocalGameState != GameState.EGameState.LOBBY)
+      || GameManager.LocalGameState != GameState.EGameState.Pregame)
       {
         Restore();
         return;

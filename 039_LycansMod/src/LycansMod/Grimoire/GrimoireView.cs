@@ -245,7 +245,7 @@ namespace LycansMod.Grimoire
         private static bool IsHost => GameManager.Instance?.Runner?.IsServer ?? false;
 
         /// <summary>Outside the selection (and without edit mode) everybody only reads.</summary>
-        private static bool ReadOnly => GameManager.LocalGameState != GameState.EGameState.Selection
+        private static bool ReadOnly => GameManager.LocalGameState != GameState.EGameState.Pregame
             && !GrimoireEditMode.Enabled;
 
         /// <summary>Rebuilds the appearance pages, if they are still the ones on screen.</summary>
@@ -445,7 +445,7 @@ namespace LycansMod.Grimoire
         {
             PlayerController local = PlayerController.Local;
             // Hats change only during the selection, whatever the page allows.
-            if (local == null || local.hats == null || GameManager.LocalGameState != GameState.EGameState.Selection) return;
+            if (local == null || local.hats == null || GameManager.LocalGameState != GameState.EGameState.Pregame) return;
             // True steps forward, false steps back.
             local.UpdateHatLocal(step > 0);
             AppearancePreview.Get().Wolf = false; // only the villager wears one

@@ -81,8 +81,8 @@ namespace LycansMod.SpectresMod
         private static bool Wanted()
         {
             if (!Plugin.Enabled) return false;
-            if (GameManager.LocalGameState != GameState.EGameState.RUNNING
-                && GameManager.LocalGameState != GameState.EGameState.WARMUP) return false;
+            if (GameManager.LocalGameState != GameState.EGameState.Play
+                && GameManager.LocalGameState != GameState.EGameState.Pregame) return false;
             int weather = WeatherHooks.Current;
             return ForceShow || weather == SpectralMist || weather == CursedStorm;
         }
@@ -125,7 +125,7 @@ namespace LycansMod.SpectresMod
             // stored in slow deadlines.
             float time = Time.time;
             float now = Now(s);
-            bool running = GameManager.LocalGameState == GameState.EGameState.RUNNING;
+            bool running = GameManager.LocalGameState == GameState.EGameState.Play;
 
             for (int i = 0; i < _brains.Count; i++)
             {

@@ -35,7 +35,7 @@ namespace LycansMods.Shared
         public int OthersAlive { get { return (int)_data["others"]; } }
 
         /// <summary>Vrai pendant le rassemblement pour le vote.</summary>
-        public bool IsMeeting { get { return GameManager.State != null && GameManager.State.Current == GameState.EGameState.GatheringToVote; } }
+        public bool IsMeeting { get { return GameManager.State != null && GameManager.State.Current == GameState.EGameState.Meeting; } }
 
         /// <summary>Score de la manche en cours.</summary>
         public int Score { get { return GameManager.Instance.Score; } }

@@ -75,7 +75,7 @@ namespace LycansMod.Lanterns
                 if (lantern == null) return;
                 // Outside the Ingame state the interaction is left unhandled, so other rules still
                 // see it.
-                if (GameManager.State.Current != GameState.EGameState.Ingame) return;
+                if (GameManager.State.Current != GameState.EGameState.Play) return;
                 // It is marked handled even on clients that do not send, so no lower-priority rule
                 // acts on the same press.
                 context.Handled = true;

@@ -114,6 +114,7 @@ namespace LycansMod.Core
                 int offset = RpcHeader.Write(
                     RpcHeader.Create(NetworkBehaviourUtils.GetRpcStaticIndexOrThrow(signature)),
                     data);
+                offset = (offset + 3) & -4;
 
                 // Lecture à l'invoke dans le même ordre.
                 *(int*)(data + offset) = hash;

@@ -61,7 +61,7 @@ internal static class EffectsCore
         {
             // Only the player side entering Play from the Lobby clears the stored list. Other
             // transitions into Play keep it.
-            if (!ctx.IsPlayer || ctx.From != GameState.EGameState.Lobby)
+            if (!ctx.IsPlayer || ctx.From != GameState.EGameState.Pregame)
             {
                 return;
             }
@@ -71,7 +71,7 @@ internal static class EffectsCore
         });
 
         // Fin de partie : les gouttes de l'alchimiste repassent à gris, pour la prochaine partie.
-        GameStateRules.AfterEnter(GameState.EGameState.GameEnd, 1001, "mod_core (nettoyage potions)", ctx =>
+        GameStateRules.AfterEnter(GameState.EGameState.End, 1001, "mod_core (nettoyage potions)", ctx =>
         {
             // The reset happens on every side, before the player-only check.
             LastAlchemistEffectIds = null;

@@ -27,7 +27,7 @@ internal static class EndGameCore
             // Dead players are excluded from both sides. Everyone alive who is not a Werewolf
             // counts for the village.
             var players = PlayerRegistry.Where(p => p != null && !p.IsDead).ToList();
-            var wolves = players.Count(p => p.Role == PlayerController.PlayerRole.Werewolf);
+            var wolves = players.Count(p => p.Role == PlayerController.PlayerRole.Wolf);
             Apply(self.Runner, VictoryRules.Run(false, wolves, players.Count - wolves), () => orig(self));
         };
 
@@ -47,7 +47,7 @@ internal static class EndGameCore
             // before the game ends.
             GameManager.Instance.gameUI.UpdateScore();
             var players = PlayerRegistry.Where(p => p != null && !p.IsDead).ToList();
-            var wolves = players.Count(p => p.Role == PlayerController.PlayerRole.Werewolf);
+            var wolves = players.Count(p => p.Role == PlayerController.PlayerRole.Wolf);
             Apply(gm.Runner, VictoryRules.Run(true, wolves, players.Count - wolves),
                   () => GameManager.Rpc_EndGame(gm.Runner, false));
         };

@@ -15,9 +15,9 @@ namespace LycansMod.Core
             // On the server, when coming from PREPARE_ROUND, native roles are handed out and the
             // game's own PRE_ROUND entry is cancelled, so the extension steps replace the native
             // role draw.
-            GameStateRules.BeforeEnter(GameState.EGameState.PRE_ROUND, 0, "Lycans Core (rôles natifs)", ctx =>
+            GameStateRules.BeforeEnter(GameState.EGameState.Play, 0, "Lycans Core (rôles natifs)", ctx =>
             {
-                if (ctx.IsServer && ctx.From == GameState.EGameState.PREPARE_ROUND)
+                if (ctx.IsServer && ctx.From == GameState.EGameState.Pregame)
                 {
                     AssignNativeRoles();
                     ctx.Cancel = true;
@@ -25,9 +25,9 @@ namespace LycansMod.Core
             });
             // Runs after the cancelled entry to do the rest of the round start; the host, being a
             // player too, also gets its screen set up here.
-            GameStateRules.AfterEnter(GameState.EGameState.PRE_ROUND, 800, "Lycans Core (fin de démarrage)", ctx =>
+            GameStateRules.AfterEnter(GameState.EGameState.Play, 800, "Lycans Core (fin de démarrage)", ctx =>
             {
-                if (ctx.IsServer && ctx.From == GameState.EGameState.PREPARE_ROUND)
+                if (ctx.IsServer && ctx.From == GameState.EGameState.Pregame)
                 {
                     FinishRoundStart();
                     if (ctx.IsPlayer) FinishHostRoundStartUI();
@@ -50,13 +50,13 @@ namespace LycansMod.Core
 
             // Everyone starts as VILLAGER, because AssignRole draws only from villagers; this
             // keeps one player from getting two roles.
-            PlayerRegistry.ForEach(player => { if (player != null) player.Role = PlayerController.PlayerRole.VILLAGER; });
+            PlayerRegistry.ForEach(player => { if (player != null) player.Role = PlayerController.PlayerRole.Villager; });
             game.Server_StartAntiAFK(30 * 60);
-            AssignRole(game.WolvesCount, PlayerController.PlayerRole.WOLF);
-            AssignRole(game.HuntersCount, PlayerController.PlayerRole.HUNTER);
-            AssignRole(game.AlchemistsCount, PlayerController.PlayerRole.ALCHEMIST);
+            AssignRole(game.WolvesCount, PlayerController.PlayerRole.Wolf);
+            AssignRole(game.HuntersCount, PlayerController.PlayerRole.Hunter);
+            AssignRole(game.AlchemistsCount, PlayerController.PlayerRole.Alchemist);
             // Battle royale overrides every drawn role with HUNTER.
-            if (game.BattleRoyale) PlayerRegistry.ForEach(player => { if (player != null) player.Role = PlayerController.PlayerRole.HUNTER; });
+            if (game.BattleRoyale) PlayerRegistry.ForEach(player => { if (player != null) player.Role = PlayerController.PlayerRole.Hunter; });
             Log.Info("[GameState] Rôles natifs attribués avant les rôles étendus.");
         }
 
@@ -66,7 +66,7 @@ namespace LycansMod.Core
             {
                 // Each pick shuffles the remaining villagers and takes one. When villagers run
                 // out, the loop stops early and fewer roles than count are given.
-                PlayerController player = PlayerRegistry.Where(p => p != null && p.Role == PlayerController.PlayerRole.VILLAGER)
+                PlayerController player = PlayerRegistry.Where(p => p != null && p.Role == PlayerController.PlayerRole.Villager)
                     .OrderBy(_ => UnityEngine.Random.value).FirstOrDefault();
                 if (player == null) break;
                 player.Role = role;
@@ -127,13 +127,13 @@ namespace LycansMod.Core
             PlayerController self = PlayerController.Local;
             if (game?.gameUI == null || self == null) return;
             game.gameUI.UpdateRole(self.Role);
-            List<PlayerController> wolves = PlayerRegistry.Where(player => player != null && player.Role == PlayerController.PlayerRole.WOLF).ToList();
+            List<PlayerController> wolves = PlayerRegistry.Where(player => player != null && player.Role == PlayerController.PlayerRole.Wolf).ToList();
             // The recap names the wolves only when there are one or two; with three or more, no
             // names are shown.
             if (wolves.Count == 1) game.gameUI.UpdateWolvesRecap(wolves[0].PlayerData.Username.ToString());
             else if (wolves.Count == 2)
             {
-                if (self.Role == PlayerController.PlayerRole.WOLF && game.ShowAlly)
+                if (self.Role == PlayerController.PlayerRole.Wolf && game.ShowAlly)
                     game.gameUI.UpdateAlly(wolves.First(p => p != self).PlayerData.Username.ToString());
                 game.gameUI.UpdateWolvesRecap(wolves[0].PlayerData.Username.ToString() + " / " + wolves[1].PlayerData.Username.ToString());
             }
@@ -146,9 +146,9 @@ namespace LycansMod.Core
             game.previewCamera.DisableCamera();
             self.ShowThirdPersonModels(false);
             PlayerRegistry.ForEach(player => { if (player != null) player.EnablePlayerInteraction(true); });
-            bool wolf = self.Role == PlayerController.PlayerRole.WOLF;
-            AudioManager.Play(wolf ? "WOLF" : "VILLAGER", AudioManager.MixerTarget.GAME, wolf ? 0.5f : 0.25f, 1f);
-            if (self.Role == PlayerController.PlayerRole.HUNTER)
+            bool wolf = self.Role == PlayerController.PlayerRole.Wolf;
+            AudioManager.Play(wolf ? "WOLF" : "VILLAGER", AudioManager.MixerTarget.SFX, wolf ? 0.5f : 0.25f, 1f);
+            if (self.Role == PlayerController.PlayerRole.Hunter)
             {
                 string action = self.IsAiming ? "UI_ACTION_GUN_OFF" : "UI_ACTION_GUN_ON";
                 game.gameUI.UpdateAction(action, Managers.InputActionName.AIM);
@@ -205,7 +205,7 @@ namespace LycansMod.Core
                 Ray ray = new Ray(camera.position, camera.forward);
                 // Reach is 10 during GAME and 2.5 otherwise; a before-step can change it through
                 // values[0].
-                float distance = GameManager.LocalGameState == GameState.EGameState.GAME ? 10f : 2.5f;
+                float distance = GameManager.LocalGameState == GameState.EGameState.Play ? 10f : 2.5f;
                 InteractRayRules.Reset(Data, self._playerController, distance);
                 HookPipeline.RunBefore("PlayerInteract.Update", Data);
                 distance = ((float[])Data["values"])[0];
@@ -237,7 +237,7 @@ namespace LycansMod.Core
                     if (player != null) offered = self.CheckPlayerRayCast(player, distance);
                     // Loot, doors, ladders and items can be aimed at only in PRE_ROUND. Steps are
                     // asked only when nothing else matched and no player was offered.
-                    if (GameManager.LocalGameState == GameState.EGameState.PRE_ROUND)
+                    if (GameManager.LocalGameState == GameState.EGameState.Play)
                     {
                         if (targetObject.TryGetComponent(out Loot loot)) offered = self.CheckLootRayCast(loot);
                         else if (targetObject.TryGetComponent(out Door door)) offered = self.CheckDoorRayCast(door);
@@ -317,15 +317,15 @@ namespace LycansMod.Core
             }
             if (self.IsWolf)
             {
-                if (offered && self.IsCanMove() && !targetPlayer.IsDead && targetPlayer.Role != PlayerController.PlayerRole.WOLF)
+                if (offered && self.IsCanMove() && !targetPlayer.IsDead && targetPlayer.Role != PlayerController.PlayerRole.Wolf)
                 {
-                    GameManager.Instance.gameUI.UpdateInteraction("UI_KILL", Color.white, Managers.InputActionName.INTERACT_PRIMARY);
+                    GameManager.Instance.gameUI.UpdateInteraction("UI_KILL", Color.white, Managers.InputActionName.Interact);
                     handled = true;
                 }
             }
             else if (self.IdVoted == -1 && GameManager.Instance.CanVote == true && targetPlayer.IsDead == false)
             {
-                GameManager.Instance.gameUI.UpdateInteraction("UI_VOTE_FOR", Color.white, Managers.InputActionName.INTERACT_SECONDARY,
+                GameManager.Instance.gameUI.UpdateInteraction("UI_VOTE_FOR", Color.white, Managers.InputActionName.Interact2,
                     targetPlayer.PlayerData.Username.ToString());
                 handled = true;
             }

@@ -51,7 +51,7 @@ namespace LycansMod.Core
                 }
                 // The switch to Night happens one second later, unless the game is already
                 // finished.
-                if (!self.IsFinished) GameManager.State.Server_DelaySetState(GameState.EGameState.Night, 1f);
+                if (!self.IsFinished) GameManager.State.Server_DelaySetState(GameState.EGameState.Play, 1f);
                 HookPipeline.RunAfter("GameManager.EndVote", data);
             };
         }

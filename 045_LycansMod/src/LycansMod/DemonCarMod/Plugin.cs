@@ -222,7 +222,7 @@ namespace LycansMod.DemonCarMod
         {
             CarState s = State;
             if (!Valid(s) || !s.Object.HasStateAuthority) return;
-            bool night = GameManager.LocalGameState == GameState.EGameState.Night;
+            bool night = GameManager.LocalGameState == GameState.EGameState.Play;
             // Time comes from the network simulation clock when a runner exists, so every
             // timestamp compared against CarState fields must come from Now(s), never from
             // Time.time.

@@ -77,7 +77,7 @@ namespace LycansMod.CrystalItem
                 // still counts as the portal.
                 ctx.Target = portal.gameObject;
                 GameManager.Instance.gameUI.UpdateInteraction("UI_CALRINEX_ACTIVATE_PORTAL",
-                        Color.white, InputActionName.Interract);
+                        Color.white, InputActionName.Interact);
                 return true;
             });
 

@@ -31,7 +31,7 @@ namespace LycansMods.Shared
         public int OthersAlive => (int)_data["others"];
 
         /// <summary>Vrai pendant la phase de vote. À lire avant de décider.</summary>
-        public bool IsMeeting => GameManager.State != null && GameManager.State.Current == GameState.EGameState.meeting;
+        public bool IsMeeting => GameManager.State != null && GameManager.State.Current == GameState.EGameState.Meeting;
 
         internal VictoryContext(IDictionary<string, object> data)
         {

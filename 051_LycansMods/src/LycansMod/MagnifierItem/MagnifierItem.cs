@@ -31,7 +31,7 @@ namespace LycansMod.MagnifierItem
         /// The corpse check uses the same nearest-corpse search and reach as ItemTriggered.
         /// </summary>
         public override bool CanUseItem() =>
-            GameManager.LocalGameState == GameState.EGameState.IN_GAME
+            GameManager.LocalGameState == GameState.EGameState.Play
             && Plugin.NearestCorpse(PlayerRegistry.GetPlayer(Owner)) != null;
 
         public override void ItemTriggered()

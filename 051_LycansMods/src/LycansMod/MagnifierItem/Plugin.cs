@@ -95,7 +95,7 @@ namespace LycansMod.MagnifierItem
             ActionRequests.Register(ResultAction, (user, value, pos) => ShowResult(user, value, pos));
 
             // Mémoire des morts : remise à zéro au pregame
-            GameStateRules.AfterEnter(GameState.EGameState.PREGAME, PregamePriority, Name, _ => Deaths.Clear());
+            GameStateRules.AfterEnter(GameState.EGameState.Pregame, PregamePriority, Name, _ => Deaths.Clear());
             // Enregistre chaque mort côté serveur : heure, tueur, position du tueur et cause.
             On.PlayerController.Rpc_Kill += (orig, self, killer) =>
             {
@@ -114,7 +114,7 @@ namespace LycansMod.MagnifierItem
                     KillerStart = killerController != null
                         ? killerController.transform.position : Vector3.zero,
                     Cause = (killerController == null) ? CauseUnknown
-                        : (killerController.Role == PlayerController.PlayerRole.WOLF ? CauseWolf : CauseShot),
+                        : (killerController.Role == PlayerController.PlayerRole.Wolf ? CauseWolf : CauseShot),
                     Tracked = killerController == null,
                 };
             };

@@ -161,7 +161,7 @@ namespace LycansMod.BatsMod
             if (Plugin.OnlyHalloween && SeasonHooks.Current != 4) return false;
 
             GameState.EGameState s = GameManager.State.Current;
-            if (s != GameState.EGameState.MapPresentation && s != GameState.EGameState.InGame)
+            if (s != GameState.EGameState.Pregame && s != GameState.EGameState.Play)
                 return false;
 
             LightingManager lm = GameManager.LightingManager;
@@ -197,7 +197,7 @@ namespace LycansMod.BatsMod
             while (_brains.Count > want) _brains.RemoveAt(_brains.Count - 1);
 
             float t = Time.time;
-            bool play = GameManager.State.Current == GameState.EGameState.InGame;
+            bool play = GameManager.State.Current == GameState.EGameState.Play;
 
             for (int i = 0; i < _brains.Count; i++)
             {
@@ -492,8 +492,8 @@ namespace LycansMod.BatsMod
                         s.Flutter.volume = mode == 2 ? 0.8f : 0.45f;
                     }
 
-                    if (mode == 2) AudioManager.PlayPosition("BAT_BERSERK", s.Center, AudioManager.MixerTarget.Effects, 45f, 1f);
-                    else if (mode == 3) AudioManager.PlayPosition("BAT_FLEE", s.Center, AudioManager.MixerTarget.Effects, 40f, 0.9f);
+                    if (mode == 2) AudioManager.PlayPosition("BAT_BERSERK", s.Center, AudioManager.MixerTarget.SFX, 45f, 1f);
+                    else if (mode == 3) AudioManager.PlayPosition("BAT_FLEE", s.Center, AudioManager.MixerTarget.SFX, 40f, 0.9f);
                 }
 
                 Animate(s, time, mode);
@@ -506,7 +506,7 @@ namespace LycansMod.BatsMod
                         : UnityEngine.Random.Range(5f, 12f));
                     if (view != null && Vector3.Distance(s.Center, view.transform.position) < 32f)
                         AudioManager.PlayPosition(mode == 2 ? "BAT_BERSERK" : "BAT_SCREECH", s.Center,
-                            AudioManager.MixerTarget.Effects, 30f, mode == 2 ? 0.8f : 0.45f);
+                            AudioManager.MixerTarget.SFX, 30f, mode == 2 ? 0.8f : 0.45f);
                 }
             }
         }
@@ -599,7 +599,7 @@ namespace LycansMod.BatsMod
                     s.Flutter.maxDistance = 26f;
                     s.Flutter.volume = 0.45f;
                     s.Flutter.outputAudioMixerGroup = AudioManager.Instance != null
-                        ? AudioManager.Instance.GetMixerGroup(AudioManager.MixerTarget.Effects) : null;
+                        ? AudioManager.Instance.GetMixerGroup(AudioManager.MixerTarget.SFX) : null;
                     s.Flutter.Play();
                 }
             }
@@ -663,7 +663,7 @@ namespace LycansMod.BatsMod
 
             PlayerController self = PlayerController.Local;
             if (self == null || self.Object == null || !self.Object.IsValid || self.IsDead
-                || _swarms.Count == 0 || GameManager.State.Current != GameState.EGameState.InGame)
+                || _swarms.Count == 0 || GameManager.State.Current != GameState.EGameState.Play)
                 return;
 
             // L'indice ne s'affiche que près d'une nuée.
@@ -709,15 +709,15 @@ namespace LycansMod.BatsMod
             // hears it at the victim's head.
             if (victim == PlayerController.Local)
             {
-                AudioManager.Play(attack, AudioManager.MixerTarget.Effects, 1f, 1f);
-                AudioManager.Play(berserk ? "BAT_BERSERK" : "BAT_SCREECH", AudioManager.MixerTarget.Effects, 0.7f, 1f);
+                AudioManager.Play(attack, AudioManager.MixerTarget.SFX, 1f, 1f);
+                AudioManager.Play(berserk ? "BAT_BERSERK" : "BAT_SCREECH", AudioManager.MixerTarget.SFX, 0.7f, 1f);
                 _veilUntil = Time.time + (berserk ? 1.2f : 0.9f);
                 _veilBerserk = berserk;
             }
             else
             {
                 AudioManager.PlayPosition(attack, victim.transform.position + Vector3.up * 1.5f,
-                    AudioManager.MixerTarget.Effects, 25f, 0.8f);
+                    AudioManager.MixerTarget.SFX, 25f, 0.8f);
             }
         }
 

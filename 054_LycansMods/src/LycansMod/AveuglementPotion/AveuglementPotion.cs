@@ -22,7 +22,7 @@ namespace LycansMod.AveuglementPotion
     {
         protected override string TranslateKey { get { return "DUCK_EFFECT_AVEUGLEMENT"; } }
         protected override Color EffectColor { get { return new Color(0.15f, 0.15f, 0.2f); } }
-        protected override EffectType Kind { get { return EffectType.DebuffPlayer; } }
+        protected override EffectType Kind { get { return EffectType.Negative; } }
         protected override float DefaultDuration { get { return 15f; } }
     }
 

@@ -12,7 +12,7 @@ namespace LycansMods.Shared
     {
         protected abstract string TranslateKey { get; }
         protected virtual Color EffectColor => Color.white;
-        protected virtual EffectType Kind => EffectType.Debuff;
+        protected virtual EffectType Kind => EffectType.Negative;
         /// Durée utilisée quand la potion ne donne pas la sienne.
         protected virtual float DefaultDuration => 10f;
 

@@ -15,7 +15,7 @@ namespace LycansMod.EchangePotion
 
         protected override UnityEngine.Color EffectColor => new UnityEngine.Color(0.3f, 0.75f, 0.7f);
 
-        protected override EffectType Kind => EffectType.Potion;
+        protected override EffectType Kind => EffectType.Neutral;
 
         protected override float DefaultDuration => 10f;
 

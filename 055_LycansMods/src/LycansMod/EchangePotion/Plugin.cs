@@ -71,7 +71,7 @@ namespace LycansMod.EchangePotion
                 // Picks the label: "chosen" if the aimed player is already the drinker's partner.
                 bool sel = Chosen.TryGetValue(ctx.Player.Index, out int chosen) && chosen == ctx.Target.Index;
                 GameManager.Instance.gameUI.UpdateInteraction(sel ? "ECHANGE_UI_CHOSEN" : "ECHANGE_UI_CHOOSE",
-                    new Color(0.3f, 0.75f, 0.7f), InputActionName.InteractStart);
+                    new Color(0.3f, 0.75f, 0.7f), InputActionName.Interact);
                 return true;
             });
             InteractRules.Before(InteractPriority, Name, ctx =>
@@ -99,7 +99,7 @@ namespace LycansMod.EchangePotion
                 else Chosen[drinker.Index] = targetIndex;
             });
             // Choices from a previous game must not carry over into the next one.
-            GameStateRules.AfterEnter(GameState.EGameState.PRE_GAME, 100, Name, _ => Chosen.Clear());
+            GameStateRules.AfterEnter(GameState.EGameState.Pregame, 100, Name, _ => Chosen.Clear());
 
             Logger.LogInfo($"{Name} {Version} chargé (actif={_enabled.Value}).");
         }
@@ -112,7 +112,7 @@ namespace LycansMod.EchangePotion
         /// drinker.
         /// </summary>
         private static bool CanChoose(PlayerController drinker, PlayerController target)
-            => GameManager.State.Current == GameState.EGameState.GAME
+            => GameManager.State.Current == GameState.EGameState.Play
                && drinker != null && !drinker.IsDead && !drinker.IsWolf && Active(drinker)
                && target != null && target != drinker && !target.IsDead;
 
@@ -123,7 +123,7 @@ namespace LycansMod.EchangePotion
             // Cleared before any early return, so a dead drinker leaves no stale choice behind.
             Chosen.Remove(drinker.Index);
             if (hadChoice) ActionRequests.Broadcast(ChosenAction, drinker, -1, Vector3.zero);
-            if (drinker.IsDead || !PlayerLookup.Ready || GameManager.State.Current != GameState.EGameState.GAME) return;
+            if (drinker.IsDead || !PlayerLookup.Ready || GameManager.State.Current != GameState.EGameState.Play) return;
 
             var others = new List<PlayerController>();
             PlayerRegistry.ForEach(p => { if (p != null && p != drinker && !p.IsDead) others.Add(p); });

@@ -18,7 +18,7 @@ namespace LycansMods.Shared
         protected virtual Color EffectColor => Color.white;
 
         /// <summary>Type de l'effet.</summary>
-        protected virtual EffectType Kind => EffectType.Potion;
+        protected virtual EffectType Kind => EffectType.Neutral;
 
         /// <summary>Durée par défaut (secondes), utilisée si la durée n'est pas positive.</summary>
         protected virtual float DefaultDuration => 10f;

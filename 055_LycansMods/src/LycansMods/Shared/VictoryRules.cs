@@ -66,7 +66,7 @@ namespace LycansMods.Shared
         /// <summary>
         /// State may be null before the game manager exists; that reads as not in a meeting.
         /// </summary>
-        public bool IsMeeting => GameManager.State != null && GameManager.State.Current == GameState.EGameState.MEETING;
+        public bool IsMeeting => GameManager.State != null && GameManager.State.Current == GameState.EGameState.Meeting;
         public int Score => GameManager.Instance.Score;
         public int MaxScore => GameManager.Instance.MaxScore;
     }

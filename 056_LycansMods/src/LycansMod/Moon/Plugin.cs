@@ -82,7 +82,7 @@ namespace LycansMod.Moon
             LightingRules.OnNightChanged(NightPriority, Name, ctx =>
             {
                 // La lune « passe » à la tombée de la nuit (phase suivante, cycle de 8) — le serveur.
-                if (ctx.IsServer && ctx.IsNightTime && _enabled.Value && GameManager.LocalGameState != GameState.EGameState.Lobby)
+                if (ctx.IsServer && ctx.IsNightTime && _enabled.Value && GameManager.LocalGameState != GameState.EGameState.Pregame)
                 {
                     SetPhase((_phase.Value + 1) % 8);
                 }
@@ -138,7 +138,7 @@ namespace LycansMod.Moon
 
             // Each phase is announced once per change and only at night; clients each toast from
             // their own replicated value.
-            if (phase >= 0 && phase != _announced && GameManager.LocalGameState == GameState.EGameState.Night)
+            if (phase >= 0 && phase != _announced && GameManager.LocalGameState == GameState.EGameState.Play)
             {
                 _announced = phase;
                 ModToast.Show("Cette nuit : <b>" + MoonHooks.Labels[phase] + "</b>", 6f);

@@ -13,7 +13,7 @@ namespace LycansMod.SecondeChancePotion
     {
         protected override string TranslateKey => "DUCK_EFFECT_SECONDE_CHANCE";
         protected override UnityEngine.Color EffectColor => new UnityEngine.Color(0.95f, 0.85f, 0.35f);
-        protected override Effect.EffectType Kind => Effect.EffectType.Status;
+        protected override Effect.EffectType Kind => Effect.EffectType.Positive;
         protected override float DefaultDuration => 120f;
     }
 
@@ -56,7 +56,7 @@ namespace LycansMod.SecondeChancePotion
                 // kill.
                 var killerPlayer = killer != PlayerRef.None ? PlayerRegistry.GetPlayer(killer) : null;
                 if (self != null && !self.IsDead
-                    && killerPlayer != null && killerPlayer.Role == PlayerController.PlayerRole.Imposter
+                    && killerPlayer != null && killerPlayer.Role == PlayerController.PlayerRole.Wolf
                     && Active(self))
                 {
                     // Seule l'autorite d'etat fait la logique (teleport,

@@ -19,7 +19,7 @@ namespace LycansMods.Shared
         protected virtual Color EffectColor => Color.white;
 
         /// <summary>Type de l'effet : action ou statut.</summary>
-        protected virtual EffectType Kind => EffectType.Action;
+        protected virtual EffectType Kind => EffectType.Neutral;
 
         /// <summary>Duree en secondes si la config n'a pas force de valeur.</summary>
         protected virtual float DefaultDuration => 10f;

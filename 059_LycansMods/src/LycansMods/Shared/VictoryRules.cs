@@ -85,7 +85,7 @@ namespace LycansMods.Shared
         /// La partie est en phase de réunion.
         /// </summary>
         public bool IsMeeting
-            => GameManager.State != null && GameManager.State.Current == GameState.EGameState.MEETING;
+            => GameManager.State != null && GameManager.State.Current == GameState.EGameState.Meeting;
 
         /// <summary>Score de la partie.</summary>
         public int Score => GameManager.Instance.Score;
