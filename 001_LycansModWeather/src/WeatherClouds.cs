@@ -182,7 +182,7 @@ namespace LycansMod.Weather
                     // edge, so it curves towards the horizon.
                     vertices[z * n + x] = new Vector3(u * size / 2f, -dome * dome * height * 0.75f, v * size / 2f);
                     // Vertex alpha fades the rim out from 55% of the radius, hiding the mesh edge.
-                    colors[z * n + x] = new Color(1f, 1f, 1f, 1f - Mathf.SmoothStep(0.55f, 1f, dome));
+                    colors[z * n + x] = new Color(1f, 1f, 1f, 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.55f, 1f, dome)));
                 }
             }
 
@@ -231,7 +231,7 @@ namespace LycansMod.Weather
                 float n = _noise[i];
                 // A soft band of 0.12 around the threshold; peak opacity grows from 0.75 to 0.97
                 // with coverage.
-                float alpha = Mathf.SmoothStep(low - 0.05f, low + 0.07f, n) * Mathf.Lerp(0.75f, 0.97f, coverage);
+                float alpha = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(low - 0.05f, low + 0.07f, n)) * Mathf.Lerp(0.75f, 0.97f, coverage);
                 // Au ciel plein : voile continu.
                 if (coverage > 0.9f)
                 {

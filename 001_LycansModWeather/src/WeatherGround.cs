@@ -280,8 +280,8 @@ namespace LycansMod.Weather
                 one.WetPatches = PatchNoise(w, h, 23);
                 for (int y = 0; y < h; y++)
                     for (int x = 0; x < w; x++)
-                        one.Flatness[y, x] = 1f - Mathf.SmoothStep(28f, 45f, data
-                            .GetSteepness((x + 0.5f) / w, (y + 0.5f) / h));
+                        one.Flatness[y, x] = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(28f, 45f, data
+                            .GetSteepness((x + 0.5f) / w, (y + 0.5f) / h)));
                 // The snow and wet layers always take the last two slots, after the original
                 // layers.
                 var layers = new TerrainLayer[one.OriginalLayers.Length + 2];

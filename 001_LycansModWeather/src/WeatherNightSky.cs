@@ -37,7 +37,7 @@ namespace LycansMod.Weather
         {
             // Slow noise makes the aurora come and go over minutes. Noise below 0.15 gives zero
             // activity and noise above 0.85 gives full activity.
-            float activity = Mathf.SmoothStep(0.15f, 0.85f, Mathf.PerlinNoise(Time.time * 0.008f, 3.7f));
+            float activity = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.15f, 0.85f, Mathf.PerlinNoise(Time.time * 0.008f, 3.7f)));
             strength *= activity;
             if (_aurora == null)
             {

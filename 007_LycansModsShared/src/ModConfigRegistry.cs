@@ -70,7 +70,9 @@ namespace LycansMods.Shared
         public bool IsInfo { get; }
         public string ChapterId { get; private set; }
         public string Description { get; private set; }
-        public string WikiText { get; private set; }
+        /// <summary>Le texte du wiki dans la langue du jeu (à défaut l'anglais, puis le français).</summary>
+        public string WikiText => _wiki == null ? null : Translations.Text(_wiki[0], _wiki[1], _wiki[2], _wiki[3], _wiki[4], _wiki[5]);
+        private string[] _wiki;
         public string Group { get; private set; }
         public string RoleKey { get; private set; }
         public List<ModConfigField> Fields { get; } = new List<ModConfigField>();
@@ -82,7 +84,9 @@ namespace LycansMods.Shared
             return this;
         }
 
-        public ModConfigSection Wiki(string text) { WikiText = text; return this; }
+        public ModConfigSection Wiki(string text) { return Wiki(text, null, null, null, null, null); }
+        /// <summary>Le wiki en six langues (ordre de <see cref="Translations.Languages"/>) ; null = non traduit.</summary>
+        public ModConfigSection Wiki(string fr, string en, string de, string es, string tr, string it) { _wiki = new[] { fr, en, de, es, tr, it }; return this; }
         public ModConfigSection InGroup(string group) { Group = group; return this; }
         public ModConfigSection ForRole(string roleKey) { RoleKey = roleKey; return this; }
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using LycansMod.Grimoire;
+using LycansMods.Shared;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

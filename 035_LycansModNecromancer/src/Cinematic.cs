@@ -68,7 +68,7 @@ internal sealed class Cinematic : MonoBehaviour
         var s = Ritual.State;
         // The networked state object must exist and be valid before its Phase is read. Losing it
         // ends the cinematic just as leaving the phase does.
-        bool playing = s != null && s.Object != null && s.Object.IsValid && s.Phase == Ritual.Sacrifice;
+        bool playing = s != null && s.Object != null && s.Object.IsValid && s.Phase == NecroState.Cinematic;
         if (playing && !_running) Begin(s);
         else if (!playing && _running) End();
         if (!_running) return;

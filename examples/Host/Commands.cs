@@ -18,8 +18,40 @@ namespace Host
             ["key"] = a => { Input.Press(Key(a[0])); Engine.Frame(); },
             ["hold"] = a => Input.HoldKey(Key(a[0]), a.Length < 2 || a[1] != "off"),
             ["click"] = a => { GUI.Click(string.Join(" ", a)); Engine.Frame(); },
+            ["type"] = a => { Input.Type(string.Join(" ", a)); Engine.Frame(); },
+            ["create"] = a => { GameManager.Instance.gameUI.CreateGame(); Engine.Frame(); },
+            ["settings"] = a => { if (a.Length > 0 && a[0] == "off") SettingsUI.Close(); else SettingsUI.Open(); Engine.Frame(); },
             ["state"] = a => { GameManager.State.Server_SetState((GameState.EGameState)Enum.Parse(typeof(GameState.EGameState), a[0], true)); Engine.Frame(); },
             ["kill"] = a => { Player(a[0]).Rpc_Kill(a.Length > 1 ? Player(a[1]).Ref : Fusion.PlayerRef.None); Engine.Frame(); },
+            ["interact"] = a =>
+            {
+                // The player aims at the target (a player's name, or a scene object's name) and presses interact
+                // (secondary with "secondary"): his machine's ray cast hands the target over, then the button acts.
+                PlayerController actor = Player(a[0]);
+                bool primary = a[a.Length - 1] != "secondary";
+                GameObject target = Target(a.Skip(1).Take(a.Length - (primary ? 1 : 2)));
+                actor.UpdateRayCast(target, Vector3.Distance(actor.transform.position, target.transform.position));
+                // A remote player's ray cast runs on his own machine, which the stand-in lacks: he aims at the target.
+                if (!actor.HasInputAuthority) actor._targetObject = target;
+                actor.InteractInput(primary);
+                Engine.Frame();
+            },
+            ["goto"] = a =>
+            {
+                // The player walks up to the target (a player, or a scene object by name) and stops 1 m before it, facing it.
+                PlayerController walker = Player(a[0]);
+                Vector3 at = Target(a.Skip(1)).transform.position, way = at - walker.transform.position;
+                way = new Vector3(way.x, 0f, way.z).sqrMagnitude > 0f ? new Vector3(way.x, 0f, way.z).normalized : Vector3.forward;
+                walker.CharacterMovementHandler.TeleportData = new NetworkTeleportData(at - way, Quaternion.LookRotation(way), true);
+                Engine.Frame();
+            },
+            ["spectate"] = a =>
+            {
+                PlayerController watched = Player(a[0]);
+                PlayerController.Local.LocalCameraHandler.PovPlayer = watched;
+                GameManager.Instance.gameUI.UpdateSpectatedUsername(watched.PlayerData.Username.ToString(), watched.Role);
+                Engine.Frame();
+            },
             ["vote"] = a =>
             {
                 if (a[1].Equals("skip", StringComparison.OrdinalIgnoreCase)) Player(a[0]).Rpc_SkipVote();
@@ -29,6 +61,13 @@ namespace Host
         };
 
         private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+
+        /// <summary>A player (by name or number) or a scene object (by name), from the command's words.</summary>
+        private static GameObject Target(IEnumerable<string> words)
+        {
+            string name = string.Join(" ", words);
+            return LycansGame.Player(name)?.gameObject ?? GameObject.Find(name) ?? throw new ArgumentException("pas de cible « " + name + " »");
+        }
 
         /// <summary>A player by name or number (1 = the local player).</summary>
         private static PlayerController Player(string nameOrNumber)

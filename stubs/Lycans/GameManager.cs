@@ -105,7 +105,11 @@ public partial class GameManager : NetworkBehaviour
         if (LocalGameState == GameState.EGameState.Meeting && CanVote)
         {
             List<PlayerController> alive = Players.Where(p => p != null && !p.IsDead).ToList();
-            if (alive.Count > 0 && alive.All(p => p.IdVoted != -1)) EndVote();
+            if (alive.Count > 0 && alive.All(p => p.IdVoted != -1))
+            {
+                CanVote = false;
+                EndVote();
+            }
         }
     }
 
@@ -129,6 +133,21 @@ public partial class GameManager : NetworkBehaviour
         }
     }
 
+    /// <summary>The game starts on leaving the pre-game for the hunt, whatever the hunt's entry then does.</summary>
+    internal void OnExitPregame(GameState.EGameState to)
+    {
+        if (to != GameState.EGameState.Play) return;
+        IsStarted = true;
+        IsFinished = false;
+        foreach (PlayerController player in Players)
+        {
+            if (player == null) continue;
+            player.IdVoted = -1;
+            // Only a hunter can fire; one who gets the role later finds a bullet.
+            player.IsGunLoaded = true;
+        }
+    }
+
     internal void OnEnterPlay(GameState.EGameState from)
     {
         CanVote = false;
@@ -148,7 +167,6 @@ public partial class GameManager : NetworkBehaviour
             Draw(players, HuntersCount, PlayerController.PlayerRole.Hunter);
             Draw(players, AlchemistsCount, PlayerController.PlayerRole.Alchemist);
             if (BattleRoyale) foreach (PlayerController player in players) player.Role = PlayerController.PlayerRole.Hunter;
-            foreach (PlayerController player in players) player.IsGunLoaded = player.Role == PlayerController.PlayerRole.Hunter;
             UpdateLoot(true);
             ClearSpawnedItems();
             UpdatePotions();
@@ -157,8 +175,6 @@ public partial class GameManager : NetworkBehaviour
             if (TeleportPlayers) TeleportAllPlayers();
             foreach (PlayerController player in players) player.CanMove = true;
         }
-        IsStarted = true;
-        IsFinished = false;
         if (gameUI != null && PlayerController.Local != null)
         {
             gameUI.UpdateRole(PlayerController.Local.Role);

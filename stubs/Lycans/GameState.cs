@@ -32,6 +32,7 @@ public partial class GameState : NetworkBehaviour
     {
         GameManager.State = this;
         StateMachine[EGameState.Pregame].onEnter = from => GameManager.Instance?.OnEnterPregame(from);
+        StateMachine[EGameState.Pregame].onExit = to => GameManager.Instance?.OnExitPregame(to);
         StateMachine[EGameState.Play].onEnter = from => GameManager.Instance?.OnEnterPlay(from);
         StateMachine[EGameState.Meeting].onEnter = from => GameManager.Instance?.OnEnterMeeting(from);
         StateMachine[EGameState.Meeting].onExit = to => GameManager.Instance?.OnExitMeeting(to);

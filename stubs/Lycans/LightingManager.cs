@@ -48,10 +48,9 @@ public partial class LightingManager : NetworkBehaviour
             if (IsTransition && state != GameState.EGameState.Play) IsTransition = false;
             if (state == GameState.EGameState.Play && !IsTransition)
             {
-                float before = TimeOfDay;
                 TimeOfDay = Mathf.Repeat(TimeOfDay + Runner.DeltaTime * 24f / DayLengthSeconds, 24f);
-                // The night ends: the day's meeting follows.
-                if (Night(before) && !Night(TimeOfDay) && GameManager.State != null)
+                // The night ends (the clock ran or was set to dawn): the day's meeting follows.
+                if (IsNight && !Night(TimeOfDay) && GameManager.State != null)
                 {
                     IsTransition = true;
                     GameManager.State.Server_DelaySetState(GameState.EGameState.Meeting, TransitionSeconds);
@@ -71,6 +70,7 @@ public partial class LightingManager : NetworkBehaviour
 
     private void UpdateLightingCore()
     {
+        UpdateSky();
         foreach (CustomLight sceneLight in FindObjectsOfType<CustomLight>()) UpdateLight(sceneLight);
     }
 

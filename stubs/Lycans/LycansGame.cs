@@ -33,8 +33,11 @@ public static partial class LycansGame
         VoiceManager voice = new GameObject("VoiceManager", typeof(VoiceManager)).GetComponent<VoiceManager>();
         voice.VoiceConn.Client.InRoom = true;
         Runner.Attach(new GameObject("LightingManager", typeof(LightingManager)));
-        Runner.Attach(new GameObject("GameManager", typeof(GameState), typeof(GameManager)));
+        // The scene's world (managers, prefabs, map) is there before the game's session spawns.
+        var gameObject = new GameObject("GameManager", typeof(GameState), typeof(GameManager));
+        gameObject.GetComponent<GameManager>().previewCamera = new GameObject("PreviewCamera", typeof(Camera), typeof(PreviewCamera)).GetComponent<PreviewCamera>();
         StartWorld();
+        Runner.Attach(gameObject);
 
         for (int i = 0; i < (players ?? new string[0]).Length; i++)
             AddPlayer(players[i], i == 0 ? Runner.LocalPlayer : Runner.AddPlayer());
@@ -46,6 +49,11 @@ public static partial class LycansGame
         bool local = player == Runner.LocalPlayer;
         var body = new GameObject("Player " + name);
         body.AddComponent<NetworkCharacterControllerPrototypeCustom>();
+        // The body's collider (the game's character controller is a capsule on the player's root).
+        CapsuleCollider capsule = body.AddComponent<CapsuleCollider>();
+        capsule.center = new Vector3(0f, 0.9f, 0f);
+        capsule.height = 1.8f;
+        capsule.radius = 0.35f;
         body.AddComponent<CharacterMovementHandler>();
         body.AddComponent<PlayerEffectManager>();
         PlayerController controller = body.AddComponent<PlayerController>();
@@ -54,10 +62,16 @@ public static partial class LycansGame
         anchor.transform.SetParent(body.transform, false);
         anchor.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         controller.cameraAnchorPoint = anchor.transform;
+        // Each body hears through its own listener, on for the one whose eyes the camera shows.
+        controller.AudioListener = anchor.AddComponent<AudioListener>();
+        controller.AudioListener.enabled = local;
         controller.villagerMeshRenderer = new GameObject("Villager").AddComponent<SkinnedMeshRenderer>();
         controller.villagerMeshRenderer.transform.SetParent(body.transform, false);
         controller.wolfMeshRenderer = new GameObject("Wolf").AddComponent<SkinnedMeshRenderer>();
         controller.wolfMeshRenderer.transform.SetParent(body.transform, false);
+        // Each model has its Animator (no controller: placeholder).
+        controller.villagerAnimator = controller.villagerMeshRenderer.gameObject.AddComponent<Animator>();
+        controller.wolfAnimator = controller.wolfMeshRenderer.gameObject.AddComponent<Animator>();
         controller.hats = new GameObject("Hats");
         controller.hats.transform.SetParent(body.transform, false);
         var speaker = new GameObject("VoiceSpeaker");
@@ -73,6 +87,7 @@ public static partial class LycansGame
             interact._camera = controller.LocalCameraHandler.LocalCamera;
             interact._playerController = controller;
         }
+        Dress(controller, player);
         Runner.Attach(body, player);
         return controller;
     }

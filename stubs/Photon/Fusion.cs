@@ -250,8 +250,8 @@ namespace Fusion
         public NetworkObjectGuid NetworkGuid;
         public PlayerRef InputAuthority { get; internal set; }
         public PlayerRef StateAuthority => Runner != null ? Runner.LocalPlayer : PlayerRef.None;
-        /// <summary>The one local peer is the host: it holds state authority over every object.</summary>
-        public bool HasStateAuthority => Runner != null;
+        /// <summary>The one local peer is the host: it holds state authority over every object (not while it plays a client, NetworkRunner.AsClient).</summary>
+        public bool HasStateAuthority => Runner != null && !Runner.AsClient;
         public bool HasInputAuthority => Runner != null && InputAuthority == Runner.LocalPlayer;
         public bool IsValid => Runner != null && Id.IsValid && this;
         public bool IsProxy => false;

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using UnityEngine;
 
 namespace Fusion
@@ -16,8 +17,11 @@ namespace Fusion
 
         public static IEnumerable<NetworkRunner> Instances => FindObjectsOfType<NetworkRunner>();
 
-        public bool IsServer => IsRunning;
-        public bool IsClient => false;
+        public bool IsServer => IsRunning && !AsClient;
+        public bool IsClient => IsRunning && AsClient;
+        /// <summary>Stand-in: the local machine sees itself as a client of a session hosted elsewhere (not the
+        /// server, no state authority) until set back; what it sends still reaches this process.</summary>
+        public bool AsClient { get; set; }
         public bool IsPlayer => IsRunning;
         public bool IsHostPlayer(PlayerRef player) => player == LocalPlayer;
         public bool IsSinglePlayer => false;
@@ -175,20 +179,64 @@ namespace Fusion
         public NetworkObject FindObject(NetworkId id) => _objects.FirstOrDefault(o => o.Id == id);
         public bool TryFindObject(NetworkId id, out NetworkObject obj) { obj = FindObject(id); return obj != null; }
 
-        /// <summary>Delivers a hand-woven static RPC at once, through its weaved invoker.</summary>
+        /// <summary>Stand-in: the hand-woven static RPCs this machine sent to the others (the last 4096, whole messages).</summary>
+        public List<byte[]> SentRpcs { get; } = new List<byte[]>();
+
+        /// <summary>
+        /// Sends a hand-woven static RPC to the other machines: the host's goes to the clients, never back to
+        /// the host. The stand-in has no other machine in this process, so the message is kept in SentRpcs.
+        /// </summary>
         public void SendRpc(SimulationMessage* message)
         {
+            try
+            {
+                var copy = new byte[message->Capacity];
+                Marshal.Copy((IntPtr)SimulationMessage.GetData(message), copy, 0, copy.Length);
+                SentRpcs.Add(copy);
+                if (SentRpcs.Count > 4096) SentRpcs.RemoveAt(0);
+            }
+            finally { SimulationMessage.Free(message); }
+        }
+
+        /// <summary>Stand-in: a static RPC message arrives from another machine (e.g. a client's request to the host): its weaved invoker runs it.</summary>
+        public void ReceiveRpc(byte[] bytes)
+        {
+            SimulationMessage* message = SimulationMessage.Allocate(Simulation, bytes.Length);
+            Marshal.Copy(bytes, 0, (IntPtr)SimulationMessage.GetData(message), bytes.Length);
+            message->SetStatic();
             byte* data = SimulationMessage.GetData(message);
             string key = NetworkBehaviourUtils.StaticRpcKey(RpcHeader.Read(data, out _).StaticRpcIndex);
-            MethodInfo invoker = key == null ? null : AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
-                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                .FirstOrDefault(m => m.GetCustomAttribute<NetworkRpcStaticWeavedInvokerAttribute>()?.Key == key);
+            MethodInfo invoker = key == null ? null : Invoker(key);
             try
             {
                 if (invoker != null) invoker.Invoke(null, new object[] { this, Pointer.Box(message, typeof(SimulationMessage*)) });
             }
             finally { SimulationMessage.Free(message); }
+        }
+
+        private static readonly Dictionary<string, MethodInfo> Invokers = new Dictionary<string, MethodInfo>();
+
+        /// <summary>The weaved invoker of a static RPC, found among the loaded assemblies (types that cannot load are skipped).</summary>
+        private static MethodInfo Invoker(string key)
+        {
+            if (Invokers.TryGetValue(key, out MethodInfo found)) return found;
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                Type[] types;
+                try { types = assembly.GetTypes(); }
+                catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                catch (Exception) { continue; }
+                foreach (Type type in types)
+                {
+                    try
+                    {
+                        foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                            if (method.GetCustomAttribute<NetworkRpcStaticWeavedInvokerAttribute>()?.Key == key) return Invokers[key] = method;
+                    }
+                    catch (Exception) { }
+                }
+            }
+            return null;
         }
 
         private void FixedUpdate()

@@ -1,5 +1,7 @@
 // Stand-in for Unity's IMGUI: nothing is drawn. Controls keep and return their values; a button
-// answers true once when the host clicks its label (GUI.Click) during the next OnGUI pass.
+// answers true once when the host clicks its label (GUI.Click) during the next OnGUI pass; the texts of the
+// labels and boxes of the last pass are kept (GUI.Shown); a disabled button (GUI.enabled false) answers false;
+// the focused text field takes the characters typed (Input.Type).
 using System;
 using System.Text.RegularExpressions;
 
@@ -135,8 +137,11 @@ namespace UnityEngine
         /// <summary>Stand-in: the labels of the buttons drawn by the last OnGUI pass.</summary>
         public static System.Collections.Generic.List<string> Drawn { get; } = new System.Collections.Generic.List<string>();
         private static readonly System.Collections.Generic.List<string> Drawing = new System.Collections.Generic.List<string>();
+        /// <summary>Stand-in: the texts of the labels and boxes drawn by the last OnGUI pass.</summary>
+        public static System.Collections.Generic.List<string> Shown { get; } = new System.Collections.Generic.List<string>();
+        private static readonly System.Collections.Generic.List<string> Showing = new System.Collections.Generic.List<string>();
 
-        internal static void BeginPass() { _click = _pending; _pending = null; Drawing.Clear(); }
+        internal static void BeginPass() { _click = _pending; _pending = null; Drawing.Clear(); Showing.Clear(); Textures.Clear(); }
         internal static void EndPass()
         {
             if (_click != null) UnityEngine.UI.HostClicks.Unanswered(_click);
@@ -144,6 +149,14 @@ namespace UnityEngine
             Drawn.Clear();
             Drawn.AddRange(Drawing);
             Drawn.AddRange(UnityEngine.UI.HostClicks.Labels());
+            Shown.Clear();
+            Shown.AddRange(Showing);
+        }
+
+        internal static void Show(string text)
+        {
+            string plain = GUIStyle.Plain(text).Trim();
+            if (plain.Length > 0 && !Showing.Contains(plain)) Showing.Add(plain);
         }
 
         internal static bool Clicked(string label)
@@ -151,6 +164,7 @@ namespace UnityEngine
             if (label == null) return false;
             string plain = GUIStyle.Plain(label).Trim();
             if (!Drawing.Contains(plain)) Drawing.Add(plain);
+            if (!enabled) return false;
             if (_click == null || plain != GUIStyle.Plain(_click).Trim()) return false;
             _click = null;
             changed = true;
@@ -167,33 +181,47 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static string tooltip { get; set; } = "";
 
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, GUIContent content) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
-        public static void Box(Rect position, string text) { }
-        public static void Box(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, GUIContent content, GUIStyle style) { }
+        public static void Label(Rect position, string text) => Show(text);
+        public static void Label(Rect position, string text, GUIStyle style) => Show(text);
+        public static void Label(Rect position, GUIContent content) => Show(content?.text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => Show(content?.text);
+        public static void Box(Rect position, string text) => Show(text);
+        public static void Box(Rect position, string text, GUIStyle style) => Show(text);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Show(content?.text);
         public static bool Button(Rect position, string text) => Clicked(text);
         public static bool Button(Rect position, string text, GUIStyle style) => Clicked(text);
         public static bool Button(Rect position, GUIContent content) => Clicked(content?.text);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Clicked(content?.text);
         public static bool Toggle(Rect position, bool value, string text) => Clicked(text) ? !value : value;
         public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Clicked(text) ? !value : value;
-        public static string TextField(Rect position, string text) => text;
-        public static string TextField(Rect position, string text, GUIStyle style) => text;
-        public static string TextField(Rect position, string text, int maxLength) => text;
+        public static string TextField(Rect position, string text) => Field(text, -1);
+        public static string TextField(Rect position, string text, GUIStyle style) => Field(text, -1);
+        public static string TextField(Rect position, string text, int maxLength) => Field(text, maxLength);
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
-        public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
+        public static void DrawTexture(Rect position, Texture image) => Drew(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => Drew(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => Drew(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) => Drew(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) => Drew(position, image);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
-        public static void SetNextControlName(string name) { }
-        public static void FocusControl(string name) { }
-        public static string GetNameOfFocusedControl() => "";
+        private static string _nextName, _focused;
+        public static void SetNextControlName(string name) { _nextName = name; }
+        public static void FocusControl(string name) { _focused = name; }
+        public static string GetNameOfFocusedControl() => _focused ?? "";
+
+        /// <summary>A text field: the focused one (named, then FocusControl) takes the characters typed (Input.Type), up to maxLength.</summary>
+        internal static string Field(string text, int maxLength)
+        {
+            string name = _nextName;
+            _nextName = null;
+            Event e = Event.current;
+            text = text ?? "";
+            if (!enabled || name == null || name != _focused || e == null || e.type != EventType.KeyDown || e.character == '\0') return text;
+            e.Use();
+            changed = true;
+            return maxLength < 0 || text.Length < maxLength ? text + e.character : text;
+        }
         public static void DragWindow() { }
         public static void DragWindow(Rect position) { }
         public delegate void WindowFunction(int id);
@@ -219,23 +247,23 @@ namespace UnityEngine
         public static GUILayoutOption ExpandWidth(bool expand) => Option;
         public static GUILayoutOption ExpandHeight(bool expand) => Option;
 
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void Label(GUIContent content, params GUILayoutOption[] options) { }
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.Show(text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(text);
+        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.Show(content?.text);
+        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(content?.text);
         public static void Label(Texture image, params GUILayoutOption[] options) { }
-        public static void Box(string text, params GUILayoutOption[] options) { }
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void Box(string text, params GUILayoutOption[] options) => GUI.Show(text);
+        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(text);
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text);
         public static bool Button(GUIContent content, params GUILayoutOption[] options) => GUI.Clicked(content?.text);
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(content?.text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Clicked(text) ? !value : value;
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text) ? !value : value;
-        public static string TextField(string text, params GUILayoutOption[] options) => text;
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => text;
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;
-        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => text;
+        public static string TextField(string text, params GUILayoutOption[] options) => GUI.Field(text, -1);
+        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Field(text, -1);
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.Field(text, maxLength);
+        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => GUI.Field(text, maxLength);
         public static string TextArea(string text, params GUILayoutOption[] options) => text;
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
         public static void Space(float pixels) { }

@@ -579,7 +579,7 @@ namespace UnityEngine
     }
 
 
-    public enum LightType { Directional = 1, Point = 2 }
+    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
     public enum LightShadows { None }
 
     public partial class Light : Behaviour

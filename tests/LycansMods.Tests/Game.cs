@@ -28,6 +28,9 @@ namespace LycansMods.Tests
             BepInEx.Logging.Logger.Listeners.Add(new Capture());
             Application.logMessageReceived += (text, stack, type) => Lines.Add(text);
             Host.PluginHost.Start();
+            // The other players' machines do not exist here, so none sends its mod list: the host's kick of
+            // players silent for 20 s (Lycans Core, RefuserSansMods) stays off unless a test turns it on.
+            Config<bool>("lycans.core", "Connexion", "RefuserSansMods").Value = false;
         }
 
         /// <summary>Writes ModeDev into Lycans Core's config file, as a player would.</summary>
@@ -50,6 +53,35 @@ namespace LycansMods.Tests
         public static void Round() => Run("state Pregame", "state Play");
 
         public static PlayerController Player(string nameOrNumber) => LycansGame.Player(nameOrNumber);
+
+        /// <summary>The player is handed a potion of that effect (its class name in the game's effect table) and drinks it.</summary>
+        public static void Drink(string player, string effect)
+        {
+            PlayerController drinker = Player(player);
+            GameManager game = GameManager.Instance;
+            int index = EffectManager.GetEffects().ToList().FindIndex(e => e != null && e.GetType().Name == effect);
+            Potion potion = game.Runner.Spawn(game.potionPrefab, drinker.transform.position, Quaternion.identity, null, (r, o) => o.GetComponent<Potion>().Init(0, index));
+            potion.Rpc_ClaimItem(drinker.Ref);
+            drinker.UseItem();
+            Run("frames 1");
+        }
+
+        /// <summary>Whether a fresh round's potions hold that effect (class name), with room for every effect.</summary>
+        public static bool Drawn(string effect)
+        {
+            int count = GameManager.Instance.PotionsCount;
+            GameManager.Instance.PotionsCount = 50;
+            try { Round(); return GameManager.Instance._potionEffects.Any(e => e.GetType().Name == effect); }
+            finally { GameManager.Instance.PotionsCount = count; }
+        }
+
+        /// <summary>Every potion effect running on anyone is taken off, as the game's PlayerEffectManager does.</summary>
+        public static void Cure()
+        {
+            foreach (Effect effect in UnityEngine.Object.FindObjectsOfType<Effect>())
+                LycansGame.Players.FirstOrDefault(p => p.Ref == effect.EffectPlayer)?.PlayerEffectManager.RemoveEffect(effect.Object.Id);
+            Run("frames 1");
+        }
 
         /// <summary>A plug-in's config entry, as bound in its Awake.</summary>
         public static BepInEx.Configuration.ConfigEntry<T> Config<T>(string guid, string section, string key)

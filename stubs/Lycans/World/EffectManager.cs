@@ -1,5 +1,5 @@
 // Stand-in for the game's EffectManager: the table of the game's effects (one prefab each). A potion names
-// its effect by its index in this table. The game's own effect here is Paranoia; mods add theirs.
+// its effect by its index in this table. The game's own effects here are Speed, Invisibility and Paranoia; mods add theirs.
 using System;
 using System.Collections.Generic;
 using Fusion;
@@ -18,7 +18,12 @@ public partial class EffectManager : MonoBehaviour
     private void Awake()
     {
         _instance = this;
-        if (effects == null) effects = new Effect[] { Prefab<ParanoiaEffect>("EFFECT_PARANOIA", Effect.EffectType.Negative, 30f) };
+        if (effects == null) effects = new Effect[]
+        {
+            Prefab<SpeedEffect>("EFFECT_SPEED", Effect.EffectType.Positive, 30f),
+            Prefab<InvisibilityEffect>("EFFECT_INVISIBILITY", Effect.EffectType.Positive, 30f),
+            Prefab<ParanoiaEffect>("EFFECT_PARANOIA", Effect.EffectType.Negative, 30f),
+        };
     }
 
     private void OnDestroy()

@@ -12,7 +12,7 @@ public partial class GameManager
     public BulletItem bulletPrefab;
 
     /// <summary>The items that may be hidden on the map.</summary>
-    public Item[] spawnableItemPrefabs;
+    public Item[] spawnableItemPrefabs = new Item[0];
 
     /// <summary>The effects of the round's potions; a potion's slot is its index here.</summary>
     public List<Effect> _potionEffects = new List<Effect>();

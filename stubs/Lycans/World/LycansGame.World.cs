@@ -8,7 +8,7 @@ using UnityEngine.Audio;
 
 public static partial class LycansGame
 {
-    /// <summary>Builds the world of the session: called once the GameManager is attached.</summary>
+    /// <summary>Builds the world of the session: called once the GameManager exists, before it spawns.</summary>
     public static void StartWorld()
     {
         new GameObject("AudioManager", typeof(AudioManager));
@@ -18,6 +18,7 @@ public static partial class LycansGame
         if (game == null) return;
         BuildPrefabs(game);
         BuildMap(game.MapID);
+        BuildScenery();
     }
 
     private static void BuildPrefabs(GameManager game)

@@ -69,7 +69,8 @@ namespace UnityEngine.UI
             foreach (TMPro.TMP_Text text in control.GetComponentsInChildren<TMPro.TMP_Text>()) yield return Plain(text.text);
         }
 
-        private static string Plain(string text) => Regex.Replace(text ?? "", "<[^>]+>", "").Trim();
+        /// <summary>Tags stripped, runs of white space read as one (the host's typed label has single spaces), trimmed.</summary>
+        private static string Plain(string text) => Regex.Replace(Regex.Replace(text ?? "", "<[^>]+>", ""), @"\s+", " ").Trim();
 
         /// <summary>Selects the control and sends a left click to every pointer-click handler of its GameObject.</summary>
         private static void Click(Selectable control)

@@ -215,7 +215,7 @@ namespace LycansMod.Council
         private static int CountBits(int mask)
         {
             int count = 0;
-            for (; mask != 0; mask >>= 1) count += mask & 1;
+            for (; mask != 0; mask >>>= 1) count += mask & 1;
             return count;
         }
     }

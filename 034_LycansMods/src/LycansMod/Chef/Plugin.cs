@@ -82,7 +82,7 @@ namespace LycansMod.Chef
 
 		private void Awake()
 		{
-			Log.Use(((BaseUnityPlugin)this).Logger);
+			Log.Use(Logger);
 			if (!DevMode.Guard(this, "Lycans Chef", "stable"))
 			{
 				return;
@@ -147,7 +147,7 @@ namespace LycansMod.Chef
 				GameManager.Instance.gameUI.UpdateInteraction("CHEF_UI_SHARE_STAMINA", Color.white, Managers.InputActionName.Interact, new object[1] { State.ShareAmount });
 				return true;
 			});
-			((BaseUnityPlugin)this).Logger.LogInfo((object)$"{"Lycans Chef"} {"1.0.5"} chargé (actif={_enabled.Value}).");
+			Logger.LogInfo((object)$"{"Lycans Chef"} {"1.0.5"} chargé (actif={_enabled.Value}).");
 		}
 
 		private void Update()

@@ -44,7 +44,7 @@ internal sealed class Echo : MonoBehaviour {
     readonly Dictionary<Item, Wire> _items = new();
     readonly List<Pulse> _pulses = new();
     readonly Dictionary<PlayerController, Ghost> _ghosts = new();
-    float _nextScan, _nextStep, _nextHeart;
+    float _nextScan, _nextStep, _nextHeart, _nextVoice;
     Vector3 _lastScan, _lastTerrain, _lastPos;
 
     // Choc sonore : tout ce qu'on entend assez près se traduit en vague.
@@ -197,8 +197,10 @@ internal sealed class Echo : MonoBehaviour {
         }
 
         // La voix porte : plus haute, avant de s'éteindre.
-        if (local.IsTalking && now >= _nextHeart - 1.6f)
+        if (local.IsTalking && now >= _nextVoice) {
+            _nextVoice = now + 0.35f;
             Emit(pos + Vector3.up * 1.6f, 10f, 0.6f);
+        }
 
         // Le cœur bat : une petite vague depuis la poitrine, à intervalle fixe.
         if (now >= _nextHeart) {

@@ -99,7 +99,7 @@ namespace LycansMod.DemonCarMod
             ModNetworkHub.Register<CarState>();
             // The lock counts her as active from the wake-up through the stall, so other night
             // events wait while she hunts but not while she sleeps.
-            EventLock.Publish("demon-car", () => { CarState cs = State; return Valid(cs) && (cs.Phase == CarState.Charging || cs.Phase == CarState.Chasing || cs.Phase == CarState.Stalled); });
+            EventLock.Publish("demon-car", () => { CarState cs = State; return Valid(cs) && (cs.Phase == CarState.Waking || cs.Phase == CarState.Hunting || cs.Phase == CarState.Stalled); });
             AudioBank.LoadEmbedded(typeof(Plugin).Assembly);
             Car.Install(gameObject);
 
@@ -112,7 +112,7 @@ namespace LycansMod.DemonCarMod
                 // Only the server decides. At daybreak a chasing or stalled car is parked again;
                 // phases below Chasing (Off, Parked, Charging) are left to Update, which turns her
                 // Off by day.
-                if (!ctx.IsNightTime) { if (Valid(s) && s.Phase >= CarState.Chasing) Sleep(s); return; }
+                if (!ctx.IsNightTime) { if (Valid(s) && (s.Phase == CarState.Hunting || s.Phase == CarState.Stalled)) Sleep(s); return; }
                 // The wake-up moment is rolled once per night, between 10 and 40 seconds after
                 // nightfall; a chance of 0 never wakes her and 100 always does.
                 if (Allowed() && UnityEngine.Random.value * 100f < _chance.Value)
@@ -125,7 +125,7 @@ namespace LycansMod.DemonCarMod
                 if (!Valid(s) || p == null) return CanMoveDecision.NoOpinion;
                 // During the wake-up cinematic everyone is frozen and interaction is swallowed,
                 // but only when the host has turned the cinematic on.
-                if (ShowCinematics && s.Phase == CarState.Charging) return CanMoveDecision.Deny;
+                if (ShowCinematics && s.Phase == CarState.Waking) return CanMoveDecision.Deny;
                 // A knocked-down player cannot move until their stun time passes; otherwise this
                 // rule leaves the decision to others.
                 return Now(s) < s.StunUntil(p.Index) ? CanMoveDecision.Deny : CanMoveDecision.NoOpinion;
@@ -133,14 +133,14 @@ namespace LycansMod.DemonCarMod
             InteractRules.Before(InteractPriority, Name, (ctx) =>
             {
                 CarState s = State;
-                if (Valid(s) && ShowCinematics && s.Phase == CarState.Charging) ctx.Handled = true;
+                if (Valid(s) && ShowCinematics && s.Phase == CarState.Waking) ctx.Handled = true;
             });
 
             ActionRequests.Register(HitAction, (victim, index, at) => Car.OnHit(victim));
             ActionRequests.Register(DevourAction, (victim, unused, at) => Car.OnDevour(victim));
             ActionRequests.Register(ShotAction, (shooter, unused, at) => Car.OnShot(at));
             ActionRequests.Register(DriveAction, (p, on, unused) => ServerDrive(p, on != 0));
-            GhostHooks.PublishDriver(index => { CarState s = State; return Valid(s) && s.Phase >= CarState.Chasing && s.Driver == index; });
+            GhostHooks.PublishDriver(index => { CarState s = State; return Valid(s) && (s.Phase == CarState.Hunting || s.Phase == CarState.Stalled) && s.Driver == index; });
 
             ActionRequests.Register(InputAction, (p, unused, input) =>
             {
@@ -163,7 +163,7 @@ namespace LycansMod.DemonCarMod
             {
                 orig(self);
                 CarState s = State;
-                if (!Valid(s) || !s.Object.HasStateAuthority || self == null || !self.HasStateAuthority || s.Phase != CarState.Chasing) return;
+                if (!Valid(s) || !s.Object.HasStateAuthority || self == null || !self.HasStateAuthority || s.Phase != CarState.Hunting) return;
                 PlayerController smoker = PlayerRegistry.GetPlayer(self.Owner);
                 // The smoke must go off within the driver-speed distance (12 units) of her; it
                 // blinds her for 6 seconds and drops any target and lock so she wanders.
@@ -184,7 +184,7 @@ namespace LycansMod.DemonCarMod
                 CarState s = State;
                 // Moving her to the new spot only happens while she is asleep, so an admin cannot
                 // teleport her mid-chase.
-                if (spot != null && Valid(s) && s.Object.HasStateAuthority && (s.Phase == CarState.Parked || s.Phase == CarState.Off))
+                if (spot != null && Valid(s) && s.Object.HasStateAuthority && (s.Phase == CarState.Asleep || s.Phase == CarState.None))
                 {
                     _enabled.Value = true;
                     Vector3 pos = new Vector3(spot.Value.x, spot.Value.y, spot.Value.z);
@@ -211,7 +211,7 @@ namespace LycansMod.DemonCarMod
                 s.Pos = new Vector3(at.x, Car.GroundY(at), at.z);
                 // She is parked facing the admin, turned half a circle from their look direction.
                 s.Yaw = me.transform.eulerAngles.y + 180f;
-                if (s.Phase == CarState.Off) s.Phase = CarState.Parked;
+                if (s.Phase == CarState.None) s.Phase = CarState.Asleep;
             });
             Logger.LogInfo($"{Name} {Version} chargé (actif={_enabled.Value}).");
         }
@@ -229,14 +229,14 @@ namespace LycansMod.DemonCarMod
             float now = Now(s);
             // Outside the night she is switched Off and loses driver and target; at night with her
             // disallowed she is left as she is.
-            if (!night || !Allowed()) { if (s.Phase != CarState.Off && !night) { s.Phase = CarState.Off; s.Driver = -1; s.Target = -1; } return; }
+            if (!night || !Allowed()) { if (s.Phase != CarState.None && !night) { s.Phase = CarState.None; s.Driver = -1; s.Target = -1; } return; }
 
             // Off means no place yet this night; while no parking spot can be found she stays Off
             // and the rest of the brain is skipped.
-            if (s.Phase == CarState.Off && !Park(s)) return;
+            if (s.Phase == CarState.None && !Park(s)) return;
 
             // The one and only wake-up : decided at nightfall, lived when the decided moment comes.
-            if (_scheduled > 0f && Time.time >= _scheduled && s.Phase == CarState.Parked)
+            if (_scheduled > 0f && Time.time >= _scheduled && s.Phase == CarState.Asleep)
             {
                 string active = EventLock.UsedThisCycle("demon-car");
                 string other = active == null ? EventLock.OtherActive("demon-car") : null;
@@ -262,17 +262,17 @@ namespace LycansMod.DemonCarMod
                 PlayerController d = PlayerLookup.ByIndex(s.Driver);
                 // The driver is dropped if they come back to life, leave, or the hunt is over, so
                 // a living player can never steer her.
-                if (d == null || !d.IsDead || d.IsDisconnected || s.Phase < CarState.Chasing) s.Driver = -1;
+                if (d == null || !d.IsDead || d.IsDisconnected || (s.Phase != CarState.Hunting && s.Phase != CarState.Stalled)) s.Driver = -1;
             }
             // The wake-up lasts CineSeconds (11 s); the hunt length is then clamped to 20–600 s
             // whatever the config holds, and she honks as she sets off.
-            if (s.Phase == CarState.Charging && now >= s.CineStart + CineSeconds) { s.Phase = CarState.Chasing; s.HuntUntil = now + Mathf.Clamp(_huntSeconds.Value, 20, 600); s.HonkAt = now; }
-            if (s.Phase == CarState.Stalled && now >= s.StallUntil) s.Phase = CarState.Chasing;
-            if (s.Phase == CarState.Chasing && now >= s.HuntUntil) { Sleep(s); return; }
+            if (s.Phase == CarState.Waking && now >= s.CineStart + CineSeconds) { s.Phase = CarState.Hunting; s.HuntUntil = now + Mathf.Clamp(_huntSeconds.Value, 20, 600); s.HonkAt = now; }
+            if (s.Phase == CarState.Stalled && now >= s.StallUntil) s.Phase = CarState.Hunting;
+            if (s.Phase == CarState.Hunting && now >= s.HuntUntil) { Sleep(s); return; }
 
             // Whenever she is not chasing, or while she eats, she brakes at 14 units per second
             // squared instead of stopping dead, so her wheels slow visibly.
-            if (s.Phase != CarState.Chasing || now < s.EatUntil)
+            if (s.Phase != CarState.Hunting || now < s.EatUntil)
             {
                 s.Speed = Mathf.MoveTowards(s.Speed, 0f, Time.deltaTime * 14f);
                 _vel = Vector3.MoveTowards(_vel, Vector3.zero, Time.deltaTime * 14f);
@@ -333,7 +333,7 @@ namespace LycansMod.DemonCarMod
             s.Pos = p; s.Yaw = yaw; s.Speed = 0f;
             // Parking also resets her hit count, so bullets fired in one hunt never carry into the
             // next.
-            s.Phase = CarState.Parked; s.Driver = -1; s.Target = -1; s.Hits = 0;
+            s.Phase = CarState.Asleep; s.Driver = -1; s.Target = -1; s.Hits = 0;
             _vel = Vector3.zero;
             Log.Info($"[DemonCar] La Ka Maudite est garée en {p}.");
         }
@@ -341,7 +341,7 @@ namespace LycansMod.DemonCarMod
         static void Wake(CarState s, float now)
         {
             EventLock.MarkStarted("demon-car");
-            s.Phase = CarState.Charging;
+            s.Phase = CarState.Waking;
             s.CineStart = now;
             s.Hits = 0;
             s.EatUntil = 0f;
@@ -369,7 +369,7 @@ namespace LycansMod.DemonCarMod
                 float g = Car.GroundY(at); if (!float.IsNaN(g)) at.y = g;
                 ParkAt(s, at, pick.w);
             }
-            s.Phase = CarState.Parked; s.Driver = -1; s.Target = -1; s.Charging = false; s.Speed = 0f;
+            s.Phase = CarState.Asleep; s.Driver = -1; s.Target = -1; s.Charging = false; s.Speed = 0f;
             Log.Info("[DemonCar] La Ka Maudite se rendort.");
         }
 
@@ -385,7 +385,7 @@ namespace LycansMod.DemonCarMod
             // Only a dead, connected player who is not a revenant may drive, and only during the
             // chase or a stall.
             if (!p.IsDead || p.IsDisconnected || GhostHooks.IsRevenant(p.Index)) return;
-            if (s.Phase != CarState.Chasing && s.Phase != CarState.Stalled) return;
+            if (s.Phase != CarState.Hunting && s.Phase != CarState.Stalled) return;
             s.Driver = p.Index; s.Target = -1; s.Charging = false;
             _driverInputAt = Time.time; _driverInput = Vector3.zero;
             Achievements.ReportTo(p, "inc", "ka_driven", 1);
@@ -696,7 +696,7 @@ namespace LycansMod.DemonCarMod
         // Fired at her : enough clear shots stall her (the wake-up doesn't count).
         static void ServerShot(CarState s, PlayerController shooter)
         {
-            if (s.Phase != CarState.Chasing && s.Phase != CarState.Stalled) return;
+            if (s.Phase != CarState.Hunting && s.Phase != CarState.Stalled) return;
             Vector3 eye = shooter.transform.position + Vector3.up * 1.6f;
             Vector3 hit = s.Pos + Vector3.up * 0.8f;
             Vector3 delta = hit - eye;
@@ -709,7 +709,7 @@ namespace LycansMod.DemonCarMod
             // The hit is played next to her, wherever the bullet ended up.
             ActionRequests.Broadcast(ShotAction, shooter, 0, hit);
             // Shots during a stall still play the effect but do not count toward the next stall.
-            if (s.Phase != CarState.Chasing) return;
+            if (s.Phase != CarState.Hunting) return;
             s.Hits++;
             // A bullet count below 1 still needs one shot.
             if (s.Hits >= Mathf.Max(1, _bullets.Value))

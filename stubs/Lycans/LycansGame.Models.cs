@@ -1,0 +1,36 @@
+// Stand-in only: what the game's player prefab carries for the players' looks (blank placeholders, there is no
+// art here): the models' own materials, the glow light (off until an effect lights it), a few hats (none worn)
+// and the player's row in the player list.
+using Fusion;
+using UnityEngine;
+using UnityEngine.UI;
+
+public static partial class LycansGame
+{
+    private const int HatCount = 3;
+
+    private static void Dress(PlayerController controller, PlayerRef player)
+    {
+        Shader lit = Shader.Find("Universal Render Pipeline/Lit");
+        controller.villagerMeshRenderer.sharedMaterial = new Material(lit) { name = "Villager" };
+        controller.wolfMeshRenderer.sharedMaterial = new Material(lit) { name = "Wolf" };
+        var glow = new GameObject("Glow");
+        glow.transform.SetParent(controller.transform, false);
+        controller.GetComponent<PlayerEffectManager>().glowingLight = glow.AddComponent<Light>();
+        controller.GetComponent<PlayerEffectManager>().glowingLight.enabled = false;
+        for (int i = 1; i <= HatCount; i++)
+        {
+            var hat = new GameObject("Hat_" + i);
+            hat.transform.SetParent(controller.hats.transform, false);
+            hat.SetActive(false);
+        }
+        GameUI ui = UnityEngine.Object.FindObjectOfType<GameUI>();
+        if (ui == null) return;
+        var row = new GameObject("PlayerDisplay " + controller.PlayerData.Username);
+        row.transform.SetParent(ui.transform, false);
+        PlayerDisplay display = row.AddComponent<PlayerDisplay>();
+        display.borderColor = new GameObject("Border").AddComponent<Image>();
+        display.borderColor.transform.SetParent(row.transform, false);
+        ui._playerDisplays[player] = display;
+    }
+}

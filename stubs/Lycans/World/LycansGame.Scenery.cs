@@ -1,0 +1,38 @@
+// Stand-in only (no such code in the game): the outdoor part of the game's map scene that world mods read — the
+// sun and the moonlight the LightingManager drives, its post-processing volume, a terrain painted with one ground
+// layer and one grass, a few trees and rocks. Nothing is drawn: placeholders only.
+using UnityEngine;
+using UnityEngine.Rendering;
+
+public static partial class LycansGame
+{
+    private static void BuildScenery()
+    {
+        var map = new GameObject("Scenery");
+        LightingManager lighting = Object.FindObjectOfType<LightingManager>();
+        if (lighting != null)
+        {
+            lighting.directionalLight = SceneLight("Directional Light", 1f);
+            lighting.nightLight = SceneLight("Night Light", 0.3f);
+            lighting.volume = new GameObject("Global Volume").AddComponent<Volume>();
+        }
+        var data = new TerrainData { size = new Vector3(60f, 10f, 60f) };
+        data.terrainLayers = new[] { new TerrainLayer { name = "Ground" } };
+        data.detailPrototypes = new[] { new DetailPrototype() };
+        GameObject terrain = Place(map, null, "Terrain", new Vector3(-30f, 0f, -30f));
+        terrain.AddComponent<Terrain>().terrainData = data;
+        for (int i = 0; i < 3; i++)
+        {
+            Place(map, PrimitiveType.Cylinder, "Tree " + (i + 1), Spot(i, 3, 22f));
+            Place(map, PrimitiveType.Cube, "Rock " + (i + 1), Spot(i, 3, 16f) + Vector3.forward * 2f);
+        }
+    }
+
+    private static Light SceneLight(string name, float intensity)
+    {
+        Light light = new GameObject(name).AddComponent<Light>();
+        light.type = LightType.Directional;
+        light.intensity = intensity;
+        return light;
+    }
+}
