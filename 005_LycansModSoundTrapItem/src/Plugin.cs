@@ -157,7 +157,7 @@ namespace LycansMod.SoundTrapItem
                     new Vector3(0f, 0f, -35f)),
                 // burning ember center
                 new ItemVisuals.Part(PrimitiveType.Sphere, S(0.07f, 0.180f, 0f), S(0.05f, 0.05f, 0.05f),
-                    new Color(0.10f, 0.06f, 0.03f), lit: new Color(Ember.r, Ember.g, Ember.b, 1.5f)),
+                    new Color(0.10f, 0.06f, 0.03f), glow: new Color(Ember.r, Ember.g, Ember.b, 1.5f)),
                 new ItemVisuals.Part(PrimitiveType.Cylinder, S(-0.11f, 0.06f, 0f), S(0.012f, 0.03f, 0.012f), Brass,
                     new Vector3(0f, 0f, 90f)),
                 new ItemVisuals.Part(PrimitiveType.Cube, S(-0.135f, 0.085f, 0f), S(0.012f, 0.05f, 0.012f), Brass));

@@ -543,7 +543,7 @@ namespace LycansMod.WildHuntMod
                 // clamped to 0–100%.
                 float loss = Mathf.Clamp(_stamina.Value, 0, 100) / 100f * GameManager.Instance.MaxHunger;
                 // Endurance : jamais jusqu'à zéro.
-                p.Hunger = Mathf.Max(p.Hunger - loss, p.IsWolf ? 0.25f : 1f);
+                p.Hunger = Mathf.Min(p.Hunger, Mathf.Max(p.Hunger - loss, p.IsWolf ? 0.25f : 1f));
 
                 // The broadcast lets every client, the victim's included, run Hunt.OnHit for the
                 // visual and audio effect.

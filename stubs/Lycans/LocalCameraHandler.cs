@@ -17,6 +17,12 @@ public partial class LocalCameraHandler : MonoBehaviour
         if (LocalCamera == null) LocalCamera = GetComponentInChildren<Camera>() ?? gameObject.AddComponent<Camera>();
     }
 
+    private void Start()
+    {
+        // The camera follows its anchor in LateUpdate: it leaves the body, so the body's turns do not turn it between frames.
+        if (LocalCamera != null && LocalCamera.enabled) LocalCamera.transform.SetParent(null, true);
+    }
+
     /// <summary>The look input of this frame (mouse or stick).</summary>
     public void SetViewInputVector(Vector2 viewInput) => On.LocalCameraHandler.Run_SetViewInputVector(this, viewInput, (self, v) => self._viewInput = v);
 

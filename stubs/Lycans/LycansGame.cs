@@ -76,6 +76,7 @@ public static partial class LycansGame
         controller.hats.transform.SetParent(body.transform, false);
         var speaker = new GameObject("VoiceSpeaker");
         speaker.transform.SetParent(body.transform, false);
+        speaker.AddComponent<AudioSource>(); // the voice plays through it
         speaker.AddComponent<VoiceSpeaker>();
         if (local)
         {

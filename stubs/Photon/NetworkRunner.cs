@@ -20,7 +20,7 @@ namespace Fusion
         public bool IsServer => IsRunning && !AsClient;
         public bool IsClient => IsRunning && AsClient;
         /// <summary>Stand-in: the local machine sees itself as a client of a session hosted elsewhere (not the
-        /// server, no state authority) until set back; what it sends still reaches this process.</summary>
+        /// server, no state authority) until set back; what it sends to the host is kept in SentRpcs.</summary>
         public bool AsClient { get; set; }
         public bool IsPlayer => IsRunning;
         public bool IsHostPlayer(PlayerRef player) => player == LocalPlayer;

@@ -54,6 +54,16 @@ namespace LycansMods.Tests
 
         public static PlayerController Player(string nameOrNumber) => LycansGame.Player(nameOrNumber);
 
+        /// <summary>The host's clock set to each hour in turn, a frame each (day/night changes run as the game's do).</summary>
+        public static void Clock(params float[] hours)
+        {
+            foreach (float hour in hours)
+            {
+                GameManager.LightingManager.TimeOfDay = hour;
+                Run("frames 1");
+            }
+        }
+
         /// <summary>The player is handed a potion of that effect (its class name in the game's effect table) and drinks it.</summary>
         public static void Drink(string player, string effect)
         {

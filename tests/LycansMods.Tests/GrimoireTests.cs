@@ -76,8 +76,7 @@ namespace LycansMods.Tests
             Assert.Contains("Drapeau : No · Choix : a · Taux : 0", Page);
             Game.Run("click Book Test ›");
             Assert.Contains("CHAPTER VI · RULES\nBook Test", Page);
-            Assert.Contains("How it works", Page);
-            Assert.Contains("Wiki du test.", Page);
+            Assert.Contains("How it works\nWiki du test.", Page);
         }
 
         [Fact]
@@ -120,9 +119,7 @@ namespace LycansMods.Tests
             HookPipeline.Register("Book.Test", 5, "B", HookPhase.Before, d => { });
             Open("Rules", "Book Test", "No", ">");
             In<Slider>("PageRight").value = 0.5f;
-            Assert.True(_flag);
-            Assert.Equal(1, _choice);
-            Assert.Equal(0.5f, _rate);
+            Assert.Equal((true, 1, 0.5f), (_flag, _choice, _rate));
             Assert.Contains("Host — your changes apply right away", Page);
             Assert.Contains("Book.Test (avant, priorité 5) : A / B", Page);
             Game.Run("click Yes");

@@ -17,9 +17,17 @@ namespace LycansMods.Tests
         private static string Name(PlayerController p) => p.PlayerData.Username.ToString();
 
         /// <summary>A round where the first villager died at (10, 0, 10), his killer standing east of him.</summary>
+        /// <summary>A round that starts in daytime, so that setting the clock to nightfall is no dawn.</summary>
+        private static void DayRound()
+        {
+            Game.Run("state Pregame");
+            GameManager.LightingManager.TimeOfDay = 12f;
+            Game.Run("frames 1", "state Play");
+        }
+
         private static PlayerController RoundWithADeath()
         {
-            Game.Round();
+            DayRound();
             PlayerController victim = Villagers[0], killer = Villagers[1];
             victim.transform.position = new Vector3(10, 0, 10);
             killer.transform.position = new Vector3(15, 0, 10);

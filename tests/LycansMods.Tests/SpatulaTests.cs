@@ -47,7 +47,12 @@ namespace LycansMods.Tests
         public void CoreRegistersTheLadleAndDrawsItOnlyWhileActive()
         {
             Assert.True(Game.Logged(0, "[Items] Objet « SpatulaItem » enregistré."));
+            string language = Translations.Choice;
+            Translations.SetLanguage("fr");
+            Assert.Equal("Louche", CustomItems.NameOf("SpatulaItem"));
+            Translations.SetLanguage("en");
             Assert.Equal("Ladle", CustomItems.NameOf("SpatulaItem"));
+            Translations.SetLanguage(language);
             Assert.NotNull(CustomItems.IconOf("SpatulaItem"));
             if (!_poolWatched)
             {

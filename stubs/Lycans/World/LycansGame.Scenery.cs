@@ -1,6 +1,6 @@
 // Stand-in only (no such code in the game): the outdoor part of the game's map scene that world mods read — the
 // sun and the moonlight the LightingManager drives, its post-processing volume, a terrain painted with one ground
-// layer and one grass, a few trees and rocks. Nothing is drawn: placeholders only.
+// layer and one grass, a few trees and rocks, two campfires. Nothing is drawn: placeholders only.
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -25,6 +25,12 @@ public static partial class LycansGame
         {
             Place(map, PrimitiveType.Cylinder, "Tree " + (i + 1), Spot(i, 3, 22f));
             Place(map, PrimitiveType.Cube, "Rock " + (i + 1), Spot(i, 3, 16f) + Vector3.forward * 2f);
+        }
+        // Two campfires: their flames and smoke are particle systems under the fire's object.
+        for (int i = 0; i < 2; i++)
+        {
+            GameObject fire = Place(map, null, "Campfire " + (i + 1), Spot(i, 2, 18f));
+            foreach (string part in new[] { "Flames", "Smoke" }) Place(fire, null, part, fire.transform.position).AddComponent<ParticleSystem>();
         }
     }
 

@@ -97,6 +97,9 @@ public static partial class LycansGame
         {
             GameObject arch = Place(map, PrimitiveType.Cube, "Portal " + (i + 1), Spot(i, 2, 30f));
             arch.GetComponent<Collider>().isTrigger = true;
+            // The stone arch itself (solid, 3 m wide, 4 m high, facing the map's centre) around the portal's trigger.
+            GameObject stone = Place(arch, PrimitiveType.Cube, "Arch", arch.transform.position + Vector3.up * 2f);
+            stone.transform.localScale = new Vector3(0.5f, 4f, 3f);
             var effects = new GameObject("PortalEffects");
             effects.transform.SetParent(arch.transform, false);
             effects.AddComponent<Light>();

@@ -65,8 +65,17 @@ namespace UnityEngine.UI
 
         private static IEnumerable<string> Texts(Selectable control)
         {
-            foreach (Text text in control.GetComponentsInChildren<Text>()) yield return Plain(text.text);
-            foreach (TMPro.TMP_Text text in control.GetComponentsInChildren<TMPro.TMP_Text>()) yield return Plain(text.text);
+            foreach (Text text in control.GetComponentsInChildren<Text>()) if (Owns(control, text)) yield return Plain(text.text);
+            foreach (TMPro.TMP_Text text in control.GetComponentsInChildren<TMPro.TMP_Text>()) if (Owns(control, text)) yield return Plain(text.text);
+        }
+
+        /// <summary>A text reads for the nearest button or toggle above it: a click on a control nested in another lands on the inner one.</summary>
+        private static bool Owns(Selectable control, Component text)
+        {
+            for (Transform t = text.transform; t != null; t = t.parent)
+                foreach (Selectable owner in t.GetComponents<Selectable>())
+                    if (owner is Button || owner is Toggle) return owner == control;
+            return false;
         }
 
         /// <summary>Tags stripped, runs of white space read as one (the host's typed label has single spaces), trimmed.</summary>

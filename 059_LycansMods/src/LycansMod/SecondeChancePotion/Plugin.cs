@@ -83,7 +83,7 @@ namespace LycansMod.SecondeChancePotion
             // destination once it is chosen.
             GameManager.Rpc_BroadcastFollowSound(runner, (NetworkString<_16>)"TELEPORT_START", player.transform.position, 20f, 1f);
             var candidates = Object.FindObjectsOfType<Loot>()
-                .Where(l => l != null && Vector3.Distance(l.transform.position, player.transform.position) > 25f)
+                .Where(l => l != null && l.GetMapID() == GameManager.Instance.MapID && Vector3.Distance(l.transform.position, player.transform.position) > 25f)
                 .ToList();
             // The drinker goes to a random loot more than 25 m away. If no loot is that far, the
             // drinker moves 15 m behind their facing direction, which is not checked against
