@@ -19,6 +19,10 @@ namespace Host
             ["hold"] = a => Input.HoldKey(Key(a[0]), a.Length < 2 || a[1] != "off"),
             ["click"] = a => { GUI.Click(string.Join(" ", a)); Engine.Frame(); },
             ["type"] = a => { Input.Type(string.Join(" ", a)); Engine.Frame(); },
+            // The pointer moves to (x, y), pixels from the screen's top-left (a held button drags).
+            ["mouse"] = a => { Input.mousePosition = new Vector3(float.Parse(a[0], CultureInfo.InvariantCulture), Screen.height - float.Parse(a[1], CultureInfo.InvariantCulture), 0f); Engine.Frame(); },
+            // The player clicks into the on-screen text field of that control name: it takes what is typed.
+            ["focus"] = a => { GUI.FocusControl(a[0]); Engine.Frame(); },
             ["create"] = a => { GameManager.Instance.gameUI.CreateGame(); Engine.Frame(); },
             ["settings"] = a => { if (a.Length > 0 && a[0] == "off") SettingsUI.Close(); else SettingsUI.Open(); Engine.Frame(); },
             ["state"] = a => { GameManager.State.Server_SetState((GameState.EGameState)Enum.Parse(typeof(GameState.EGameState), a[0], true)); Engine.Frame(); },
@@ -44,6 +48,23 @@ namespace Host
                 way = new Vector3(way.x, 0f, way.z).sqrMagnitude > 0f ? new Vector3(way.x, 0f, way.z).normalized : Vector3.forward;
                 walker.CharacterMovementHandler.TeleportData = new NetworkTeleportData(at - way, Quaternion.LookRotation(way), true);
                 Engine.Frame();
+            },
+            ["look"] = a =>
+            {
+                // The local player moves the mouse for one frame so that his view points at the target (a player, or a
+                // scene object by name; or a heading and pitch in degrees, "look 0 -80" being the sky to the north): the
+                // game's input hands the mouse's move to the camera, then the mouse stops.
+                LocalCameraHandler view = PlayerController.Local.LocalCameraHandler;
+                float heading = 0f, down = 0f;
+                bool angles = a.Length == 2 && float.TryParse(a[0], NumberStyles.Float, CultureInfo.InvariantCulture, out heading)
+                    && float.TryParse(a[1], NumberStyles.Float, CultureInfo.InvariantCulture, out down);
+                Vector3 now = view.LocalCamera.transform.forward, to = angles ? Quaternion.Euler(down, heading, 0f) * Vector3.forward
+                    : (Target(a).transform.position - view.LocalCamera.transform.position).normalized;
+                float yaw = Vector3.SignedAngle(new Vector3(now.x, 0f, now.z), new Vector3(to.x, 0f, to.z), Vector3.up);
+                float pitch = (Mathf.Asin(to.y) - Mathf.Asin(now.y)) * Mathf.Rad2Deg, turn = view._rotationSpeed * Engine.FrameSeconds * Time.timeScale;
+                view.SetViewInputVector(new Vector2(yaw / turn, pitch / turn));
+                Engine.Frame();
+                view.SetViewInputVector(Vector2.zero);
             },
             ["spectate"] = a =>
             {

@@ -286,7 +286,18 @@ public partial class GameManager : NetworkBehaviour
     }
 
     [Rpc]
-    public static void Rpc_EndGame(NetworkRunner runner, bool wolfWin) => On.GameManager.Run_Rpc_EndGame(runner, wolfWin, (r, w) => Rpc_EndGameCore(r, w));
+    public static void Rpc_EndGame(NetworkRunner runner, bool wolfWin)
+    {
+        On.GameManager.Run_Rpc_EndGame(runner, wolfWin, (r, w) => Rpc_EndGameCore(r, w));
+        EnterEnd(runner);
+    }
+
+    /// <summary>Once the end is shown on every screen (the RPC and what hooks it), the host enters End.</summary>
+    private static void EnterEnd(NetworkRunner runner)
+    {
+        if (Instance != null && Instance.IsFinished && State != null && State.Current != GameState.EGameState.End && runner != null && runner.IsServer)
+            State.Server_SetState(GameState.EGameState.End);
+    }
 
     private static void Rpc_EndGameCore(NetworkRunner runner, bool wolfWin)
     {
@@ -294,11 +305,14 @@ public partial class GameManager : NetworkBehaviour
         if (gm == null || gm.IsFinished) return;
         gm.WolfWin = wolfWin;
         gm.IsFinished = true;
-        if (State != null && runner != null && runner.IsServer) State.Server_SetState(GameState.EGameState.End);
     }
 
     [Rpc]
-    public static void Rpc_EndGameBattleRoyale(NetworkRunner runner) => On.GameManager.Run_Rpc_EndGameBattleRoyale(runner, r => Rpc_EndGameBattleRoyaleCore(r));
+    public static void Rpc_EndGameBattleRoyale(NetworkRunner runner)
+    {
+        On.GameManager.Run_Rpc_EndGameBattleRoyale(runner, r => Rpc_EndGameBattleRoyaleCore(r));
+        EnterEnd(runner);
+    }
 
     private static void Rpc_EndGameBattleRoyaleCore(NetworkRunner runner)
     {
@@ -306,7 +320,6 @@ public partial class GameManager : NetworkBehaviour
         if (gm == null || gm.IsFinished) return;
         gm.WolfWin = false;
         gm.IsFinished = true;
-        if (State != null && runner != null && runner.IsServer) State.Server_SetState(GameState.EGameState.End);
     }
 
     /// <summary>The dead players are shown as such on every screen.</summary>

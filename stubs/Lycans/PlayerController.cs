@@ -111,6 +111,8 @@ public partial class PlayerController : NetworkBehaviour
         Item = null;
         Hunger = GameManager.Instance != null ? GameManager.Instance.MaxHunger : Hunger;
         CanMove = true;
+        // Alive again: the local camera shows the player's own eyes (no more spectating).
+        if (LocalCameraHandler != null) LocalCameraHandler.PovPlayer = this;
     }
 
     private void Update() => On.PlayerController.Run_Update(this, self => self.UpdateCore());

@@ -179,23 +179,21 @@ namespace Fusion
         public NetworkObject FindObject(NetworkId id) => _objects.FirstOrDefault(o => o.Id == id);
         public bool TryFindObject(NetworkId id, out NetworkObject obj) { obj = FindObject(id); return obj != null; }
 
-        /// <summary>Stand-in: the hand-woven static RPCs this machine sent to the others (the last 4096, whole messages).</summary>
+        /// <summary>Stand-in: the hand-woven static RPCs this machine sent to the others (the last 65536, whole messages).</summary>
         public List<byte[]> SentRpcs { get; } = new List<byte[]>();
 
         /// <summary>
-        /// Sends a hand-woven static RPC to the other machines: the host's goes to the clients, never back to
-        /// the host. The stand-in has no other machine in this process, so the message is kept in SentRpcs.
+        /// Sends a hand-woven static RPC to the other machines: the host's goes to the clients, never back to the
+        /// host; a client's (AsClient) to the host. The stand-in has no other machine in this process: the message
+        /// is kept in SentRpcs, where a test may take it and hand it to ReceiveRpc as the other machine gets it.
         /// </summary>
         public void SendRpc(SimulationMessage* message)
         {
-            try
-            {
-                var copy = new byte[message->Capacity];
-                Marshal.Copy((IntPtr)SimulationMessage.GetData(message), copy, 0, copy.Length);
-                SentRpcs.Add(copy);
-                if (SentRpcs.Count > 4096) SentRpcs.RemoveAt(0);
-            }
-            finally { SimulationMessage.Free(message); }
+            var copy = new byte[message->Capacity];
+            Marshal.Copy((IntPtr)SimulationMessage.GetData(message), copy, 0, copy.Length);
+            SimulationMessage.Free(message);
+            SentRpcs.Add(copy);
+            if (SentRpcs.Count > 65536) SentRpcs.RemoveAt(0);
         }
 
         /// <summary>Stand-in: a static RPC message arrives from another machine (e.g. a client's request to the host): its weaved invoker runs it.</summary>

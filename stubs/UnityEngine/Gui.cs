@@ -225,7 +225,19 @@ namespace UnityEngine
         public static void DragWindow() { }
         public static void DragWindow(Rect position) { }
         public delegate void WindowFunction(int id);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { func(id); return clientRect; }
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Windowed(id, clientRect, func, text);
+
+        /// <summary>Runs a window's function: its title shows, and the mouse reads in the window's space (from its top-left).</summary>
+        internal static Rect Windowed(int id, Rect rect, WindowFunction func, string text)
+        {
+            Show(text);
+            Event e = Event.current;
+            Vector2 mouse = e != null ? e.mousePosition : default;
+            if (e != null) e.mousePosition = mouse - rect.position;
+            try { func(id); }
+            finally { if (e != null) e.mousePosition = mouse; }
+            return rect;
+        }
         public static void BeginGroup(Rect position) { }
         public static void EndGroup() { }
     }
@@ -283,8 +295,8 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) { func(id); return screenRect; }
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) { func(id); return screenRect; }
+        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) => GUI.Windowed(id, screenRect, func, text);
+        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Windowed(id, screenRect, func, text);
     }
 
     public static partial class GUILayoutUtility

@@ -16,14 +16,13 @@ namespace LycansMods.Tests
         private static PlayerController Bruno => Game.Player("Bruno");
         private static long Saved(string key) => (long?)JObject.Parse(File.ReadAllText(Profile.FilePath))["counters"][key] ?? 0;
         private static ProfileState Share => ModNetworkHub.Carrier.GetComponent<ProfileState>();
+        private static bool Shows(string key) => Game.Config<bool>(Plugin.Guid, "Notifications", key).Value;
 
         [Fact]
         public void LoadsWithItsSettingsAndTheCatalogueOfLoadedMods()
         {
-            Assert.Equal(KeyCode.F4, Game.Config<KeyCode>(Plugin.Guid, "Général", "Touche").Value);
-            Assert.True(Game.Config<bool>(Plugin.Guid, "Notifications", "Son").Value && Game.Config<bool>(Plugin.Guid, "Notifications", "Cartes").Value
-                && Game.Config<bool>(Plugin.Guid, "Notifications", "Récapitulatif").Value);
-            Assert.Equal(0.7f, Game.Config<float>(Plugin.Guid, "Notifications", "Volume").Value);
+            Assert.Equal((KeyCode.F4, true, true, true, 0.7f), (Game.Config<KeyCode>(Plugin.Guid, "Général", "Touche").Value,
+                Shows("Son"), Shows("Cartes"), Shows("Récapitulatif"), Game.Config<float>(Plugin.Guid, "Notifications", "Volume").Value));
             Assert.True(Game.Logged(0, "Lycans Achievements 1.0.0 chargé (F4) : "));
             Assert.True(Registry.IsVisible(Registry.ById["n_slayer"]));     // lycans.necromancer loaded
             Assert.False(Registry.IsVisible(Registry.ById["blood_moon"]));  // lycans.blood-moon is not

@@ -31,6 +31,10 @@ namespace LycansMods.Tests
             // The other players' machines do not exist here, so none sends its mod list: the host's kick of
             // players silent for 20 s (Lycans Core, RefuserSansMods) stays off unless a test turns it on.
             Config<bool>("lycans.core", "Connexion", "RefuserSansMods").Value = false;
+            // World-wide draws on by default (a weather each dawn and nightfall that may slow everyone, a forced
+            // Halloween weather each round) stay off unless a test turns them on: the sky stays clear.
+            Config<bool>("lycans.weather", "Général", "TirageChaqueMatin").Value = false;
+            Config<bool>("lycans.halloween", "Général", "Active").Value = false;
         }
 
         /// <summary>Writes ModeDev into Lycans Core's config file, as a player would.</summary>
@@ -53,6 +57,14 @@ namespace LycansMods.Tests
         public static void Round() => Run("state Pregame", "state Play");
 
         public static PlayerController Player(string nameOrNumber) => LycansGame.Player(nameOrNumber);
+
+        /// <summary>The host clicks these entries of the Administration menu (F10), opened afresh and shut after (Escape).</summary>
+        public static void Admin(params string[] labels)
+        {
+            Run("key Escape", "key F10");
+            foreach (string label in labels) Run("click " + label);
+            Run("key Escape");
+        }
 
         /// <summary>The host's clock set to each hour in turn, a frame each (day/night changes run as the game's do).</summary>
         public static void Clock(params float[] hours)
@@ -83,6 +95,21 @@ namespace LycansMods.Tests
             GameManager.Instance.PotionsCount = 50;
             try { Round(); return GameManager.Instance._potionEffects.Any(e => e.GetType().Name == effect); }
             finally { GameManager.Instance.PotionsCount = count; }
+        }
+
+        private static List<string> _pool;
+
+        /// <summary>Whether a fresh round's item draw holds that mod item (the keys Lycans Core hands to SpawnRandomItems).</summary>
+        public static bool Pooled(string key)
+        {
+            if (_pool == null)
+            {
+                _pool = new List<string>();
+                LycansMods.Shared.HookPipeline.Register("GameManager.SpawnRandomItems", -1000, "tests.pool", LycansMods.Shared.HookPhase.Before,
+                    data => _pool = ((IDictionary<string, Action<Vector3, Quaternion>>)data["custom"]).Keys.ToList());
+            }
+            Round();
+            return _pool.Contains(key);
         }
 
         /// <summary>Every potion effect running on anyone is taken off, as the game's PlayerEffectManager does.</summary>

@@ -23,7 +23,11 @@ namespace LycansMods.Tests
         {
             Game.Round();
             heir = heir ?? LycansGame.Players.First(p => p.Role == PlayerController.PlayerRole.Villager);
-            heir.Role = PlayerController.PlayerRole.Villager;
+            if (heir.Role != PlayerController.PlayerRole.Villager) // his role goes to a villager: one wolf, one hunter remain
+            {
+                LycansGame.Players.First(p => p.Role == PlayerController.PlayerRole.Villager).Role = heir.Role;
+                heir.Role = PlayerController.PlayerRole.Villager;
+            }
             foreach (PlayerController p in LycansGame.Players.Where(p => p != heir && p.Role == PlayerController.PlayerRole.Villager))
                 ExtendedRoles.Set(p.Index, ExtendedRole.Judge); // a role of another plug-in
             ExtendedRoles.Set(heir.Index, ExtendedRole.Villager);

@@ -189,6 +189,7 @@ namespace LycansMods.Tests
             var smoke = LycansGame.Runner.Spawn(GameManager.Instance.spawnableItemPrefabs.OfType<SmokeItem>().First(), B.transform.position);
             smoke.Owner = o[1].Ref;
             smoke.ItemTriggered();
+            smoke.DestroyItem();
             Assert.Equal(0.85f * factor * 0.6f, Pace(B) / pace, 0.01);
 
             while (!B.IsDead) { B.Rpc_Damage(o[0].Ref); Game.Run("frames 20"); }

@@ -24,6 +24,7 @@ public static partial class LycansGame
     private static void BuildPrefabs(GameManager game)
     {
         var smoke = Prefab<Smoke>("Smoke");
+        smoke.GetComponent<Collider>().isTrigger = true; // a cloud: players and rays go through it
         var trap = Prefab<Trap>("Trap");
         trap.gameObject.AddComponent<BoxCollider>().isTrigger = true;
         SmokeItem smokeItem = ItemPrefab<SmokeItem>("SmokeItem");

@@ -42,7 +42,7 @@ namespace LycansMod.ChalkItem
                 {
                     continue;
                 }
-                // Rebuild from snapshot words (64 x 32, y-up).
+                // Rebuild from snapshot words (64 x 32, y = 0 the top row).
                 bool[,] bits = new bool[64, 32];
                 // Two consecutive 32-bit words make one 64-pixel line. For example, word 3 bit 5
                 // gives index 101, which is x 37, y 1.
@@ -109,7 +109,7 @@ namespace LycansMod.ChalkItem
             {
                 for (int x = 0; x < 64; x++)
                 {
-                    // bits are y-up; textures are y-down
+                    // bits have y = 0 at the top; texture rows start at the bottom
                     pixels[(32 - 1 - y) * 64 + x] = bits[x, y] ? chalk : board;
                 }
             }

@@ -4,6 +4,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using Fusion;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Tables;
 using LycansMods.Shared;
@@ -134,7 +135,7 @@ namespace LycansMod.Barricade
             // --- Réseau ---
             // build : un joueur, un emplacement ; stop : fin de pose sur un
             // emplacement ; hp : PV d'une barricade.
-            ActionRequests.Register("barricade.build", (player, index, _) => Barricades.OnBuild(player, index));
+            ActionRequests.Register("barricade.build", (player, index, at) => Barricades.OnBuild(player, index, at.x));
             ActionRequests.Register("barricade.stop", (player, index, _) => Barricades.OnStop(index));
             // On this channel the "index" argument carries an HP value, not a spot index.
             ActionRequests.Register("barricade.hp", (player, value, _) => Barricades.OnHp(value));

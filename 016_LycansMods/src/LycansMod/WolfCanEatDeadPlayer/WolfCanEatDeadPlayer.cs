@@ -47,9 +47,9 @@ namespace LycansMod.WolfCanEatDeadPlayer
                     new AcceptableValueRange<int>(1, 100)));
 
             Translations.Add("CALRINEX_UI_WOLF_EAT_DEAD",
-                "Dévorer le cadavre ({0}/{1})", "Devour corpse ({0}/{1})",
-                "Leiche fressen ({0}/{1})", "Devorar el cadáver ({0}/{1})",
-                "Cesedi ye ({0}/{1})", "Divora il cadavere ({0}/{1})");
+                "Dévorer le cadavre ({1}/{2})", "Devour corpse ({1}/{2})",
+                "Leiche fressen ({1}/{2})", "Devorar el cadáver ({1}/{2})",
+                "Cesedi ye ({1}/{2})", "Divora il cadavere ({1}/{2})");
             ModRegistry.Register(Guid, "wolf:eat-dead");
 
             ModConfigRegistry.RegisterMod(Name, () => _enabled.Value, (v) => _enabled.Value = v)
@@ -80,7 +80,7 @@ namespace LycansMod.WolfCanEatDeadPlayer
             PlayerTargetRules.Offer(TargetPriority, Name, delegate (PlayerTargetContext ctx)
             {
                 int remaining;
-                // Returning true claims the target prompt; remaining and the limit fill {0}/{1}.
+                // Returning true claims the target prompt; remaining and the limit fill {1}/{2} ({0} is the key).
                 if (!ctx.InRange || !CanEat(ctx.Player, ctx.Target, out remaining)) return false;
                 GameManager.Instance.gameUI.UpdateInteraction(
                     "CALRINEX_UI_WOLF_EAT_DEAD", Color.white, InputActionName.Interact, remaining, _usesPerCorpse.Value);

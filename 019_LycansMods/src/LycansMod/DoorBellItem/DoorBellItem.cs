@@ -188,6 +188,21 @@ public class Plugin : BaseUnityPlugin
                 LycansMods.Shared.ActionRequests.Request(RemoveAction, ctx.Player, 0, tag.Door.transform.position);
             }
         });
+        // The host rings when someone other than the owner opens a belled door: the owner hears it
+        // wherever he is, the players near the door hear it there.
+        On.Door.Rpc_Interact += (orig, self, actor) =>
+        {
+            bool wasOpen = self.IsOpen;
+            orig(self, actor);
+            PlayerController opener = PlayerRegistry.GetPlayer(actor);
+            if (wasOpen || !self.IsOpen || opener == null || self.Runner == null || !self.Runner.IsServer ||
+                !Owners.TryGetValue(self, out int ownerIndex) || ownerIndex == opener.Index)
+            {
+                return;
+            }
+            GameManager.Rpc_BroadcastFollowSound(self.Runner, "DOORBELL", self.transform.position, 10f, 0.7f);
+            LycansMods.Shared.ActionRequests.Broadcast(RingAction, LycansMods.Shared.PlayerLookup.ByIndex(ownerIndex), 0, self.transform.position);
+        };
         Logger.LogInfo(Name + " " + Version + " chargé (actif=" + _enabled.Value + ").");
     }
 

@@ -194,7 +194,7 @@ public class Plugin : BaseUnityPlugin
             return;
 
         _openedToday = true; _open = true;
-        _offers = Offers.Pick(3);
+        _offers = Offers.Pick(3, false);
         // The same clamp as the config panel's range keeps a hand-edited config within 10 to 120
         // seconds.
         _closesAt = Time.time + Mathf.Clamp(_seconds.Value, 10, 120);
