@@ -1,5 +1,5 @@
 // Stand-in only: what the game's player prefab carries for the players' looks (blank placeholders, there is no
-// art here): the models' own materials, the glow light (off until an effect lights it), a few hats (none worn)
+// art here): the models' own materials and meshes, the glow light (off until an effect lights it), a few hats (none worn)
 // and the player's row in the player list.
 using Fusion;
 using UnityEngine;
@@ -14,6 +14,10 @@ public static partial class LycansGame
         Shader lit = Shader.Find("Universal Render Pipeline/Lit");
         controller.villagerMeshRenderer.sharedMaterial = new Material(lit) { name = "Villager" };
         controller.wolfMeshRenderer.sharedMaterial = new Material(lit) { name = "Wolf" };
+        // Their meshes (no vertices here) stand on the feet and fill the body's capsule, 1.8 m high.
+        var body = new Bounds(new Vector3(0f, 0.9f, 0f), new Vector3(0.7f, 1.8f, 0.7f));
+        controller.villagerMeshRenderer.sharedMesh = new Mesh { name = "Villager", bounds = body };
+        controller.wolfMeshRenderer.sharedMesh = new Mesh { name = "Wolf", bounds = body };
         var glow = new GameObject("Glow");
         glow.transform.SetParent(controller.transform, false);
         controller.GetComponent<PlayerEffectManager>().glowingLight = glow.AddComponent<Light>();

@@ -117,9 +117,16 @@ public partial class PlayerController : NetworkBehaviour
 
     private void Update() => On.PlayerController.Run_Update(this, self => self.UpdateCore());
 
+    /// <summary>The form last shown (null: none yet, or dead).</summary>
+    private bool? _modelShown;
+
+    /// <summary>The model follows a change of form or of life, as the game's change callbacks do (not every frame).</summary>
     private void UpdateCore()
     {
-        if (!IsDead) UpdateModel(IsWolf);
+        bool? form = IsDead ? (bool?)null : IsWolf;
+        if (form == _modelShown) return;
+        _modelShown = form;
+        if (form.HasValue) UpdateModel(form.Value);
     }
 
     /// <summary>Shows the wolf's model or the villager's.</summary>

@@ -41,6 +41,8 @@ namespace UnityEngine
 
     public partial class RuntimeAnimatorController : Object
     {
+        /// <summary>Stand-in: the parameters it declares, i.e. every one set on an Animator that plays it.</summary>
+        internal readonly Dictionary<string, AnimatorControllerParameterType> Declared = new Dictionary<string, AnimatorControllerParameterType>();
     }
 
 
@@ -89,8 +91,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The parameters set so far, with their current values as defaults.</summary>
-        public AnimatorControllerParameter[] parameters => _types.Select(p => new AnimatorControllerParameter
+        /// <summary>The parameters set so far and those its controller declares, with their current values as defaults.</summary>
+        public AnimatorControllerParameter[] parameters => Types.Select(p => new AnimatorControllerParameter
         {
             name = p.Key, type = p.Value,
             defaultFloat = p.Value == AnimatorControllerParameterType.Float ? GetFloat(p.Key) : 0f,
@@ -98,9 +100,12 @@ namespace UnityEngine
             defaultBool = p.Value == AnimatorControllerParameterType.Bool ? GetBool(p.Key) : false,
         }).ToArray();
 
-        private void Set(string name, AnimatorControllerParameterType type, object value) { _types[name] = type; _values[name] = value; }
+        private void Set(string name, AnimatorControllerParameterType type, object value) { _types[name] = type; _values[name] = value; if (runtimeAnimatorController != null) runtimeAnimatorController.Declared[name] = type; }
+        /// <summary>Its own parameters, then those its controller declares (shared by every Animator playing it).</summary>
+        private IEnumerable<KeyValuePair<string, AnimatorControllerParameterType>> Types => runtimeAnimatorController == null ? _types
+            : _types.Concat(runtimeAnimatorController.Declared.Where(p => !_types.ContainsKey(p.Key)));
         private T Get<T>(string name) => _values.TryGetValue(name, out object v) && v is T t ? t : default;
-        private string NameOf(int id) => _types.Keys.FirstOrDefault(k => StringToHash(k) == id) ?? id.ToString();
+        private string NameOf(int id) => Types.Select(p => p.Key).FirstOrDefault(k => StringToHash(k) == id) ?? id.ToString();
 
         public void SetFloat(string name, float value) => Set(name, AnimatorControllerParameterType.Float, value);
         public void SetFloat(int id, float value) => SetFloat(NameOf(id), value);

@@ -74,11 +74,11 @@ namespace UnityEngine
         }
         public bool Contains(string name) => false;
 
-        /// <summary>A blank object of the type: an empty prefab (out of the scene), a 2x2 clear texture, an empty clip…</summary>
+        /// <summary>A blank object of the type: a blank model prefab (out of the scene, AssetBundle.Models.cs), a 2x2 clear texture, an empty clip…</summary>
         private static Object Placeholder(Type type, string name)
         {
             Object o;
-            if (type == typeof(Object) || type == typeof(GameObject)) o = GameObject.NewAsset(name, null);
+            if (type == typeof(Object) || type == typeof(GameObject)) o = BlankModel(name);
             else if (typeof(Component).IsAssignableFrom(type))
             {
                 if (type.IsAbstract) return null;

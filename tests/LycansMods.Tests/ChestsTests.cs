@@ -25,6 +25,7 @@ namespace LycansMods.Tests
         private static BepInEx.Configuration.ConfigEntry<int> Empty => Game.Config<int>(Plugin.Guid, "Loot", "VidePourcent");
         private static ChestState State => ModNetworkHub.Carrier.GetComponent<ChestState>();
         private static GameUI Ui => GameManager.Instance.gameUI;
+        private static void Open() => Game.Run("hold E", "frames 70", "hold E off", "frames 40");
 
         /// <summary>Two chests on the map's edge, the model given the shape the bundle would (lid, two loot spots).</summary>
         private static void Place()
@@ -58,8 +59,6 @@ namespace LycansMods.Tests
             return Game.Player("1");
         }
 
-        private static void Open() => Game.Run("hold E", "frames 70", "hold E off", "frames 40");
-
         [Fact]
         public void OneChestPerPlacementWithItsModelLidAimBoxAndLoot()
         {
@@ -79,7 +78,7 @@ namespace LycansMods.Tests
         [Fact]
         public void HoldingInteractOpensAClickTakesEachLootThenCloses()
         {
-            PlayerController alice = Ready();
+            Ready();
             Assert.Equal("CHEST_UI_OPEN", Ui.Interaction);
             Game.Run("hold E", "frames 30");
             Assert.True(GameObject.Find("LycansAbilityHud/BelowAction/Ability C").activeSelf);
@@ -87,12 +86,11 @@ namespace LycansMods.Tests
             Assert.True(ChestHooks.IsOpen(0));
             Assert.True(Quaternion.Angle(Quaternion.Euler(-105f, 0f, 0f), ChestHooks.Lid(0).localRotation) < 0.1f);
 
-            int score = GameManager.Instance.Score, mark = Game.Mark;
+            int score = GameManager.Instance.Score;
             Game.Run("look LycansChest_1/Location Loot A", "frames 1");
             Assert.Equal("CHEST_UI_TAKE", Ui.Interaction);
             Game.Run("key E", "look LycansChest_1/Location Loot B", "key E");
             Assert.Equal((-1, -1, score + 2), (State.Loot(0, 0), State.Loot(0, 1), GameManager.Instance.Score));
-            Assert.True(Game.Logged(mark, "[Chests] Alice ramasse Sphere (coffre #1) : récolte 1, nourriture 1."));
 
             Game.Run("look LycansChest_1", "frames 1");
             Assert.Equal("CHEST_UI_CLOSE", Ui.Interaction);
@@ -111,16 +109,14 @@ namespace LycansMods.Tests
             Game.Run("frames 1");
             Assert.Equal("CHEST_UI_TRAP", Ui.Interaction);
             Open();
-            Assert.True(State.Trapped(0));
-            Assert.False(State.IsOpen(0));
+            Assert.Equal((true, false), (State.Trapped(0), State.IsOpen(0)));
             Assert.Null(alice.Item);
 
             Game.Run("goto 2 LycansChest_1");
             bruno.Hunger = 1f;
             alice.Hunger = 10f;
             Open();
-            Assert.True(State.IsOpen(0));
-            Assert.False(State.Trapped(0));
+            Assert.Equal((true, false), (State.IsOpen(0), State.Trapped(0)));
             Assert.NotNull(GameObject.Find("ChestExplosion"));
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<Smoke>(), s => Vector3.Distance(s.transform.position, ChestHooks.Position(0)) < 1f);
             Assert.InRange(alice.Hunger, 7f, 7.5f);

@@ -35,11 +35,11 @@ public class Plugin : BaseUnityPlugin
         PlayerSkins.Register(
             "werewolf",
             "Loup-garou",
-            replaceBaseAppearance: true,
-            setSkin: (index, selected) => service.SetPlayerWerewolfSkin(index, selected ? BaseSkinId : 0),
-            setReplacementVisible: service.SetReplacementVisible,
-            setColorIndex: service.SetColorIndex,
-            getSkinAnimator: service.GetSkinAnimator);
+            werewolf: true,
+            select: (index, selected) => service.SetPlayerWerewolfSkin(index, selected ? BaseSkinId : 0),
+            setVisible: service.SetReplacementVisible,
+            setColor: service.SetColorIndex,
+            animator: service.GetSkinAnimator);
 
         PlayerSkins.RegisterCalibration(
             "werewolf",
@@ -124,13 +124,8 @@ internal sealed class WerewolfAppearanceService
                 skin.PositionOffset,
                 skin.CameraOffset,
                 skin.VisualScaleMultiplier,
-                getRenderer: null,
-                getAnimator: null,
-                getCameraOffset: null,
-                getWolfRenderer: GetWolfRenderer,
-                getWolfAnimator: GetWolfAnimator,
-                hideOriginalOnReplacement: true,
-                keepOriginalVisibleForSkinnedMesh: true);
+                targetRendererSelector: GetWolfRenderer,
+                sourceAnimatorSelector: GetWolfAnimator);
         }
     }
 

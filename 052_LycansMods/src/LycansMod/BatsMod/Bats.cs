@@ -330,7 +330,8 @@ namespace LycansMod.BatsMod
         {
             PlayerRegistry.ForEach(p =>
             {
-                if (p == null || p.IsDead) return;
+                // Un piqué déjà porté (ModeUntil ramené à t) ne frappe personne d'autre.
+                if (p == null || p.IsDead || (b.Mode == 1 && b.ModeUntil <= t)) return;
                 if (Vector3.Distance(p.transform.position + Vector3.up * 1.2f, b.Pos) > HitRadius) return;
 
                 float last;
@@ -445,7 +446,7 @@ namespace LycansMod.BatsMod
             int want = Mathf.Clamp(state.Count, 0, 8);
             // Prepare runs once. If the model can't load, _failed stops it retrying every frame,
             // and no swarm is ever created.
-            if (want > 0 && _mesh == null && !_failed && !Prepare()) return;
+            if (want > 0 && _mesh == null && (_failed || !Prepare())) return;
 
             while (_swarms.Count < want) _swarms.Add(new Swarm { Root = new GameObject("LycansBats") });
             while (_swarms.Count > want)
@@ -823,6 +824,7 @@ namespace LycansMod.BatsMod
             b.Target = victim.Index;
             b.ModeUntil = Time.time + Plugin.BerserkDuration;
             b.LastHit.Clear();
+            b.Shoos = 0;
         }
 
         // --------------------------- utilitaires
