@@ -48,7 +48,9 @@ namespace LycansMods.Tests
             Game.Drink("Bruno", "CameleonEffect");
             CameleonEffect effect = CustomEffect.LiveInstances<CameleonEffect>().Single();
             Assert.Equal((15f, Effect.EffectType.Neutral, new Color(0.42f, 0.78f, 0.35f)), (effect.duration, effect.effectType, effect.color));
+            Assert.True(CustomEffect.IsActiveFor<CameleonEffect>(Game.Player("Bruno")));
             Game.Cure();
+            Assert.False(CustomEffect.IsActiveFor<CameleonEffect>(Game.Player("Bruno")));
             Assert.Empty(CustomEffect.LiveInstances<CameleonEffect>());
         }
 

@@ -201,7 +201,8 @@ namespace LycansMods.Tests
         public void HostRefusesDifferingOrSilentClients()
         {
             var silent = Game.Config<bool>("lycans.core", "Connexion", "RefuserSansMods");
-            PlayerController yann = LycansGame.AddPlayer("Yann", Runner.AddPlayer()), zoe = LycansGame.AddPlayer("Zoé", Runner.AddPlayer());
+            // Zoé joins first: her place may be an earlier test's Zoé's; Yann's is new, so that his silence counts.
+            PlayerController zoe = LycansGame.AddPlayer("Zoé", Runner.AddPlayer()), yann = LycansGame.AddPlayer("Yann", Runner.AddPlayer());
             int mark = Game.Mark;
             try
             {

@@ -117,7 +117,9 @@ namespace LycansMods.Tests
         public void AnyoneAliveAndNearBlowsACandleOut()
         {
             Game.Round();
-            PlayerController alice = Game.Player("1"), bruno = Game.Player("Bruno");
+            PlayerController alice = Game.Player("1");
+            // A villager: his death doesn't end the game.
+            PlayerController bruno = LycansGame.Players.First(p => p != alice && p.Role == PlayerController.PlayerRole.Villager);
             Admin();
             GameObject candle = Candles().Single();
             alice.UpdateRayCast(candle, 3f);
@@ -128,7 +130,7 @@ namespace LycansMods.Tests
             // Bruno's machine asks from afar, then dead: the host refuses.
             bruno.transform.position = candle.transform.position + Vector3.right * 4f;
             ActionRequests.Request("candle.snuffRequest", bruno, 0, candle.transform.position);
-            Game.Run("kill Bruno", "frames 1");
+            Game.Run("kill " + bruno.PlayerData.Username, "frames 1");
             bruno.transform.position = candle.transform.position;
             ActionRequests.Request("candle.snuffRequest", bruno, 0, candle.transform.position);
             Game.Run("frames 1");

@@ -9,7 +9,15 @@ namespace LycansMods.Tests
 {
     public class EchangeTests
     {
-        public EchangeTests() => Game.Start();
+        private static bool _handled, _watching;
+
+        public EchangeTests()
+        {
+            Game.Start();
+            // Whether the last press was taken by a rule (and the game's own interaction skipped), as Lycans Core reads it.
+            if (!_watching) HookPipeline.Register(InteractRules.Method, 1000, "tests.echange", HookPhase.After, data => _handled = HookPipeline.IsCancelled(data));
+            _watching = true;
+        }
 
         private static ConfigEntry<T> Setting<T>(string key) => Game.Config<T>(Plugin.Guid, "Général", key);
 
@@ -65,11 +73,11 @@ namespace LycansMods.Tests
         {
             Drinker();
             Game.Run("interact 1 Bruno");
+            Assert.True(_handled);   // the game's own interaction was skipped
             Assert.Equal("ECHANGE_UI_CHOSEN", Aim("Bruno"));
             Game.Player("Chloé").transform.position = Game.Player("Bruno").transform.position;
             Game.Run("interact 1 Chloé");
             Assert.Equal(("ECHANGE_UI_CHOSEN", "ECHANGE_UI_CHOOSE"), (Aim("Chloé"), Aim("Bruno")));
-            Assert.False(Game.Player("Chloé").IsDead);
             Game.Cure();
         }
 

@@ -113,7 +113,8 @@ namespace LycansMods.Tests
             Assert.Equal(24, Wire(crate.transform.position).vertexCount);                      // 12 edges of the box
             Assert.Equal(24, Wire(new Vector3(300.5f, 0.5f, 330.5f)).vertexCount);               // its 12 sharp edges, no diagonals
             Assert.Null(Wire(far.transform.position));
-            Mesh terrain = Object.FindObjectsOfType<MeshFilter>().Where(m => m.name == "EchoWire").Select(m => m.sharedMesh).First(m => m.vertexCount > 1000 && m.vertexCount != 64000);
+            Mesh terrain = Object.FindObjectsOfType<MeshFilter>().Where(m => m.name == "EchoWire").Select(m => m.sharedMesh)
+                .First(m => m.vertexCount > 1000 && m.vertexCount != 64000 && m.vertices.All(v => v.x % 2f == 0f && v.z % 2f == 0f));   // on the 2 m grid (not another mod's mesh)
             Assert.Equal(2f, Vector3.Distance(terrain.vertices[0], terrain.vertices[1]), 1);
 
             var late = new GameObject("Late");

@@ -78,18 +78,25 @@ namespace LycansMods.Tests
         }
 
         [Fact]
-        public void TheExtraDrainKillsButAnAlchemistKeepsAQuarter()
+        public void TheExtraDrainKillsOnceButAnAlchemistKeepsAQuarter()
         {
             PlayerController drinker = Villager();
             PlayerController alchemist = LycansGame.Players.First(p => p.Role == PlayerController.PlayerRole.Alchemist);
             PlayerController other = LycansGame.Players.First(p => p != drinker && p.Role == PlayerController.PlayerRole.Villager);
-            Game.Drink(drinker.PlayerData.Username.ToString(), "FaimDeLoupEffect");
-            Game.Drink(alchemist.PlayerData.Username.ToString(), "FaimDeLoupEffect");
+            PlayerController starved = LycansGame.Players.First(p => p != drinker && p != other && p.Role == PlayerController.PlayerRole.Villager);
+            foreach (PlayerController p in new[] { drinker, alchemist, starved }) Game.Drink(p.PlayerData.Username.ToString(), "FaimDeLoupEffect");
             // One tick of the game's drain takes 0.02 s × 10 / 300: this much hunger outlives one tick, not two.
             float tick = 0.02f * GameManager.Instance.MaxHunger / 300f;
             drinker.Hunger = alchemist.Hunger = other.Hunger = 1.5f * tick;
-            Game.Run("frames 1");
-            Assert.True(drinker.IsDead);
+            starved.Hunger = 0.5f * tick;   // the game's own drain kills him: the mod sends no second kill
+            var kills = new System.Collections.Generic.List<(PlayerController, Fusion.PlayerRef)>();
+            On.PlayerController.hook_Rpc_Kill count = (orig, self, killer) => { kills.Add((self, killer)); orig(self, killer); };
+            On.PlayerController.Rpc_Kill += count;
+            try { Game.Run("frames 1"); }
+            finally { On.PlayerController.Rpc_Kill -= count; }
+            Assert.Equal(new[] { Fusion.PlayerRef.None }, kills.Where(k => k.Item1 == drinker).Select(k => k.Item2));
+            Assert.Single(kills, k => k.Item1 == starved);
+            Assert.True(drinker.IsDead && starved.IsDead);
             Assert.False(other.IsDead);
             Assert.False(alchemist.IsDead);
             Assert.Equal(0.25f, alchemist.Hunger);

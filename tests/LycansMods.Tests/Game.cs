@@ -5,8 +5,11 @@ using System.Linq;
 using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("LycansMods.Tests.ByName", "LycansMods.Tests")]
+[assembly: TestCaseOrderer("LycansMods.Tests.ByName", "LycansMods.Tests")]
 
 namespace LycansMods.Tests
 {
@@ -23,6 +26,8 @@ namespace LycansMods.Tests
         {
             if (_started) return;
             _started = true;
+            // The game's draws (roles, spots…) follow one seed: a run of the suite repeats itself.
+            UnityEngine.Random.InitState(1);
             Engine.GameRoot = Path.Combine(Path.GetTempPath(), "lycans-tests-" + Guid.NewGuid().ToString("N"));
             SetDevMode(true);
             BepInEx.Logging.Logger.Listeners.Add(new Capture());
@@ -135,5 +140,15 @@ namespace LycansMods.Tests
         {
             public void LogEvent(object sender, LogEventArgs e) => Lines.Add(e.Source.SourceName + ": " + e.Data);
         }
+    }
+
+    /// <summary>The classes, then their tests, run in the order of their names: every run plays the one session alike.</summary>
+    public class ByName : ITestCollectionOrderer, Xunit.Sdk.ITestCaseOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+
+        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> cases) where T : ITestCase =>
+            cases.OrderBy(c => c.TestMethod.Method.Name, StringComparer.Ordinal);
     }
 }

@@ -83,7 +83,7 @@ namespace LycansMods.Tests
 
             // On the host: a trap too far, a shooter who is no hunter, then the valid request.
             TrapBreakRouter.Rpc_RequestBreakTrap(runner, trap.transform.position + Vector3.right * 2f, alice.Ref);
-            TrapBreakRouter.Rpc_RequestBreakTrap(runner, trap.transform.position, Game.Player("Bruno").Ref);
+            TrapBreakRouter.Rpc_RequestBreakTrap(runner, trap.transform.position, LycansGame.Players.First(p => p.Role != PlayerController.PlayerRole.Hunter).Ref);
             Assert.True(Game.Logged(mark, "aucun piège proche") && Game.Logged(mark, "tireur invalide"));
             Assert.True(trap != null);
             TrapBreakRouter.Rpc_RequestBreakTrap(runner, trap.transform.position + Vector3.right, alice.Ref);

@@ -36,7 +36,7 @@ namespace LycansMods.Tests
             finally { Setting<bool>("Active").Value = false; }
             Game.Drink("1", "LenteurEffect");
             LenteurEffect effect = CustomEffect.LiveInstances<LenteurEffect>().Single(e => e.EffectPlayer == Game.Player("1").Ref);
-            Assert.Equal((5f, "DUCK_EFFECT_LENTEUR", Effect.EffectType.Negative), (effect.duration, effect.translateKey, effect.effectType));
+            Assert.Equal((5f, "DUCK_EFFECT_LENTEUR", Effect.EffectType.Negative, new UnityEngine.Color(0.45f, 0.35f, 0.2f)), (effect.duration, effect.translateKey, effect.effectType, effect.color));
             Setting<int>("DureeSecondes").Value = 12;
             Game.Cure();
         }

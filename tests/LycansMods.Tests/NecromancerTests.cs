@@ -204,7 +204,7 @@ namespace LycansMods.Tests
             int hp = S.BeastHp;
             Game.Run("kill " + Others[0].PlayerData.Username + " Alice");
             Assert.Equal(Mathf.Min(200, hp + 67), S.BeastHp);
-            Assert.Equal(Now + 90f, S.BloodUntil, 0);
+            Assert.InRange(S.BloodUntil, Now + 89.9f, Now + 90.1f);
 
             Game.Run("kill Alice");
             Assert.True(B.IsDead);
@@ -226,10 +226,14 @@ namespace LycansMods.Tests
         {
             Hunt();
             PlayerController[] o = Others;
+            foreach (PlayerController p in o.Skip(2)) Put(p, new Vector3(-20f - p.Index, 0f, -20f));
+            Put(A, new Vector3(0f, 0f, 4f));
+            Game.Run("look 0 0", "frames 2");
             Put(o[0], A.transform.position + Vector3.right * 2f);
             Game.Run("interact Alice " + o[0].PlayerData.Username);
             Assert.True(o[0].IsDead);
 
+            o[1].Hunger = GameManager.Instance.MaxHunger;
             float hunger = o[1].Hunger;
             Game.Run("key F");
             Put(o[1], S.KnifePos + S.KnifeDir * 4f + Vector3.down);

@@ -21,8 +21,8 @@ namespace LycansMods.Tests
         {
             Game.Round();
             PlayerController alice = Game.Player("1");
-            PlayerController victim = LycansGame.Players.First(p => p != alice && p.Role != PlayerController.PlayerRole.Wolf);
-            alice.Role = PlayerController.PlayerRole.Wolf;
+            PlayerController victim = Game.Player("2"); // the same corpse each round
+            (alice.Role, victim.Role) = (PlayerController.PlayerRole.Wolf, PlayerController.PlayerRole.Villager);
             Game.Run("key Mouse1", "frames 1"); // wolf form
             Game.Run("kill " + victim.PlayerData.Username, "goto 1 " + victim.PlayerData.Username);
             return victim;

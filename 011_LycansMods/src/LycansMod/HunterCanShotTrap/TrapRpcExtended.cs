@@ -1,5 +1,6 @@
 using System.Linq;
 using Fusion;
+using LycansMods.Shared;
 using UnityEngine;
 
 namespace LycansMod.HunterCanShotTrap

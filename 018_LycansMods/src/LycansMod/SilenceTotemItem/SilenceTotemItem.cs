@@ -1,3 +1,4 @@
+using LycansMods.Shared;
 using UnityEngine;
 
 namespace LycansMod.SilenceTotemItem

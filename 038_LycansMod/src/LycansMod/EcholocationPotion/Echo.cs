@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using LycansMods.Shared;
 using UnityEngine;
 
 namespace LycansMod.EcholocationPotion;
