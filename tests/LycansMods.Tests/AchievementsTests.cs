@@ -43,6 +43,27 @@ namespace LycansMods.Tests
         }
 
         [Fact]
+        public void AdminShowsZonesPreviewsToastsAndCommitsTheGame()
+        {
+            string file = Path.Combine(BepInEx.Paths.PluginPath, "Assets", "achievements", "zones.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "{ \"zones\": [ { \"id\": \"gate\", \"x\": 10, \"y\": 0, \"z\": 10 } ] }");
+            Game.Admin("Recharger les zones", "Afficher / masquer les zones");
+            Assert.NotNull(GameObject.Find("Zone gate"));
+            Game.Admin("Afficher / masquer les zones");
+            Assert.Null(GameObject.Find("Zone gate"));
+
+            Game.Admin("Tester les notifications");                // one per rarity and a challenge
+            Assert.Contains(Object.FindObjectsOfType<TMPro.TextMeshProUGUI>(), t => t.text.StartsWith("5 débloqués"));
+
+            Game.Round();
+            int mark = Game.Mark;
+            Game.Admin("Valider la partie (test)");
+            Assert.False(Registry.InGame);
+            Assert.True(Game.Logged(mark, "Partie enregistrée : "));
+        }
+
+        [Fact]
         public void AGameIsSavedAtItsEndAndForgottenWhenLeftMidway()
         {
             Game.Round();

@@ -90,6 +90,17 @@ namespace LycansMods.Tests
         }
 
         [Fact]
+        public void TheGamesDeadChannelIsKeptThenLeftWithIt()
+        {
+            Game.Run("state Pregame");
+            Voices.JoinListenChannel(1);                          // the game's own dead channel group
+            Game.Run("kill 1");                                   // the game puts him on its dead channel
+            Assert.True(Hears(1));
+            Game.Run("state Pregame");                            // and takes him off it
+            Assert.False(Hears(1));
+        }
+
+        [Fact]
         public void OtherModsReadAndFlipTheSameChoice()
         {
             var hearing = (Func<bool>)AppDomain.CurrentDomain.GetData("lycans.dead.voice.hearing");

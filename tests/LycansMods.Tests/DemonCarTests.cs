@@ -218,6 +218,18 @@ namespace LycansMods.Tests
         }
 
         [Fact]
+        public void ACandleLitAheadMakesHerBackOff()
+        {
+            Hunt();
+            Until(() => { Put(A, Ahead(10f)); return S.Charging && S.Target == A.Index; });
+            Admin("Poser une bougie à mes pieds");
+            Game.Run("frames 50");
+            Assert.True(S.Speed < 0f);
+            Assert.Equal(-1, S.Target);
+            Game.Run("state Pregame");                             // the candle goes out with the round
+        }
+
+        [Fact]
         public void ADeadPlayerTakesTheWheel()
         {
             Hunt();

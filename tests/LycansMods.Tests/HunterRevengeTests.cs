@@ -51,6 +51,16 @@ namespace LycansMods.Tests
         }
 
         [Fact]
+        public void TheTakeoverIsSilent()
+        {
+            PlayerController heir = RoundWithHeir();
+            int shown = GameManager.Instance.gameUI.Messages.Count;
+            Game.Run("kill " + Hunter.PlayerData.Username);
+            Assert.Equal(PlayerController.PlayerRole.Hunter, heir.Role);
+            Assert.Equal(shown, GameManager.Instance.gameUI.Messages.Count);
+        }
+
+        [Fact]
         public void WithoutAnHeirTheRevengeIsKept()
         {
             PlayerController heir = RoundWithHeir();

@@ -142,5 +142,44 @@ namespace LycansMods.Tests
             Assert.True(Sound("REV_CREAK"));
             SendBack();
         }
+
+        [Fact]
+        public void APilotFarFromDoorsBlowsOutTheNearestLitLantern()
+        {
+            Lantern lantern = GameObject.Find("Lantern 1").GetComponent<Lantern>();
+            Rise(lantern.transform.position + new Vector3(1, 0, 0), local: true);
+            lantern.Switch(true);
+            Game.Run("frames 20");
+            Assert.Contains("[E] " + Translations.Text("souffler la lanterne", "blow out the lantern"), GUI.Shown);
+            Game.Run("key E");
+            Assert.False(lantern.active);
+            Assert.True(Sound("REV_BLOW"));
+            SendBack();
+        }
+
+        [Fact]
+        public void TheDeadSeeGhostsClearerAndCandleLightTurnsThemPurple()
+        {
+            Rise(new Vector3(-10, 0, -10), local: true);                // a dead viewer, far off
+            PlayerController other = LycansGame.Players.First(p => !p.IsDead && p.Role != PlayerController.PlayerRole.Wolf);
+            other.transform.position = new Vector3(10, 0, 10);
+            Game.Run("kill " + Name(other), "key F10", "click Les faire revenir maintenant", "key Escape", "frames 60");
+            GameObject ghost = Object.FindObjectsOfType<Transform>().Where(t => t.name == "Revenant")
+                .OrderBy(t => Vector3.Distance(t.position, other.transform.position)).First().gameObject;
+            Material look = ghost.GetComponentInChildren<MeshRenderer>().sharedMaterial;
+            Assert.InRange(look.GetColor("_BaseColor").a, 0.46f, 0.55f);
+
+            System.AppDomain d = System.AppDomain.CurrentDomain;
+            object lit = d.GetData("lycans.candles.inLight");
+            d.SetData("lycans.candles.inLight", (System.Func<Vector3, bool>)(p => true));
+            try
+            {
+                Game.Run("frames 30");
+                Color c = look.GetColor("_BaseColor");
+                Assert.Equal(0f, Vector3.Distance(new Vector3(c.r, c.g, c.b), new Vector3(0.85f, 0.6f, 1f)), 3);
+                Assert.True(ghost.GetComponentInChildren<Light>().enabled);
+            }
+            finally { d.SetData("lycans.candles.inLight", lit); SendBack(); }
+        }
     }
 }

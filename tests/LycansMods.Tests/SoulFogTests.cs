@@ -22,7 +22,8 @@ namespace LycansMods.Tests
         {
             Game.Run("state Pregame");
             GameManager.LightingManager.TimeOfDay = 12f;
-            Game.Run("frames 1", "state Play");
+            // The pre-game lasts long enough for the ghosts of an earlier fog to fade (1.25 s).
+            Game.Run("frames 70", "state Play");
         }
 
         private static PlayerController RoundWithADeath()

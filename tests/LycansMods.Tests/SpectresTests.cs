@@ -111,6 +111,41 @@ namespace LycansMods.Tests
         }
 
         [Fact]
+        public void UnderCandleLightSpectresTurnPurple()
+        {
+            Game.Run("state Pregame");
+            AppDomain d = AppDomain.CurrentDomain;
+            object lit = d.GetData("lycans.candles.inLight");
+            d.SetData("lycans.candles.inLight", (Func<Vector3, bool>)(p => true));
+            try
+            {
+                With(111, null, () =>
+                {
+                    Game.Run("frames 100");
+                    GameObject spectre = GameObject.Find("Spectre");
+                    Color c = spectre.GetComponentInChildren<MeshRenderer>().sharedMaterial.GetColor("_BaseColor");
+                    Assert.Equal(0f, Vector3.Distance(new Vector3(c.r, c.g, c.b), new Vector3(0.85f, 0.6f, 1f)), 3);
+                    Assert.Equal(new Color(0.75f, 0.4f, 1f).ToString(), spectre.GetComponentInChildren<Light>().color.ToString());
+                });
+            }
+            finally { d.SetData("lycans.candles.inLight", lit); }
+        }
+
+        [Fact]
+        public void OnlyTheVictimsScreenFlashesForOnePointFourSeconds()
+        {
+            bool Flash() => GUI.Textures.Any(t => t.Value == Texture2D.whiteTexture && t.Key.Equals(new Rect(0f, 0f, Screen.width, Screen.height)));
+            ActionRequests.Broadcast("spectres.hit", Game.Player("Bruno"), 0);
+            Game.Run("frames 1");
+            Assert.False(Flash());
+            ActionRequests.Broadcast("spectres.hit", Local, 0);
+            Game.Run("frames 65");
+            Assert.True(Flash());
+            Game.Run("frames 10");
+            Assert.False(Flash());
+        }
+
+        [Fact]
         public void TheHostSettingsAreInTheWorldChapter()
         {
             ModConfigSection section = ModConfigRegistry.Sections.Single(s => s.ModName == Plugin.Name);
