@@ -108,6 +108,19 @@ namespace LycansMods.Tests
         }
 
         [Fact]
+        public void OnAClientEveryToastSaysItHasNoEffect()
+        {
+            Day();
+            LycansGame.Runner.AsClient = true;
+            try
+            {
+                Game.Run("key Pause", "frames 1");
+                Assert.Contains("Temps FIGÉ (sans effet : seul l'hôte règle le temps)", GUI.Shown);
+            }
+            finally { Game.Run("key Pause"); LycansGame.Runner.AsClient = false; }
+        }
+
+        [Fact]
         public void PauseKeyTogglesTheFreezeInDevModeOnly()
         {
             Day();

@@ -125,6 +125,29 @@ namespace LycansMods.Tests
         }
 
         [Fact]
+        public void APilotRisesAndSinksWithSpaceAndCtrlAndIsDrivenOutOfCandleLight()
+        {
+            Rise(new Vector3(-10, 0, -10), local: true);
+            Game.Run("hold Space", "frames 100", "hold Space off", "frames 5");
+            Assert.InRange(S.Pos(Local.Index).y, 5.3f, 5.53f);                     // up to MaxHeight 5.525
+            Game.Run("hold LeftControl", "frames 150", "hold LeftControl off", "frames 5");
+            Assert.InRange(S.Pos(Local.Index).y, 0.72f, 0.8f);                     // down to MinHeight 0.725
+
+            System.AppDomain d = System.AppDomain.CurrentDomain;
+            object lit = d.GetData("lycans.candles.inLight"), near = d.GetData("lycans.candles.nearest");
+            Vector3 candle = S.Pos(Local.Index) + Vector3.forward;                 // a flame 1 m ahead, lighting 3 m
+            CandleHooks.Publish(p => Vector3.Distance(new Vector3(p.x, 0, p.z), new Vector3(candle.x, 0, candle.z)) < 3f, p => candle);
+            try
+            {
+                Game.Run("frames 40");
+                Vector3 at = S.Pos(Local.Index);
+                Assert.InRange(Vector3.Distance(new Vector3(at.x, 0, at.z), new Vector3(candle.x, 0, candle.z)), 3f, 3.3f);
+                Assert.True(at.z < candle.z);
+            }
+            finally { d.SetData("lycans.candles.inLight", lit); d.SetData("lycans.candles.nearest", near); SendBack(); }
+        }
+
+        [Fact]
         public void APilotWailsOnceInTenSecondsAndCreaksTheNearestDoor()
         {
             Door door = Object.FindObjectsOfType<Door>().OrderBy(d => d.transform.position.magnitude).First();
