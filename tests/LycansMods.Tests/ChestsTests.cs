@@ -28,7 +28,7 @@ namespace LycansMods.Tests
         private static void Open() => Game.Run("hold E", "frames 70", "hold E off", "frames 40");
 
         /// <summary>Two chests on the map's edge, the model given the shape the bundle would (lid, two loot spots).</summary>
-        private static void Place()
+        internal static void Place()
         {
             if (GameObject.Find("LycansChest_2") != null) return;
             string file = Path.Combine(BepInEx.Paths.PluginPath, "Assets", "chests", "placements.json");

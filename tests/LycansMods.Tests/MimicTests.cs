@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using LycansMod.Chests;
 using LycansMod.Mimic;
@@ -20,31 +19,11 @@ namespace LycansMods.Tests
         private static MimicState State => ModNetworkHub.Carrier.GetComponent<MimicState>();
         private static PlayerController Alice => Game.Player("1");
 
-        /// <summary>Two chests on the map's edge (as the Chests tests place them: lid, two loot spots), once.</summary>
-        private static void Place()
-        {
-            if (GameObject.Find("LycansChest_2") != null) return;
-            string file = Path.Combine(BepInEx.Paths.PluginPath, "Assets", "chests", "placements.json");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, "{ \"chests\": [ { \"x\": -25, \"z\": -12, \"yaw\": 90 }, { \"x\": -25, \"z\": -16, \"yaw\": 90 } ] }");
-            GameObject model = ((Func<GameObject>)AppDomain.CurrentDomain.GetData("lycans.chests.prefab"))();
-            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Chest", bounds = new Bounds(Vector3.up * 0.4f, new Vector3(1f, 0.8f, 0.6f)) };
-            model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            foreach ((string part, float x, float y) in new[] { ("Lid", 0f, 0.8f), ("Location Loot A", -0.3f, 0.5f), ("Location Loot B", 0.3f, 0.5f) })
-            {
-                Transform t = new GameObject(part).transform;
-                t.SetParent(model.transform, false);
-                t.localPosition = new Vector3(x, y, 0f);
-            }
-            ((Action)AppDomain.CurrentDomain.GetData("lycans.chests.reload"))();
-            Game.Run("frames 60");
-        }
-
         /// <summary>A night of the hunt, the mod on, every chest drawn a Mimic at the night's refill (its loot empty),
         /// the local player before the first chest, looking at it; settings, Mimics and hold undone after.</summary>
         private static void Night(Action test)
         {
-            Place();
+            ChestsTests.Place(); // two chests on the map's edge
             var (active, chance, empty) = (Cfg<bool>("Active").Value, Cfg<int>("ChancePourcent").Value, Empty.Value);
             try
             {
