@@ -100,21 +100,25 @@ namespace LycansMods.Tests
             GameObject.Find("Ability B")?.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text).FirstOrDefault(t => t.Length > 1);
 
         [Fact]
-        public void ReleasingTheKeyDroppingThePlanksOrDyingStopsTheBuild()
+        public void ReleasingTheKeyDroppingThePlanksOrDyingStopsTheBuildAndGivesTheUseBack()
         {
             PlanksItem planks = Take();
             Game.Run("hold Q", "frames 5", "hold Q off", "frames 3");
             Assert.Same(planks, Alice.Item);
             Assert.True(Alice.IsCanMove());
             Assert.Null(GameObject.Find("Barricade_1"));
+            Game.Run("frames 25", "hold Q", "frames 2");               // the kept planks build again
+            Assert.False(Alice.IsCanMove());
+            Game.Run("hold Q off", "frames 3");
             Take();
             Game.Run("hold Q", "frames 5");
             Alice.Item.DestroyItem();
             Game.Run("frames 2", "hold Q off");
             Assert.True(Alice.IsCanMove());
-            Take();
+            planks = Take();
             Game.Run("hold Q", "frames 5", "kill 1", "frames 200", "hold Q off");
             Assert.Null(GameObject.Find("Barricade_1"));
+            Assert.Equal(1, planks.ItemQuantity);
         }
 
         [Fact]

@@ -100,6 +100,7 @@ namespace LycansMod.Barricade
             {
                 if (entry.Value.Player == player.Ref)
                 {
+                    if (entry.Value.Item != null) entry.Value.Item.ItemQuantity = 1;   // les planches restent, leur usage aussi
                     ActionRequests.Broadcast(StopAction, player, entry.Key, default(Vector3));
                 }
             }
@@ -116,6 +117,7 @@ namespace LycansMod.Barricade
                 if (!ok || GameManager.State.Current != GameState.EGameState.Play)
                 {
                     Building.Remove(entry.Key);
+                    if (build.Item != null) build.Item.ItemQuantity = 1;
                     if (builder != null)
                     {
                         ActionRequests.Broadcast(StopAction, builder, entry.Key, default(Vector3));
@@ -221,6 +223,7 @@ namespace LycansMod.Barricade
                 Player = player.Ref,
                 Start = Time.time,
                 Duration = duration > 0f ? duration : Plugin.BuildSeconds,
+                Item = player.Item,
             };
             Instance?.Refresh(index);
         }
@@ -437,6 +440,7 @@ namespace LycansMod.Barricade
             public float Duration;
             public int Strokes;
             public bool CancelSent;
+            public Item Item;
         }
     }
 }
