@@ -80,6 +80,15 @@ namespace LycansMods.Tests
         }
 
         [Fact]
+        public void TheHauntingEndsWithPlayAndDoesNotRiseAgainWhenPlayResumes()
+        {
+            Rise(new Vector3(5, 0, -8));
+            Game.Run("frames 60", "state Meeting", "frames 1", "state Play", "frames 1");
+            Assert.False(Sound("REV_RISE"));
+            Assert.True(S.Until <= Now);
+        }
+
+        [Fact]
         public void ABrushedLivingIsSlowedAndChilled()
         {
             long touched = LycansMod.AchievementsMod.Registry.Profile.Get("revenant_touched");

@@ -129,6 +129,8 @@ namespace LycansMod.RevenantsMod
                 // disconnected, so a ghost never outlives its dead player.
                 if (!on || p == null || !p.IsDead || p.IsDisconnected) s.SetActive(i, false);
             }
+            // Play over, the haunting ends too: it doesn't start again when play resumes.
+            if (!playing && now < s.Until) s.Until = now;
             if (!on) return;
             Touches(s, now);
         }
