@@ -67,7 +67,11 @@ namespace LycansMods.Tests
             Skins.Calibration<Action<int, Vector3>>("archer", 5)(Me.Index, new Vector3(-3f, 0f, 0f));
             Assert.Equal(new Vector3(-2f, 0f, 0f), Skins.Calibration<Func<int, Vector3>>("archer", 4)(Me.Index));
             Skins.Calibration<Action<int>>("archer", 6)(Me.Index);
-            Assert.True(Me.villagerMeshRenderer.enabled);
+            Game.Run("frames 2");
+            Assert.True(Me.villagerMeshRenderer.enabled);                 // kept shown past the next frames
+            Skins.Calibration<Action<int>>("archer", 6)(Me.Index);
+            Game.Run("frames 2");
+            Assert.False(Me.villagerMeshRenderer.enabled);
             Skins.Visible("archer", Me, false);
             Assert.False(Skins.Replacement(Me, "SkinArcher").gameObject.activeSelf);
             Assert.Same(Skins.Animator("archer", Me), CustomAnimations.Animators()["skin.archer"](Me));

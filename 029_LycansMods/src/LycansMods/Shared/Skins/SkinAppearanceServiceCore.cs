@@ -613,8 +613,8 @@ namespace LycansMods.Shared.Skins
 
             var targetRenderer = GetTargetRenderer(player);
             // The game can re-enable its own renderer, for example on a form change, so it is
-            // hidden again on every tick while the skin is applied.
-            if (targetRenderer != null && targetRenderer.enabled)
+            // hidden again on every tick while the skin is applied, unless the calibration shows it.
+            if (targetRenderer != null && targetRenderer.enabled && !state.OriginalShown)
             {
                 targetRenderer.enabled = false;
                 targetRenderer.shadowCastingMode = ShadowCastingMode.Off;
@@ -1163,6 +1163,7 @@ namespace LycansMods.Shared.Skins
                 return;
 
             targetRenderer.enabled = !targetRenderer.enabled;
+            if (_states.TryGetValue(playerIndex, out var state)) state.OriginalShown = targetRenderer.enabled;
             Log.Info($"[{_logTag}] Original mesh visibility = {targetRenderer.enabled}");
         }
 
@@ -1361,6 +1362,8 @@ namespace LycansMods.Shared.Skins
             public Vector3 AppliedCameraOffset = Vector3.zero;
             // Décalage manuel de la caméra, appliqué au cameraAnchorPoint du joueur local uniquement.
             public Vector3 ManualCameraOffset = Vector3.zero;
+            // Le mesh d'origine montré par la calibration, jusqu'au prochain basculement.
+            public bool OriginalShown;
         }
     }
 }
