@@ -250,6 +250,7 @@ namespace LycansMods.Tests
             Assert.Equal(("halloween_bat", 0), (bat.name, bat.vertexCount));
             Assert.Same(bat, Models.Mesh("halloween_bat"));
             Assert.Null(Models.Mesh("no_such_model"));
+            Assert.Equal("halloween_bat_hq", Models.Mesh("halloween_bat_hq")?.name);
             Material material = Models.Material("halloween_bat", 0.35f);
             Assert.Equal((2, 0.35f), (((Texture2D)material.GetTexture("_BaseMap")).width, material.GetFloat("_Smoothness")));
             Assert.NotNull(material.GetTexture("_BumpMap"));
