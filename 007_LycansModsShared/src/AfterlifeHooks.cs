@@ -6,7 +6,7 @@ namespace LycansMods.Shared
 {
     /// <summary>
     /// Sections que les mods ajoutent au menu de l'au-delà (ce que les morts peuvent faire) :
-    /// le menu les construit dans l'ordre, dans une boîte à lui, et les rafraîchit.
+    /// le menu (<see cref="AfterlifeMenu"/>) les construit dans l'ordre, dans une boîte à lui, et les rafraîchit.
     /// </summary>
     public static class AfterlifeHooks
     {
@@ -40,9 +40,10 @@ namespace LycansMods.Shared
             int at = 0;
             while (at < sections.Count && sections[at] is Hashtable other && other["order"] is int o && o <= order) at++;
             sections.Insert(at, entry);
+            AfterlifeMenu.EnsureInstalled();
         }
 
-        private static ArrayList Sections()
+        internal static ArrayList Sections()
         {
             ArrayList list = AppDomain.CurrentDomain.GetData(SectionsKey) as ArrayList;
             if (list == null)

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
@@ -213,37 +212,32 @@ namespace LycansMods.Tests
             var reports = new List<string>();
             var apply = (Action<string, string, string, long>)AppDomain.CurrentDomain.GetData("lycans.achievements.apply");
             Achievements.Publish((op, key, value, n) => { reports.Add(op + " " + key); apply?.Invoke(op, key, value, n); });
-            // The afterlife menu's part: it builds and refreshes the sections the mods added.
-            Hashtable section = ((ArrayList)AppDomain.CurrentDomain.GetData("lycans.afterlife.sections")).Cast<Hashtable>().Single(s => (string)s["id"] == "weather");
-            var menu = new GameObject("Afterlife", typeof(RectTransform), typeof(Canvas));
+            GameObject box = GameObject.Find("LycansAfterlifeMenu").transform.Find("Box").gameObject;
             try
             {
-                Assert.Equal("PROCHAINE MÉTÉO · VOTE GRATUIT", section["fr"]);
-                ((Action<Transform>)section["build"])(menu.transform);
                 Game.Round();
                 Force(WeatherType.Clear);
                 Game.Clock(12f);
                 Game.Player("1").Role = PlayerController.PlayerRole.Villager;
                 Game.Player("2").Role = PlayerController.PlayerRole.Wolf;
-                Game.Run("kill 1");
-                ((Action)section["refresh"])();
+                Assert.False(box.activeSelf);
+                Game.Run("kill 1", "frames 1");
+                Assert.True(box.activeSelf);
+                Assert.Contains(Translations.Text("PROCHAINE MÉTÉO · VOTE GRATUIT", "NEXT WEATHER · FREE VOTE"), box.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text));
                 string rain = Translations.Text("Pluie", "Rain");
-                Game.Run("click " + rain);
+                Game.Run("click " + rain, "frames 1");
 
                 Assert.Contains("inc afterlife_votes", reports);
-                ((Action)section["refresh"])();
-                Assert.Contains(rain + " · 1", menu.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text));
+                Assert.Contains(rain + " · 1", box.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text));
                 Game.Clock(19f);
                 Assert.Equal((int)WeatherType.Rain, WeatherHooks.Current);
 
                 Game.Run("state End");
                 Assert.Equal(0, ModNetworkHub.Carrier.GetComponent<WeatherVoteState>().Vote(Game.Player("1").Index));
+                Game.Run("state Pregame", "frames 1");
+                Assert.False(box.activeSelf);
             }
-            finally
-            {
-                Achievements.Publish(apply);
-                UnityEngine.Object.Destroy(menu);
-            }
+            finally { Achievements.Publish(apply); }
         });
 
         [Fact]
