@@ -21,8 +21,19 @@ namespace Host
             ["type"] = a => { Input.Type(string.Join(" ", a)); Engine.Frame(); },
             // The pointer moves to (x, y), pixels from the screen's top-left (a held button drags).
             ["mouse"] = a => { Input.mousePosition = new Vector3(float.Parse(a[0], CultureInfo.InvariantCulture), Screen.height - float.Parse(a[1], CultureInfo.InvariantCulture), 0f); Engine.Frame(); },
-            // The player clicks into the on-screen text field of that control name: it takes what is typed.
-            ["focus"] = a => { GUI.FocusControl(a[0]); Engine.Frame(); },
+            // The player clicks into the on-screen text field of that control name (a uGUI field: its GameObject's name): it takes what is typed.
+            ["focus"] = a => { GUI.FocusControl(UnityEngine.UI.HostClicks.Focus(a[0]) ? null : a[0]); Engine.Frame(); },
+            ["screen"] = a =>
+            {
+                // What the local player sees at this frame, one line each: the last IMGUI pass's texts and buttons, the
+                // active canvases' texts, then the game UI's interaction prompt (key and arguments), messages, role and spectated player.
+                GameUI ui = GameManager.Instance.gameUI;
+                string prompt = ui.Interaction == null ? "" : string.Join(" ", ui.InteractionArgs.Prepend(ui.Interaction));
+                foreach (string line in GUI.Shown.Concat(GUI.Drawn).Concat(UnityEngine.UI.HostClicks.CanvasTexts()).Append(prompt)
+                    .Concat(ui.Messages).Append(ui.roleText.text).Append(ui.spectatedUsername.text)
+                    .Select(UnityEngine.UI.HostClicks.Plain).Where(l => l.Length > 0).Distinct())
+                    Console.WriteLine(line);
+            },
             ["create"] = a => { GameManager.Instance.gameUI.CreateGame(); Engine.Frame(); },
             ["settings"] = a => { if (a.Length > 0 && a[0] == "off") SettingsUI.Close(); else SettingsUI.Open(); Engine.Frame(); },
             ["state"] = a => { GameManager.State.Server_SetState((GameState.EGameState)Enum.Parse(typeof(GameState.EGameState), a[0], true)); Engine.Frame(); },

@@ -184,6 +184,7 @@ namespace LycansMods.Tests
             Alice.ClearRayCast();
             Assert.Equal("BARRICADE_UI_BUILD", GameManager.Instance.gameUI.Interaction);
             Assert.Equal("Q", GameManager.Instance.gameUI.InteractionArgs.Single());
+            Assert.Contains("BARRICADE_UI_BUILD Q", Game.Seen());
             Game.Run("frames 1");
             Assert.Equal(new Vector3(0f, 0f, -12f), GameObject.Find("BarricadeHint").transform.position);
         }

@@ -38,6 +38,7 @@ namespace LycansMods.Tests
             Assert.True(Game.Logged(mark, "[Chef] Chef : " + chef.PlayerData.Username + " (index " + chef.Index + ")."));
             Game.Run("spectate " + chef.PlayerData.Username);
             Assert.Equal(chef.PlayerData.Username + " (" + Translations.Text("Chef", "Chef", "Koch", "Cocinero", "Aşçı", "Cuoco") + ")", Ui.spectatedUsername.text);
+            Assert.Contains(Ui.spectatedUsername.text, Game.Seen());
         }
 
         [Fact]

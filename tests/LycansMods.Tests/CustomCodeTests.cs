@@ -82,6 +82,7 @@ namespace LycansMods.Tests
             var failed = new GameObject("FailedRunner").AddComponent<NetworkRunner>(); // the runner that could not start
             spawner.OnShutdown(failed, ShutdownReason.GameIdAlreadyExists);
             Assert.Equal("The code “TAKEN” is already used by another game. Pick another one.", Ui.Messages[^1]);
+            Assert.Contains(Ui.Messages[^1], Game.Seen());
             int count = Ui.Messages.Count;
             Game.Run("create", "type other", "key Return");
             spawner.OnShutdown(failed, ShutdownReason.GameClosed);

@@ -58,6 +58,17 @@ namespace LycansMods.Tests
             foreach (string line in lines) Host.Commands.Run(line);
         }
 
+        /// <summary>What the host's "screen" command prints: what the local player sees, one line each.</summary>
+        public static string[] Seen()
+        {
+            TextWriter console = Console.Out;
+            var seen = new StringWriter();
+            Console.SetOut(seen);
+            try { Run("screen"); }
+            finally { Console.SetOut(console); }
+            return seen.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+        }
+
         /// <summary>A fresh round: back to the pre-game, then the hunt starts.</summary>
         public static void Round() => Run("state Pregame", "state Play");
 

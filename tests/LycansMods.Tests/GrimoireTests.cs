@@ -169,9 +169,8 @@ namespace LycansMods.Tests
         {
             Open("Presets");
             Assert.Contains("Saved presets\nBase game (no mods) (built-in)", Page);
-            In<TMP_InputField>("PageRight").text = "Book";
-            Game.Run("click Save");
-            string file = Path.Combine(BepInEx.Paths.ConfigPath, "LycansPresets", "Book.json");
+            Game.Run("focus Input", "type Ma soirée", "click Save");
+            string file = Path.Combine(BepInEx.Paths.ConfigPath, "LycansPresets", "Ma soirée.json");
             Assert.Contains("\"label\": \"Choix\"", File.ReadAllText(file));
             _choice = 2;
             Game.Run("click Presets");
@@ -180,6 +179,21 @@ namespace LycansMods.Tests
             Assert.Equal(0, _choice);
             Game.Run("click Delete");
             Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public void ScreenShowsThePageTheToastAndTheRole()
+        {
+            Open();
+            Game.Run("state Play", "key Pause", "frames 1");
+            try
+            {
+                string[] seen = Game.Seen();
+                Assert.Contains("Book of Rules", seen);
+                Assert.Contains("Temps FIGÉ", seen);
+                Assert.Contains(GameManager.Instance.gameUI.roleText.text, seen);
+            }
+            finally { Game.Run("key Pause"); }
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 // Stand-in's own (not a Unity API): lets the host click uGUI controls by their label. A label that
 // the IMGUI pass did not answer (GUI.Click) clicks the first active, interactable Button or Toggle
-// whose own or child Text / TMP_Text reads it (rich-text tags stripped), as a left click would.
+// whose own or child Text / TMP_Text reads it (rich-text tags stripped), as a left click would. It also
+// selects an input field by its GameObject's name, and reads the texts of the active canvases.
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using UnityEngine.EventSystems;
@@ -31,6 +32,28 @@ namespace UnityEngine.UI
                 foreach (string text in Texts(control))
                     if (text.Length > 0 && !labels.Contains(text)) labels.Add(text);
             return labels;
+        }
+
+        /// <summary>Selects the active, interactable TMP_InputField of that GameObject name, as a click into it would
+        /// (a click elsewhere selects nothing); true if there was one.</summary>
+        public static bool Focus(string name)
+        {
+            TMPro.TMP_InputField field = null;
+            foreach (TMPro.TMP_InputField input in Object.FindObjectsOfType<TMPro.TMP_InputField>())
+                if (input.name == name && input.IsActive() && input.IsInteractable() && Reachable(input)) { field = input; break; }
+            if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(field != null ? field.gameObject : null);
+            return field != null;
+        }
+
+        /// <summary>The texts (Text and TMP_Text) shown on the active canvases.</summary>
+        public static IEnumerable<string> CanvasTexts()
+        {
+            foreach (Canvas canvas in Object.FindObjectsOfType<Canvas>())
+            {
+                if (!canvas.isActiveAndEnabled) continue;
+                foreach (Text text in canvas.GetComponentsInChildren<Text>()) if (text.isActiveAndEnabled) yield return text.text;
+                foreach (TMPro.TMP_Text text in canvas.GetComponentsInChildren<TMPro.TMP_Text>()) if (text.isActiveAndEnabled) yield return text.text;
+            }
         }
 
         private static IEnumerable<Selectable> Clickable()
@@ -79,7 +102,7 @@ namespace UnityEngine.UI
         }
 
         /// <summary>Tags stripped, runs of white space read as one (the host's typed label has single spaces), trimmed.</summary>
-        private static string Plain(string text) => Regex.Replace(Regex.Replace(text ?? "", "<[^>]+>", ""), @"\s+", " ").Trim();
+        public static string Plain(string text) => Regex.Replace(Regex.Replace(text ?? "", "<[^>]+>", ""), @"\s+", " ").Trim();
 
         /// <summary>Selects the control and sends a left click to every pointer-click handler of its GameObject.</summary>
         private static void Click(Selectable control)

@@ -1,7 +1,8 @@
 // Stand-in for TextMesh Pro: texts keep what is set on them and draw nothing;
-// the default font is a blank placeholder.
+// the default font is a blank placeholder. The selected input field takes the characters typed (Input.Type).
 using System;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace TMPro
@@ -77,6 +78,15 @@ namespace TMPro
                 if (placeholder != null) placeholder.enabled = input.Length == 0;
                 onValueChanged.Invoke(input);
             }
+        }
+
+        /// <summary>While the event system has it selected, each character typed is added as uGUI reads the keyboard (onValueChanged raised).</summary>
+        private void OnGUI()
+        {
+            Event e = Event.current;
+            if (e.type == EventType.KeyDown && e.character != '\0' && IsInteractable()
+                && EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject)
+                text += e.character;
         }
     }
 }
