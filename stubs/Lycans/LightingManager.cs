@@ -1,5 +1,6 @@
 // Stand-in for the game's LightingManager: the networked time of day (0–24 h) that drives day and night. During
-// the hunt the host's clock advances; at dawn a transition starts and the meeting follows. Lights keep their values.
+// the hunt the host's clock advances; at dawn a transition starts and the meeting follows. Each scene CustomLight is
+// set on, at its own intensity as the night comes (see Daylight).
 using Fusion;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -74,5 +75,12 @@ public partial class LightingManager : NetworkBehaviour
         foreach (CustomLight sceneLight in FindObjectsOfType<CustomLight>()) UpdateLight(sceneLight);
     }
 
-    public void UpdateLight(CustomLight sceneLight) => On.LightingManager.Run_UpdateLight(this, sceneLight, (self, l) => { });
+    public void UpdateLight(CustomLight sceneLight) => On.LightingManager.Run_UpdateLight(this, sceneLight, (self, l) => self.UpdateLightCore(l));
+
+    private void UpdateLightCore(CustomLight sceneLight)
+    {
+        if (sceneLight.lightComponent == null) return;
+        sceneLight.lightComponent.enabled = true;
+        sceneLight.lightComponent.intensity = sceneLight.maxIntensity * (1f - Daylight);
+    }
 }
