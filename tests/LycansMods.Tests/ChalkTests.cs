@@ -55,6 +55,7 @@ namespace LycansMods.Tests
             Assert.True(Game.Pooled("ChalkItem"));
             ChalkItem chalk = Open();
             Assert.Same(chalk, Game.Player("1").Item);
+            Assert.False(chalk.itemCollider.enabled || chalk.meshRenderers.Any(r => r.enabled)); // gone from the map
             Assert.False(chalk.destroyWhenEmpty);
             Game.Run("key Escape");
         }

@@ -1,7 +1,8 @@
 // Stand-in for the game's Item: the base of the items that lie on the map, that a player claims, holds
 // and uses. Use flow: CanUseItem, then AnimationStarted; after triggerDelay ItemTriggered runs and the
 // quantity goes down (the item is destroyed once empty when destroyWhenEmpty); AnimationEnded comes after
-// animationDuration; a new use waits resetDelay. Nothing is drawn: renderers and collider keep their state.
+// animationDuration; a new use waits resetDelay. Nothing is drawn: a claimed item's renderers and collider are
+// turned off (it leaves the map), and on again when it is dropped (its owner back to None).
 using Fusion;
 using UnityEngine;
 
@@ -17,8 +18,22 @@ public partial class Item : NetworkBehaviour
     public Collider itemCollider;
     public MeshRenderer[] meshRenderers;
 
-    /// <summary>The player holding the item, None while it lies on the map (networked).</summary>
-    public PlayerRef Owner { get; set; }
+    /// <summary>The player holding the item, None while it lies on the map (networked): the item shows on the map only then.</summary>
+    public PlayerRef Owner
+    {
+        get => _owner;
+        set
+        {
+            if (_owner == value) return;
+            _owner = value;
+            bool onMap = value == PlayerRef.None;
+            if (itemCollider != null) itemCollider.enabled = onMap;
+            if (meshRenderers != null)
+                foreach (MeshRenderer renderer in meshRenderers)
+                    if (renderer != null) renderer.enabled = onMap;
+        }
+    }
+    private PlayerRef _owner;
 
     /// <summary>Uses left (networked, written by the state authority).</summary>
     public int ItemQuantity { get; set; }
@@ -38,14 +53,8 @@ public partial class Item : NetworkBehaviour
 
     public virtual void ItemTriggered() { }
 
-    /// <summary>The item was claimed: it leaves the map (hidden, no longer hit).</summary>
-    public virtual void ItemCollected()
-    {
-        if (itemCollider != null) itemCollider.enabled = false;
-        if (meshRenderers != null)
-            foreach (MeshRenderer renderer in meshRenderers)
-                if (renderer != null) renderer.enabled = false;
-    }
+    /// <summary>The item was claimed (the game has already taken it off the map).</summary>
+    public virtual void ItemCollected() { }
 
     public virtual void ItemCancelled() { }
     public virtual void AnimationStarted() { }
