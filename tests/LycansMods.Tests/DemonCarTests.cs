@@ -98,13 +98,17 @@ namespace LycansMods.Tests
         }
 
         [Fact]
-        public void NightfallSetsAWakeUpWithItsChance()
+        public void NightfallSetsAWakeUpWithItsChanceAndSheHuntsFromHerSpot()
         {
             Cfg<int>("Général", "ChanceParNuit").Value = 100;
             int mark = Game.Mark;
             Night();
             Until(() => S.Phase == CarState.Waking, 41);
             Assert.True(Game.Logged(mark, "La Ka Maudite se réveille"));
+            Vector3 spot = S.Pos;
+            Until(() => S.Phase == CarState.Hunting);
+            Until(() => { Put(A, Ahead(10f)); return S.Charging && S.Target == A.Index; });
+            Until(() => Vector3.Distance(spot, S.Pos) > 3f); // she drives off her spot
         }
 
         [Fact]

@@ -13,15 +13,8 @@ namespace LycansMods.Tests
         private static Lantern Lantern(int n) => GameObject.Find("Lantern " + n).GetComponent<Lantern>();
         private static GameUI Ui => GameManager.Instance.gameUI;
 
-        /// <summary>A decorative lamp of the scene (no CustomLight) that far from Lantern 1, lit.</summary>
-        private static Light Lamp(string name, float metres)
-        {
-            Light lamp = GameObject.Find(name)?.GetComponent<Light>() ?? new GameObject(name).AddComponent<Light>();
-            lamp.type = LightType.Point;
-            lamp.transform.position = Lantern(1).transform.position + Vector3.forward * metres;
-            lamp.enabled = true;
-            return lamp;
-        }
+        /// <summary>A decorative lamp of the map (no CustomLight): Lantern 1's own "Lamp", or the "Lamp near" 2.5 m from it.</summary>
+        private static Light Lamp(string name) => GameObject.Find(name).GetComponent<Light>();
 
         /// <summary>A round in daylight, every lantern out, the local player before Lantern 1.</summary>
         private static void Ready()
@@ -49,17 +42,21 @@ namespace LycansMods.Tests
         public void InteractingSwitchesTheLanternAndTheLampsAroundItForEveryone()
         {
             Ready();
-            Light near = Lamp("Lamp near", 2.5f), far = Lamp("Lamp far", 4f);
+            Light own = Lamp("Lamp"), near = Lamp("Lamp near");
             near.enabled = false;
             Game.Run("interact 1 Lantern 1");
             Assert.True(Lantern(1).active);
-            Assert.Equal((true, true), (near.enabled, far.enabled));
+            Assert.Equal((true, true), (own.enabled, near.enabled));
             Assert.False(Lantern(2).active);
             Game.Run("interact 1 Lantern 1");
-            Assert.Equal((false, false, true), (Lantern(1).active, near.enabled, far.enabled));
+            Assert.Equal((false, false, false), (Lantern(1).active, own.enabled, near.enabled));
+            var radius = Game.Config<float>("lycans.lanterns", "Général", "RayonLumieres");
+            radius.Value = 2f;
+            try { Game.Run("interact 1 Lantern 1"); } finally { radius.Value = 3f; }
+            Assert.Equal((true, false), (own.enabled, near.enabled)); // out of the radius, only its own
 
             Game.Run("state Pregame", "interact 1 Lantern 1");
-            Assert.False(Lantern(1).active); // only while the hunt runs
+            Assert.True(Lantern(1).active); // only while the hunt runs
         }
 
         [Fact]
@@ -73,18 +70,16 @@ namespace LycansMods.Tests
         }
 
         [Fact]
-        public void ALightNearAnUnlitLanternIsKeptDark()
+        public void ALightNearAnUnlitLanternIsKeptDarkTillItIsRelit()
         {
             Ready();
-            Light own = Lantern(1).GetComponentInChildren<Light>(true);
-            own.enabled = true;
-            own.intensity = 1f;
+            Game.Clock(23f);
+            Game.Run("interact 1 Lantern 1");
+            Light glow = Lantern(1).GetComponentInChildren<CustomLight>().lightComponent;
             Game.Run("frames 1");
-            Assert.Equal((false, 0f), (own.enabled, own.intensity));
-            Lantern(1).Switch(true);
-            own.enabled = true;
-            Game.Run("frames 1");
-            Assert.True(own.enabled);
+            Assert.Equal((false, 0f), (glow.enabled, glow.intensity));
+            Game.Run("interact 1 Lantern 1", "frames 1");
+            Assert.Equal((true, 1f), (glow.enabled, glow.intensity)); // the game's night intensity
         }
 
         [Fact]

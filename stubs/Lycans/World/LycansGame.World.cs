@@ -1,6 +1,6 @@
 // Stand-in only (no such code in the game): what the game's scene holds, built for the stand-in session —
 // the world managers (sounds, effects, colours), the item prefabs the game spawns, and a small map (loot,
-// item spots, start spots, doors, ladders, portals, lanterns). Nothing is drawn: placeholder meshes only.
+// item spots, start spots, doors, ladders, portals, lanterns, a car park). Nothing is drawn: placeholder meshes only.
 using System.Collections.Generic;
 using Fusion;
 using UnityEngine;
@@ -117,6 +117,12 @@ public static partial class LycansGame
             glow.transform.SetParent(go.transform, false);
             glow.AddComponent<Light>();
             glow.AddComponent<CustomLight>();
+            // The first lantern's decorative lamps (plain lights, no CustomLight): one on it, one 2.5 m off.
+            if (i == 0)
+            {
+                Place(go, null, "Lamp", go.transform.position + Vector3.up).AddComponent<Light>();
+                Place(map, null, "Lamp near", go.transform.position + Vector3.forward * 2.5f).AddComponent<Light>();
+            }
             Lantern lantern = go.AddComponent<Lantern>();
             lantern._meshRenderer = go.GetComponent<MeshRenderer>();
             lantern._onMaterial = on;
@@ -126,6 +132,10 @@ public static partial class LycansGame
         }
         LightingManager lighting = Object.FindObjectOfType<LightingManager>();
         if (lighting != null) lighting._lanterns = lanterns.ToArray();
+        // Map 1's car park, out of the village: flat ground 60 m square at 22.28 m, with the Demon Car's
+        // built-in spot (98.61, 22.28, 179.09) 20 m west of its middle.
+        GameObject park = Place(map, null, "Car Park", new Vector3(118.61f, 22.28f, 179.09f));
+        Place(park, PrimitiveType.Cube, "Ground", park.transform.position + Vector3.down * 0.5f).transform.localScale = new Vector3(60f, 1f, 60f);
     }
 
     private static GameObject Place(GameObject map, PrimitiveType? shape, string name, Vector3 position)
