@@ -1,6 +1,6 @@
 // Stand-in only: what the game's player prefab carries for the players' looks (blank placeholders, there is no
-// art here): the models' own materials and meshes, the glow light (off until an effect lights it), a few hats (none worn)
-// and the player's row in the player list.
+// art here): the models' own materials and meshes, the villager's animator rig, the glow light (off until an effect lights
+// it), a few hats (none worn) and the player's row in the player list.
 using Fusion;
 using UnityEngine;
 using UnityEngine.UI;
@@ -8,6 +8,9 @@ using UnityEngine.UI;
 public static partial class LycansGame
 {
     private const int HatCount = 3;
+    /// <summary>The villager's animator controller and humanoid avatar, one for every player as the prefab's.</summary>
+    private static readonly RuntimeAnimatorController VillagerController = new RuntimeAnimatorController { name = "Villager" };
+    private static readonly Avatar VillagerAvatar = new Avatar { name = "VillagerAvatar" };
 
     private static void Dress(PlayerController controller, PlayerRef player)
     {
@@ -18,6 +21,10 @@ public static partial class LycansGame
         var body = new Bounds(new Vector3(0f, 0.9f, 0f), new Vector3(0.7f, 1.8f, 0.7f));
         controller.villagerMeshRenderer.sharedMesh = new Mesh { name = "Villager", bounds = body };
         controller.wolfMeshRenderer.sharedMesh = new Mesh { name = "Wolf", bounds = body };
+        // The villager's Animator plays the game's controller on its avatar, and finds its head bone among its children.
+        controller.villagerAnimator.runtimeAnimatorController = VillagerController;
+        controller.villagerAnimator.avatar = VillagerAvatar;
+        new GameObject("Head").transform.SetParent(controller.villagerAnimator.transform, false);
         var glow = new GameObject("Glow");
         glow.transform.SetParent(controller.transform, false);
         controller.GetComponent<PlayerEffectManager>().glowingLight = glow.AddComponent<Light>();

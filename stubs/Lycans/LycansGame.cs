@@ -69,7 +69,7 @@ public static partial class LycansGame
         controller.villagerMeshRenderer.transform.SetParent(body.transform, false);
         controller.wolfMeshRenderer = new GameObject("Wolf").AddComponent<SkinnedMeshRenderer>();
         controller.wolfMeshRenderer.transform.SetParent(body.transform, false);
-        // Each model has its Animator (no controller: placeholder).
+        // Each model has its Animator (the villager's plays the game's controller: LycansGame.Models.cs).
         controller.villagerAnimator = controller.villagerMeshRenderer.gameObject.AddComponent<Animator>();
         controller.wolfAnimator = controller.wolfMeshRenderer.gameObject.AddComponent<Animator>();
         controller.hats = new GameObject("Hats");

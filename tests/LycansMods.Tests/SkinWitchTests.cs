@@ -141,11 +141,7 @@ namespace LycansMods.Tests
         public void EachFrameKeepsTheSkinOnItsPlayerAndBridgesTheAnimator()
         {
             Animator source = Bruno.villagerAnimator;
-            GameObject model = Skins.Model(Bundle);
-            source.runtimeAnimatorController = new RuntimeAnimatorController();
-            (source.avatar, model.GetComponent<Animator>().avatar) = (new Avatar(), new Avatar());
-            new GameObject("Head").transform.SetParent(source.transform, false);
-            new GameObject("mixamorig:Head").transform.SetParent(model.transform, false);
+            Transform head = source.GetBoneTransform(HumanBodyBones.Head);
             try
             {
                 Skins.Select("witch", Bruno, true);
@@ -156,7 +152,7 @@ namespace LycansMods.Tests
                 Bruno.villagerMeshRenderer.enabled = true;
                 source.SetFloat("Speed", 2.5f);
                 source.SetLayerWeight(0, 0.25f);
-                source.transform.Find("Head").localRotation = Quaternion.Euler(0f, 40f, 0f);
+                head.localRotation = Quaternion.Euler(0f, 40f, 0f);
                 Game.Run("frames 1");
                 Assert.Same(Bruno.transform, witch.parent);
                 Assert.Equal(pose, witch.localPosition);
@@ -164,14 +160,13 @@ namespace LycansMods.Tests
                 Animator skin = Skins.Animator("witch", Bruno);
                 Assert.Same(source.runtimeAnimatorController, skin.runtimeAnimatorController);
                 Assert.Equal((2.5f, 0.25f), (skin.GetFloat("Speed"), skin.GetLayerWeight(0)));
-                Assert.Equal(40f, witch.Find("mixamorig:Head").localEulerAngles.y, 2);
+                Assert.Equal(40f, skin.GetBoneTransform(HumanBodyBones.Head).localEulerAngles.y, 2);
             }
             finally
             {
                 Skins.Select("witch", Bruno, false);
-                (source.runtimeAnimatorController, source.avatar, model.GetComponent<Animator>().avatar) = (null, null, null);
-                UnityEngine.Object.DestroyImmediate(source.transform.Find("Head").gameObject);
-                UnityEngine.Object.DestroyImmediate(model.transform.Find("mixamorig:Head").gameObject, true);
+                head.localRotation = Quaternion.identity;
+                source.SetLayerWeight(0, 1f);
             }
         }
 
