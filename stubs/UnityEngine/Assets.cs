@@ -23,7 +23,8 @@ namespace UnityEngine
 
     /// <summary>
     /// A bundle opened from a file that exists: named after the file, it holds no real asset, and each
-    /// load gives a blank placeholder of the wanted type (named as asked, or after the bundle).
+    /// load gives a blank placeholder of the wanted type (named as asked, or after the bundle); a model
+    /// gets the child transforms that the file lists (AssetBundle.Models.cs).
     /// </summary>
     public partial class AssetBundle : Object
     {
@@ -36,7 +37,7 @@ namespace UnityEngine
             string name = Path.GetFileNameWithoutExtension(path);
             // Unity refuses a second bundle of a name already loaded.
             if (Open.Any(b => b != null && string.Equals(b.name, name, StringComparison.OrdinalIgnoreCase))) return null;
-            var bundle = new AssetBundle { name = name };
+            var bundle = new AssetBundle { name = name, _children = File.ReadAllLines(path) };
             Open.Add(bundle);
             return bundle;
         }
@@ -63,6 +64,7 @@ namespace UnityEngine
             {
                 asset = Placeholder(type, Path.GetFileNameWithoutExtension(name));
                 if (asset == null) return null;
+                if (asset is GameObject model) AddChildren(model);
                 _placeholders[key] = asset;
             }
             return asset;

@@ -27,22 +27,13 @@ namespace LycansMods.Tests
         private static GameUI Ui => GameManager.Instance.gameUI;
         private static void Open() => Game.Run("hold E", "frames 70", "hold E off", "frames 40");
 
-        /// <summary>Two chests on the map's edge, the model given the shape the bundle would (lid, two loot spots).</summary>
+        /// <summary>Two chests on the map's edge, of the model the part ships (lid, two loot spots).</summary>
         internal static void Place()
         {
             if (GameObject.Find("LycansChest_2") != null) return;
             string file = Path.Combine(BepInEx.Paths.PluginPath, "Assets", "chests", "placements.json");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, "{ \"chests\": [ { \"x\": -25, \"z\": -12, \"yaw\": 90 }, { \"x\": -25, \"z\": -16, \"yaw\": 90 } ] }");
-            GameObject model = ((Func<GameObject>)AppDomain.CurrentDomain.GetData("lycans.chests.prefab"))();
-            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Chest", bounds = new Bounds(Vector3.up * 0.4f, new Vector3(1f, 0.8f, 0.6f)) };
-            model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            foreach ((string part, float x, float y) in new[] { ("Lid", 0f, 0.8f), ("Location Loot A", -0.3f, 0.5f), ("Location Loot B", 0.3f, 0.5f) })
-            {
-                Transform t = new GameObject(part).transform;
-                t.SetParent(model.transform, false);
-                t.localPosition = new Vector3(x, y, 0f);
-            }
             ((Action)AppDomain.CurrentDomain.GetData("lycans.chests.reload"))();
             Game.Run("frames 60");
         }
