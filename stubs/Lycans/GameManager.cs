@@ -31,7 +31,7 @@ public partial class GameManager : NetworkBehaviour
     public bool ShowAlly { get; set; } = true;
     /// <summary>Extra speed of the wolves, in percent.</summary>
     public float WolfSpeed { get; set; } = 10f;
-    public int MaxHunger { get; set; } = 10;
+    public int MaxHunger { get; set; } = 100;
     public int MaxScore { get; set; } = 100;
     public int MapID { get; set; } = 1;
     /// <summary>Players are sent to their start points when the round starts.</summary>

@@ -81,7 +81,7 @@ public partial class PlayerController : NetworkBehaviour
         if (CharacterMovementHandler == null) CharacterMovementHandler = GetComponent<CharacterMovementHandler>() ?? gameObject.AddComponent<CharacterMovementHandler>();
         if (LocalCameraHandler == null) LocalCameraHandler = GetComponentInChildren<LocalCameraHandler>();
         CharacterMovementHandler._playerController = this;
-        Hunger = GameManager.Instance != null ? GameManager.Instance.MaxHunger : 10f;
+        Hunger = GameManager.Instance != null ? GameManager.Instance.MaxHunger : 100f;
         CanMove = true;
         Runner.PlayerLeft += OnPlayerLeft;
     }
@@ -143,7 +143,7 @@ public partial class PlayerController : NetworkBehaviour
         // Hunger drains during the hunt; an empty belly kills.
         if (Object == null || !Object.HasStateAuthority || IsDead || GameManager.LocalGameState != GameState.EGameState.Play) return;
         GameManager game = GameManager.Instance;
-        float max = game != null ? game.MaxHunger : 10f;
+        float max = game != null ? game.MaxHunger : 100f;
         Hunger = Mathf.Max(0f, Hunger - Runner.DeltaTime * max / 300f);
         if (Hunger <= 0f) Rpc_Kill(PlayerRef.None);
     }
@@ -156,14 +156,14 @@ public partial class PlayerController : NetworkBehaviour
     public bool IsStarving()
     {
         GameManager game = GameManager.Instance;
-        return Hunger <= (game != null ? game.MaxHunger : 10f) / 4f;
+        return Hunger <= (game != null ? game.MaxHunger : 100f) / 4f;
     }
 
     /// <summary>Gives <paramref name="amount"/> back to the player's hunger, up to the maximum.</summary>
     public void Feed(float amount)
     {
         GameManager game = GameManager.Instance;
-        Hunger = Mathf.Min(game != null ? game.MaxHunger : 10f, Hunger + amount);
+        Hunger = Mathf.Min(game != null ? game.MaxHunger : 100f, Hunger + amount);
     }
 
     /// <summary>Takes <paramref name="amount"/> from the player's hunger.</summary>

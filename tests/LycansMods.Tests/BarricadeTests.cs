@@ -171,9 +171,9 @@ namespace LycansMods.Tests
             Game.Run("key Mouse1", "frames 1"); // wolf form
             Alice.Hunger = 1f;
             Assert.Empty(Played("interact 1 Barricade_1"));
-            Alice.Hunger = 20f;
+            Alice.Hunger = 50f;
             Game.Run("interact 1 Barricade_1", "frames 40", "interact 1 Barricade_1");
-            Assert.Equal(20f - 12f, Alice.Hunger, 0);
+            Assert.Equal(50f - 12f, Alice.Hunger, 0);
             Assert.Equal(2, barricade.GetComponentsInChildren<MeshRenderer>().Length); // 40 of 60 HP
         }
 

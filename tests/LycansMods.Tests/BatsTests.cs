@@ -107,11 +107,11 @@ namespace LycansMods.Tests
         public void ADangerousSwoopClawsOnePlayerOnceForItsShareOfHunger() => Night(() =>
         {
             Under(Alice, Bruno);
-            Alice.Hunger = Bruno.Hunger = 5f;
+            Alice.Hunger = Bruno.Hunger = 50f;
             Game.Admin("Piqué maintenant");
             Game.Run("frames 100");
-            // A swoop is one blow: of the two standing together, one alone loses 8 % of 10.
-            Assert.Equal(0.8f, Math.Abs(Alice.Hunger - Bruno.Hunger), 2);
+            // A swoop is one blow: of the two standing together, one alone loses 8 % of 100.
+            Assert.Equal(8f, Math.Abs(Alice.Hunger - Bruno.Hunger), 2);
             Assert.NotEqual(1, State.Mode(0));
         }, impact: 2);
 
@@ -120,7 +120,7 @@ namespace LycansMods.Tests
         {
             Under(Alice);
             Bruno.transform.position = Alice.transform.position + Vector3.right * 10f;
-            Alice.Hunger = Bruno.Hunger = 5f;
+            Alice.Hunger = Bruno.Hunger = 50f;
             Game.Admin("Berserk maintenant");
             Game.Run("frames 2");
             Assert.Equal(2, State.Mode(0));
@@ -128,8 +128,8 @@ namespace LycansMods.Tests
             Assert.Equal(0.25f, Veil.r);
             Game.Run("frames 100");
             // 12 % each, once: after the one clawed it goes to the next nearest, and back no sooner than 3 s.
-            Assert.InRange(5f - Alice.Hunger, 1.2f, 1.3f);
-            Assert.InRange(5f - Bruno.Hunger, 1.2f, 1.3f);
+            Assert.InRange(50f - Alice.Hunger, 12f, 13f);
+            Assert.InRange(50f - Bruno.Hunger, 12f, 13f);
         }, impact: 2);
 
         [Fact]
@@ -143,7 +143,7 @@ namespace LycansMods.Tests
             Game.Run("frames 5");
             Assert.True(Alice.IsDead);
             Assert.False(Bruno.IsDead);
-            Assert.InRange(Bruno.Hunger, 0.24f, 0.25f); // the floor, then the hunt's own hunger
+            Assert.InRange(Bruno.Hunger, 0.2f, 0.25f); // the floor, then the hunt's own hunger
         }, impact: 2);
 
         [Fact]

@@ -61,13 +61,13 @@ namespace LycansMods.Tests
         {
             Game.Round();
             PlayerController chef = Chef;
-            chef.Hunger = 3f;
+            chef.Hunger = 30f;
             Game.Run("interact " + chef.PlayerData.Username + " Loot 1");
-            Assert.Equal(5f, chef.Hunger, 0.05f);
+            Assert.Equal(50f, chef.Hunger, 0.05f);
 
-            chef.Hunger = 9f;
+            chef.Hunger = 90f;
             Game.Run("interact " + chef.PlayerData.Username + " Loot 2");
-            Assert.Equal(10f, chef.Hunger, 0.05f);
+            Assert.Equal(100f, chef.Hunger, 0.05f);
         }
 
         [Fact]
@@ -88,7 +88,7 @@ namespace LycansMods.Tests
             int mark = Game.Mark;
             Game.Run("interact 1 " + target.PlayerData.Username);
 
-            Assert.Equal(5f, chef.Hunger, 0.05f);
+            Assert.Equal(95f, chef.Hunger, 0.05f);
             Assert.Equal(9f, target.Hunger, 0.05f);
             Assert.True(Game.Logged(mark, "[Chef] " + chef.Index + " donne 5 d'endurance à " + target.Index + "."));
 

@@ -78,10 +78,13 @@ namespace LycansMods.Tests
             Assert.True(Quaternion.Angle(Quaternion.Euler(-105f, 0f, 0f), ChestHooks.Lid(0).localRotation) < 0.1f);
 
             int score = GameManager.Instance.Score;
+            PlayerController alice = Game.Player("1");
+            (alice.Role, alice.Hunger) = (PlayerController.PlayerRole.Villager, 50f); // a wolf eats no loot
             Game.Run("look LycansChest_1/Location Loot A", "frames 1");
             Assert.Equal("CHEST_UI_TAKE", Ui.Interaction);
             Game.Run("key E", "look LycansChest_1/Location Loot B", "key E");
             Assert.Equal((-1, -1, score + 2), (State.Loot(0, 0), State.Loot(0, 1), GameManager.Instance.Score));
+            Assert.InRange(alice.Hunger, 69.9f, 70f); // each loot's hunger, as on the map
 
             Game.Run("look LycansChest_1", "frames 1");
             Assert.Equal("CHEST_UI_CLOSE", Ui.Interaction);
@@ -104,13 +107,13 @@ namespace LycansMods.Tests
             Assert.Null(alice.Item);
 
             Game.Run("goto 2 LycansChest_1");
-            bruno.Hunger = 1f;
-            alice.Hunger = 10f;
+            bruno.Hunger = 10f;
+            alice.Hunger = 100f;
             Open();
             Assert.Equal((true, false), (State.IsOpen(0), State.Trapped(0)));
             Assert.NotNull(GameObject.Find("ChestExplosion"));
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<Smoke>(), s => Vector3.Distance(s.transform.position, ChestHooks.Position(0)) < 1f);
-            Assert.InRange(alice.Hunger, 7f, 7.5f);
+            Assert.InRange(alice.Hunger, 70f, 75f);
             Assert.True(bruno.IsDead);
             ExtendedRoles.Set(alice.Index, ExtendedRole.Villager);
         }

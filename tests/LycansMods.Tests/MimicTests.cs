@@ -93,13 +93,13 @@ namespace LycansMods.Tests
         [Fact]
         public void OpeningAMimicBitesHoldsTheOpenerAndLeavesRareLoot() => Night(() =>
         {
-            Alice.Hunger = 8f;
+            Alice.Hunger = 80f;
             int mark = Game.Mark;
             Assert.Equal(new[] { "mimic_bites", "game.mimic_bites" }, Reported(Open));
             Assert.Equal((false, 2), (ChestHooks.IsOpen(0), State.Mask));
-            Assert.InRange(Alice.Hunger, 4.45f, 4.5f); // 35 % of 10
+            Assert.InRange(Alice.Hunger, 44.5f, 45f); // 35 % of 100
             Assert.True(ModNetworkHub.Carrier.GetComponent<ChestState>().Loot(0, 0) >= 0);
-            Assert.True(Game.Logged(mark, "[Mimic] Le Mimic du coffre #1 mord Alice (4 d'endurance)."));
+            Assert.True(Game.Logged(mark, "[Mimic] Le Mimic du coffre #1 mord Alice (35 d'endurance)."));
             Assert.False(Alice.IsCanMove());
             Game.Run("frames 160");
             Assert.True(Alice.IsCanMove());
@@ -108,14 +108,14 @@ namespace LycansMods.Tests
         [Fact]
         public void AMimicKillsAStarvedVillagerButLeavesAWolfItsFloor() => Night(() =>
         {
-            Alice.Hunger = 2f;
+            Alice.Hunger = 20f;
             Assert.Equal(new[] { "mimic_bites", "game.mimic_bites", "mimic_deaths" }, Reported(Open));
             Assert.Equal((true, -1), (Alice.IsDead, State.HeldPlayer));
 
             PlayerController bruno = Game.Player("2");
             bruno.Role = PlayerController.PlayerRole.Wolf;
             if (!bruno.IsWolf) bruno.Rpc_TransformWolf();
-            bruno.Hunger = 2f;
+            bruno.Hunger = 20f;
             // A wolf in wolf form opens no chest of the Chests plug-in: the hook stands for another opening.
             Assert.True(ChestHooks.RaiseBeforeOpen(bruno, 1));
             Assert.Equal((false, 0.25f, bruno.Index), (bruno.IsDead, bruno.Hunger, State.HeldPlayer));

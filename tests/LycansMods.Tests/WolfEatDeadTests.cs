@@ -48,25 +48,20 @@ namespace LycansMods.Tests
         [Fact]
         public void BitesFeedTheWolfUntilTheCorpseIsEaten()
         {
-            Setting<int>("EnduranceParBouchee").Value = 3;
-            try
-            {
-                PlayerController corpse = Corpse(), alice = Game.Player("1");
-                alice.Hunger = 2f;
-                int mark = Game.Mark;
-                Game.Run("interact 1 " + corpse.PlayerData.Username, "frames 1");
-                Assert.Equal(5f, alice.Hunger, 1); // less a tick of hunger
-                Assert.True(Game.Logged(mark, "[WolfEatDead] Loup " + alice.Index + " dévore le cadavre " + corpse.Index + ", restant=1."));
-                Assert.Equal("Devour corpse (1/2)", Prompt(corpse));
-                alice.Hunger = 9f;
-                Game.Run("interact 1 " + corpse.PlayerData.Username, "frames 1");
-                Assert.Equal(10f, alice.Hunger, 1); // MaxHunger
-                Assert.Null(Prompt(corpse));
-                alice.Hunger = 2f;
-                Game.Run("interact 1 " + corpse.PlayerData.Username, "frames 1");
-                Assert.Equal(2f, alice.Hunger, 1);
-            }
-            finally { Setting<int>("EnduranceParBouchee").Value = 20; }
+            PlayerController corpse = Corpse(), alice = Game.Player("1");
+            alice.Hunger = 2f;
+            int mark = Game.Mark;
+            Game.Run("interact 1 " + corpse.PlayerData.Username, "frames 1");
+            Assert.Equal(22f, alice.Hunger, 1); // a bite's 20, less a tick of hunger
+            Assert.True(Game.Logged(mark, "[WolfEatDead] Loup " + alice.Index + " dévore le cadavre " + corpse.Index + ", restant=1."));
+            Assert.Equal("Devour corpse (1/2)", Prompt(corpse));
+            alice.Hunger = 90f;
+            Game.Run("interact 1 " + corpse.PlayerData.Username, "frames 1");
+            Assert.Equal(100f, alice.Hunger, 1); // MaxHunger
+            Assert.Null(Prompt(corpse));
+            alice.Hunger = 2f;
+            Game.Run("interact 1 " + corpse.PlayerData.Username, "frames 1");
+            Assert.Equal(2f, alice.Hunger, 1);
         }
 
         [Fact]

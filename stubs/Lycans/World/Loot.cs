@@ -12,7 +12,7 @@ public partial class Loot : NetworkBehaviour
     public int mapID;
     public MeshCollider _meshCollider;
     [SerializeField] private int scoreValue = 1;
-    [SerializeField] private int hungerValue = 1;
+    [SerializeField] private int hungerValue = 10;
 
     private NetworkBool _available = true;
 
