@@ -27,22 +27,13 @@ namespace LycansMods.Tests
         private static GameUI Ui => GameManager.Instance.gameUI;
         private static void Open() => Game.Run("hold E", "frames 70", "hold E off", "frames 40");
 
-        /// <summary>Two chests on the map's edge, the model given the shape the bundle would (lid, two loot spots).</summary>
+        /// <summary>Two chests on the map's edge, of the model the part ships (lid, two loot spots).</summary>
         internal static void Place()
         {
             if (GameObject.Find("LycansChest_2") != null) return;
             string file = Path.Combine(BepInEx.Paths.PluginPath, "Assets", "chests", "placements.json");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, "{ \"chests\": [ { \"x\": -25, \"z\": -12, \"yaw\": 90 }, { \"x\": -25, \"z\": -16, \"yaw\": 90 } ] }");
-            GameObject model = ((Func<GameObject>)AppDomain.CurrentDomain.GetData("lycans.chests.prefab"))();
-            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Chest", bounds = new Bounds(Vector3.up * 0.4f, new Vector3(1f, 0.8f, 0.6f)) };
-            model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            foreach ((string part, float x, float y) in new[] { ("Lid", 0f, 0.8f), ("Location Loot A", -0.3f, 0.5f), ("Location Loot B", 0.3f, 0.5f) })
-            {
-                Transform t = new GameObject(part).transform;
-                t.SetParent(model.transform, false);
-                t.localPosition = new Vector3(x, y, 0f);
-            }
             ((Action)AppDomain.CurrentDomain.GetData("lycans.chests.reload"))();
             Game.Run("frames 60");
         }
@@ -87,10 +78,13 @@ namespace LycansMods.Tests
             Assert.True(Quaternion.Angle(Quaternion.Euler(-105f, 0f, 0f), ChestHooks.Lid(0).localRotation) < 0.1f);
 
             int score = GameManager.Instance.Score;
+            PlayerController alice = Game.Player("1");
+            (alice.Role, alice.Hunger) = (PlayerController.PlayerRole.Villager, 50f); // a wolf eats no loot
             Game.Run("look LycansChest_1/Location Loot A", "frames 1");
             Assert.Equal("CHEST_UI_TAKE", Ui.Interaction);
             Game.Run("key E", "look LycansChest_1/Location Loot B", "key E");
             Assert.Equal((-1, -1, score + 2), (State.Loot(0, 0), State.Loot(0, 1), GameManager.Instance.Score));
+            Assert.InRange(alice.Hunger, 69.9f, 70f); // each loot's hunger, as on the map
 
             Game.Run("look LycansChest_1", "frames 1");
             Assert.Equal("CHEST_UI_CLOSE", Ui.Interaction);
@@ -113,13 +107,13 @@ namespace LycansMods.Tests
             Assert.Null(alice.Item);
 
             Game.Run("goto 2 LycansChest_1");
-            bruno.Hunger = 1f;
-            alice.Hunger = 10f;
+            bruno.Hunger = 10f;
+            alice.Hunger = 100f;
             Open();
             Assert.Equal((true, false), (State.IsOpen(0), State.Trapped(0)));
             Assert.NotNull(GameObject.Find("ChestExplosion"));
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<Smoke>(), s => Vector3.Distance(s.transform.position, ChestHooks.Position(0)) < 1f);
-            Assert.InRange(alice.Hunger, 7f, 7.5f);
+            Assert.InRange(alice.Hunger, 70f, 75f);
             Assert.True(bruno.IsDead);
             ExtendedRoles.Set(alice.Index, ExtendedRole.Villager);
         }
