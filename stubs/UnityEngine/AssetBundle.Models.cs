@@ -9,27 +9,19 @@ namespace UnityEngine
         private string[] _children = new string[0];
 
         /// <summary>
-        /// A model as Unity imports one with a humanoid rig: an Animator (no controller) with the model's avatar on
-        /// the root, the bust's bones below it (spine to head), a mesh with no vertices whose bounds are a 1 m box
-        /// standing on the pivot, drawn with a plain material.
+        /// A model as Unity imports one: an Animator (no controller) with the model's avatar on the root, a mesh
+        /// with no vertices whose bounds are a 1 m box standing on the pivot, drawn with a plain material.
         /// </summary>
         private static GameObject BlankModel(string name)
         {
             GameObject model = GameObject.NewAsset(name, typeof(Animator));
             model.GetComponent<Animator>().avatar = new Avatar { name = name + "Avatar" };
-            Transform bone = model.transform;
-            foreach (string bust in new[] { "Spine", "Chest", "UpperChest", "Neck", "Head" })
-            {
-                Transform child = GameObject.NewAsset(bust, null).transform;
-                child.SetParent(bone, false);
-                bone = child;
-            }
             model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(new Vector3(0f, 0.5f, 0f), Vector3.one) };
             model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
             return model;
         }
 
-        /// <summary>The empty transforms the model's code looks up, one a line of the file: a name, then its local position "x y z".</summary>
+        /// <summary>The empty transforms the model's code looks up (a chest's lid, a skin's bones), one a line of the file: a name, then its local position "x y z".</summary>
         private void AddChildren(GameObject model)
         {
             foreach (string line in _children)
