@@ -45,14 +45,15 @@ namespace UnityEngine.UI
             return field != null;
         }
 
-        /// <summary>The texts (Text and TMP_Text) shown on the active canvases.</summary>
+        /// <summary>The texts (Text and TMP_Text) shown on the active canvases, in the order of their hierarchy.</summary>
         public static IEnumerable<string> CanvasTexts()
         {
             foreach (Canvas canvas in Object.FindObjectsOfType<Canvas>())
             {
                 if (!canvas.isActiveAndEnabled) continue;
-                foreach (Text text in canvas.GetComponentsInChildren<Text>()) if (text.isActiveAndEnabled) yield return text.text;
-                foreach (TMPro.TMP_Text text in canvas.GetComponentsInChildren<TMPro.TMP_Text>()) if (text.isActiveAndEnabled) yield return text.text;
+                foreach (Graphic graphic in canvas.GetComponentsInChildren<Graphic>())
+                    if (graphic.isActiveAndEnabled && (graphic is Text || graphic is TMPro.TMP_Text))
+                        yield return (graphic as Text)?.text ?? ((TMPro.TMP_Text)graphic).text;
             }
         }
 
