@@ -56,7 +56,7 @@ namespace LycansMods.Tests
             Assert.Equal((true, false), (own.enabled, near.enabled)); // out of the radius, only its own
 
             Game.Run("state Pregame", "interact 1 Lantern 1");
-            Assert.True(Lantern(1).active); // only while the hunt runs
+            Assert.True(Lantern(1).active); // only while the hunt runs: out of it, the lantern stays as it was
         }
 
         [Fact]
