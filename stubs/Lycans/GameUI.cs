@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Fusion;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
 
 public partial class GameUI : MonoBehaviour
@@ -75,8 +76,10 @@ public partial class GameUI : MonoBehaviour
     public void UpdateRole(PlayerController.PlayerRole role)
     {
         Role = role;
-        if (roleText != null) roleText.text = "ROLE_" + role.ToString().ToUpperInvariant();
+        if (roleText != null) roleText.text = LocalizationSettings.StringDatabase.GetLocalizedString("UI Text", RoleKey(role));
     }
+    /// <summary>The role's key in the game's "UI Text" table (ROLE_WOLF).</summary>
+    public static string RoleKey(PlayerController.PlayerRole role) => "ROLE_" + role.ToString().ToUpperInvariant();
     public void ShowRole(bool show) { RoleShown = show; }
     public void UpdateWolvesRecap(string wolves) { WolvesRecap = wolves; }
     public void ShowWolvesRecap(bool show) { WolvesRecapShown = show; }

@@ -1,5 +1,5 @@
 // Stand-in only: what the game's player prefab carries for the players' looks (blank placeholders, there is no
-// art here): the models' own materials and meshes, the villager's animator rig, the glow light (off until an effect lights
+// art here): the models' own materials and meshes, their animator rigs, the glow light (off until an effect lights
 // it), a few hats (none worn) and the player's row in the player list.
 using Fusion;
 using UnityEngine;
@@ -8,9 +8,11 @@ using UnityEngine.UI;
 public static partial class LycansGame
 {
     private const int HatCount = 3;
-    /// <summary>The villager's animator controller and humanoid avatar, one for every player as the prefab's.</summary>
+    /// <summary>The villager's and the wolf's animator controllers and humanoid avatars, one for every player as the prefab's.</summary>
     private static readonly RuntimeAnimatorController VillagerController = new RuntimeAnimatorController { name = "Villager" };
     private static readonly Avatar VillagerAvatar = new Avatar { name = "VillagerAvatar" };
+    private static readonly RuntimeAnimatorController WolfController = new RuntimeAnimatorController { name = "Wolf" };
+    private static readonly Avatar WolfAvatar = new Avatar { name = "WolfAvatar" };
 
     private static void Dress(PlayerController controller, PlayerRef player)
     {
@@ -21,10 +23,13 @@ public static partial class LycansGame
         var body = new Bounds(new Vector3(0f, 0.9f, 0f), new Vector3(0.7f, 1.8f, 0.7f));
         controller.villagerMeshRenderer.sharedMesh = new Mesh { name = "Villager", bounds = body };
         controller.wolfMeshRenderer.sharedMesh = new Mesh { name = "Wolf", bounds = body };
-        // The villager's Animator plays the game's controller on its avatar, and finds its head bone among its children.
+        // Each model's Animator plays the game's controller on its avatar, and finds its head bone among its children.
         controller.villagerAnimator.runtimeAnimatorController = VillagerController;
         controller.villagerAnimator.avatar = VillagerAvatar;
         new GameObject("Head").transform.SetParent(controller.villagerAnimator.transform, false);
+        controller.wolfAnimator.runtimeAnimatorController = WolfController;
+        controller.wolfAnimator.avatar = WolfAvatar;
+        new GameObject("Head").transform.SetParent(controller.wolfAnimator.transform, false);
         var glow = new GameObject("Glow");
         glow.transform.SetParent(controller.transform, false);
         controller.GetComponent<PlayerEffectManager>().glowingLight = glow.AddComponent<Light>();

@@ -9,6 +9,7 @@ using Photon.Voice.Unity;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
+using UnityEngine.Localization.Tables;
 
 public static partial class LycansGame
 {
@@ -21,7 +22,10 @@ public static partial class LycansGame
     public static void Start(params string[] players)
     {
         if (LocalizationSettings.SelectedLocale == null) LocalizationSettings.SelectedLocale = Locale.CreateLocale("en");
-        LocalizationSettings.StringDatabase.AddTable("UI Text");
+        // The game's "UI Text" table holds its own names for its four roles (the mods add their keys to it).
+        StringTable uiText = LocalizationSettings.StringDatabase.AddTable("UI Text");
+        foreach (PlayerController.PlayerRole role in Enum.GetValues(typeof(PlayerController.PlayerRole)))
+            uiText.AddEntry(GameUI.RoleKey(role), role.ToString());
         var runnerObject = new GameObject("NetworkRunner");
         Runner = runnerObject.AddComponent<NetworkRunner>();
         runnerObject.AddComponent<Spawner>().Runner = Runner;
@@ -69,7 +73,7 @@ public static partial class LycansGame
         controller.villagerMeshRenderer.transform.SetParent(body.transform, false);
         controller.wolfMeshRenderer = new GameObject("Wolf").AddComponent<SkinnedMeshRenderer>();
         controller.wolfMeshRenderer.transform.SetParent(body.transform, false);
-        // Each model has its Animator (the villager's plays the game's controller: LycansGame.Models.cs).
+        // Each model has its Animator, playing the game's controller (LycansGame.Models.cs).
         controller.villagerAnimator = controller.villagerMeshRenderer.gameObject.AddComponent<Animator>();
         controller.wolfAnimator = controller.wolfMeshRenderer.gameObject.AddComponent<Animator>();
         controller.hats = new GameObject("Hats");

@@ -127,12 +127,14 @@ namespace LycansMods.Tests
             ExtendedRoles.Set(local.Index, ExtendedRole.Villager); // not another plug-in's role drawn this round
             SetSecondary(local.Index, ExtendedRole.Judge);
             Game.Run("frames 1");
-            Assert.EndsWith(" · " + Translations.Get("ROLE_JUDGE"), GameManager.Instance.gameUI.roleText.text);
+            Assert.Equal("Villager · " + Translations.Get("ROLE_JUDGE"), GameManager.Instance.gameUI.roleText.text);
 
-            ExtendedRoles.Set(other.Index, ExtendedRole.Judge);
+            // The game's own role name, from its "UI Text" table, before the secondary.
+            ExtendedRoles.Set(other.Index, ExtendedRole.Wolf);
+            SetSecondary(other.Index, ExtendedRole.Judge);
             Game.Run("spectate " + other.PlayerData.Username);
-            Assert.Equal(other.PlayerData.Username + " (" + Translations.Get("ROLE_JUDGE") + ")", GameManager.Instance.gameUI.spectatedUsername.text);
-            Assert.Equal(UnityEngine.Color.blue, GameManager.Instance.gameUI.spectatedUsername.color);
+            Assert.StartsWith(other.PlayerData.Username + " (Wolf · " + Translations.Get("ROLE_JUDGE") + ")", GameManager.Instance.gameUI.spectatedUsername.text);
+            Assert.Equal(GameUI.WolfColor, GameManager.Instance.gameUI.spectatedUsername.color);
         }
 
         [Fact]

@@ -49,7 +49,17 @@ namespace LycansMods.Tests
             Transform(Bruno);
             Assert.False(Bruno.wolfMeshRenderer.enabled);
             Assert.Equal(1.8f, Skins.Replacement(Bruno, Tag).localScale.y, 3);
-            Assert.Same(Bruno.wolfAnimator.runtimeAnimatorController, Skins.Animator("werewolf", Bruno).runtimeAnimatorController);
+            // The wolf's Animator drives the skin: its controller, then its parameters, layer weights and head each frame.
+            Animator wolf = Bruno.wolfAnimator, skin = Skins.Animator("werewolf", Bruno);
+            Assert.Equal("Wolf", skin.runtimeAnimatorController?.name);
+            wolf.SetFloat("Speed", 2.5f);
+            wolf.SetLayerWeight(0, 0.25f);
+            wolf.GetBoneTransform(HumanBodyBones.Head).localRotation = Quaternion.Euler(0f, 40f, 0f);
+            Game.Run("frames 1");
+            Assert.Equal((2.5f, 0.25f), (skin.GetFloat("Speed"), skin.GetLayerWeight(0)));
+            Assert.Equal(40f, skin.GetBoneTransform(HumanBodyBones.Head).localEulerAngles.y, 2);
+            wolf.GetBoneTransform(HumanBodyBones.Head).localRotation = Quaternion.identity;
+            wolf.SetLayerWeight(0, 1f);
             Transform(Bruno);
             Assert.Null(Skins.Replacement(Bruno, Tag));
             Assert.True(Bruno.villagerMeshRenderer.enabled && !Bruno.wolfMeshRenderer.enabled);
