@@ -55,14 +55,14 @@ namespace LycansMods.Tests
         }
 
         [Fact]
-        public void ShootingATrapHoldingAPlayerFreesHimAndKeepsTheBullet()
+        public void ShootingATrapHoldingAPlayerFreesHimAndSpendsTheBullet()
         {
             Trap trap = Aim(holding: true);
             PlayerController alice = Game.Player("1"), bruno = Game.Player("Bruno");
             Assert.True(bruno.IsTrapped);
             int mark = Game.Mark;
             alice.InteractInput(true); // the interact button
-            Assert.True(trap != null && alice.IsGunLoaded && trap.TrappedTimer.Expired(trap.Runner));
+            Assert.True(trap != null && !alice.IsGunLoaded && trap.TrappedTimer.Expired(trap.Runner));
             Assert.True(Game.Logged(mark, "[TrapRpcExtended] Minuteur du piège remis à 0."));
             Game.Run("frames 1");
             Assert.False(bruno.IsTrapped);

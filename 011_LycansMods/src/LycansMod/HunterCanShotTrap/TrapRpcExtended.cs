@@ -95,6 +95,7 @@ namespace LycansMod.HunterCanShotTrap
             if (_trap.TrappedTimer.IsRunning)
             {
                 _trap.TrappedTimer = TickTimer.CreateFromSeconds(_trap.Runner, 0f);
+                shooter.IsGunLoaded = false;
                 LycansMods.Shared.Log.Info("[TrapRpcExtended] Minuteur du piège remis à 0.");
                 return true;
             }
