@@ -579,7 +579,7 @@ namespace LycansMod.AchievementsMod
                 int[] words = Encode(Registry.Profile);
                 // A null _sent, or a layout word on the host that differs from ours, resets the
                 // record and forces every word to be sent again.
-                if (_sent == null || s.Get(local.Index, 0) != _layout) { _sent = new int[words.Length]; _cursor = 0; }
+                if (_sent == null || s.Get(local.Index, 0) != _layout) { _sent = words.Select(w => ~w).ToArray(); _cursor = 0; }
                 _pending = words;
             }
             if (_pending == null) return;
