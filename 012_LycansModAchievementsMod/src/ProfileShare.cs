@@ -148,7 +148,7 @@ namespace LycansMod.AchievementsMod
                 // word.
                 if (_sent == null || state.Get(local.Index, 0) != _layout)
                 {
-                    _sent = new int[words.Length];
+                    _sent = words.Select(w => ~w).ToArray();
                     _cursor = 0;
                 }
                 _pending = words;

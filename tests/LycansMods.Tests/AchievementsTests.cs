@@ -172,6 +172,13 @@ namespace LycansMods.Tests
             Share.Set(11, 0, 42);                                  // nobody has index 11
             Game.Run("frames 200");
             Assert.Equal(0, Share.Get(11, 0));
+
+            // A row cleared as a newcomer takes the place: all his words go again, zeros too.
+            Share.Set(Local.Index, 1, 7);
+            Share.Set(Local.Index, 0, 0);
+            Game.Run("frames 1050");
+            Assert.Equal(0, Share.Get(Local.Index, 1));
+            Assert.NotEqual(0, Share.Get(Local.Index, 0));
         }
 
         [Fact]
