@@ -153,7 +153,7 @@ public class Plugin : BaseUnityPlugin
         LycansMods.Shared.ActionRequests.Register(RemoveAction,
             (player, _, position) => ServerRemove(player, FindDoor(position)));
         LycansMods.Shared.ActionRequests.Register(DetachAction,
-            (owner, mode, position) => OnDetached(FindDoor(position), owner, mode != 0));
+            (owner, mode, position) => OnDetached(FindDoor(position), owner, mode == 1));
         LycansMods.Shared.ObjectTargetRules.Offer(ObjectTargetPriority, Name, ctx =>
         {
             DoorBellTag tag = ctx.Target != null ? ctx.Target.GetComponent<DoorBellTag>() : null;
