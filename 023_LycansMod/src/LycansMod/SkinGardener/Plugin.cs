@@ -17,8 +17,8 @@ namespace LycansMod.SkinGardener
         private void Awake()
         {
             Log.Use(Logger);
-            // When the guard refuses, _core stays null and Update and LateUpdate throw on every
-            // frame.
+            // When the guard refuses, it disables the plug-in, so Update and LateUpdate, which need
+            // _core, never run.
             if (!DevMode.Guard(this, Name, Status)) return;
             // The three colour name patterns are tried with the colour index in place of {0},
             // including both spellings of the gardener material name.
