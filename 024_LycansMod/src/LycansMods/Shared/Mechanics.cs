@@ -19,12 +19,12 @@ namespace LycansMods.Shared
         /// <summary>Étape de décision de victoire (annoncer, ne rien faire → suite de la chaîne). La première décision l'emporte.</summary>
         public static void Decide(int priority, string owner, Func<VictoryContext, VictoryDecision> step)
         {
-            // A step returning None leaves the data untouched, so the next registered step still
+            // A step returning NoOpinion leaves the data untouched, so the next registered step still
             // gets to rule.
             HookPipeline.Register(Method, priority, owner, HookPhase.Before, data =>
             {
                 var decision = step(new VictoryContext(data));
-                if (decision == VictoryDecision.None) return;
+                if (decision == VictoryDecision.NoOpinion) return;
                 // Stores one of the cached boxed ints 0 to 3. A VictoryDecision whose value is
                 // above 3 throws IndexOutOfRangeException here.
                 data[DecisionKey] = Boxed[(int)decision];
@@ -34,17 +34,17 @@ namespace LycansMods.Shared
             });
         }
 
-        /// <summary>Tire la décision ; None = aucun mod n'a statué.</summary>
+        /// <summary>Tire la décision ; NoOpinion = aucun mod n'a statué.</summary>
         public static int Run(bool fromScore, int wolvesAlive, int othersAlive)
         {
-            // The decision is seeded with None and cancel with false, so a run with no registered
-            // step, or where every step passes, returns None's value.
+            // The decision is seeded with NoOpinion and cancel with false, so a run with no registered
+            // step, or where every step passes, returns NoOpinion's value.
             var data = new Dictionary<string, object>
             {
                 ["fromScore"] = fromScore,
                 ["wolves"] = wolvesAlive,
                 ["others"] = othersAlive,
-                [DecisionKey] = Boxed[(int)VictoryDecision.None],
+                [DecisionKey] = Boxed[(int)VictoryDecision.NoOpinion],
                 ["cancel"] = HookPipeline.False
             };
             HookPipeline.RunBefore(Method, data);
