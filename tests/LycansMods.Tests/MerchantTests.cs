@@ -116,10 +116,12 @@ namespace LycansMods.Tests
         }
 
         [Fact]
-        public void TheHostRefusesABuyTheVillageCannotPayOrFromAnotherPlayer()
+        public void TheHostRefusesABuyTheVillageCannotPayAndAnotherPlayersBuyOrPass()
         {
             PlayerController alice = Morning();
             ActionRequests.Request("market.buy", Game.Player("2"), 0);
+            ActionRequests.Request("market.pass", Game.Player("2"), 0);
+            Assert.Equal(40, GameManager.Instance.Score);
             GameManager.Instance.Score = 2;
             Game.Run("key Alpha1", "frames 1");
             Assert.Equal(2, GameManager.Instance.Score);

@@ -97,7 +97,10 @@ public class Plugin : BaseUnityPlugin
         });
 
         ActionRequests.Register(BuyAction, (merchant, slot, _) => _instance?.ServerBuy(merchant, slot));
-        ActionRequests.Register(PassAction, (merchant, _, __) => _instance?.ServerClose(merchant, tax: true));
+        ActionRequests.Register(PassAction, (merchant, _, __) =>
+        {
+            if (merchant != null && merchant.Ref == _shopper) _instance?.ServerClose(merchant, tax: true);
+        });
 
         // Le Marchand qui choisit se fige
         CanMoveRules.Decide(CanMovePriority, Name, p =>
