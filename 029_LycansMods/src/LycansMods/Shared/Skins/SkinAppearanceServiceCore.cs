@@ -737,7 +737,7 @@ namespace LycansMods.Shared.Skins
             if (localPlayer == null)
                 return;
 
-            RevertPlayerAppearance(localPlayer.Index);
+            SetPlayerAppearance(localPlayer.Index, false);
         }
 
         public void CycleProxyShader()
