@@ -423,7 +423,7 @@ internal sealed class Cinematic : MonoBehaviour
         if (_victim == null) return;
         SkinnedMeshRenderer best = null;
         foreach (var r in _victim.GetComponentsInChildren<SkinnedMeshRenderer>(true))
-            if (best == null || (r.sharedMesh != null && r.sharedMesh.vertexCount > best.sharedMesh.vertexCount)) best = r;
+            if (r.sharedMesh != null && (best == null || r.sharedMesh.vertexCount > best.sharedMesh.vertexCount)) best = r;
         // The live model is hidden before the copy is made, so the victim is never seen twice. End
         // restores the victim's visibility according to whether the victim is the local player.
         _victim.ShowThirdPersonModels(false);
