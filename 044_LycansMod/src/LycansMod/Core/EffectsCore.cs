@@ -68,6 +68,7 @@ internal static class EffectsCore
 
             LastAlchemistEffectIds = null;
             AlchemistEffectsDisplayed = false;
+            ProcessedPotions.Clear();
         });
 
         // Fin de partie : les gouttes de l'alchimiste repassent à gris, pour la prochaine partie.
