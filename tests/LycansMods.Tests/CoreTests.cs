@@ -201,8 +201,7 @@ namespace LycansMods.Tests
         public void HostRefusesDifferingOrSilentClients()
         {
             var silent = Game.Config<bool>("lycans.core", "Connexion", "RefuserSansMods");
-            // Zoé joins first: her place may be an earlier test's Zoé's; Yann's is new, so that his silence counts.
-            PlayerController zoe = LycansGame.AddPlayer("Zoé", Runner.AddPlayer()), yann = LycansGame.AddPlayer("Yann", Runner.AddPlayer());
+            PlayerController zoe = LycansGame.AddPlayer("Zoé", Runner.AddPlayer()), yann = LycansGame.AddPlayer("Yann", Runner.AddPlayer()), xavier = null;
             int mark = Game.Mark;
             try
             {
@@ -214,8 +213,16 @@ namespace LycansMods.Tests
                 Assert.True(Game.Logged(mark, "[VersionGate] Zoé refusé (1 différence(s))") && zoe.IsDisconnected && !yann.IsDisconnected);
                 Game.Run("frames 850");
                 Assert.True(yann.IsDisconnected && !P("Bruno").IsDisconnected);
+                // Xavier takes the place of Zoé, who was checked: his own silence counts.
+                int place = zoe.Index;
+                Runner.Despawn(zoe.Object);
+                Runner.Despawn(yann.Object);
+                xavier = LycansGame.AddPlayer("Xavier", Runner.AddPlayer());
+                Assert.Equal(place, xavier.Index);
+                Game.Run("frames 1010");
+                Assert.True(xavier.IsDisconnected);
             }
-            finally { silent.Value = false; Runner.Despawn(zoe.Object); Runner.Despawn(yann.Object); }
+            finally { silent.Value = false; Runner.Despawn(zoe.Object); Runner.Despawn(yann.Object); Runner.Despawn(xavier?.Object); }
         }
 
         [Fact]

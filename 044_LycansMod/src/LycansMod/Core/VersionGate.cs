@@ -162,6 +162,7 @@ namespace LycansMod.Core
             if (runner == null || !runner.IsServer || client == PlayerController.Local) return;
             // Marking the player as checked before comparing stops the silent-timeout kick from
             // also firing for them.
+            if (client.Object != null) Claim(client);
             _checked.Add(client.Index);
             var diffs = Compare(LocalMods(), Parse(text));
             if (diffs.Count == 0) { Log.Info("[VersionGate] " + client.PlayerData.Username + " : mêmes mods et mêmes versions."); return; }
@@ -182,7 +183,7 @@ namespace LycansMod.Core
             var runner = GameManager.Instance != null ? GameManager.Instance.Runner : null;
             // When no game is running, all per-player state is cleared, so the next game starts
             // fresh and the list is sent again.
-            if (runner == null || !runner.IsRunning) { _seen.Clear(); _checked.Clear(); _kickAt.Clear(); _sentFor = null; return; }
+            if (runner == null || !runner.IsRunning) { _seen.Clear(); _checked.Clear(); _kickAt.Clear(); _owner.Clear(); _sentFor = null; return; }
 
             var local = PlayerController.Local;
             // A list is sent once per runner, only after the local player's network object is
@@ -206,6 +207,7 @@ namespace LycansMod.Core
             PlayerRegistry.ForEach(p =>
             {
                 if (p == null || p == local || p.Object == null) return;
+                Claim(p);
                 // The first frame a player is seen starts their SilentTimeout countdown.
                 if (!_seen.ContainsKey(p.Index)) _seen[p.Index] = now;
                 // Players already checked or already awaiting a version kick are skipped, so no
@@ -241,7 +243,16 @@ namespace LycansMod.Core
         private readonly Dictionary<int, float> _seen = new Dictionary<int, float>();
         private readonly HashSet<int> _checked = new HashSet<int>();
         private readonly Dictionary<int, float> _kickAt = new Dictionary<int, float>();
+        private readonly Dictionary<int, PlayerController> _owner = new Dictionary<int, PlayerController>();
         private GUIStyle _title, _body;
+
+        /// <summary>Un nouveau joueur sur un index déjà utilisé repart d'un état vierge.</summary>
+        private void Claim(PlayerController p)
+        {
+            if (_owner.TryGetValue(p.Index, out var o) && o == p) return;
+            _owner[p.Index] = p;
+            _seen.Remove(p.Index); _checked.Remove(p.Index); _kickAt.Remove(p.Index);
+        }
 
         private void OnGUI()
         {
