@@ -271,10 +271,14 @@ namespace LycansMods.Tests
         }
 
         [Fact]
-        public void AdminRecordsAndRemovesParkingSpots()
+        public void AdminParksHerAheadAndRecordsAndRemovesParkingSpots()
         {
             string file = Path.Combine(BepInEx.Paths.ConfigPath, "lycans.demon-car.parking.txt");
             Night();
+            // Five metres ahead lies past the ground's edge: she keeps the admin's height.
+            Put(A, new Vector3(0f, 0f, 28f), Vector3.forward);
+            Admin("La garer devant moi");
+            Assert.True(Vector3.Distance(new Vector3(0f, 0f, 33f), S.Pos) < 0.01f);
             Put(A, new Vector3(-8f, 0f, 12f));
             Admin("Noter sa place de parking ici (regard = sa direction)");
             Assert.Contains(File.ReadAllLines(file), l => l.StartsWith("1;-8.00;0.00;12.00;"));

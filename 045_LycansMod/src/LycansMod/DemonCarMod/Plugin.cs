@@ -208,7 +208,8 @@ namespace LycansMod.DemonCarMod
                 if (!Valid(s) || !s.Object.HasStateAuthority || me == null) return;
                 _enabled.Value = true;
                 Vector3 at = me.transform.position + me.transform.forward * 5f;
-                s.Pos = new Vector3(at.x, Car.GroundY(at), at.z);
+                float g = Car.GroundY(at); if (!float.IsNaN(g)) at.y = g;
+                s.Pos = at;
                 // She is parked facing the admin, turned half a circle from their look direction.
                 s.Yaw = me.transform.eulerAngles.y + 180f;
                 if (s.Phase == CarState.None) s.Phase = CarState.Asleep;
