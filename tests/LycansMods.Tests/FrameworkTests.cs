@@ -11,7 +11,7 @@ using Xunit;
 
 namespace LycansMods.Tests
 {
-    /// <summary>The framework's own jobs (issue 3: 5–11) and the rules they rest on.</summary>
+    /// <summary>The framework's own jobs and the rules they rest on.</summary>
     public class FrameworkTests
     {
         private const string Owner = "tests (framework)";
