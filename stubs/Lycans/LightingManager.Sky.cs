@@ -11,14 +11,14 @@ public partial class LightingManager
     private static readonly Color NightFog = new Color(0.05f, 0.06f, 0.1f, 1f);
 
     /// <summary>The sun's height: 1 at noon, 0 at 6 h and 18 h, below the horizon at night.</summary>
-    private float SunHeight => Mathf.Sin((_localTimeOfDay - 6f) / 12f * Mathf.PI);
+    private float SunHeight => Mathf.Sin((_localTimeOfDay - Dawn) / 12f * Mathf.PI);
 
     /// <summary>How much daylight there is: 1 by day, 0 by night, half at 6 h and 18 h.</summary>
     private float Daylight => Mathf.Clamp01(SunHeight * 4f + 0.5f);
 
     private void UpdateSky()
     {
-        float course = (_localTimeOfDay - 6f) / 12f;
+        float course = (_localTimeOfDay - Dawn) / 12f;
         float height = SunHeight;
         float day = Daylight;
         if (directionalLight != null)

@@ -202,8 +202,7 @@ namespace Fusion
             SimulationMessage* message = SimulationMessage.Allocate(Simulation, bytes.Length);
             Marshal.Copy(bytes, 0, (IntPtr)SimulationMessage.GetData(message), bytes.Length);
             message->SetStatic();
-            byte* data = SimulationMessage.GetData(message);
-            string key = NetworkBehaviourUtils.StaticRpcKey(RpcHeader.Read(data, out _).StaticRpcIndex);
+            string key = NetworkBehaviourUtils.StaticRpcKey(RpcHeader.Read(SimulationMessage.GetData(message), out _).StaticRpcIndex);
             MethodInfo invoker = key == null ? null : Invoker(key);
             try
             {

@@ -64,13 +64,13 @@ namespace UnityEngine
             }
             Each(live, "LateUpdate");
             GUI.BeginPass();
-            Event[] keys = Input.MouseEvents().Concat(Input.KeyEvents()).ToArray();
+            Event[] inputEvents = Input.MouseEvents().Concat(Input.KeyEvents()).ToArray();
             foreach (MonoBehaviour b in live)
                 if (b.isActiveAndEnabled && MonoBehaviour.FindMessage(b.GetType(), "OnGUI") != null)
                 {
                     // The frame's mouse events, key presses and typed characters first (one event each, shared: a used one stops there).
-                    foreach (Event key in keys)
-                        if (key.type != EventType.Used) { Event.current = key; b.CallMessage("OnGUI", null); }
+                    foreach (Event inputEvent in inputEvents)
+                        if (inputEvent.type != EventType.Used) { Event.current = inputEvent; b.CallMessage("OnGUI", null); }
                     foreach (EventType type in new[] { EventType.Layout, EventType.Repaint })
                     {
                         Event.current = new Event { type = type, mousePosition = Input.GuiMousePosition };

@@ -254,8 +254,7 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(name)) return null;
             if (name.Contains("/"))
             {
-                string path = name.TrimStart('/');
-                string[] parts = path.Split('/');
+                string[] parts = name.TrimStart('/').Split('/');
                 foreach (GameObject root in All.Where(g => !g.Destroyed && g.activeInHierarchy && g.transform.parent == null && g.name == parts[0]))
                 {
                     Transform t = parts.Length == 1 ? root.transform : root.transform.Find(string.Join("/", parts.Skip(1)));
@@ -473,8 +472,7 @@ namespace UnityEngine
         {
             if (_started || !isActiveAndEnabled) return;
             _started = true;
-            object result = CallMessage("Start", null);
-            if (result is IEnumerator routine) StartCoroutine(routine);
+            if (CallMessage("Start", null) is IEnumerator routine) StartCoroutine(routine);
         }
 
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();

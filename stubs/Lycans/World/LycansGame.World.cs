@@ -138,11 +138,11 @@ public static partial class LycansGame
         Place(park, PrimitiveType.Cube, "Ground", park.transform.position + Vector3.down * 0.5f).transform.localScale = new Vector3(60f, 1f, 60f);
     }
 
-    private static GameObject Place(GameObject map, PrimitiveType? shape, string name, Vector3 position)
+    private static GameObject Place(GameObject parent, PrimitiveType? shape, string name, Vector3 position)
     {
         GameObject go = shape.HasValue ? GameObject.CreatePrimitive(shape.Value) : new GameObject();
         go.name = name;
-        go.transform.SetParent(map.transform, false);
+        go.transform.SetParent(parent.transform, false);
         go.transform.position = position;
         return go;
     }
