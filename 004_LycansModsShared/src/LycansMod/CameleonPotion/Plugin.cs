@@ -48,7 +48,7 @@ namespace LycansMod.CameleonPotion
 			PlayerColors.Set(player, others[UnityEngine.Random.Range(0, others.Count)]);
 			
 			// Keyed by player index; the entry is static, so it outlives a single effect instance.
-			Disguised[(int)player.Index] = true;
+			Disguised[player.Index] = true;
 		}
 
 		public override void RemoveEffectFromPlayerSpecific(PlayerRef target)
@@ -56,7 +56,7 @@ namespace LycansMod.CameleonPotion
 			var player = PlayerRegistry.GetPlayer(target);
 			// Remove doubles as the check: only a player this effect recoloured gets reset, so a
 			// drink that found no other colour leaves the player's own colour untouched.
-			if (!HasStateAuthority || player == null || !Disguised.Remove((int)player.Index))
+			if (!HasStateAuthority || player == null || !Disguised.Remove(player.Index))
 				return;
 			
 			// Passing -1 to PlayerColors.Set clears the borrowed colour on removal.
