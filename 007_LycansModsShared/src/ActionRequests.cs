@@ -86,7 +86,7 @@ namespace LycansMods.Shared
                 Log.Throttled("actions.nosender", 30f, "[Actions] « " + action + " » non envoyée : Lycans Core (transport des actions) n'est pas chargé.");
                 return;
             }
-            sender(broadcast, ModProposals.Hash(action), actor != null ? (int)actor.Index : -1, value, position);
+            sender(broadcast, ModProposals.Hash(action), actor != null ? actor.Index : -1, value, position);
         }
 
         private static Dictionary<int, object[]> Handlers()

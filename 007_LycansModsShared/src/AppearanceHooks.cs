@@ -51,7 +51,7 @@ namespace LycansMods.Shared
             PlayerController local = PlayerController.Local;
             if (local == null) return null;
             string[] chosen;
-            return Chosen().TryGetValue((int)local.Index, out chosen) ? chosen[werewolf ? 1 : 0] : null;
+            return Chosen().TryGetValue(local.Index, out chosen) ? chosen[werewolf ? 1 : 0] : null;
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace LycansMods.Shared
             });
             ActionRequests.Register(SkinApply, (player, value, _) =>
             {
-                if (player != null) Apply((int)player.Index, value);
+                if (player != null) Apply(player.Index, value);
             });
         }
 

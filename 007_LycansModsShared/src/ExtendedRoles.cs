@@ -56,7 +56,7 @@ namespace LycansMods.Shared
 
         public static ExtendedRole Get(PlayerController player)
         {
-            return player != null ? Get((int)player.Index) : ExtendedRole.None;
+            return player != null ? Get(player.Index) : ExtendedRole.None;
         }
 
         /// <summary>Hôte : donne ce rôle étendu au joueur de cet index.</summary>
@@ -76,7 +76,7 @@ namespace LycansMods.Shared
         {
             object[] secondary = AppDomain.CurrentDomain.GetData(SecondaryKey) as object[];
             if (secondary == null || player == null) return ExtendedRole.Villager;
-            return (ExtendedRole)((Func<int, int>)secondary[0])((int)player.Index);
+            return (ExtendedRole)((Func<int, int>)secondary[0])(player.Index);
         }
 
         /// <summary>Le joueur a ce rôle, en principal ou en secondaire.</summary>

@@ -49,7 +49,7 @@ namespace LycansMods.Shared
         public static int Get(PlayerController player)
         {
             if (player == null) return -1;
-            int index = (int)player.Index;
+            int index = player.Index;
             if (AppDomain.CurrentDomain.GetData(ShownKey) is Func<int, int> shown) return shown(index);
             if (AppDomain.CurrentDomain.GetData(GetKey) is Func<int, int> get) return get(index);
             return index;
@@ -63,7 +63,7 @@ namespace LycansMods.Shared
         public static void Set(PlayerController player, int color)
         {
             if (player == null) return;
-            int index = (int)player.Index;
+            int index = player.Index;
             if (AppDomain.CurrentDomain.GetData(DisguiseKey) is Action<int, int> disguise) disguise(index, color);
             else (AppDomain.CurrentDomain.GetData(SetKey) as Action<int, int>)?.Invoke(index, color);
         }

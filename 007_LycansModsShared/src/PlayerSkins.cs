@@ -26,10 +26,9 @@ namespace LycansMods.Shared
             // A second Register with the same key replaces the first definition; the extra
             // animator is registered again under the same name.
             Definitions()[key] = new object[] { label, werewolf, select, setVisible, setColor, animator };
-            // The player index is cast to int before reaching the skin; a null player yields a
-            // null animator without calling the skin.
+            // A null player yields a null animator without calling the skin.
             CustomAnimations.RegisterExtraAnimator("skin." + key, p =>
-                p == null ? null : animator((int)p.Index));
+                p == null ? null : animator(p.Index));
             // Every machine with a skin needs the two network actions of the skin choice.
             AppearanceHooks.Install();
         }
