@@ -341,7 +341,7 @@ namespace LycansMod.Barricade
                 int maxHp = MaxHp.TryGetValue(index, out int recorded) ? recorded : Plugin.MaxHp;
                 planks = Mathf.Clamp(Mathf.CeilToInt(hp * Planks / (float)maxHp), 1, Planks);
             }
-            bool down = !Building.ContainsKey(index) && IsUp(index);
+            bool solid = !Building.ContainsKey(index) && IsUp(index);
             if (!Visuals.TryGetValue(index, out GameObject visual) || visual == null)
             {
                 if (planks == 0)
@@ -354,7 +354,7 @@ namespace LycansMod.Barricade
             {
                 visual.transform.GetChild(i).gameObject.SetActive(i < planks);
             }
-            visual.GetComponent<BoxCollider>().enabled = down;
+            visual.GetComponent<BoxCollider>().enabled = solid;
             visual.SetActive(planks > 0);
         }
 
