@@ -190,7 +190,7 @@ namespace LycansMod.Weather
         /// Only ids of 100 or more can be night-only, and only when their preset sets "nightOnly"
         /// to true. A missing entry or a non-bool value counts as not night-only.
         /// </summary>
-        static bool IsNightOnly(int type) => type >= 100 &&
+        static bool IsNightOnly(int type) => type >= WeatherPresets.ExtraStart &&
             WeatherPresets.Extra(type)?["nightOnly"] is bool night && night;
 
         void Update()
