@@ -227,7 +227,7 @@ namespace LycansMod.ChalkItem
         private static int[] Pack(bool[,] bits)
         {
             // 2048 bits in 64 ints, row by row: cell (x=5, y=2) is bit 133, i.e. bit 5 of word 4.
-            int[] words = new int[(64 * 32) / 32];
+            int[] words = new int[ChalkState.Rows];
             for (int y = 0; y < 32; y++)
             {
                 for (int x = 0; x < 64; x++)

@@ -12,8 +12,8 @@ namespace LycansMod.ChalkItem
         private static readonly Color Board = new Color(0.16f, 0.2f, 0.18f, 0.92f);
         private static readonly Color Chalk = new Color(0.95f, 0.95f, 0.9f, 1f);
 
-        private readonly int[] _shown = new int[8];
-        private readonly GameObject[] _quads = new GameObject[8];
+        private readonly int[] _shown = new int[ChalkState.Slots];
+        private readonly GameObject[] _quads = new GameObject[ChalkState.Slots];
 
         /// <summary>
         /// Polls every frame and rebuilds a slot only when its version differs from the one last
@@ -22,7 +22,7 @@ namespace LycansMod.ChalkItem
         private void Update()
         {
             ChalkState state = Plugin.State;
-            for (int slot = 0; slot < 8; slot++)
+            for (int slot = 0; slot < ChalkState.Slots; slot++)
             {
                 // With no state every slot reads as version 0, so all posters get removed.
                 int version = state != null ? state.Version(slot) : 0;
@@ -46,7 +46,7 @@ namespace LycansMod.ChalkItem
                 bool[,] bits = new bool[64, 32];
                 // Two consecutive 32-bit words make one 64-pixel line. For example, word 3 bit 5
                 // gives index 101, which is x 37, y 1.
-                for (int row = 0; row < 64; row++)
+                for (int row = 0; row < ChalkState.Rows; row++)
                 {
                     int word = state.Word(slot, row);
                     for (int col = 0; col < 32; col++)
