@@ -58,10 +58,9 @@ namespace LycansMod.Weather
                 return;
             }
 
-            Vector3 cameraPosition = camera.transform.position;
             // Only the position follows the camera, so the arc keeps a fixed compass direction,
             // centred on world +Z.
-            _aurora.transform.position = new Vector3(cameraPosition.x, cameraPosition.y, cameraPosition.z);
+            _aurora.transform.position = camera.transform.position;
             float time = Time.time;
             // Each curtain holds Segments + 1 columns of two vertices (bottom, top): 49 * 2 = 98
             // vertices per curtain.
