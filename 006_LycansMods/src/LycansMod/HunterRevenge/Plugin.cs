@@ -48,7 +48,7 @@ namespace LycansMod.HunterRevenge
                     "Nombre de fois où un villageois peut remplacer le Hunter mort, par partie.",
                     new AcceptableValueRange<int>(0, 11)));
 
-            // Revives restart from the setting at each Ready state; this covers the first match.
+            // Revives restart from the setting at each Pregame state; this covers the first match.
             _remainingRevives = _reviveCount.Value;
 
             ModRegistry.Register(Guid, new[] { "hunter:revenge" });
@@ -84,7 +84,7 @@ namespace LycansMod.HunterRevenge
                         Managers.InputActionName.AIM);
                 });
 
-            // Remise à la valeur du réglage à chaque nouvelle partie (état Ready).
+            // Remise à la valeur du réglage à chaque nouvelle partie (état Pregame).
             On.GameState.Server_SetState += OnServerSetState;
 
             Logger.LogInfo(Name + " " + Version + " chargé.");
@@ -92,7 +92,7 @@ namespace LycansMod.HunterRevenge
 
         private void OnServerSetState(On.GameState.orig_Server_SetState orig, GameState self, GameState.EGameState state)
         {
-            // The game's state change runs first, and only entering Ready refills the count.
+            // The game's state change runs first, and only entering Pregame refills the count.
             orig(self, state);
             if (state == GameState.EGameState.Pregame)
             {
