@@ -216,8 +216,7 @@ namespace LycansMod.Barricade
         {
             try
             {
-                // The label shows the ItemKick binding, while the hint itself is keyed to
-                // ToggleHold.
+                // The label shows the ItemAction binding, the action the hint itself is keyed to.
                 var action = Managers.InputManager.Instance.GetInputAction(Managers.InputActionName.ItemAction);
                 bool isGamepad = Managers.InputManager.Instance.IsGamepad();
                 for (int i = 0; i < action.bindings.Count; i++)
