@@ -157,8 +157,8 @@ namespace LycansMod.ChalkItem
                 material.SetFloat("_ZWrite", 0f);
                 material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
                 material.SetOverrideTag("RenderType", "Transparent");
-                // 3000 is the transparent render queue, so posters draw after opaque geometry.
-                material.renderQueue = 3000;
+                // In the transparent render queue posters draw after opaque geometry.
+                material.renderQueue = (int)RenderQueue.Transparent;
                 if (material.HasProperty("_BaseColor"))
                 {
                     // A white tint leaves the texture colours unchanged.
