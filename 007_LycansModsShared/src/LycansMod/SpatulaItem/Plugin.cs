@@ -68,7 +68,7 @@ namespace LycansMod.SpatulaItem
                 // Available vaut true TANT QUE le butin est encore sur la carte :
                 // c'est l'inverse de « ramassé ». On ne fait réapparaître que ceux
                 // qui sont vraiment partis, et seulement là où on a l'autorité.
-                if (!loot.Object.HasStateAuthority || (bool)loot.Available)
+                if (!loot.Object.HasStateAuthority || loot.Available)
                 {
                     continue;
                 }
