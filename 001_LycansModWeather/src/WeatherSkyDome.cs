@@ -56,7 +56,7 @@ internal sealed class WeatherSkyDome
         // night.
         if (_domeObject.activeSelf != strength >= 0.01f) _domeObject.SetActive(strength >= 0.01f);
         // Stars and moon do not fade with the weather strength
-        float domeAlpha = Mathf.Max(strength, 1f);
+        float starsAndMoonAlpha = Mathf.Max(strength, 1f);
 
         // Following the camera keeps the dome centred, so its directions stay valid as view
         // directions.
@@ -89,7 +89,7 @@ internal sealed class WeatherSkyDome
         _domeMaterial.color = new Color(1f, 1f, 1f, strength);          // fade of the dome
 
         // Stars at night
-        _starsMaterial.color = new Color(1f, 1f, 1f, night * Mathf.Clamp01(1f - clouds * 1.2f) * domeAlpha);
+        _starsMaterial.color = new Color(1f, 1f, 1f, night * Mathf.Clamp01(1f - clouds * 1.2f) * starsAndMoonAlpha);
 
         // Bodies
         bool sunUp = sunHeight > -0.08f && night < 0.95f;
@@ -108,7 +108,7 @@ internal sealed class WeatherSkyDome
         bool moonUp = toMoon.y > -0.05f && night > 0.05f && moonSize > 0.1f;
         Place(_moon, toMoon, moonSize, moonUp);
         Place(_moonGlow, toMoon, moonSize * 6.5f, moonUp);
-        moonColor.a = night * sunVisible * domeAlpha;
+        moonColor.a = night * sunVisible * starsAndMoonAlpha;
         _moonMaterial.color = moonColor;
         Texture phaseTexture = PhaseTexture(phase);
         // The texture is only assigned when it changes, to avoid touching the material every
@@ -118,7 +118,7 @@ internal sealed class WeatherSkyDome
         Color glowColor = Color.Lerp(new Color(atmo.Horizon.r + 0.3f, atmo.Horizon.g + 0.35f, atmo.Horizon.b + 0.35f),
             moonColor, 0.6f);
         // A new moon still keeps a tenth of the glow.
-        glowColor.a = night * sunVisible * 0.35f * domeAlpha * Mathf.Lerp(0.1f, 1f, lit);
+        glowColor.a = night * sunVisible * 0.35f * starsAndMoonAlpha * Mathf.Lerp(0.1f, 1f, lit);
         _moonGlowMaterial.color = glowColor;
     }
 
