@@ -305,8 +305,8 @@ namespace LycansMod.Weather
             // With both amounts at zero, the saved maps go back padded with zero weight for the
             // two added layers, so the layer count still matches the terrain.
             if (snow <= 0f && wet <= 0f) { terrain.Data.SetAlphamaps(0, 0, Padded(terrain)); return; }
-            int blocks = terrain.OriginalMaps.GetLength(0);
-            int components = terrain.OriginalMaps.GetLength(1);
+            int rows = terrain.OriginalMaps.GetLength(0);
+            int columns = terrain.OriginalMaps.GetLength(1);
             int original = terrain.OriginalMaps.GetLength(2);
             TerrainLayer[] layers = terrain.Data.terrainLayers;
             int channels = terrain.Data.alphamapLayers;
@@ -327,11 +327,11 @@ namespace LycansMod.Weather
                 }
                 return;
             }
-            var maps = new float[blocks, components, channels];
+            var maps = new float[rows, columns, channels];
             float coverage = Mathf.SmoothStep(0f, 1f, snow);
             float wetness = Mathf.SmoothStep(0f, 1f, wet);
-            for (int y = 0; y < blocks; y++)
-                for (int x = 0; x < components; x++)
+            for (int y = 0; y < rows; y++)
+                for (int x = 0; x < columns; x++)
                 {
                     float patch = terrain.Patches[y, x];
                     float flat = terrain.Flatness[y, x];
@@ -358,16 +358,16 @@ namespace LycansMod.Weather
         {
             float[,,] original = terrain.OriginalMaps;
             int channels = terrain.Data.alphamapLayers;
-            int width = original.GetLength(2);
+            int layers = original.GetLength(2);
             // When the channel count already matches, the saved array itself is handed back, not a
             // copy.
-            if (channels == width) return original;
-            int blocks = original.GetLength(0);
-            int components = original.GetLength(1);
-            var result = new float[blocks, components, channels];
-            for (int y = 0; y < blocks; y++)
-                for (int x = 0; x < components; x++)
-                    for (int l = 0; l < width && l < channels; l++)
+            if (channels == layers) return original;
+            int rows = original.GetLength(0);
+            int columns = original.GetLength(1);
+            var result = new float[rows, columns, channels];
+            for (int y = 0; y < rows; y++)
+                for (int x = 0; x < columns; x++)
+                    for (int l = 0; l < layers && l < channels; l++)
                         result[y, x, l] = original[y, x, l];
             return result;
         }
