@@ -241,9 +241,8 @@ namespace LycansMod.SoundTrapItem
             // The window is built only once, but Tiles is cleared first so it never holds
             // duplicates.
             Tiles.Clear();
-            foreach (var c in Choices) // Choices is rebuilt per call : keep a local copy for the closures
+            foreach (var choice in Choices)
             {
-                var choice = c;
                 var tile = new TileView { Bit = choice.Bit, Name = Translations.Text(choice.Fr, choice.En) };
                 tile.Back = BookUi.Panel(grid.transform, "Tile", BookUi.Row, 14f, true);
                 var tileButton = tile.Back.gameObject.AddComponent<UnityEngine.UI.Button>();
