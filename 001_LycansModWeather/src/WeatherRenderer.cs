@@ -33,7 +33,7 @@ namespace LycansMod.Weather
         private float _gameLight = 1f;
 
         // Smoothed strength of the screen filters.
-        private float _filterK = 0.5f;
+        private float _filterStrength = 0.5f;
 
         private static readonly string[] SkyFloats = { "_Exposure" };
         private static readonly string[] SkyColors =
@@ -696,9 +696,9 @@ namespace LycansMod.Weather
             bool meeting = GameManager.LocalGameState == GameState.EGameState.Meeting;
             // The filter strength eases towards its target over about 0.8 s, so entering a meeting
             // fades the screen filters rather than switching them.
-            _filterK = Mathf.Lerp(_filterK, Plugin.Filters * (meeting ? Plugin.FiltersMeeting : 1f),
+            _filterStrength = Mathf.Lerp(_filterStrength, Plugin.Filters * (meeting ? Plugin.FiltersMeeting : 1f),
                 1f - Mathf.Exp(-Time.deltaTime / 0.8f));
-            float mul = _filterK;
+            float mul = _filterStrength;
             // Night darkness lowers exposure by up to 0.9 and lightning raises it by up to 1.2,
             // all scaled by the filter strength.
             _adjust.postExposure.Override((V("exposure") - 0.9f * NightDarkness + _flashNow * 1.2f) * mul);
