@@ -105,7 +105,7 @@ namespace LycansMod.Weather
         private Color _gFogColor;
         private bool _gFog;
         private float _shade;
-        private Light _night;
+        private Light _nightLight;
         private ParticleSystem _embers;
         private ParticleSystem _wisps;
 
@@ -275,7 +275,7 @@ namespace LycansMod.Weather
                 .Append(" intensité=").Append(sun != null ? F(sun.intensity) : "-")
                 .Append(" (base ").Append(F(_sunBase)).Append(") ombres=").Append(sun != null ? F(sun.shadowStrength) : "-")
                 .Append(" hauteur soleil=").Append(sun != null ? F(-sun.transform.forward.y) : "-")
-                .Append(" lune=").Append(_night != null ? F(_night.intensity) : "-").Append('\n');
+                .Append(" lune=").Append(_nightLight != null ? F(_nightLight.intensity) : "-").Append('\n');
             s.Append("  APPLIQUÉ : ambiance=").Append(F(RenderSettings.ambientLight))
                 .Append(" mode=").Append(RenderSettings.ambientMode)
                 .Append(" brouillard=").Append(RenderSettings.fog)
@@ -509,20 +509,20 @@ namespace LycansMod.Weather
             // The game's night light is the moonlight: clouds darken it, a dark moon dims it, lightning brightens it,
             // and the 'moonLight' setting tints it.
             var night = manager != null ? manager.nightLight : null;
-            if (night != _night)
+            if (night != _nightLight)
             {
-                _night = night;
+                _nightLight = night;
                 // -1 marks that no night light was captured; Restore tests for this before writing
                 // the light back.
                 _nightBase = night != null ? night.intensity : -1f;
                 _nightColorBase = night != null ? night.color : Color.white;
             }
 
-            if (_night != null)
+            if (_nightLight != null)
             {
-                _night.intensity = _nightBase * (1f - _shade * 0.8f)
+                _nightLight.intensity = _nightBase * (1f - _shade * 0.8f)
                     * Mathf.Max(0f, V("moonLight")) * Mathf.Lerp(1f, 0.04f, NightDarkness) * (1f + _flashNow);
-                _night.color = _nightColorBase * C("moonLight") * Color.Lerp(Color.white, C("flash"), Mathf.Clamp01(_flashNow));
+                _nightLight.color = _nightColorBase * C("moonLight") * Color.Lerp(Color.white, C("flash"), Mathf.Clamp01(_flashNow));
             }
 
             _sunVisible = Mathf.Clamp01(V("sunDisk")) * (1f - _shade * 0.9f);
@@ -1172,10 +1172,10 @@ namespace LycansMod.Weather
                 _sky.SetFloat("_SunSize", _sunSizeBase);
             if (_sun != null && _shadowBase >= 0f)
                 _sun.shadowStrength = _shadowBase;
-            if (_night != null && _nightBase >= 0f)
+            if (_nightLight != null && _nightBase >= 0f)
             {
-                _night.intensity = _nightBase;
-                _night.color = _nightColorBase;
+                _nightLight.intensity = _nightBase;
+                _nightLight.color = _nightColorBase;
             }
 
             _shade = 0f;
