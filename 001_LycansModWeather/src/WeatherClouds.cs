@@ -90,7 +90,7 @@ namespace LycansMod.Weather
                         (v.z + p.z - layer.Offset.y) / layer.Tile);
                 }
                 layer.Mesh.uv = layer.Uvs;
-                var shaded = color * 1.0f;
+                var shaded = color;
                 shaded.a = 1f;
                 layer.Material.color = shaded;
             }
