@@ -98,7 +98,7 @@ namespace LycansMod.RevenantsMod
         /// <summary>
         /// When limited to Halloween, the season hook must report 4.
         /// </summary>
-        private static bool Allowed() { return _enabled.Value && (!_onlyHalloween.Value || SeasonHooks.Current == 4); }
+        private static bool Allowed() { return _enabled.Value && (!_onlyHalloween.Value || SeasonHooks.Current == SeasonHooks.Halloween); }
 
         internal static bool Running(out RevenantState s)
         {
@@ -144,7 +144,7 @@ namespace LycansMod.RevenantsMod
                 // only for indices 0..11.
                 if (p == null || !p.IsDead || p.IsDisconnected || p.Index >= Slots) return;
                 Vector3 pos = p.transform.position;
-                s.Set(p.Index, new Vector3(pos.x, Revenants.Hover(pos, 1.525f), pos.z), p.transform.eulerAngles.y);
+                s.Set(p.Index, new Vector3(pos.x, Revenants.Hover(pos, Revenants.BaseHeight), pos.z), p.transform.eulerAngles.y);
                 s.SetActive(p.Index, true);
                 LastMove[p.Index] = Time.time;
                 count++;

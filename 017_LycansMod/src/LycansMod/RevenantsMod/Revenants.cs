@@ -259,13 +259,13 @@ namespace LycansMod.RevenantsMod
             }
 
             if (Input.GetKeyDown(Plugin.WailKey) && Time.time >= _wailReady)
-            { _wailReady = Time.time + WailCooldown; Plugin.SendAct(local, 1); }
+            { _wailReady = Time.time + WailCooldown; Plugin.SendAct(local, Plugin.ActWail); }
             // The object search is costly, so the haunt target is refreshed only every 0.3 s.
             if (Time.time >= _nextHintScan)
             { _nextHintScan = Time.time + 0.3f; _hauntHint = HauntTarget(); }
             // Haunting requires a target in reach, so the key does nothing where no hint is shown.
             if (_hauntHint != null && Input.GetKeyDown(Plugin.HauntKey) && Time.time >= _hauntReady)
-            { _hauntReady = Time.time + HauntCooldown; Plugin.SendAct(local, 2); }
+            { _hauntReady = Time.time + HauntCooldown; Plugin.SendAct(local, Plugin.ActHaunt); }
         }
 
         /// <summary>What a haunting would act on (the nearest free door, else
@@ -279,14 +279,14 @@ namespace LycansMod.RevenantsMod
                 .FirstOrDefault();
             // Doors take priority over lanterns; both use a 2.8 unit reach from the ghost's
             // position.
-            if (door != null && Vector3.Distance(door.transform.position, _pos) <= 2.8f)
+            if (door != null && Vector3.Distance(door.transform.position, _pos) <= Plugin.HauntReach)
                 return Translations.Text("faire grincer la porte", "creak the door");
 
             var lantern = FindObjectsOfType<Lantern>()
                 .Where(l => l != null && l.active)
                 .OrderBy(l => Vector3.Distance(l.transform.position, _pos))
                 .FirstOrDefault();
-            if (lantern != null && Vector3.Distance(lantern.transform.position, _pos) <= 2.8f)
+            if (lantern != null && Vector3.Distance(lantern.transform.position, _pos) <= Plugin.HauntReach)
                 return Translations.Text("souffler la lanterne", "blow out the lantern");
             return null;
         }
@@ -331,7 +331,7 @@ namespace LycansMod.RevenantsMod
             var wanted = new HashSet<int>();
             if (s != null && Prepare())
             {
-                for (int i = 0; i < 12; i++)
+                for (int i = 0; i < RevenantState.MaxPlayers; i++)
                 {
                     if (!s.Active(i)) continue;
                     wanted.Add(i);
