@@ -27,22 +27,22 @@ namespace LycansMod.RevenantsMod
         /// Player i starts at word 1 + 5i, so player 2 starts at word 11. Offsets +0..+2 hold the
         /// position, +3 the yaw and +4 the active flag.
         /// </summary>
-        private static int B(int i) { return 1 + i * 5; }
+        private static int SlotStart(int i) { return 1 + i * 5; }
 
-        public unsafe bool Active(int i) { return i >= 0 && i < MaxPlayers && NetworkedWeaving.GetInt(Ptr, B(i) + 4) != 0; }
+        public unsafe bool Active(int i) { return i >= 0 && i < MaxPlayers && NetworkedWeaving.GetInt(Ptr, SlotStart(i) + 4) != 0; }
         /// <summary>
         /// Unlike Active, Pos and Yaw do not check the index, so callers must keep i within 0..11.
         /// </summary>
-        public unsafe UnityEngine.Vector3 Pos(int i) { return new UnityEngine.Vector3(NetworkedWeaving.GetFloat(Ptr, B(i)), NetworkedWeaving.GetFloat(Ptr, B(i) + 1), NetworkedWeaving.GetFloat(Ptr, B(i) + 2)); }
-        public unsafe float Yaw(int i) { return NetworkedWeaving.GetFloat(Ptr, B(i) + 3); }
+        public unsafe UnityEngine.Vector3 Pos(int i) { return new UnityEngine.Vector3(NetworkedWeaving.GetFloat(Ptr, SlotStart(i)), NetworkedWeaving.GetFloat(Ptr, SlotStart(i) + 1), NetworkedWeaving.GetFloat(Ptr, SlotStart(i) + 2)); }
+        public unsafe float Yaw(int i) { return NetworkedWeaving.GetFloat(Ptr, SlotStart(i) + 3); }
 
         public unsafe void Set(int i, UnityEngine.Vector3 pos, float yaw)
         {
             if (i < 0 || i >= MaxPlayers) return;
-            NetworkedWeaving.SetFloat(Ptr, B(i), pos.x); NetworkedWeaving.SetFloat(Ptr, B(i) + 1, pos.y); NetworkedWeaving.SetFloat(Ptr, B(i) + 2, pos.z); NetworkedWeaving.SetFloat(Ptr, B(i) + 3, yaw);
+            NetworkedWeaving.SetFloat(Ptr, SlotStart(i), pos.x); NetworkedWeaving.SetFloat(Ptr, SlotStart(i) + 1, pos.y); NetworkedWeaving.SetFloat(Ptr, SlotStart(i) + 2, pos.z); NetworkedWeaving.SetFloat(Ptr, SlotStart(i) + 3, yaw);
         }
 
-        public unsafe void SetActive(int i, bool on) { if (i >= 0 && i < MaxPlayers) NetworkedWeaving.SetInt(Ptr, B(i) + 4, on ? 1 : 0); }
+        public unsafe void SetActive(int i, bool on) { if (i >= 0 && i < MaxPlayers) NetworkedWeaving.SetInt(Ptr, SlotStart(i) + 4, on ? 1 : 0); }
 
         /// <summary>
         /// Out-of-range players read 0, which behaves as if they had no slowdown.

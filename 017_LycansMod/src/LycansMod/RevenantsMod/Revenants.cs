@@ -244,12 +244,12 @@ namespace LycansMod.RevenantsMod
             }
 
             // Ride whatever is below: terrain or floor colliders.
-            float tyy = TerrainY(next);
+            float groundY = TerrainY(next);
             // Where TerrainY gives NaN the whole step is dropped, so the ghost cannot leave the
             // covered terrain.
-            if (!float.IsNaN(tyy))
+            if (!float.IsNaN(groundY))
                 _pos = new Vector3(next.x,
-                    Mathf.Lerp(_pos.y, tyy + _height, 1f - Mathf.Exp(-dt * 8f)), next.z);
+                    Mathf.Lerp(_pos.y, groundY + _height, 1f - Mathf.Exp(-dt * 8f)), next.z);
 
             if (Time.time >= _nextSend)
             {
@@ -490,10 +490,10 @@ namespace LycansMod.RevenantsMod
                 Translations.Text("REVENANT · " + left + " s", "REVENANT · " + left + " s"), _small,
                 new Color(0.72f, 1f, 0.9f), 1f);
 
-            string a1 = Time.time >= _wailReady
+            string wailCaption = Time.time >= _wailReady
                 ? "[" + Plugin.WailKey + "] " + Translations.Text("Hurler", "Wail")
                 : Translations.Text("Hurler", "Wail") + " (" + Mathf.CeilToInt(_wailReady - Time.time) + " s)";
-            string line = a1 + "   ·   "
+            string line = wailCaption + "   ·   "
                 + Translations.Text("Frôle un vivant pour le glacer", "Brush past the living to chill them")
                 + "   ·   [Espace] / [Ctrl] " + Translations.Text("monter / descendre", "up / down");
             Shadowed(new Rect(0, ht * 0.90f, w, ht * 0.04f), line, _hint, Color.white, 1f);
