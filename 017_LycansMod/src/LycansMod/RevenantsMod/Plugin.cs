@@ -31,7 +31,7 @@ namespace LycansMod.RevenantsMod
         /// Network simulation time is preferred so server and clients compare Until and SlowUntil
         /// on one clock; Unity time is only a fallback without a runner.
         /// </summary>
-        internal static float Now(RevenantState s) { return (s != null && s.Runner != null) ? (float)s.Runner.SimulationTime : Time.time; }
+        internal static float Now(RevenantState s) { return (s != null && s.Runner != null) ? s.Runner.SimulationTime : Time.time; }
         internal static bool Valid(RevenantState s) { return s != null && s.Object != null && s.Object.IsValid; }
 
         private static float _scheduled = -1f;
