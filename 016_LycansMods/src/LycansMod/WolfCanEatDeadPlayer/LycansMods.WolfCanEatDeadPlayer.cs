@@ -10,7 +10,7 @@ namespace LycansMod.WolfCanEatDeadPlayer
     /// <summary>
     /// État réseau partagé : nombre de fois où le cadavre de chaque joueur a été dévoré.
     /// </summary>
-    [NetworkBehaviourWeaved(32)] // = MaxPlayers
+    [NetworkBehaviourWeaved(MaxPlayers)]
     public sealed class CorpseState : NetworkBehaviour
     {
         /// <summary>Nombre de joueurs suivis par l'état réseau.</summary>
