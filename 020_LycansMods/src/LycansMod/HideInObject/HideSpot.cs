@@ -149,7 +149,7 @@ namespace LycansMod.HideInObject
 
         private static bool IsHidden(PlayerController player)
         {
-            return player != null && Hidden.ContainsKey((int)player.Index);
+            return player != null && Hidden.ContainsKey(player.Index);
         }
 
         private static void DiscoverSpots()
@@ -256,7 +256,7 @@ namespace LycansMod.HideInObject
             if (IsHidden(player))
             {
                 // Falls back to the nearest spot when no spot was recorded on entry.
-                spot = Hidden[(int)player.Index].Spot ?? Nearest(player.transform.position);
+                spot = Hidden[player.Index].Spot ?? Nearest(player.transform.position);
             }
             else
             {
@@ -302,18 +302,18 @@ namespace LycansMod.HideInObject
             {
                 return;
             }
-            if (LastToggle.TryGetValue((int)player.Index, out float lastToggle) && now - lastToggle < ToggleCooldown)
+            if (LastToggle.TryGetValue(player.Index, out float lastToggle) && now - lastToggle < ToggleCooldown)
             {
                 return;
             }
             // The re-entry delay applies only when entering; leaving is never held back by it.
-            if (!hidden && LastExit.TryGetValue((int)player.Index, out float lastExit) && now - lastExit < _reenterCooldown.Value)
+            if (!hidden && LastExit.TryGetValue(player.Index, out float lastExit) && now - lastExit < _reenterCooldown.Value)
             {
                 return;
             }
             // Stamped only after every check passes, so refused requests do not extend the
             // cooldown.
-            LastToggle[(int)player.Index] = now;
+            LastToggle[player.Index] = now;
             ActionRequests.Broadcast(ConfirmAction, player, hidden ? ModeExit : ModeEnter, server.transform.position);
         }
 
@@ -349,7 +349,7 @@ namespace LycansMod.HideInObject
                 HidePosition = position,
                 Spot = spot
             };
-            Hidden[(int)player.Index] = state;
+            Hidden[player.Index] = state;
             // Only the host moves the player; clients follow through the networked teleport data.
             if (IsHost() && spot != null)
             {
@@ -360,14 +360,14 @@ namespace LycansMod.HideInObject
 
         private static void Exit(PlayerController player, bool teleportOut)
         {
-            if (!Hidden.TryGetValue((int)player.Index, out HiddenState state))
+            if (!Hidden.TryGetValue(player.Index, out HiddenState state))
             {
                 return;
             }
-            Hidden.Remove((int)player.Index);
+            Hidden.Remove(player.Index);
             // Recorded on every exit, including kills and forced exits, so the re-entry delay
             // always starts from here.
-            LastExit[(int)player.Index] = Time.time;
+            LastExit[player.Index] = Time.time;
 
             if (IsHost() && teleportOut)
             {
@@ -397,7 +397,7 @@ namespace LycansMod.HideInObject
             var player = ctx.Player;
             // Reacts only on the host, to teleports of hidden players; a player hidden with no
             // spot is always forced out on any teleport.
-            if (!ctx.Teleported || !IsHost() || !Hidden.TryGetValue((int)player.Index, out HiddenState state) || (state.Spot != null && Vector3.Distance(player.transform.position, state.HidePosition) <= SelfTeleportEpsilon))
+            if (!ctx.Teleported || !IsHost() || !Hidden.TryGetValue(player.Index, out HiddenState state) || (state.Spot != null && Vector3.Distance(player.transform.position, state.HidePosition) <= SelfTeleportEpsilon))
             {
                 return;
             }
