@@ -139,7 +139,7 @@ namespace LycansMod.HideInObject
             GameStateRules.AfterEnter(GameState.EGameState.Pregame, PregamePriority, Name, _ => ClearAll());
             HideHooks.Publish(IsHidden);
 
-            ActionRequests.Register(ToggleAction, (player, part, position) => ServerToggle(player, part, position));
+            ActionRequests.Register(ToggleAction, (player, mode, position) => ServerToggle(player, mode, position));
             ActionRequests.Register(ConfirmAction, (player, mode, position) => Confirm(player, mode, position));
             // A player killed while hidden is released in place, without being moved out in front
             // of the well.
@@ -290,8 +290,8 @@ namespace LycansMod.HideInObject
             }
             // The host resolves the spot from its own scene by position, so clients only pass a
             // location.
-            HideSpot server = Nearest(spotPosition);
-            if (server == null)
+            HideSpot spot = Nearest(spotPosition);
+            if (spot == null)
             {
                 return;
             }
@@ -314,7 +314,7 @@ namespace LycansMod.HideInObject
             // Stamped only after every check passes, so refused requests do not extend the
             // cooldown.
             LastToggle[player.Index] = now;
-            ActionRequests.Broadcast(ConfirmAction, player, hidden ? ModeExit : ModeEnter, server.transform.position);
+            ActionRequests.Broadcast(ConfirmAction, player, hidden ? ModeExit : ModeEnter, spot.transform.position);
         }
 
         private static void Confirm(PlayerController player, int mode, Vector3 spotPosition)
