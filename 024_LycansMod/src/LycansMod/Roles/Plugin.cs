@@ -76,8 +76,8 @@ namespace LycansMod.Roles
             ModNetworkHub.Register<PlayerRoleState10>();
             ModNetworkHub.Register<PlayerRoleState11>();
             ExtendedRoles.PublishImplementation(
-                i => (ExtendedRole)Get(i),
-                (i, r) => Set(i, (ExtendedRole)r),
+                i => Get(i),
+                (i, r) => Set(i, r),
                 SlotCount);
             ExtendedRoles.PublishSecondary(
                 i => (int)GetSecondary(i),
