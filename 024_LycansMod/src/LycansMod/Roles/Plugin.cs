@@ -337,22 +337,22 @@ namespace LycansMod.Roles
         {
             // All twelve slot components sit on the one carrier, so every slot reads as missing
             // until it exists.
-            var host = ModNetworkHub.Carrier;
-            if (host == null) return null;
+            var carrier = ModNetworkHub.Carrier;
+            if (carrier == null) return null;
             switch (index)
             {
-                case 0: return host.GetComponent<PlayerRoleState0>();
-                case 1: return host.GetComponent<PlayerRoleState1>();
-                case 2: return host.GetComponent<PlayerRoleState2>();
-                case 3: return host.GetComponent<PlayerRoleState3>();
-                case 4: return host.GetComponent<PlayerRoleState4>();
-                case 5: return host.GetComponent<PlayerRoleState5>();
-                case 6: return host.GetComponent<PlayerRoleState6>();
-                case 7: return host.GetComponent<PlayerRoleState7>();
-                case 8: return host.GetComponent<PlayerRoleState8>();
-                case 9: return host.GetComponent<PlayerRoleState9>();
-                case 10: return host.GetComponent<PlayerRoleState10>();
-                case 11: return host.GetComponent<PlayerRoleState11>();
+                case 0: return carrier.GetComponent<PlayerRoleState0>();
+                case 1: return carrier.GetComponent<PlayerRoleState1>();
+                case 2: return carrier.GetComponent<PlayerRoleState2>();
+                case 3: return carrier.GetComponent<PlayerRoleState3>();
+                case 4: return carrier.GetComponent<PlayerRoleState4>();
+                case 5: return carrier.GetComponent<PlayerRoleState5>();
+                case 6: return carrier.GetComponent<PlayerRoleState6>();
+                case 7: return carrier.GetComponent<PlayerRoleState7>();
+                case 8: return carrier.GetComponent<PlayerRoleState8>();
+                case 9: return carrier.GetComponent<PlayerRoleState9>();
+                case 10: return carrier.GetComponent<PlayerRoleState10>();
+                case 11: return carrier.GetComponent<PlayerRoleState11>();
                 // An out-of-range index gives null, so Get returns None, GetSecondary returns
                 // Villager, and both setters do nothing.
                 default: return null;
