@@ -112,7 +112,7 @@ namespace LycansMod.Merchant
                     break;
 
                 case Bullet:
-                    icon = g.bulletPrefab != null ? ((Item)g.bulletPrefab).sprite : null;
+                    icon = g.bulletPrefab != null ? g.bulletPrefab.sprite : null;
                     name = Translations.Text("Balle", "Bullet");
                     kind = Translations.Text("Pour le chasseur", "For the hunter");
                     break;
