@@ -80,11 +80,11 @@ namespace LycansMod.Council
             }
             for (int slot = 0; slot < ModProposalState.SlotCount; slot++)
             {
-                int now = (int)state.GetStatus(slot);
-                if (now == _lastStatus[slot]) continue;
-                _lastStatus[slot] = now;
-                if (now == (int)ProposalStatus.PendingHost && IsHost()) AudioManager.Play("BELL", AudioManager.MixerTarget.SFX, 0.35f, 1.6f);
-                else if (now == (int)ProposalStatus.Voting) AudioManager.Play("BELL", AudioManager.MixerTarget.SFX, 0.8f, 1.15f);
+                int status = (int)state.GetStatus(slot);
+                if (status == _lastStatus[slot]) continue;
+                _lastStatus[slot] = status;
+                if (status == (int)ProposalStatus.PendingHost && IsHost()) AudioManager.Play("BELL", AudioManager.MixerTarget.SFX, 0.35f, 1.6f);
+                else if (status == (int)ProposalStatus.Voting) AudioManager.Play("BELL", AudioManager.MixerTarget.SFX, 0.8f, 1.15f);
             }
         }
 
