@@ -149,7 +149,7 @@ namespace LycansMod.Necromancer
                 NecroState s = Ritual.State;
                 // The lock is published as held while the invocation cinematic plays (phase 5) or
                 // while the Beast lives (phase 2).
-                return s != null && s.Object != null && s.Object.IsValid && (s.Phase == 5 || s.Phase == 2);
+                return s != null && s.Object != null && s.Object.IsValid && (s.Phase == NecroState.Cinematic || s.Phase == NecroState.Invoked);
             });
 
             ExtendedRoles.RegisterDisplay(ExtendedRole.Necromancer, "ROLE_NECROMANCER", NecroColor);
@@ -163,14 +163,14 @@ namespace LycansMod.Necromancer
             InstallGameHooks();
             InstallInteractions();
             // Vitesse : la Bête est lente, la cible du couteau est ralentie.
-            MovementRules.Before(MovementPriority, Name, c => { NecroState s = Ritual.State; if (s == null || s.Object == null || !s.Object.IsValid || s.Phase == 0 || c.Player == null) return; if (s.IsBeast(c.Player)) c.Speed *= Ritual.BeastSpeed(s); else if (Ritual.Now(s) < s.SlowUntil(c.Player.Index)) c.Speed *= 0.6f; });
+            MovementRules.Before(MovementPriority, Name, c => { NecroState s = Ritual.State; if (s == null || s.Object == null || !s.Object.IsValid || s.Phase == NecroState.None || c.Player == null) return; if (s.IsBeast(c.Player)) c.Speed *= Ritual.BeastSpeed(s); else if (Ritual.Now(s) < s.SlowUntil(c.Player.Index)) c.Speed *= 0.6f; });
             ActionRequests.Register(AnnounceAction, (about, message, _) => Visuals.OnAnnounce(about, message));
             // All ritual state is cleared whenever a new pre-game starts.
             GameStateRules.AfterEnter(EGameState.Pregame, PregamePriority, Name, _ => Ritual.Reset());
             // This only raises the range to 2.9 m and never lowers it. It applies to the
             // Necromancer before the sacrifice, to the Beast, to a knife holder, and to anyone
             // aiming at the Beast.
-            PlayerTargetRules.AdjustRange(RangePriority, Name, c => { NecroState s = Ritual.State; if (s == null || s.Object == null || !s.Object.IsValid) return; if ((s.Phase == 1 && s.IsNecro(c.Player)) || s.IsBeast(c.Player) || Ritual.HasKnife(c.Player) || s.IsBeast(c.Target)) c.Range = Mathf.Max(c.Range, 2.9f); });
+            PlayerTargetRules.AdjustRange(RangePriority, Name, c => { NecroState s = Ritual.State; if (s == null || s.Object == null || !s.Object.IsValid) return; if ((s.Phase == NecroState.Pending && s.IsNecro(c.Player)) || s.IsBeast(c.Player) || Ritual.HasKnife(c.Player) || s.IsBeast(c.Target)) c.Range = Mathf.Max(c.Range, 2.9f); });
             // Pendant la cinématique d'invocation, les joueurs qui la regardent ne peuvent pas bouger.
             CanMoveRules.Decide(CanMovePriority, Name, p => InCinematic() && WatchesCinematic(p) ? CanMoveDecision.Deny : CanMoveDecision.NoOpinion);
             Cinematic.Install(gameObject);
@@ -194,7 +194,7 @@ namespace LycansMod.Necromancer
                 // second Rpc_Kill on a corpse does not feed the bloodthirst timer again.
                 bool wasAlive = self != null && self.Object != null && self.Object.IsValid && !self.IsDead;
                 orig(self, killer);
-                if (wasAlive && Ritual.Host(state) && self != null && self.IsDead && state.Phase == 2)
+                if (wasAlive && Ritual.Host(state) && self != null && self.IsDead && state.Phase == NecroState.Invoked)
                 {
                     PlayerController killerPlayer = killer != PlayerRef.None ? PlayerRegistry.GetPlayer(killer) : null;
                     // The killer must differ from the victim, so a Beast removed through its own
@@ -296,7 +296,7 @@ namespace LycansMod.Necromancer
                 // Ritual.Host(state) is tested before state.Phase is read. The freeze applies only
                 // on the server, at night, outside a transition, and while the Beast lives or the
                 // cinematic plays.
-                bool freeze = Ritual.Host(state) && (state.Phase == 2 || state.Phase == 5) && self.Runner != null && self.Runner.IsServer && !self.IsTransition && self.IsNight;
+                bool freeze = Ritual.Host(state) && (state.Phase == NecroState.Invoked || state.Phase == NecroState.Cinematic) && self.Runner != null && self.Runner.IsServer && !self.IsTransition && self.IsNight;
                 float saved = freeze ? self.TimeOfDay : 0f;
                 orig(self);
                 // TimeOfDay is saved before orig and put back after it, so the night clock stands
@@ -309,7 +309,7 @@ namespace LycansMod.Necromancer
             {
                 orig(self);
                 NecroState state = Ritual.State;
-                if (!Ritual.Host(state) || state.Phase != 2 || self == null || !self.HasStateAuthority) return;
+                if (!Ritual.Host(state) || state.Phase != NecroState.Invoked || self == null || !self.HasStateAuthority) return;
                 PlayerController owner = PlayerRegistry.GetPlayer(self.Owner);
                 PlayerController beast = PlayerLookup.ByIndex(state.Beast);
                 // Distance is measured from the smoke's owner, not from where the smoke lands.
@@ -342,7 +342,7 @@ namespace LycansMod.Necromancer
         private static Act What(PlayerController player, PlayerController target, GameObject targetObject, bool inRange)
         {
             NecroState state = Ritual.State;
-            if (state == null || state.Object == null || !state.Object.IsValid || state.Phase == 0
+            if (state == null || state.Object == null || !state.Object.IsValid || state.Phase == NecroState.None
                 || player == null || player.IsDead) return Act.None;
             // Nothing is offered outside the Game state or while the player is aiming.
             if (GameManager.LocalGameState != EGameState.Play || player.IsAiming) return Act.None;
@@ -374,7 +374,7 @@ namespace LycansMod.Necromancer
             if (target == null || target == player || target.IsDead || !inRange) return Act.None;
             if (state.IsNecro(player))
             {
-                if (state.Phase == 1)
+                if (state.Phase == NecroState.Pending)
                 {
                     string why = Ritual.WhyNotSacrifice(player, target);
                     // This is written on every check, so a null clears the last refusal.
@@ -524,7 +524,7 @@ namespace LycansMod.Necromancer
         public static bool InCinematic()
         {
             NecroState state = Ritual.State;
-            return state != null && state.Object != null && state.Object.IsValid && state.Phase == 5;
+            return state != null && state.Object != null && state.Object.IsValid && state.Phase == NecroState.Cinematic;
         }
 
         internal static void RequestThrow(PlayerController local, Vector3 direction)
@@ -572,7 +572,7 @@ namespace LycansMod.Necromancer
                 state.Necro = local.Index;
                 state.Beast = -1;
                 state.Circle = local.transform.position + local.transform.forward * 3f;
-                state.Phase = 1;
+                state.Phase = NecroState.Pending;
                 Log.Info("[Necromancer] Admin : Nécromancien = joueur local, cercle devant lui.");
             });
             AdminCommands.Register("Nécromancien", "Invoquer sur le joueur le plus proche", () =>
@@ -593,7 +593,7 @@ namespace LycansMod.Necromancer
                 // The circle is placed under the nearest player and the Necromancer 1.5 m in front
                 // of them before the sacrifice, so the ritual runs as it would by hand.
                 state.Circle = nearest.transform.position;
-                state.Phase = 1;
+                state.Phase = NecroState.Pending;
                 necro.CharacterMovementHandler.TeleportData = new NetworkTeleportData(nearest.transform.position + nearest.transform.forward * 1.5f, necro.transform.rotation, true);
                 Ritual.Sacrifice(necro, nearest);
             });
@@ -601,17 +601,17 @@ namespace LycansMod.Necromancer
             {
                 NecroState state = Ritual.State;
                 PlayerController local = PlayerController.Local;
-                if (Ritual.Host(state) && local != null && state.Phase == 1) state.Circle = local.transform.position;
+                if (Ritual.Host(state) && local != null && state.Phase == NecroState.Pending) state.Circle = local.transform.position;
             });
             AdminCommands.Register("Nécromancien", "Nouveau cercle (au hasard)", () =>
             {
                 NecroState state = Ritual.State;
-                if (Ritual.Host(state) && state.Phase == 1) state.Circle = Ritual.PickCircle();
+                if (Ritual.Host(state) && state.Phase == NecroState.Pending) state.Circle = Ritual.PickCircle();
             });
             AdminCommands.Register("Nécromancien", "Tuer la Bête", () =>
             {
                 NecroState state = Ritual.State;
-                if (Ritual.Host(state) && state.Phase == 2) Ritual.KillBeast(PlayerLookup.ByIndex(state.Beast));
+                if (Ritual.Host(state) && state.Phase == NecroState.Invoked) Ritual.KillBeast(PlayerLookup.ByIndex(state.Beast));
             });
             AdminCommands.Register("Nécromancien", "Soif de sang : +60 s", () =>
             {

@@ -98,7 +98,7 @@ namespace LycansMod.Necromancer
                 ExtendedRoles.Set(s.Beast, ExtendedRole.Villager);
             }
 
-            s.Phase = 0;
+            s.Phase = NecroState.None;
             s.Necro = s.Beast = -1;
             s.Knife = 0;
             _midnightPending = false;
@@ -114,7 +114,7 @@ namespace LycansMod.Necromancer
                 return;
             }
 
-            s.Phase = 0;
+            s.Phase = NecroState.None;
             s.Beast = s.Necro = -1;
             s.BeastHp = MaxHp;
             s.Knife = 0;
@@ -165,7 +165,7 @@ namespace LycansMod.Necromancer
             s.Necro = chosen.Index;
             // Vector3.zero when the map has no loot or spawner; the phase still opens.
             s.Circle = PickCircle();
-            s.Phase = 1;
+            s.Phase = NecroState.Pending;
 
             Log.Info("[Necromancer] Nécromancien : " + chosen.PlayerData.Username
                      + " ; cercle en " + s.Circle + ".");
@@ -181,7 +181,7 @@ namespace LycansMod.Necromancer
             GameManager g = GameManager.Instance;
             // Only while the circle is open and the game itself teleports players at start.
             // Otherwise the planned spawns are left alone.
-            if (!Host(s) || s.Phase != 1 || g == null || !g.TeleportPlayers)
+            if (!Host(s) || s.Phase != NecroState.Pending || g == null || !g.TeleportPlayers)
             {
                 return;
             }
@@ -319,7 +319,7 @@ namespace LycansMod.Necromancer
         public static void HostUpdate()
         {
             NecroState s = State;
-            if (!Host(s) || s.Phase == 0)
+            if (!Host(s) || s.Phase == NecroState.None)
             {
                 return;
             }
@@ -328,9 +328,9 @@ namespace LycansMod.Necromancer
             PlayerController necro = PlayerLookup.ByIndex(s.Necro);
             // Circle phase ends at the first meeting. Phase 3 makes every later branch here return
             // without action.
-            if (s.Phase == 1 && GameManager.LocalGameState == GameState.EGameState.Meeting)
+            if (s.Phase == NecroState.Pending && GameManager.LocalGameState == GameState.EGameState.Meeting)
             {
-                s.Phase = 3;
+                s.Phase = NecroState.Failed;
                 Announce(necro, 2);
                 Log.Info("[Necromancer] Pas de sacrifice avant le premier meeting : le pacte est rompu.");
             }
@@ -341,18 +341,18 @@ namespace LycansMod.Necromancer
                 lighting.TimeOfDay = 0f;
             }
 
-            if (s.Phase == 5)
+            if (s.Phase == NecroState.Cinematic)
             {
                 CinematicUpdate(s, necro);
                 return;
             }
             // After the Beast the knife keeps working, but only while the Necromancer lives.
-            if (s.Phase == 4 && necro != null && !necro.IsDead)
+            if (s.Phase == NecroState.Ended && necro != null && !necro.IsDead)
             {
                 KnifeUpdate(s, necro);
                 return;
             }
-            if (s.Phase != 2)
+            if (s.Phase != NecroState.Invoked)
             {
                 return;
             }
@@ -402,7 +402,7 @@ namespace LycansMod.Necromancer
             {
                 return "pas Nécromancien";
             }
-            if (s.Phase != 1)
+            if (s.Phase != NecroState.Pending)
             {
                 return "le moment est passé";
             }
@@ -469,7 +469,7 @@ namespace LycansMod.Necromancer
             s.BloodUntil = Now(s) + 21f + Plugin.BloodSeconds;
             s.BeastSlowUntil = 0f;
             s.CineStart = Now(s);
-            s.Phase = 5;
+            s.Phase = NecroState.Cinematic;
             _amen = _prayed = _stabbed = false;
             Cooldowns.Clear();
             GameManager.Rpc_BroadcastFollowSound(necro.Runner, "NC_SACRIFICE", s.Circle, 80f, 1f);
@@ -533,7 +533,7 @@ namespace LycansMod.Necromancer
             }
             // A full clock starts at the hunt, whatever passed during the cinematic.
             s.BloodUntil = Now(s) + Plugin.BloodSeconds;
-            s.Phase = 2;
+            s.Phase = NecroState.Invoked;
             Announce(beast, 1);
             Log.Info("[Necromancer] Fin de la cinématique : la chasse commence.");
         }
@@ -542,7 +542,7 @@ namespace LycansMod.Necromancer
         private static void EndInvocation(string why)
         {
             // Callers check State before getting here.
-            State.Phase = 4;
+            State.Phase = NecroState.Ended;
             Announce(null, 4);
             Log.Info("[Necromancer] Fin de l'invocation : " + why + " ; le temps reprend.");
         }
@@ -556,7 +556,7 @@ namespace LycansMod.Necromancer
                 beast.Rpc_Kill(beast.Ref);
             }
             // The hunt ends only from phase 2, so this never runs twice.
-            if (s != null && s.Phase == 2)
+            if (s != null && s.Phase == NecroState.Invoked)
             {
                 EndInvocation("tuée");
             }
@@ -566,7 +566,7 @@ namespace LycansMod.Necromancer
         public static void OnCampKill()
         {
             NecroState s = State;
-            if (!Host(s) || s.Phase != 2)
+            if (!Host(s) || s.Phase != NecroState.Invoked)
             {
                 return;
             }
@@ -673,7 +673,7 @@ namespace LycansMod.Necromancer
             NecroState s = State;
             if (s != null && s.IsNecro(necro) && !necro.IsDead)
             {
-                if (s.Phase == 2 || s.Phase == 4)
+                if (s.Phase == NecroState.Invoked || s.Phase == NecroState.Ended)
                 {
                     // Only while the knife is at hand, not thrown or planted.
                     return s.Knife == 0;
@@ -825,11 +825,11 @@ namespace LycansMod.Necromancer
         {
             NecroState s = State;
             // Phase 5 holds the game on so the cinematic is not cut by a win check.
-            if (s == null || (s.Phase != 2 && s.Phase != 5))
+            if (s == null || (s.Phase != NecroState.Invoked && s.Phase != NecroState.Cinematic))
             {
                 return VictoryDecision.NoOpinion;
             }
-            if (s.Phase == 5)
+            if (s.Phase == NecroState.Cinematic)
             {
                 return VictoryDecision.Continue;
             }

@@ -165,7 +165,7 @@ namespace LycansMod.Necromancer
             NecroState state = State;
             PlayerController local = PlayerController.Local;
             bool live = state != null && state.Object != null && state.Object.IsValid;
-            int phase = live ? state.Phase : 0;
+            int phase = live ? state.Phase : NecroState.None;
 
             // These run even when the state is not live, so they can hide the circle, the model
             // and the knife.
@@ -177,7 +177,7 @@ namespace LycansMod.Necromancer
 
             // Fires only on the frame the phase becomes 1, since _introPhase holds the phase of
             // the previous live frame.
-            if (Plugin.ShowMessages && phase == 1 && state.Necro == local.Index && _introPhase != 1)
+            if (Plugin.ShowMessages && phase == NecroState.Pending && state.Necro == local.Index && _introPhase != NecroState.Pending)
                 ModToast.Show(Translations.Text("Tu es le <b><color=#b55ce0>Nécromancien</color></b> : sacrifie un joueur dans ton <b>cercle rouge</b> avant le premier meeting.", "You are the <b><color=#b55ce0>Necromancer</color></b>: sacrifice a player in your <b>red circle</b> before the first meeting."), 9f);
             _introPhase = phase;
 
@@ -193,7 +193,7 @@ namespace LycansMod.Necromancer
         {
             // The circle is shown only in phase 1 to a living local player who is the Necromancer
             // or for whom CandleHooks.InLight(state.Circle) holds.
-            bool visible = phase == 1 && local != null && !local.IsDead && (state.Necro == local.Index || CandleHooks.InLight(state.Circle));
+            bool visible = phase == NecroState.Pending && local != null && !local.IsDead && (state.Necro == local.Index || CandleHooks.InLight(state.Circle));
             if (!visible)
             {
                 if (_circle != null) _circle.SetActive(false);
@@ -319,7 +319,7 @@ namespace LycansMod.Necromancer
         {
             GameState.EGameState gs = GameManager.LocalGameState;
             bool running = gs != GameState.EGameState.Pregame && gs != GameState.EGameState.Pregame;
-            PlayerController beastPlayer = phase == 2 && running ? LycansMods.Shared.PlayerLookup.ByIndex(state.Beast) : null;
+            PlayerController beastPlayer = phase == NecroState.Invoked && running ? LycansMods.Shared.PlayerLookup.ByIndex(state.Beast) : null;
             PlayerController local = PlayerController.Local;
             // The local Beast never gets the model on its own player; its whole body is hidden
             // instead and restored once it is no longer the Beast.
@@ -882,7 +882,7 @@ namespace LycansMod.Necromancer
                 ? LycansMods.Shared.PlayerLookup.ByIndex(state.Necro) : null;
 
             // Visible to everyone, in hand or thrown.
-            if ((phase != 2 && phase != 4) || necromancer == null || necromancer.IsDead)
+            if ((phase != NecroState.Invoked && phase != NecroState.Ended) || necromancer == null || necromancer.IsDead)
             {
                 // The knife exists only in phases 2 and 4 while the Necromancer is alive.
                 if (_knife != null) _knife.SetActive(false);
@@ -1022,7 +1022,7 @@ namespace LycansMod.Necromancer
             }
             // The test and admin effects above draw even with no ritual state; everything below
             // needs a valid state past phase 0.
-            if (state == null || state.Object == null || !state.Object.IsValid || local == null || state.Phase == 0) return;
+            if (state == null || state.Object == null || !state.Object.IsValid || local == null || state.Phase == NecroState.None) return;
             switch (GameManager.LocalGameState)
             {
                 case GameState.EGameState.Play:
@@ -1031,8 +1031,8 @@ namespace LycansMod.Necromancer
                     float sw = Screen.width, sh = Screen.height, u = sh / 1080f;
                     bool isNecro = state.Necro == local.Index, isBeast = state.IsBeast(local);
                     // Beast nearby: presence (vignette, throbbing, vision tunnel) for everyone but the Beast.
-                    if (!isBeast && state.Phase == 2) PresenceVfx(sw, sh);
-                    if (state.Phase == 2)
+                    if (!isBeast && state.Phase == NecroState.Invoked) PresenceVfx(sw, sh);
+                    if (state.Phase == NecroState.Invoked)
                     {
                         float barW = 520f * u, barH = 22f * u, barX = (sw - barW) / 2f, barY = 70f * u;
                         // The Beast's health bar.
@@ -1058,7 +1058,7 @@ namespace LycansMod.Necromancer
                     // Instructions for the Necromancer and for the Beast.
                     if (isNecro && !local.IsDead)
                     {
-                        if (state.Phase == 1)
+                        if (state.Phase == NecroState.Pending)
                         {
                             line = "<color=#c98bff>Sacrifie un joueur dans ton cercle avant le meeting</color> · cercle à <b>"
                                 + Mathf.RoundToInt(Vector3.Distance(local.transform.position, state.Circle)) + " m</b>";
@@ -1067,7 +1067,7 @@ namespace LycansMod.Necromancer
                             if (_blockedText != null && Time.time - _blockedShownAt < 0.3f)
                                 line += "\n<color=#ff8a7a>Sacrifice impossible : " + _blockedText + "</color>";
                         }
-                        else if ((state.Phase == 2 || state.Phase == 4) && state.Knife == 0) line = "<color=#c98bff>[Clic]</color> poignarder · <color=#c98bff>[" + Plugin.ThrowKey + "]</color> lancer le couteau";
+                        else if ((state.Phase == NecroState.Invoked || state.Phase == NecroState.Ended) && state.Knife == 0) line = "<color=#c98bff>[Clic]</color> poignarder · <color=#c98bff>[" + Plugin.ThrowKey + "]</color> lancer le couteau";
                         else if (state.Knife == 1 || state.Knife == 2)
                         {
                             line = "<color=#c98bff>Couteau lancé</color> à <b>" + Mathf.RoundToInt(Vector3.Distance(local.transform.position, state.KnifePos))
