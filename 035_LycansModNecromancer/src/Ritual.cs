@@ -100,7 +100,7 @@ namespace LycansMod.Necromancer
 
             s.Phase = NecroState.None;
             s.Necro = s.Beast = -1;
-            s.Knife = 0;
+            s.Knife = NecroState.KnifeHeld;
             _midnightPending = false;
         }
 
@@ -117,7 +117,7 @@ namespace LycansMod.Necromancer
             s.Phase = NecroState.None;
             s.Beast = s.Necro = -1;
             s.BeastHp = MaxHp;
-            s.Knife = 0;
+            s.Knife = NecroState.KnifeHeld;
             // Clears the knife slow of slots 0 to 11, which assumes no player index above 11.
             for (int k = 0; k < 12; k++)
             {
@@ -464,7 +464,7 @@ namespace LycansMod.Necromancer
             ExtendedRoles.Set(victim.Index, ExtendedRole.Beast);
             s.Beast = victim.Index;
             s.BeastHp = MaxHp;
-            s.Knife = 0;
+            s.Knife = NecroState.KnifeHeld;
             // The clock starts after the 21 s cinematic.
             s.BloodUntil = Now(s) + 21f + Plugin.BloodSeconds;
             s.BeastSlowUntil = 0f;
@@ -676,7 +676,7 @@ namespace LycansMod.Necromancer
                 if (s.Phase == NecroState.Invoked || s.Phase == NecroState.Ended)
                 {
                     // Only while the knife is at hand, not thrown or planted.
-                    return s.Knife == 0;
+                    return s.Knife == NecroState.KnifeHeld;
                 }
             }
             return false;
@@ -710,7 +710,7 @@ namespace LycansMod.Necromancer
                 return;
             }
             direction.Normalize();
-            s.Knife = 1;
+            s.Knife = NecroState.KnifeFlying;
             // Starts at head height, 0.6 m ahead, so the throw does not hit the thrower.
             s.KnifePos = necro.transform.position + Vector3.up * 1.55f + direction * 0.6f;
             s.KnifeDir = direction;
@@ -726,27 +726,27 @@ namespace LycansMod.Necromancer
         {
             // The knife comes back by itself at KnifeReturnAt even when planted far away; 0 means
             // no return pending.
-            if (s.Knife != 0 && s.KnifeReturnAt > 0f && Now(s) >= s.KnifeReturnAt && !necro.IsDead)
+            if (s.Knife != NecroState.KnifeHeld && s.KnifeReturnAt > 0f && Now(s) >= s.KnifeReturnAt && !necro.IsDead)
             {
-                s.Knife = 0;
+                s.Knife = NecroState.KnifeHeld;
                 s.KnifeReturnAt = 0f;
                 GameManager.Rpc_BroadcastFollowSound(necro.Runner, "NC_PICK", necro.transform.position + Vector3.up, 12f, 1f);
                 Log.Info("[Necromancer] Le couteau revient dans la main du Nécromancien.");
                 return;
             }
-            if (s.Knife == 2)
+            if (s.Knife == NecroState.KnifePlanted)
             {
                 // Pick-up needs 1.6 m flat and 2.5 m height from the planted knife.
                 if (!necro.IsDead && Flat(necro.transform.position, s.KnifePos) < 1.6f
                     && Mathf.Abs(necro.transform.position.y - s.KnifePos.y) < 2.5f)
                 {
-                    s.Knife = 0;
+                    s.Knife = NecroState.KnifeHeld;
                     s.KnifeReturnAt = 0f;
                     GameManager.Rpc_BroadcastFollowSound(necro.Runner, "NC_PICK", s.KnifePos, 12f, 1f);
                 }
                 return;
             }
-            if (s.Knife != 1)
+            if (s.Knife != NecroState.KnifeFlying)
             {
                 return;
             }
@@ -815,7 +815,7 @@ namespace LycansMod.Necromancer
                 at = floor.point;
             }
             s.KnifePos = at;
-            s.Knife = 2;
+            s.Knife = NecroState.KnifePlanted;
             Log.Info("[Necromancer] Couteau planté (" + why + ").");
         }
 

@@ -891,7 +891,7 @@ namespace LycansMod.Necromancer
             if (_knife == null) _knife = BuildKnife();
             _knife.SetActive(true);
 
-            if (state.Knife == 0)
+            if (state.Knife == NecroState.KnifeHeld)
             {
                 // The local Necromancer sees the knife on the camera. Others see it on a hand
                 // bone, or on the root at chest height when none is found.
@@ -921,7 +921,7 @@ namespace LycansMod.Necromancer
             // map.
             _knifeShown = Vector3.Distance(_knifeShown, target) > 6f ? target
                 : Vector3.Lerp(_knifeShown, target, 1f - Mathf.Exp(-Time.deltaTime * 20f));
-            if (state.Knife == 1)
+            if (state.Knife == NecroState.KnifeFlying)
             {
                 // 1080° per second is three turns a second about the knife's local x axis.
                 _spin += Time.deltaTime * 1080f;
@@ -1067,8 +1067,8 @@ namespace LycansMod.Necromancer
                             if (_blockedText != null && Time.time - _blockedShownAt < 0.3f)
                                 line += "\n<color=#ff8a7a>Sacrifice impossible : " + _blockedText + "</color>";
                         }
-                        else if ((state.Phase == NecroState.Invoked || state.Phase == NecroState.Ended) && state.Knife == 0) line = "<color=#c98bff>[Clic]</color> poignarder · <color=#c98bff>[" + Plugin.ThrowKey + "]</color> lancer le couteau";
-                        else if (state.Knife == 1 || state.Knife == 2)
+                        else if ((state.Phase == NecroState.Invoked || state.Phase == NecroState.Ended) && state.Knife == NecroState.KnifeHeld) line = "<color=#c98bff>[Clic]</color> poignarder · <color=#c98bff>[" + Plugin.ThrowKey + "]</color> lancer le couteau";
+                        else if (state.Knife == NecroState.KnifeFlying || state.Knife == NecroState.KnifePlanted)
                         {
                             line = "<color=#c98bff>Couteau lancé</color> à <b>" + Mathf.RoundToInt(Vector3.Distance(local.transform.position, state.KnifePos))
                                 + " m</b> : va le reprendre, ou il revient dans <b>" + Mathf.CeilToInt(Mathf.Max(0f, state.KnifeReturnAt - Ritual.Now(state))) + " s</b>";
