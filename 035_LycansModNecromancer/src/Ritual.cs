@@ -331,7 +331,7 @@ namespace LycansMod.Necromancer
             if (s.Phase == NecroState.Pending && GameManager.LocalGameState == GameState.EGameState.Meeting)
             {
                 s.Phase = NecroState.Failed;
-                Announce(necro, 2);
+                Announce(necro, Plugin.MsgFailed);
                 Log.Info("[Necromancer] Pas de sacrifice avant le premier meeting : le pacte est rompu.");
             }
 
@@ -379,7 +379,7 @@ namespace LycansMod.Necromancer
             {
                 Log.Info("[Necromancer] Soif de sang : aucun meurtre depuis " + Plugin.BloodSeconds
                          + " s, le Nécromancien et la Bête meurent.");
-                Announce(null, 3);
+                Announce(null, Plugin.MsgStarved);
                 necro.Rpc_Kill(PlayerRef.None);
                 KillBeast(beast);
                 return;
@@ -534,7 +534,7 @@ namespace LycansMod.Necromancer
             // A full clock starts at the hunt, whatever passed during the cinematic.
             s.BloodUntil = Now(s) + Plugin.BloodSeconds;
             s.Phase = NecroState.Invoked;
-            Announce(beast, 1);
+            Announce(beast, Plugin.MsgInvoked);
             Log.Info("[Necromancer] Fin de la cinématique : la chasse commence.");
         }
 
@@ -543,7 +543,7 @@ namespace LycansMod.Necromancer
         {
             // Callers check State before getting here.
             State.Phase = NecroState.Ended;
-            Announce(null, 4);
+            Announce(null, Plugin.MsgBeastDead);
             Log.Info("[Necromancer] Fin de l'invocation : " + why + " ; le temps reprend.");
         }
 
@@ -845,7 +845,7 @@ namespace LycansMod.Necromancer
             {
                 return VictoryDecision.Continue;
             }
-            Announce(PlayerLookup.ByIndex(s.Necro), 5);
+            Announce(PlayerLookup.ByIndex(s.Necro), Plugin.MsgVictory);
             // Only the two ritual players left alive: this ends the game directly and still
             // answers Continue.
             GameManager.Rpc_EndGame(GameManager.Instance.Runner, true);

@@ -986,26 +986,26 @@ namespace LycansMod.Necromancer
         {
             PlayerController local = PlayerController.Local;
             NecroState state = State;
-            // Returning here also skips recording the winners in case 5 when messages are off.
+            // Returning here also skips recording the winners in the MsgVictory case when messages are off.
             if (!Plugin.ShowMessages) return;
             switch (message)
             {
-                case 1:
+                case Plugin.MsgInvoked:
                     Cinematic.ShowTitle();
                     if (about != null && about == local) ModToast.Show(Translations.Text("Tu es <b><color=#d42a1e>la Bête</color></b> : tue tout le monde, sauf ton maître le Nécromancien. Sans meurtre, la soif de sang vous tuera.", "You are <b><color=#d42a1e>the Beast</color></b>: kill everyone except your master, the Necromancer. Without kills, bloodthirst will kill you both."), 10f);
                     else if (state != null && local != null && state.Necro == local.Index) ModToast.Show(Translations.Text("La Bête est invoquée ! Nourris-la de sang (un meurtre toutes les " + (int)Plugin.BloodSeconds + " s). [" + Plugin.ThrowKey + "] lancer le couteau.", "The Beast is summoned! Feed it blood (a kill every " + (int)Plugin.BloodSeconds + " s). [" + Plugin.ThrowKey + "] throw the knife."), 10f);
                     else ModToast.Show(Translations.Text("<b><color=#d42a1e>La Bête a été invoquée !</color></b> Unissez-vous pour l'abattre.", "<b><color=#d42a1e>The Beast has been summoned!</color></b> Unite to bring it down."), 9f);
                     break;
-                case 2:
+                case Plugin.MsgFailed:
                     if (about != null && about == local) ModToast.Show(Translations.Text("Le meeting commence : le pacte est rompu. Tu ne peux plus gagner.", "The meeting begins: the pact is broken. You can no longer win."), 8f);
                     break;
-                case 3:
+                case Plugin.MsgStarved:
                     ModToast.Show(Translations.Text("La soif de sang a eu raison du Nécromancien et de sa Bête.", "Bloodthirst has claimed the Necromancer and his Beast."), 8f);
                     break;
-                case 4:
+                case Plugin.MsgBeastDead:
                     ModToast.Show(Translations.Text("<b>La Bête est tombée !</b> Le temps reprend son cours.", "<b>The Beast has fallen!</b> Time flows again."), 8f);
                     break;
-                case 5:
+                case Plugin.MsgVictory:
                     if (state != null) Achievements.SetSoloWinners(new int[] { state.Necro, state.Beast });
                     ModToast.Show(Translations.Text("<b><color=#b55ce0>Le Nécromancien et sa Bête</color></b> ont exterminé le village !", "<b><color=#b55ce0>The Necromancer and his Beast</color></b> have wiped out the village!"), 10f);
                     break;
