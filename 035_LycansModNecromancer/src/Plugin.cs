@@ -216,7 +216,7 @@ namespace LycansMod.Necromancer
                     // Every client drops the game's damage on the Beast. Only the host applies 67
                     // through DamageBeast, at most once per 0.3 s per attacker. With the 200 HP
                     // stated in the wiki text, three Hunter bullets come to 201.
-                    if (Ritual.Host(state) && Ritual.Ready(4000 + attacker.PlayerId, 0.3f)) Ritual.DamageBeast(self, 67, "balle", PlayerRegistry.GetPlayer(attacker));
+                    if (Ritual.Host(state) && Ritual.Ready(4000 + attacker.PlayerId, 0.3f)) Ritual.DamageBeast(self, Ritual.BulletDamage, "balle", PlayerRegistry.GetPlayer(attacker));
                     return;
                 }
                 orig(self, attacker);
@@ -491,7 +491,7 @@ namespace LycansMod.Necromancer
                 // so one player's cooldown never blocks another. At 40 per bite, five bites reach
                 // the 200 HP; at 10 per punch, it takes twenty.
                 if (Vector3.Distance(wolf.transform.position, beast.transform.position) > 3.6f || !Ritual.Ready(6000 + wolf.Index, 1.5f)) return;
-                Ritual.DamageBeast(beast, 40, "morsure", wolf);
+                Ritual.DamageBeast(beast, Ritual.WolfDamage, "morsure", wolf);
             });
             ActionRequests.Register(PunchAction, (player, beastIndex, _) =>
             {
@@ -500,7 +500,7 @@ namespace LycansMod.Necromancer
                 if (!Ritual.Host(state) || player == null || player.IsDead || !state.IsBeast(beast) || state.IsNecro(player)) return;
                 if (Vector3.Distance(player.transform.position, beast.transform.position) > 3.6f || !Ritual.Ready(7000 + player.Index, 1.2f)) return;
                 CustomAnimations.Play(player, "punching");
-                Ritual.DamageBeast(beast, 10, "coup", player);
+                Ritual.DamageBeast(beast, Ritual.PunchDamage, "coup", player);
             });
         }
 
