@@ -558,7 +558,7 @@ internal sealed class Cinematic : MonoBehaviour
             float t = s != null ? Ritual.Now(s) - s.CineStart : 0f;
             // The letterbox bars reach 11% of the screen height over the first 0.6 s and close
             // between 20.4 and 21 s.
-            float band = Mathf.Clamp01(t / 0.6f) * Mathf.Clamp01((21f - t) / 0.6f) * H * 0.11f;
+            float band = Mathf.Clamp01(t / 0.6f) * Mathf.Clamp01((NecroState.CinematicSeconds - t) / 0.6f) * H * 0.11f;
             GUI.color = Color.black;
             GUI.DrawTexture(new Rect(0f, 0f, W, band), Texture2D.whiteTexture);
             GUI.DrawTexture(new Rect(0f, H - band, W, band), Texture2D.whiteTexture);

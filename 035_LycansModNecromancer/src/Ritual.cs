@@ -118,8 +118,8 @@ namespace LycansMod.Necromancer
             s.Beast = s.Necro = -1;
             s.BeastHp = MaxHp;
             s.Knife = NecroState.KnifeHeld;
-            // Clears the knife slow of slots 0 to 11, which assumes no player index above 11.
-            for (int k = 0; k < 12; k++)
+            // Clears the knife slow of every player slot.
+            for (int k = 0; k < NecroState.MaxPlayers; k++)
             {
                 s.SetSlowUntil(k, 0f);
             }
@@ -466,7 +466,7 @@ namespace LycansMod.Necromancer
             s.BeastHp = MaxHp;
             s.Knife = NecroState.KnifeHeld;
             // The clock starts after the 21 s cinematic.
-            s.BloodUntil = Now(s) + 21f + Plugin.BloodSeconds;
+            s.BloodUntil = Now(s) + NecroState.CinematicSeconds + Plugin.BloodSeconds;
             s.BeastSlowUntil = 0f;
             s.CineStart = Now(s);
             s.Phase = NecroState.Cinematic;
@@ -483,7 +483,7 @@ namespace LycansMod.Necromancer
             {
                 GameManager.LightingManager.TimeOfDay = 0f;
             }
-            WeatherHooks.Force(120);
+            WeatherHooks.Force(Plugin.InvocationWeather);
             Log.Info("[Necromancer] " + necro.PlayerData.Username + " sacrifie "
                      + victim.PlayerData.Username + " : la Bête est invoquée.");
         }
@@ -516,7 +516,7 @@ namespace LycansMod.Necromancer
             }
             // Ends early if either player is gone, so a leaver does not freeze the ritual in phase
             // 5.
-            if (elapsed < 21f && necro != null && beast != null)
+            if (elapsed < NecroState.CinematicSeconds && necro != null && beast != null)
             {
                 return;
             }

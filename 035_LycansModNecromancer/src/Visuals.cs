@@ -401,7 +401,7 @@ namespace LycansMod.Necromancer
             _adminRig.ArmR.localRotation = Quaternion.Euler(-swing + breathe, 0f, 0f);
             _adminRig.LegL.localRotation = Quaternion.Euler(-swing * 0.8f, 0f, 0f);
             _adminRig.LegR.localRotation = Quaternion.Euler(swing * 0.8f, 0f, 0f);
-            _adminRig.Go.transform.localPosition = new Vector3(0f, 1.155f + Mathf.Abs(Mathf.Sin(_adminWalkPhase)) * 0.08f * gait + breathe * 0.004f, 0f);
+            _adminRig.Go.transform.localPosition = new Vector3(0f, BeastLift + Mathf.Abs(Mathf.Sin(_adminWalkPhase)) * 0.08f * gait + breathe * 0.004f, 0f);
 
             _adminStepDistance += delta.magnitude;
             // One footstep per 1.25 m of planar travel.
@@ -521,8 +521,8 @@ namespace LycansMod.Necromancer
             BeastRig rig = new BeastRig { Go = new GameObject("NecroBeast") };
             Transform root = rig.Go.transform;
             root.SetParent(parent, false);
-            // Animate rewrites this height every frame from BeastLift, and the admin Beast from a
-            // literal 1.155. All three must stay equal or the model jumps after its first frame.
+            // Animate and UpdateAdminBeast rewrite this height every frame from BeastLift, which must
+            // stay equal to Lift or the model jumps after its first frame.
             root.localPosition = new Vector3(0f, Visuals.Lift, 0f);
             // Scale 3 also scales the bone offsets and the 0.08 walk bob.
             root.localScale = Vector3.one * BeastScale;
@@ -1040,8 +1040,8 @@ namespace LycansMod.Necromancer
                         {
                             Label(new Rect(0f, barY - 30f * u, sw, 26f * u), "<b>LA BÊTE</b>", _big, new Color(0.95f, 0.30f, 0.25f));
                             // The bar assumes a maximum of 200 health.
-                            Bar(new Rect(barX, barY, barW, barH), state.BeastHp / 200f, new Color(0.75f, 0.08f, 0.06f));
-                            Label(new Rect(barX, barY, barW, barH), state.BeastHp + " / " + 200, _small, Color.white);
+                            Bar(new Rect(barX, barY, barW, barH), state.BeastHp / (float)Ritual.MaxHp, new Color(0.75f, 0.08f, 0.06f));
+                            Label(new Rect(barX, barY, barW, barH), state.BeastHp + " / " + Ritual.MaxHp, _small, Color.white);
                         }
                         // Bloodthirst — the Beast's bloodthirst.
                         if (Plugin.ShowMessages && (isNecro || isBeast))
