@@ -78,7 +78,7 @@ namespace LycansMod.Necromancer
         public static float KnifeStaminaPercent { get { return _knifeStamina == null ? 15f : Mathf.Clamp(_knifeStamina.Value, 0, 100); } }
         public static float BeastSpeed { get { return _beastSpeed == null ? 0.85f : Mathf.Clamp(_beastSpeed.Value, 0.3f, 2f); } }
         // Délai avant que le couteau lancé revienne seul en main du Nécromancien.
-        public static float KnifeReturnSeconds { get { return _knifeReturn == null ? 15f : Mathf.Clamp(_knifeReturn.Value, 3, (int)InvocationWeather); } }
+        public static float KnifeReturnSeconds { get { return _knifeReturn == null ? 15f : Mathf.Clamp(_knifeReturn.Value, 3, InvocationWeather); } }
         public static KeyCode ThrowKey { get { return _throwKey == null ? KeyCode.F : _throwKey.Value; } }
 
         private static float _nextWhyLog;
@@ -88,7 +88,7 @@ namespace LycansMod.Necromancer
         // Activé : tous les joueurs regardent la cinématique d'invocation. Sinon seuls le Nécro et la Bête la voient.
         public static bool ShowCinematics { get { return _showCinematic != null && _showCinematic.Value; } }
         public static bool ShowHealthBar { get { return _showHealthBar == null || _showHealthBar.Value; } }
-        public static float BeastTrapSeconds { get { return _beastTrapSeconds == null ? 20f : Mathf.Clamp(_beastTrapSeconds.Value, 1, (int)InvocationWeather); } }
+        public static float BeastTrapSeconds { get { return _beastTrapSeconds == null ? 20f : Mathf.Clamp(_beastTrapSeconds.Value, 1, InvocationWeather); } }
 
         private void Awake()
         {
@@ -141,7 +141,7 @@ namespace LycansMod.Necromancer
                 .AddBool("Afficher les messages", () => _showWarning.Value, v => _showWarning.Value = v, "Désactiver pour cacher toutes les informations textuelles propres au Nécromancien et à la Bête.")
                 .AddBool("Caméra cinématique pour tous", () => _showCinematic.Value, v => _showCinematic.Value = v, "Activé : tout le monde regarde l'invocation. Désactivé : seuls le Nécromancien et la Bête, les autres continuent de jouer.")
                 .AddBool("Afficher la barre de vie", () => _showHealthBar.Value, v => _showHealthBar.Value = v)
-                .AddInt("Durée du piège sur la Bête (s)", () => _beastTrapSeconds.Value, v => _beastTrapSeconds.Value = v, 1, (int)InvocationWeather);
+                .AddInt("Durée du piège sur la Bête (s)", () => _beastTrapSeconds.Value, v => _beastTrapSeconds.Value = v, 1, InvocationWeather);
             ModConfigPanel.EnsureInstalled();
             ModNetworkHub.Register<NecroState>();
             EventLock.Publish("necromancer", () =>

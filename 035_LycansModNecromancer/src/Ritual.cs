@@ -74,7 +74,7 @@ namespace LycansMod.Necromancer
             // Simulation time is the clock BloodUntil, CineStart and the slow timers are set on.
             // Time.time is only a fallback without a runner. Ready below uses Time.time instead,
             // so cooldowns never mix with this clock.
-            return s != null && s.Runner != null ? (float)s.Runner.SimulationTime : Time.time;
+            return s != null && s.Runner != null ? s.Runner.SimulationTime : Time.time;
         }
 
         /// <summary>Back to normal: no Necromancer, no Beast, no knife.</summary>
