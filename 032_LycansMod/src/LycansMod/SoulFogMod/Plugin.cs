@@ -77,7 +77,7 @@ namespace LycansMod.SoulFogMod
         {
             // Falls back to local time when there is no runner; networked Until values are
             // compared against SimulationTime so every client agrees on them.
-            return s != null && s.Runner != null ? (float)s.Runner.SimulationTime : Time.time;
+            return s != null && s.Runner != null ? s.Runner.SimulationTime : Time.time;
         }
 
         private static ConfigEntry<bool> _enabled;
