@@ -170,9 +170,7 @@ namespace LycansMod.SoulFogMod
 
         private static bool Allowed()
         {
-            // The value 4 is compared as returned by SeasonHooks; the Halloween mod defines what
-            // it means.
-            return _enabled.Value && (!_onlyHalloween.Value || SeasonHooks.Current == 4);
+            return _enabled.Value && (!_onlyHalloween.Value || SeasonHooks.Current == SeasonHooks.Halloween);
         }
 
         private void Update()
