@@ -110,18 +110,18 @@ namespace LycansMod.Chef
 			ModConfigPanel.EnsureInstalled();
 			ModNetworkHub.Register<ChefState>();
 			ExtendedRoles.RegisterDisplay(ExtendedRole.Chef, "ROLE_CHEF", RoleColor, false);
-			GameStateRules.OnRoundStartServer(140, Name, AssignChef);
+			GameStateRules.OnRoundStartServer(RoundStartPriority, Name, AssignChef);
 			// Runs after chef assignment, which has a lower priority number, so the new chef can
 			// already receive a ladle in the same round.
-			GameStateRules.OnRoundStartServer(340, Name, GiveLadles);
-			GameStateRules.AfterEnter(GameState.EGameState.Meeting, 340, Name, delegate(StateEnterContext ctx)
+			GameStateRules.OnRoundStartServer(LadlePriority, Name, GiveLadles);
+			GameStateRules.AfterEnter(GameState.EGameState.Meeting, LadleMeetingPriority, Name, delegate(StateEnterContext ctx)
 			{
 				if (ctx.IsServer)
 				{
 					GiveLadles();
 				}
 			});
-			LootRules.After(110, Name, delegate(LootCollectContext ctx)
+			LootRules.After(LootPriority, Name, delegate(LootCollectContext ctx)
 			{
 				PlayerController player = ctx.Player;
 				if (IsChef(player) && ctx.Hunger > 0)
@@ -131,12 +131,12 @@ namespace LycansMod.Chef
 					player.Hunger = Mathf.Clamp(player.Hunger + (float)ctx.Hunger, 0f, GameManager.Instance.MaxHunger);
 				}
 			});
-			InteractRules.Before(50, Name, TryShare);
+			InteractRules.Before(InteractPriority, Name, TryShare);
 			ActionRequests.Register("chef.share", delegate(PlayerController chef, int targetIndex, Vector3 _)
 			{
 				DoShare(chef, PlayerLookup.ByIndex(targetIndex));
 			});
-			PlayerTargetRules.Offer(50, Name, delegate(PlayerTargetContext ctx)
+			PlayerTargetRules.Offer(TargetPriority, Name, delegate(PlayerTargetContext ctx)
 			{
 				if (!ctx.InRange || !CanShare(ctx.Player, ctx.Target))
 				{
