@@ -87,9 +87,9 @@ namespace LycansMod.Chef
 			{
 				return;
 			}
-			_enabled = ((BaseUnityPlugin)this).Config.Bind<bool>("Général", "Active", true, "Activé par défaut, comme dans l'ancien modpack.");
-			_shareAmount = ((BaseUnityPlugin)this).Config.Bind<int>("Général", "EndurancePartagee", 5, new ConfigDescription("Endurance donnée à chaque partage.", (AcceptableValueBase)(object)new AcceptableValueRange<int>(1, 50), Array.Empty<object>()));
-			_ladle = ((BaseUnityPlugin)this).Config.Bind<bool>("Général", "LoucheChaqueManche", true, "Le Chef reçoit une louche à chaque manche (mod Spatula Item requis).");
+			_enabled = Config.Bind<bool>("Général", "Active", true, "Activé par défaut, comme dans l'ancien modpack.");
+			_shareAmount = Config.Bind<int>("Général", "EndurancePartagee", 5, new ConfigDescription("Endurance donnée à chaque partage.", new AcceptableValueRange<int>(1, 50), Array.Empty<object>()));
+			_ladle = Config.Bind<bool>("Général", "LoucheChaqueManche", true, "Le Chef reçoit une louche à chaque manche (mod Spatula Item requis).");
 			Translations.Add("ROLE_CHEF", "Chef", "Chef", "Koch", "Cocinero", "Aşçı", "Cuoco");
 			Translations.Add("CHEF_UI_SHARE_STAMINA", "Partager stamina ({1})", "Share stamina ({1})", "Ausdauer teilen ({1})", "Compartir aguante ({1})", "Dayanıklılık paylaş ({1})", "Condividi resistenza ({1})");
 			ModRegistry.Register("lycans.chef", new string[1] { "role:Chef" });
@@ -128,7 +128,7 @@ namespace LycansMod.Chef
 				{
 					// Adds the pickup's hunger a second time on top of the normal gain, clamped to
 					// the maximum; only positive gains count.
-					player.Hunger = Mathf.Clamp(player.Hunger + (float)ctx.Hunger, 0f, GameManager.Instance.MaxHunger);
+					player.Hunger = Mathf.Clamp(player.Hunger + ctx.Hunger, 0f, GameManager.Instance.MaxHunger);
 				}
 			});
 			InteractRules.Before(InteractPriority, Name, TryShare);
@@ -147,7 +147,7 @@ namespace LycansMod.Chef
 				GameManager.Instance.gameUI.UpdateInteraction("CHEF_UI_SHARE_STAMINA", Color.white, Managers.InputActionName.Interact, new object[1] { State.ShareAmount });
 				return true;
 			});
-			Logger.LogInfo((object)$"{"Lycans Chef"} {"1.0.5"} chargé (actif={_enabled.Value}).");
+			Logger.LogInfo($"{"Lycans Chef"} {"1.0.5"} chargé (actif={_enabled.Value}).");
 		}
 
 		private void Update()
@@ -155,7 +155,7 @@ namespace LycansMod.Chef
 			ChefState state = State;
 			// Only the state authority copies local config into the networked state, so every peer
 			// reads the host's Enabled and ShareAmount.
-			if (!((Object)(object)state == (Object)null) && ((SimulationBehaviour)state).Object.HasStateAuthority)
+			if (!(state == null) && state.Object.HasStateAuthority)
 			{
 				state.Enabled = _enabled.Value;
 				state.ShareAmount = _shareAmount.Value;
@@ -165,7 +165,7 @@ namespace LycansMod.Chef
 		private static bool IsChef(PlayerController player)
 		{
 			ChefState state = State;
-			if ((Object)(object)state != (Object)null && state.Enabled && (Object)(object)player != (Object)null)
+			if (state != null && state.Enabled && player != null)
 			{
 				return ExtendedRoles.Get(player) == ExtendedRole.Chef;
 			}
@@ -184,7 +184,7 @@ namespace LycansMod.Chef
 				// Only players who are plain villagers both in the vanilla role and in the
 				// extended role can become chef, so an already-extended villager is never
 				// overwritten.
-				if ((Object)(object)p != (Object)null && p.Role == PlayerController.PlayerRole.Villager && ExtendedRoles.Get(p) == ExtendedRole.Villager)
+				if (p != null && p.Role == PlayerController.PlayerRole.Villager && ExtendedRoles.Get(p) == ExtendedRole.Villager)
 				{
 					villagers.Add(p);
 				}
@@ -210,12 +210,12 @@ namespace LycansMod.Chef
 			{
 				// A ladle is only spawned for a living chef with empty hands, so giving at round
 				// start and at each meeting never stacks items.
-				if (IsChef(p) && !p.IsDead && !((Object)(object)p.Item != (Object)null))
+				if (IsChef(p) && !p.IsDead && !(p.Item != null))
 				{
-					Item item = CustomItems.Spawn("SpatulaItem", ((Component)p).transform.position, ((Component)p).transform.rotation);
+					Item item = CustomItems.Spawn("SpatulaItem", p.transform.position, p.transform.rotation);
 					// Spawn can return null, for example when the item mod is absent, and then
 					// nothing is claimed.
-					if ((Object)(object)item != (Object)null)
+					if (item != null)
 					{
 						item.Rpc_ClaimItem(p.Ref);
 					}
@@ -227,7 +227,7 @@ namespace LycansMod.Chef
 		{
 			// Both sides are checked here and again in DoShare, because the request is applied
 			// later on the receiving side, where state may have changed.
-			if (IsChef(chef) && (Object)(object)target != (Object)null && (Object)(object)target != (Object)(object)chef && !target.IsDead && State.ShareAmount > 0 && !(chef.Hunger <= 0f))
+			if (IsChef(chef) && target != null && (Object)(object)target != (Object)(object)chef && !target.IsDead && State.ShareAmount > 0 && !(chef.Hunger <= 0f))
 			{
 				return target.Hunger < GameManager.Instance.MaxHunger;
 			}
@@ -257,7 +257,7 @@ namespace LycansMod.Chef
 				// The amount given is the smallest of the configured share, the chef's hunger
 				// minus one, and the room left in the target. For example, share 5 with chef at 3
 				// and target at max minus 10 gives 2, so the chef always keeps at least 1.
-				float num = Mathf.Min((float)State.ShareAmount, chef.Hunger - 1f, maxHunger - target.Hunger);
+				float num = Mathf.Min(State.ShareAmount, chef.Hunger - 1f, maxHunger - target.Hunger);
 				// Zero or less means the chef is at 1 or below, or the target is full, so nothing
 				// moves.
 				if (!(num <= 0f))
