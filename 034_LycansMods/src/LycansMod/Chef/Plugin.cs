@@ -257,14 +257,14 @@ namespace LycansMod.Chef
 				// The amount given is the smallest of the configured share, the chef's hunger
 				// minus one, and the room left in the target. For example, share 5 with chef at 3
 				// and target at max minus 10 gives 2, so the chef always keeps at least 1.
-				float num = Mathf.Min(State.ShareAmount, chef.Hunger - 1f, maxHunger - target.Hunger);
+				float amount = Mathf.Min(State.ShareAmount, chef.Hunger - 1f, maxHunger - target.Hunger);
 				// Zero or less means the chef is at 1 or below, or the target is full, so nothing
 				// moves.
-				if (!(num <= 0f))
+				if (!(amount <= 0f))
 				{
-					chef.Hunger = Mathf.Clamp(chef.Hunger - num, 0f, maxHunger);
-					target.Hunger = Mathf.Clamp(target.Hunger + num, 0f, maxHunger);
-					Log.Info("[Chef] " + chef.Index + " donne " + num + " d'endurance à " + target.Index + ".");
+					chef.Hunger = Mathf.Clamp(chef.Hunger - amount, 0f, maxHunger);
+					target.Hunger = Mathf.Clamp(target.Hunger + amount, 0f, maxHunger);
+					Log.Info("[Chef] " + chef.Index + " donne " + amount + " d'endurance à " + target.Index + ".");
 				}
 			}
 		}
