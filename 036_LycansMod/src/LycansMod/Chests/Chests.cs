@@ -478,7 +478,7 @@ internal sealed class Chests : MonoBehaviour
 
 
 
-    for (int slot = 0; slot < 2; slot++)
+    for (int slot = 0; slot < ChestState.Slots; slot++)
 
     {
 
@@ -611,7 +611,7 @@ internal sealed class Chests : MonoBehaviour
 
       float best = 0.45f;
 
-      for (int s = 0; s < 2; s++)
+      for (int s = 0; s < ChestState.Slots; s++)
 
       {
 
@@ -897,9 +897,9 @@ internal sealed class Chests : MonoBehaviour
 
     public Quaternion LidClosed;
 
-    public readonly Transform[] Slots = new Transform[2];
+    public readonly Transform[] Slots = new Transform[ChestState.Slots];
 
-    public readonly GameObject[] Visuals = new GameObject[2];
+    public readonly GameObject[] Visuals = new GameObject[ChestState.Slots];
 
     /// <summary>
     /// A start value of -2 differs from -1 (empty), so the first update always counts as a change.

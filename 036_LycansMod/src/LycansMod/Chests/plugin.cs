@@ -123,7 +123,7 @@ namespace LycansMod.Chests
             LootHooks.PublishChests((center, radius, chance) => RefillNear(center, radius, chance));
             ChestHooks.Publish(new Hashtable
             {
-                ["count"] = (Func<int>)(() => Mathf.Min(ChestPlacements.All.Count, 32)),
+                ["count"] = (Func<int>)(() => Mathf.Min(ChestPlacements.All.Count, ChestState.MaxChests)),
                 ["position"] = (Func<int, Vector3>)Chests.Position,
                 ["root"] = (Func<int, Transform>)Chests.RootOf,
                 ["lid"] = (Func<int, Transform>)Chests.LidOf,
@@ -213,7 +213,7 @@ namespace LycansMod.Chests
             ChestState s = State;
             return Enabled && p != null && !p.IsDead && !p.IsWolf
                 && s != null && s.Object != null && s.Object.IsValid
-                && chest >= 0 && chest < 32 && chest < ChestPlacements.All.Count
+                && chest >= 0 && chest < ChestState.MaxChests && chest < ChestPlacements.All.Count
                 && GameManager.State.Current == GameState.EGameState.Play
                 && Vector3.Distance(p.transform.position, Chests.Position(chest)) <= 4f;
         }
@@ -311,7 +311,7 @@ namespace LycansMod.Chests
         // est ouvert.
         static void ServerTake(PlayerController p, int chest, int slot)
         {
-            if (!CanUse(p, chest) || !State.IsOpen(chest) || slot < 0 || slot >= 2) return;
+            if (!CanUse(p, chest) || !State.IsOpen(chest) || slot < 0 || slot >= ChestState.Slots) return;
             int kind = State.Loot(chest, slot);
             Chests.ScanKinds();
             // Kinds are rescanned before the index is checked, because a stored kind index is only
@@ -364,10 +364,10 @@ namespace LycansMod.Chests
             int added = 0;
             // Chest count is capped at 32 everywhere, matching the bound checked in CanUse and
             // PutRare. Placements beyond 32 are ignored.
-            for (int i = 0; i < ChestPlacements.All.Count && i < 32; i++)
+            for (int i = 0; i < ChestPlacements.All.Count && i < ChestState.MaxChests; i++)
             {
                 if (Vector3.Distance(Chests.Position(i), center) > radius) continue;
-                for (int slot = 0; slot < 2; slot++)
+                for (int slot = 0; slot < ChestState.Slots; slot++)
                 {
                     // Here `chance` is the percent that a free slot is filled, the opposite sense
                     // of VidePourcent in Refill. A chance of 0 never fills, and 100 always fills.
@@ -407,11 +407,11 @@ namespace LycansMod.Chests
             List<int> cand = Candidates(map);
             int[] weights = Weights();
             int filled = 0;
-            for (int i = 0; i < ChestPlacements.All.Count && i < 32; i++)
+            for (int i = 0; i < ChestPlacements.All.Count && i < ChestState.MaxChests; i++)
             {
                 // Every chest is closed on refill, including ones with no free slot.
                 s.SetOpen(i, false);
-                for (int slot = 0; slot < 2; slot++)
+                for (int slot = 0; slot < ChestState.Slots; slot++)
                 {
                     // Each free slot is skipped with probability VidePourcent. At 30, about 70% of
                     // free slots get a loot. Slots already holding loot are kept as they are.
@@ -436,7 +436,7 @@ namespace LycansMod.Chests
         {
             ChestState s = State;
             if (s == null || s.Object == null || !s.Object.IsValid
-                || chest < 0 || chest >= 32 || slot < 0 || slot >= 2) return false;
+                || chest < 0 || chest >= ChestState.MaxChests || slot < 0 || slot >= ChestState.Slots) return false;
             Chests.ScanKinds();
             var cand = Candidates(GameManager.Instance != null ? GameManager.Instance.MapID : 0)
                 .Where(i => Chests.Kinds[i].Rarity >= 2).ToList();
