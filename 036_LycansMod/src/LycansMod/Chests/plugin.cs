@@ -340,7 +340,7 @@ namespace LycansMod.Chests
             // The slot is emptied only after the rewards are applied, and only on the server, so a
             // second take of the same slot finds −1 and is rejected.
             State.SetLoot(chest, slot, -1);
-            GameManager.Rpc_BroadcastFollowSound(p.Runner, (NetworkString<_16>)"LOOT", Chests.SlotPosition(chest, slot), 8f, 0.5f);
+            GameManager.Rpc_BroadcastFollowSound(p.Runner, "LOOT", Chests.SlotPosition(chest, slot), 8f, 0.5f);
             if (fb != null)
             {
                 fb["score"] = score;
