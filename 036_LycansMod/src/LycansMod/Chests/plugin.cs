@@ -322,16 +322,16 @@ namespace LycansMod.Chests
             // Étapes de récolte tierces : un préfixe peut annuler le
             // ramassage ou modifier l'or récolté / la nourriture reçue
             // (clés `score` et `hunger`).
-            IDictionary<string, object> fb = k.Source != null ? LootRules.NewData(p, k.Source) : null;
-            if (fb != null && HookPipeline.RunBefore("Loot.Rpc_Collect", fb))
+            IDictionary<string, object> lootData = k.Source != null ? LootRules.NewData(p, k.Source) : null;
+            if (lootData != null && HookPipeline.RunBefore("Loot.Rpc_Collect", lootData))
             {
                 Log.Info("[Chests] Ramassage annulé par une étape de récolte (joueur " + p.Index + ").");
                 return;
             }
             // When a third-party pipeline runs, its score and hunger values replace the loot
             // kind's defaults. The casts assume both keys hold ints.
-            int score = fb != null ? (int)fb["score"] : k.Score;
-            int hunger = fb != null ? (int)fb["hunger"] : k.Hunger;
+            int score = lootData != null ? (int)lootData["score"] : k.Score;
+            int hunger = lootData != null ? (int)lootData["hunger"] : k.Hunger;
             // Même récolte que `Loot.Rpc_Collect`.
             if (p.Role != PlayerController.PlayerRole.Wolf)
                 p.Feed((int)(hunger / 100f * gm.MaxHunger));
@@ -341,11 +341,11 @@ namespace LycansMod.Chests
             // second take of the same slot finds −1 and is rejected.
             State.SetLoot(chest, slot, -1);
             GameManager.Rpc_BroadcastFollowSound(p.Runner, "LOOT", Chests.SlotPosition(chest, slot), 8f, 0.5f);
-            if (fb != null)
+            if (lootData != null)
             {
-                fb["score"] = score;
-                fb["hunger"] = hunger;
-                HookPipeline.RunAfter("Loot.Rpc_Collect", fb);
+                lootData["score"] = score;
+                lootData["hunger"] = hunger;
+                HookPipeline.RunAfter("Loot.Rpc_Collect", lootData);
             }
             Log.Info($"[Chests] {p.PlayerData.Username} ramasse {k.Mesh.name} (coffre #{chest + 1}) : récolte {score}, nourriture {hunger}.");
         }
