@@ -151,7 +151,7 @@ namespace LycansMod.Saboteur
                 // is kept.
                 int level = self != null && self.HasStateAuthority ? Level(self) : 0;
                 // Level 3 is handled in FixedUpdateNetwork, so the timer is left alone here.
-                if (level <= 0 || level >= 3) return;
+                if (level <= 0 || level >= Sabotage.MaxLevel) return;
                 float remaining = self.ActivationTimer.RemainingTime(self.Runner) ?? 0f;
                 float factor = self.Active
                     ? Mathf.Max(0.2f, 1f - 0.3f * level)   // arche déjà ouverte : se ferme plus tôt
@@ -166,7 +166,7 @@ namespace LycansMod.Saboteur
             {
                 // At level 3, orig is skipped entirely, so the arch can never open. An arch that
                 // is already open is closed once and then stays closed on every later tick.
-                if (self != null && self.HasStateAuthority && Level(self) >= 3)
+                if (self != null && self.HasStateAuthority && Level(self) >= Sabotage.MaxLevel)
                 {
                     if (self.Active) self.Active = false;
                     return;
@@ -330,18 +330,18 @@ namespace LycansMod.Saboteur
             int triggered = 0;
             // The loop covers 8 slots, the most portals the state tracks; DamagedPortalNear uses
             // the same limit.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < SaboteurState.MaxPortals; i++)
             {
                 if (!s.Armed(i)) continue;
                 s.SetArmed(i, false);
                 // Each trigger raises a portal by one level, up to 3 (out of service). An armed
                 // portal that is already at 3 is still counted and still disarmed.
-                int level = Mathf.Min(3, s.PortalLevel(i) + 1);
+                int level = Mathf.Min(Sabotage.MaxLevel, s.PortalLevel(i) + 1);
                 s.SetPortalLevel(i, level);
                 triggered++;
                 // When the admin triggers, by is null; ReportTo receives that null.
                 Achievements.ReportTo(by, "inc", "portals_damaged", 1);
-                if (level >= 3) Achievements.ReportTo(by, "inc", "game.portals_broken", 1);
+                if (level >= Sabotage.MaxLevel) Achievements.ReportTo(by, "inc", "game.portals_broken", 1);
             }
             // The shared cooldown only starts if at least one trap fired, so a trigger with
             // nothing armed costs nothing. A negative setting is treated as 0.
@@ -358,7 +358,7 @@ namespace LycansMod.Saboteur
             // Value 1 raises the level by one, capped at 3, while any other value sets the level
             // directly. Value 0 never reaches this line, because it goes through ServerRepair so
             // the arch is reset as well.
-            int level = value == 1 ? Mathf.Min(3, s.PortalLevel(index) + 1) : Mathf.Clamp(value, 0, 3);
+            int level = value == 1 ? Mathf.Min(Sabotage.MaxLevel, s.PortalLevel(index) + 1) : Mathf.Clamp(value, 0, Sabotage.MaxLevel);
             s.SetPortalLevel(index, level);
             Log.Info($"[Saboteur] Admin : portail #{index + 1} au niveau {level}.");
         }
@@ -382,7 +382,7 @@ namespace LycansMod.Saboteur
             // The search starts at 6 m, so only portals strictly closer than that can be returned.
             float bestDist = 6f;
             var portals = Sabotage.Portals;
-            for (int i = 0; i < portals.Count && i < 8; i++)
+            for (int i = 0; i < portals.Count && i < SaboteurState.MaxPortals; i++)
             {
                 if (portals[i] == null || s.PortalLevel(i) <= 0) continue;
                 Vector3 d = portals[i].transform.position - player.transform.position;

@@ -146,7 +146,7 @@ namespace LycansMod.Saboteur
             // The same x-then-z order as the portals keeps fire indices the same on every client.
             FireList.Sort((a, b) => a.Center.x != b.Center.x ? a.Center.x.CompareTo(b.Center.x) : a.Center.z.CompareTo(b.Center.z));
             // At most 32 fires are kept; the ones beyond the first 32 in sort order are ignored.
-            if (FireList.Count > 32) FireList.RemoveRange(32, FireList.Count - 32);
+            if (FireList.Count > SaboteurState.MaxFires) FireList.RemoveRange(SaboteurState.MaxFires, FireList.Count - SaboteurState.MaxFires);
             // Pour le journal : ce que chaque foyer contient vraiment.
             foreach (Fire fire in FireList)
                 Log.Info($"[Saboteur] Feu de camp {fire.Center} : {string.Join(", ", fire.Particles.Select(p => p.name).Distinct())}");
@@ -273,7 +273,7 @@ namespace LycansMod.Saboteur
                     // yet, the armed count is below Plugin.MaxArmed, the level is below MaxLevel,
                     // and the player is within 6 m ignoring height. This reach is wider than the 4
                     // m aim reach so that small position differences do not cause a refusal.
-                    return IsActiveSaboteur(p) && index >= 0 && index < Portals.Count && index < 8 && !state.Armed(index)
+                    return IsActiveSaboteur(p) && index >= 0 && index < Portals.Count && index < SaboteurState.MaxPortals && !state.Armed(index)
                         && ArmedCount(state) < Plugin.MaxArmed && state.PortalLevel(index) < MaxLevel
                         && Flat(PortalPosition(index), pos) < ServerPortalReach;
                 case Kind.Fire:
@@ -341,7 +341,7 @@ namespace LycansMod.Saboteur
             if (saboteur && p == PlayerController.Local)
             {
                 int aimed = AimedPortal(AimReach);
-                if (aimed >= 0 && aimed < 8 && state.PortalLevel(aimed) < MaxLevel && !state.Armed(aimed) && ArmedCount(state) < Plugin.MaxArmed)
+                if (aimed >= 0 && aimed < SaboteurState.MaxPortals && state.PortalLevel(aimed) < MaxLevel && !state.Armed(aimed) && ArmedCount(state) < Plugin.MaxArmed)
                 { index = aimed; return Kind.Portal; }
             }
             for (int i = 0; i < FireCount; i++)
