@@ -185,9 +185,9 @@ namespace LycansMod.Saboteur
                 // leave orig's result as it is.
                 if (self == null || self.Runner == null || !self.Runner.IsServer || !Enabled || s == null || !s.Object.IsValid) return;
                 float radius = Mathf.Max(1f, _lootRadius.Value);
-                // Despite its name, keep is the chance that each item is removed. For example, 60
-                // gives 0.6, so each available item within the radius has a 60% chance to vanish.
-                float keep = Mathf.Clamp01(_lootPercent.Value / 100f);
+                // For example, 60 gives 0.6, so each available item within the radius has a 60%
+                // chance to vanish.
+                float removeChance = Mathf.Clamp01(_lootPercent.Value / 100f);
                 int stolen = 0;
                 for (int i = 0; i < Sabotage.FireCount; i++)
                 {
@@ -198,7 +198,7 @@ namespace LycansMod.Saboteur
                     // count the same item twice.
                     foreach (Loot loot in UnityEngine.Object.FindObjectsOfType<Loot>().Where(l => l.Available && l.GetMapID() == self.MapID))
                     {
-                        if (Vector3.Distance(loot.transform.position, center) <= radius && UnityEngine.Random.value < keep)
+                        if (Vector3.Distance(loot.transform.position, center) <= radius && UnityEngine.Random.value < removeChance)
                         {
                             loot.Available = false;
                             stolen++;
