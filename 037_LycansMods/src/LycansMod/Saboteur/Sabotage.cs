@@ -940,9 +940,8 @@ namespace LycansMod.Saboteur
             for (int i = 0; i < mask.Length; i++) mask[i] = px[i].a > 0;
             // Les décalques s'animent comme la couche.
             _decalFrames = GlowFrames(mask, n);
-            var mat = new UnityEngine.Material(UnityEngine.Shader.Find("Sprites/Default"))
+            _decalMaterial = new UnityEngine.Material(UnityEngine.Shader.Find("Sprites/Default"))
             { name = "SaboteurCrackGlow", mainTexture = _decalFrames[0], renderQueue = 2461 };
-            _decalMaterial = mat;
             return _decalMaterial;
         }
 
