@@ -350,9 +350,9 @@ namespace LycansMod.Saboteur
                 // The nearest fire within FireReach wins. Each fire then becomes either a smother
                 // target for a saboteur or a relight target for anyone, depending on its state.
                 if (d >= FireReach || d >= bestDist) continue;
-                bool out_ = state.FireOut(i);
-                if (saboteur && !out_) { bestDist = d; best = Kind.Fire; index = i; }
-                else if (out_ && Plugin.Enabled) { bestDist = d; best = Kind.Relight; index = i; }
+                bool fireOut = state.FireOut(i);
+                if (saboteur && !fireOut) { bestDist = d; best = Kind.Fire; index = i; }
+                else if (fireOut && Plugin.Enabled) { bestDist = d; best = Kind.Relight; index = i; }
             }
             return best;
         }
@@ -506,10 +506,10 @@ namespace LycansMod.Saboteur
             }
             for (int i = 0; i < FireList.Count; i++)
             {
-                bool out_ = have && state.FireOut(i);
+                bool fireOut = have && state.FireOut(i);
                 // Only a change is applied, so the particle modules are not rewritten on every
                 // tick.
-                if (FireList[i].Smothered != out_) Smother(FireList[i], out_);
+                if (FireList[i].Smothered != fireOut) Smother(FireList[i], fireOut);
             }
         }
 
@@ -629,20 +629,20 @@ namespace LycansMod.Saboteur
             }
             // La couche reprend sous le portail la place qu'a le maillage dans le modèle du bundle.
             Matrix4x4 toArch = _archPrefab.transform.worldToLocalMatrix * source.transform.localToWorldMatrix;
-            var gizmo = new GameObject("SaboteurCracks");
-            gizmo.transform.SetParent(look.Portal.transform, false);
-            gizmo.transform.localPosition = toArch.GetColumn(3);
-            gizmo.transform.localRotation = toArch.rotation;
-            gizmo.transform.localScale = toArch.lossyScale;
+            var crackLayer = new GameObject("SaboteurCracks");
+            crackLayer.transform.SetParent(look.Portal.transform, false);
+            crackLayer.transform.localPosition = toArch.GetColumn(3);
+            crackLayer.transform.localRotation = toArch.rotation;
+            crackLayer.transform.localScale = toArch.lossyScale;
             // One layer mesh is shared by all portals. Its UV scale comes from the first portal's
             // scale, so portals with other scales show the texture tiled differently.
             if (_layerMesh == null) _layerMesh = LayerMesh(source.sharedMesh,
                 Vector3.Scale(look.Portal.transform.lossyScale, toArch.lossyScale));
-            gizmo.AddComponent<MeshFilter>().sharedMesh = _layerMesh;
-            MeshRenderer layer = gizmo.AddComponent<MeshRenderer>();
+            crackLayer.AddComponent<MeshFilter>().sharedMesh = _layerMesh;
+            MeshRenderer layer = crackLayer.AddComponent<MeshRenderer>();
             layer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             layer.receiveShadows = false;
-            gizmo.SetActive(false);
+            crackLayer.SetActive(false);
             Log.Info($"[Saboteur] Fissures sur la forme de l'arche (« {source.sharedMesh.name} », {source.sharedMesh.vertexCount} sommets).");
             return layer;
         }
