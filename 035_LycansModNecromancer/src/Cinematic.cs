@@ -368,13 +368,13 @@ internal sealed class Cinematic : MonoBehaviour
             // Each totem starts 0.45 s after the previous one and takes 1.6 s to rise. The last
             // totem (i = 5) moves from 6.75 s to 8.35 s, just before the dust stops at 8.5 s.
             float u = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - Totems - i * 0.45f) / 1.6f));
-            var hold = _totems[i];
-            Vector3 p = hold.position;
+            var totem = _totems[i];
+            Vector3 p = totem.position;
             // Ground height is raycast again each frame from the circle's height rather than from
             // the totem's current, buried y. The small random offset only applies while the totem
             // is moving, and gives a grinding shake.
             float rest = Ground(new Vector3(p.x, _center.y, p.z)).y;
-            hold.position = new Vector3(p.x, rest - 3f + 3f * u + (u < 1f && u > 0f ? Random.Range(-0.03f, 0.03f) : 0f), p.z);
+            totem.position = new Vector3(p.x, rest - 3f + 3f * u + (u < 1f && u > 0f ? Random.Range(-0.03f, 0.03f) : 0f), p.z);
         }
 
         // La magie terrestre.
@@ -435,14 +435,14 @@ internal sealed class Cinematic : MonoBehaviour
         _corpse = new GameObject("SacrificeCorpse");
         _corpse.transform.SetParent(_root.transform, false);
         _corpse.transform.position = _victimPos;
-        var mesh0 = new GameObject("Body");
-        mesh0.transform.SetParent(_corpse.transform, false);
+        var body = new GameObject("Body");
+        body.transform.SetParent(_corpse.transform, false);
         // BakeMesh a déjà appliqué la pose et l'échelle
-        mesh0.transform.position = best.transform.position;
-        mesh0.transform.rotation = best.transform.rotation;
-        mesh0.transform.localScale = Vector3.one;
-        mesh0.AddComponent<MeshFilter>().sharedMesh = mesh;
-        mesh0.AddComponent<MeshRenderer>().sharedMaterials = best.sharedMaterials;
+        body.transform.position = best.transform.position;
+        body.transform.rotation = best.transform.rotation;
+        body.transform.localScale = Vector3.one;
+        body.AddComponent<MeshFilter>().sharedMesh = mesh;
+        body.AddComponent<MeshRenderer>().sharedMaterials = best.sharedMaterials;
     }
 
     /// <summary>L'éclair : deux filaments lumineux, du blanc au rouge, tordus, qui frappent le cercle.</summary>
@@ -483,11 +483,11 @@ internal sealed class Cinematic : MonoBehaviour
         // it runs in the hooked LateUpdate.
         float t = s != null ? Ritual.Now(s) - s.CineStart : 0f;
         Vector3 side = Vector3.Cross(Vector3.up, _forward);
-        Vector3 corps = (_necroPos + _victimPos) / 2f;
-        Shot a = ShotAt(t, corps, side);
+        Vector3 mid = (_necroPos + _victimPos) / 2f;
+        Shot a = ShotAt(t, mid, side);
         // The second shot is sampled Stab (0.8 s) ahead, so that just before a cut the camera can
         // blend toward where the next shot will be.
-        Shot b = ShotAt(t + Stab, corps, side);   // l'image d'après — pour la coupe
+        Shot b = ShotAt(t + Stab, mid, side);   // l'image d'après — pour la coupe
         float cut = Mathf.SmoothStep(0f, 1f, ShotBlend(t));
         Vector3 pos = Vector3.Lerp(a.Pos, b.Pos, cut);
         Vector3 look = Vector3.Lerp(a.Look, b.Look, cut);
