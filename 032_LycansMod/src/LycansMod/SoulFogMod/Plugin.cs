@@ -227,7 +227,7 @@ namespace LycansMod.SoulFogMod
     /// partagé, le nom du mort au-dessus (face caméra).
     internal sealed class Souls : MonoBehaviour
     {
-        private bool _was;
+        private bool _wasActive;
 
         public static void Install(GameObject host)
         {
@@ -238,14 +238,14 @@ namespace LycansMod.SoulFogMod
         {
             bool on = Plugin.Active(out SoulState s);
             // The sound and toast fire only on the rising edge, once per fog.
-            if (on && !_was)
+            if (on && !_wasActive)
             {
                 AudioManager.Play("SOUL_FOG", AudioManager.MixerTarget.MAP, 0.9f, 1f);
                 ModToast.Show(Translations.Text(
                     "<b><color=#cfe8ff>Le Brouillard des âmes</color></b> se lève : les morts se montrent là où ils sont tombés…",
                     "<b><color=#cfe8ff>The Soul Fog</color></b> rises: the dead appear where they fell…"), 7f);
             }
-            _was = on;
+            _wasActive = on;
             // Alpha follows the remaining time during the last 2 seconds: with 1 s left the target
             // is 0.5.
             float target = on ? Mathf.Clamp01(Plugin.Left(s) / 2f) : 0f; // fondu de fin sur 2 s
