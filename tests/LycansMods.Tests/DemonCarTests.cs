@@ -32,7 +32,7 @@ namespace LycansMods.Tests
         private static CarState S => ModNetworkHub.Carrier.GetComponent<CarState>();
         private static PlayerController A => Game.Player("Alice");
         private static PlayerController B => Game.Player("Bruno");
-        private static float Now => (float)LycansGame.Runner.SimulationTime;
+        private static float Now => LycansGame.Runner.SimulationTime;
         private static ConfigEntry<T> Cfg<T>(string section, string key) => Game.Config<T>("lycans.demon-car", section, key);
         private static void Admin(string label) => Game.Run("key F10", "click " + label, "key F10");
 

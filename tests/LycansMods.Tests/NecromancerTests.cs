@@ -14,7 +14,7 @@ namespace LycansMods.Tests
         private static PlayerController A => Game.Player("Alice");
         private static PlayerController B => Game.Player("Bruno");
         private static PlayerController C => Game.Player("Chloé");
-        private static float Now => (float)LycansGame.Runner.SimulationTime;
+        private static float Now => LycansGame.Runner.SimulationTime;
         private static PlayerController[] Others => LycansGame.Players.Where(p => p != A && p != B && !p.IsDead).ToArray();
 
         private static void Put(PlayerController p, Vector3 at)

@@ -18,7 +18,7 @@ namespace LycansMods.Tests
 
         private static HuntState S => ModNetworkHub.Carrier.GetComponent<HuntState>();
         private static PlayerController A => Game.Player("Alice");
-        private static float Now => (float)LycansGame.Runner.SimulationTime;
+        private static float Now => LycansGame.Runner.SimulationTime;
         private static ConfigEntry<T> Cfg<T>(string key) => Game.Config<T>("lycans.wild-hunt", "Général", key);
 
         private static void Admin(string label) => Game.Run("key F10", "click " + label, "key F10");
