@@ -81,7 +81,7 @@ namespace LycansMods.Tests
                     GameManager.LightingManager.TimeOfDay = 17.95f;
                     int mark = Game.Mark;
                     Game.Run("frames 1", "state Play", "frames 50");
-                    Assert.Equal(!only || SeasonHooks.Current == 4, Game.Logged(mark, "passera cette nuit"));
+                    Assert.Equal(!only || SeasonHooks.Current == SeasonHooks.Halloween, Game.Logged(mark, "passera cette nuit"));
                     Assert.Equal(0, S.Phase);
                 }
             }
