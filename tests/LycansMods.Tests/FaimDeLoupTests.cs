@@ -90,10 +90,10 @@ namespace LycansMods.Tests
             drinker.Hunger = alchemist.Hunger = other.Hunger = 1.5f * tick;
             starved.Hunger = 0.5f * tick;   // the game's own drain kills him: the mod sends no second kill
             var kills = new System.Collections.Generic.List<(PlayerController, Fusion.PlayerRef)>();
-            On.PlayerController.hook_Rpc_Kill count = (orig, self, killer) => { kills.Add((self, killer)); orig(self, killer); };
-            On.PlayerController.Rpc_Kill += count;
+            On.PlayerController.hook_Rpc_Kill recordKill = (orig, self, killer) => { kills.Add((self, killer)); orig(self, killer); };
+            On.PlayerController.Rpc_Kill += recordKill;
             try { Game.Run("frames 1"); }
-            finally { On.PlayerController.Rpc_Kill -= count; }
+            finally { On.PlayerController.Rpc_Kill -= recordKill; }
             Assert.Equal(new[] { Fusion.PlayerRef.None }, kills.Where(k => k.Item1 == drinker).Select(k => k.Item2));
             Assert.Single(kills, k => k.Item1 == starved);
             Assert.True(drinker.IsDead && starved.IsDead);
