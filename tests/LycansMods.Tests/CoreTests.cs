@@ -28,28 +28,28 @@ namespace LycansMods.Tests
 
         static CoreTests()
         {
-            const string o = "tests (core)";
-            GameStateRules.BeforeEnter(GameState.EGameState.Meeting, 50, o, ctx => ctx.Cancel |= Flags.Contains("meeting"));
-            GameStateRules.AfterEnter(GameState.EGameState.Meeting, 50, o, ctx => Seen.Add("meeting"));
-            InteractRules.Before(50, o, ctx => ctx.Handled |= Flags.Contains("interact"));
-            HookPipeline.Register(InteractRules.Method, 50, o, HookPhase.After, d => Seen.Add("interact"));
-            HookPipeline.Register("PlayerInteract.Update", 50, o, HookPhase.Before, d => { if (_reach > 0f) ((float[])d["values"])[0] = _reach; });
-            ObjectTargetRules.Offer(50, o, ctx => { if (ctx.Target != _offered) return false; ctx.Target = _swap; return true; });
-            PlayerTargetRules.AdjustRange(50, o, ctx => { if (_reach > 0f) ctx.Range = _reach; });
-            CanMoveRules.Decide(10, o, p => p == _player ? _canMove : CanMoveDecision.NoOpinion);
-            MovementRules.Before(50, o, ctx => { if (ctx.Player == _player) { Seen.Add("speed×10 " + Mathf.RoundToInt(ctx.Speed * 10f)); ctx.X = 1f; } });
-            MovementRules.After(50, o, ctx => { if (ctx.Teleported) Seen.Add("tp " + ctx.Player.PlayerData.Username); });
-            LootRules.Before(50, o, ctx => { if (Flags.Contains("score")) ctx.Score = -1000; });
-            HookPipeline.Register(LootRules.Method, 51, o, HookPhase.Before, d => d["cancel"] = HookPipeline.Box(Flags.Contains("noloot")));
-            VoteRules.Before(50, o, ctx => { if (_player != null) ctx.SetWeight(_player, 10); });
-            VictoryRules.Decide(50, o, ctx => _victory);
-            LightingRules.OnNightChanged(50, o, ctx => Seen.Add(ctx.IsNightTime ? "night" : "day"));
-            LightingRules.ForceFlatAmbient(50, o, ctx => Flags.Contains("flat"));
-            HookPipeline.Register("GameManager.SpawnRandomItems", 50, o, HookPhase.Before, d => d["cancel"] = HookPipeline.Box(Flags.Contains("noitems")));
+            const string owner = "tests (core)";
+            GameStateRules.BeforeEnter(GameState.EGameState.Meeting, 50, owner, ctx => ctx.Cancel |= Flags.Contains("meeting"));
+            GameStateRules.AfterEnter(GameState.EGameState.Meeting, 50, owner, ctx => Seen.Add("meeting"));
+            InteractRules.Before(50, owner, ctx => ctx.Handled |= Flags.Contains("interact"));
+            HookPipeline.Register(InteractRules.Method, 50, owner, HookPhase.After, d => Seen.Add("interact"));
+            HookPipeline.Register("PlayerInteract.Update", 50, owner, HookPhase.Before, d => { if (_reach > 0f) ((float[])d["values"])[0] = _reach; });
+            ObjectTargetRules.Offer(50, owner, ctx => { if (ctx.Target != _offered) return false; ctx.Target = _swap; return true; });
+            PlayerTargetRules.AdjustRange(50, owner, ctx => { if (_reach > 0f) ctx.Range = _reach; });
+            CanMoveRules.Decide(10, owner, p => p == _player ? _canMove : CanMoveDecision.NoOpinion);
+            MovementRules.Before(50, owner, ctx => { if (ctx.Player == _player) { Seen.Add("speed×10 " + Mathf.RoundToInt(ctx.Speed * 10f)); ctx.X = 1f; } });
+            MovementRules.After(50, owner, ctx => { if (ctx.Teleported) Seen.Add("tp " + ctx.Player.PlayerData.Username); });
+            LootRules.Before(50, owner, ctx => { if (Flags.Contains("score")) ctx.Score = -1000; });
+            HookPipeline.Register(LootRules.Method, 51, owner, HookPhase.Before, d => d["cancel"] = HookPipeline.Box(Flags.Contains("noloot")));
+            VoteRules.Before(50, owner, ctx => { if (_player != null) ctx.SetWeight(_player, 10); });
+            VictoryRules.Decide(50, owner, ctx => _victory);
+            LightingRules.OnNightChanged(50, owner, ctx => Seen.Add(ctx.IsNightTime ? "night" : "day"));
+            LightingRules.ForceFlatAmbient(50, owner, ctx => Flags.Contains("flat"));
+            HookPipeline.Register("GameManager.SpawnRandomItems", 50, owner, HookPhase.Before, d => d["cancel"] = HookPipeline.Box(Flags.Contains("noitems")));
             CustomEffects.Define("CoreEffect", typeof(CoreEffect), () => false, () => 2f, (p, server) => Seen.Add("drink " + p.PlayerData.Username + " " + server));
-            PlayerScaleRules.Factor(50, o, p => p == _player ? _size : 1f);
-            PlayerScaleRules.Factor(51, o, p => p.gameObject == _offered ? 0.5f : 1f, true);
-            CustomAnimations.RegisterExtraAnimator(o, p => { Seen.Add("pose " + p.PlayerData.Username); return null; });
+            PlayerScaleRules.Factor(50, owner, p => p == _player ? _size : 1f);
+            PlayerScaleRules.Factor(51, owner, p => p.gameObject == _offered ? 0.5f : 1f, true);
+            CustomAnimations.RegisterExtraAnimator(owner, p => { Seen.Add("pose " + p.PlayerData.Username); return null; });
         }
 
         public CoreTests() => Game.Start();
