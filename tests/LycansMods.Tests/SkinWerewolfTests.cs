@@ -31,7 +31,7 @@ namespace LycansMods.Tests
             Game.Run("frames 2");
         }
 
-        private static void Transform(PlayerController p)
+        private static void ToggleWolfForm(PlayerController p)
         {
             p.Role = PlayerController.PlayerRole.Wolf;
             p.Rpc_TransformWolf();
@@ -46,7 +46,7 @@ namespace LycansMods.Tests
             Skins.Select("werewolf", Bruno, true);
             Game.Run("frames 1");
             Assert.Null(Skins.Replacement(Bruno, Tag));
-            Transform(Bruno);
+            ToggleWolfForm(Bruno);
             Assert.False(Bruno.wolfMeshRenderer.enabled);
             Assert.Equal(1.8f, Skins.Replacement(Bruno, Tag).localScale.y, 3);
             // The wolf's Animator drives the skin: its controller, then its parameters, layer weights and head each frame.
@@ -60,10 +60,10 @@ namespace LycansMods.Tests
             Assert.Equal(40f, skin.GetBoneTransform(HumanBodyBones.Head).localEulerAngles.y, 2);
             wolf.GetBoneTransform(HumanBodyBones.Head).localRotation = Quaternion.identity;
             wolf.SetLayerWeight(0, 1f);
-            Transform(Bruno);
+            ToggleWolfForm(Bruno);
             Assert.Null(Skins.Replacement(Bruno, Tag));
             Assert.True(Bruno.villagerMeshRenderer.enabled && !Bruno.wolfMeshRenderer.enabled);
-            Transform(Bruno);
+            ToggleWolfForm(Bruno);
             Assert.NotNull(Skins.Replacement(Bruno, Tag));
             Skins.Select("werewolf", Bruno, false);
             Game.Run("frames 1");
@@ -78,10 +78,10 @@ namespace LycansMods.Tests
             CalibrationMode(true);
             Skins.Select("werewolf", Me, true);
             Skins.Select("werewolf", Bruno, true);
-            Transform(Bruno);
+            ToggleWolfForm(Bruno);
             int mark = Game.Mark;
             Logger.Listeners.Add(failing);
-            try { Transform(Bruno); }
+            try { ToggleWolfForm(Bruno); }
             finally { Logger.Listeners.Remove(failing); }
             Assert.True(Game.Logged(mark, "[WerewolfAppearanceService] Joueur " + Bruno.Index + " : échec — apparence de base."));
             Assert.Null(Skins.Animator("werewolf", Bruno));
