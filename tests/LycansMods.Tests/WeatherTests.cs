@@ -15,7 +15,7 @@ namespace LycansMods.Tests
 {
     public class WeatherTests
     {
-        private static readonly string[] Weights = { "Clair", "Pluie", "Orage", "Brouillard", "Neige", "Nuageux" };
+        private static readonly string[] WeightKeys = { "Clair", "Pluie", "Orage", "Brouillard", "Neige", "Nuageux" };
 
         public WeatherTests() => Game.Start();
 
@@ -29,7 +29,7 @@ namespace LycansMods.Tests
         /// <summary>Weather on with short transitions, Halloween's season off; settings put back, clear weather after.</summary>
         private static void Weather(Action test)
         {
-            ConfigEntryBase[] entries = Weights.Select(w => (ConfigEntryBase)Config<int>("Poids", w)).Concat(new ConfigEntryBase[]
+            ConfigEntryBase[] entries = WeightKeys.Select(w => (ConfigEntryBase)Config<int>("Poids", w)).Concat(new ConfigEntryBase[]
             {
                 Active, Config<float>("Général", "TransitionSecondes"), Config<bool>("Général", "TirageChaqueNuit"),
                 Config<int>("Général", "SeuilPasNeigePourcent"), Game.Config<bool>("lycans.halloween", "Général", "Active"),
@@ -72,7 +72,7 @@ namespace LycansMods.Tests
         [Fact]
         public void DayAndNightChangesDrawAWeightedWeatherPendingFirst() => Weather(() =>
         {
-            foreach (string w in Weights) Config<int>("Poids", w).Value = w == "Brouillard" ? 100 : 0;
+            foreach (string w in WeightKeys) Config<int>("Poids", w).Value = w == "Brouillard" ? 100 : 0;
             Game.Round();
             Game.Clock(12f, 3f, 7f);
             Assert.Equal((int)WeatherType.Fog, WeatherHooks.Current);
