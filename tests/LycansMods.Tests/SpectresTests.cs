@@ -28,7 +28,7 @@ namespace LycansMods.Tests
         }
 
         /// <summary>The way the first spectre goes in a second.</summary>
-        private static float Path()
+        private static float DriftInFiftyFrames()
         {
             Game.Run("frames 2");
             float way = 0f;
@@ -74,8 +74,8 @@ namespace LycansMods.Tests
         public void SpectresDriftAtTheirSpeedAndFleeCandlesFaster()
         {
             Game.Run("state Pregame");
-            With(112, null, () => Assert.InRange(Path(), 1.36f, 1.41f));          // Vitesse 1.4 m/s
-            With(112, Vector3.zero, () => Assert.InRange(Path(), 3f, 3.09f));     // 2.2 times as fast
+            With(112, null, () => Assert.InRange(DriftInFiftyFrames(), 1.36f, 1.41f));          // Vitesse 1.4 m/s
+            With(112, Vector3.zero, () => Assert.InRange(DriftInFiftyFrames(), 3f, 3.09f));     // 2.2 times as fast
         }
 
         [Fact]
