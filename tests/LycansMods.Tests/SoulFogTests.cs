@@ -16,7 +16,6 @@ namespace LycansMods.Tests
         private static PlayerController[] Villagers => LycansGame.Players.Where(p => p != Game.Player("1") && p.Role != PlayerController.PlayerRole.Wolf).ToArray();
         private static string Name(PlayerController p) => p.PlayerData.Username.ToString();
 
-        /// <summary>A round where the first villager died at (10, 0, 10), his killer standing east of him.</summary>
         /// <summary>A round that starts in daytime, so that setting the clock to nightfall is no dawn.</summary>
         private static void DayRound()
         {
@@ -26,6 +25,7 @@ namespace LycansMods.Tests
             Game.Run("frames 70", "state Play");
         }
 
+        /// <summary>A round where the first villager died at (10, 0, 10), his killer standing east of him.</summary>
         private static PlayerController RoundWithADeath()
         {
             DayRound();
