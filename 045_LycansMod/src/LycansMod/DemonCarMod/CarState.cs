@@ -36,7 +36,7 @@ namespace LycansMod.DemonCarMod
         /// <summary>First of MaxPlayers words holding each player's stun end.</summary>
         private const int Stun = 26;
         /// <summary>The cinematic's start instant.</summary>
-        private const int X = 38;
+        private const int Cine = 38;
 
         [Networked]
         [NetworkedWeaved(0, 1)]
@@ -86,11 +86,11 @@ namespace LycansMod.DemonCarMod
         [NetworkedWeaved(13, 1)]
         public unsafe bool   Charging   { get => NetworkedWeaving.GetInt(Ptr, 13) != 0; set => NetworkedWeaving.SetInt(Ptr, 13, value ? 1 : 0); }
         /// <summary>
-        /// X is 38, the first word after the Stun block.
+        /// Cine is 38, the first word after the Stun block.
         /// </summary>
         [Networked]
         [NetworkedWeaved(38, 1)]
-        public unsafe float CineStart   { get => NetworkedWeaving.GetFloat(Ptr, X); set => NetworkedWeaving.SetFloat(Ptr, X, value); }
+        public unsafe float CineStart   { get => NetworkedWeaving.GetFloat(Ptr, Cine); set => NetworkedWeaving.SetFloat(Ptr, Cine, value); }
         [Networked]
         [NetworkedWeaved(39, 1)]
         public unsafe float EatUntil    { get => NetworkedWeaving.GetFloat(Ptr, 39); set => NetworkedWeaving.SetFloat(Ptr, 39, value); }
