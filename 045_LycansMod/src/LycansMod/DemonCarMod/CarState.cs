@@ -7,7 +7,7 @@ namespace LycansMod.DemonCarMod
     /// <summary>
     /// Everything the demon car is made of, replicated from the state authority (the host), word by
     /// word — see LycansMods.Shared.NetworkedWeaving.</summary>
-    [NetworkBehaviourWeaved(42)]
+    [NetworkBehaviourWeaved(Words)]
     public sealed class CarState : NetworkBehaviour
     {
         /// <summary>
@@ -16,8 +16,7 @@ namespace LycansMod.DemonCarMod
         /// </summary>
         public const int MaxPlayers = 12;
         /// <summary>
-        /// Must match the count given to NetworkBehaviourWeaved: 14 scalar words, 2 × 12 per-player
-        /// words, then 4 more.
+        /// The count of weaved words: 14 scalar words, 2 × 12 per-player words, then 4 more.
         /// </summary>
         public const int Words = 42;
 
