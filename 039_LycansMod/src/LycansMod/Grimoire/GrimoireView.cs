@@ -1155,7 +1155,7 @@ namespace LycansMod.Grimoire
                         {
                             // Every move of the handle goes through Change, which applies it for
                             // the host or drafts it for a client.
-                            Change(section, field, (float)v);
+                            Change(section, field, v);
                         });
 
                     value = Ui.Text(group, "", 17f, Palette.Ink, FontStyles.Bold, TextAlignmentOptions.Right);
