@@ -45,10 +45,10 @@ namespace LycansMod.SpectresMod
         private readonly Dictionary<int, float> _lastHit = new Dictionary<int, float>();
         private int _waypointMap = -1;
 
-        private static SpectreState State => ((Component)ModNetworkHub.Carrier)?.GetComponent<SpectreState>();
+        private static SpectreState State => ModNetworkHub.Carrier?.GetComponent<SpectreState>();
 
         private static float Now(SpectreState s) =>
-            s && s.Runner != null ? (float)s.Runner.SimulationTime : Time.time;
+            s && s.Runner != null ? s.Runner.SimulationTime : Time.time;
 
         public static void Install(GameObject host)
         {
