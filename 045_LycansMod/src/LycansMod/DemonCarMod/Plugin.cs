@@ -35,7 +35,7 @@ namespace LycansMod.DemonCarMod
         /// hub has spawned it; every caller checks it with Valid before use.
         /// </summary>
         internal static CarState State => ModNetworkHub.Carrier?.GetComponent<CarState>();
-        internal static float Now(CarState s) => s != null && s.Runner != null ? (float)s.Runner.SimulationTime : Time.time;
+        internal static float Now(CarState s) => s != null && s.Runner != null ? s.Runner.SimulationTime : Time.time;
         internal static bool Valid(CarState s) => s != null && s.Object != null && s.Object.IsValid;
         internal static bool ShowMessages { get { return _showWarning == null || _showWarning.Value; } }
         /// <summary>
@@ -478,7 +478,7 @@ namespace LycansMod.DemonCarMod
             {
                 // Without loot spots she picks a random point within 30 units, which may lie off
                 // the ground.
-                _goal = _spots.Count > 0 ? _spots[UnityEngine.Random.Range(0, _spots.Count)] : pos + (Vector3)UnityEngine.Random.insideUnitSphere * 30f;
+                _goal = _spots.Count > 0 ? _spots[UnityEngine.Random.Range(0, _spots.Count)] : pos + UnityEngine.Random.insideUnitSphere * 30f;
                 _modeUntil = now + 15f;
             }
 
