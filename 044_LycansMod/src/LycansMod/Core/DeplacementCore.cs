@@ -75,7 +75,7 @@ namespace LycansMod.Core
             bool action1 = pressed.IsSet(Buttons.Action1);
             bool useItem = pressed.IsSet(Buttons.UseItem);
 
-            self._sprinting = (bool)data.sprinting;
+            self._sprinting = data.sprinting;
 
             // Appui sur sprint
             bool sprint = data.buttons.WasPressed(self.ButtonsPrevious, Buttons.Sprint);
