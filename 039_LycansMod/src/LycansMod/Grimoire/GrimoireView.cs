@@ -1100,15 +1100,13 @@ namespace LycansMod.Grimoire
             {
                 case ModConfigFieldType.Bool:
                 {
-                    RectTransform rect;
                     Button button;
                     Image image;
                     TextMeshProUGUI text;
 
                     button = Ui.Button(control, "", Palette.Green, Palette.PaperLight, 18f,
                         () => Change(section, field, Shown(section, field) == 0f ? 1f : 0f));
-                    rect = button.GetComponent<RectTransform>();
-                    Ui.Place(rect, new Vector2(1, 0), new Vector2(1, 1), new Vector2(-120f, 0), Vector2.zero);
+                    Ui.Place(button.GetComponent<RectTransform>(), new Vector2(1, 0), new Vector2(1, 1), new Vector2(-120f, 0), Vector2.zero);
                     button.interactable = allowed;
 
                     image = button.GetComponent<Image>();

@@ -169,9 +169,8 @@ namespace LycansMod.SpectresMod
                         b.NextTarget = 0f;
                 }
 
-                var step = Quaternion.Euler(0f, b.Yaw, 0f) * Vector3.forward
+                b.Pos += Quaternion.Euler(0f, b.Yaw, 0f) * Vector3.forward
                     * Plugin.Speed * (candle != null ? 2.2f : 1f) * Time.deltaTime;
-                b.Pos += step;
                 // Height eases toward the target with no vertical speed limit, so slopes are
                 // followed smoothly.
                 b.Pos.y = Mathf.Lerp(b.Pos.y, b.Target.y, 1.5f * Time.deltaTime);

@@ -253,9 +253,7 @@ namespace LycansMod.Core
         /// </summary>
         private static void ApplyTeleport(CharacterMovementHandler self)
         {
-            Vector3 position = self.TeleportData.Position;
-
-            self._playerController.transform.position = position;
+            self._playerController.transform.position = self.TeleportData.Position;
             self._playerController.transform.rotation = self.TeleportData.Rotation;
 
             if (self.HasStateAuthority)
