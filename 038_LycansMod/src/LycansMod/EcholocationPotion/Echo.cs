@@ -388,16 +388,16 @@ internal sealed class Echo : MonoBehaviour {
         var tris = mesh.triangles;
         if (tris.Length / 3 > MaxTrisPerMesh) return null;   // trop lourd
         var src = mesh.vertices;
-        var local = new Vector3[src.Length];
+        var world = new Vector3[src.Length];
         var m = t.localToWorldMatrix;
-        for (int i = 0; i < src.Length; i++) local[i] = m.MultiplyPoint3x4(src[i]);
+        for (int i = 0; i < src.Length; i++) world[i] = m.MultiplyPoint3x4(src[i]);
 
         // Les coutures données dupliquées par vertex : on soude les sommets proches pour les
         // arêtes, sans toucher à la géométrie dessinée.
         var weld = new Dictionary<Vector3Int, int>();
-        var map  = new int[local.Length];
-        for (int i = 0; i < local.Length; i++) {
-            var p = local[i];
+        var map  = new int[world.Length];
+        for (int i = 0; i < world.Length; i++) {
+            var p = world[i];
             // Positions are quantised to a 1/50 grid, about 2 cm. Vertices that were split only
             // for UV or normal seams share one key and therefore one edge index.
             var k = new Vector3Int(Mathf.RoundToInt(p.x * 50f), Mathf.RoundToInt(p.y * 50f), Mathf.RoundToInt(p.z * 50f));
@@ -413,7 +413,7 @@ internal sealed class Echo : MonoBehaviour {
         float cosMax = angle <= 0f ? 2f : Mathf.Cos(angle * Mathf.Deg2Rad);
         for (int i = 0; i + 2 < tris.Length; i += 3) {
             int a = map[tris[i]], b = map[tris[i + 1]], c = map[tris[i + 2]];
-            var n = Vector3.Cross(local[b] - local[a], local[c] - local[a]);
+            var n = Vector3.Cross(world[b] - world[a], world[c] - world[a]);
             if (n.sqrMagnitude < 1e-10f) continue;
             n.Normalize();
             Edge(a, b, n, edges, keep, cosMax);
@@ -428,13 +428,13 @@ internal sealed class Echo : MonoBehaviour {
         // loops respect the MaxEdgesPerMesh cap.
         foreach (long k in keep)
             if (drawn.Add(k) && lines.Count < MaxEdgesPerMesh * 2) {
-                lines.Add(local[(int)(k >> 32)]);
-                lines.Add(local[(int)(k & 0xffffffff)]);
+                lines.Add(world[(int)(k >> 32)]);
+                lines.Add(world[(int)(k & 0xffffffff)]);
             }
         foreach (var kv in edges)
             if (kv.Value != Vector3.zero && drawn.Add(kv.Key) && lines.Count < MaxEdgesPerMesh * 2) {
-                lines.Add(local[(int)(kv.Key >> 32)]);
-                lines.Add(local[(int)(kv.Key & 0xffffffff)]);
+                lines.Add(world[(int)(kv.Key >> 32)]);
+                lines.Add(world[(int)(kv.Key & 0xffffffff)]);
             }
 
         if (lines.Count < 2) return null;   // aucune arête retenue
