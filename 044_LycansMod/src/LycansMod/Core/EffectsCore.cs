@@ -328,7 +328,7 @@ internal static class EffectsCore
         // Effets du mod actifs d'un côté, effets du jeu de l'autre ; les effets du mod
         // inactifs sont écartés.
         var all = EffectManager.GetEffects().Where(e => e != null).ToList();
-        var moddedBroth = new List<Effect>();
+        var activeModEffects = new List<Effect>();
         var game = new List<Effect>();
         foreach (var e in all)
         {
@@ -338,7 +338,7 @@ internal static class EffectsCore
             }
             else if (((Func<bool>)def[1])())
             {
-                moddedBroth.Add(e); // effet actif du mod
+                activeModEffects.Add(e); // effet actif du mod
             }
         }
 
@@ -349,7 +349,7 @@ internal static class EffectsCore
         int limit = Math.Max(0, self.PotionsCount);
         // Active mod effects fill the limit first. With a limit of 3 and five active mod effects,
         // three are drawn and no game effect is added.
-        var chosen = moddedBroth.OrderBy(_ => Guid.NewGuid()).Take(limit).ToList();
+        var chosen = activeModEffects.OrderBy(_ => Guid.NewGuid()).Take(limit).ToList();
 
         // Une potion positive du jeu si la limite le permet.
         var guaranteedPositive = game.FirstOrDefault(e => e.GetEffectType() == Effect.EffectType.Positive);
