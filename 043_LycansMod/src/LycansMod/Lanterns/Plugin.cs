@@ -139,8 +139,8 @@ namespace LycansMod.Lanterns
         private static Lantern Find(Vector3 position)
         {
             Lantern[] all = UnityEngine.Object.FindObjectsOfType<Lantern>();
-            Lantern localMatch = all.OrderBy(l => Vector3.Distance(l.transform.position, position)).FirstOrDefault();
-            return localMatch != null && Vector3.Distance(localMatch.transform.position, position) <= MatchDistance ? localMatch : null;
+            Lantern nearest = all.OrderBy(l => Vector3.Distance(l.transform.position, position)).FirstOrDefault();
+            return nearest != null && Vector3.Distance(nearest.transform.position, position) <= MatchDistance ? nearest : null;
         }
 
         private static bool IsOn(Lantern lantern)
