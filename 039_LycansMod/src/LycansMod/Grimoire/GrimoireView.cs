@@ -681,14 +681,13 @@ namespace LycansMod.Grimoire
                 Ui.Text(list, chapter.Title, 20f, Palette.Red, FontStyles.Bold);
                 foreach (ModConfigSection section in active)
                 {
-                    var entry = section;
                     Image row = Ui.Panel(list, "Mod", Palette.Row, true);
                     Ui.Vertical(row.gameObject, 2f, new RectOffset(10, 10, 6, 6));
-                    Ui.Text(row.transform, entry.DisplayName + "  <size=75%><color=#9b493d>›</color></size>",
+                    Ui.Text(row.transform, section.DisplayName + "  <size=75%><color=#9b493d>›</color></size>",
                         18f, Palette.Ink, FontStyles.Bold);
 
                     // One "label : value" per setting, formatted as its control shows it.
-                    string values = string.Join("  ·  ", entry.Fields.Select(
+                    string values = string.Join("  ·  ", section.Fields.Select(
                         f => f.Label + " : " + f.Format(f.GetRaw())));
                     if (values.Length > 0)
                         Ui.Text(row.transform, values, 14f, Palette.InkSoft);
@@ -701,7 +700,7 @@ namespace LycansMod.Grimoire
                     int index = chapterIndex;
                     door.onClick.AddListener(() =>
                     {
-                        _selectedByChapter[Chapter.All[index].Id] = entry.ModName;
+                        _selectedByChapter[Chapter.All[index].Id] = section.ModName;
                         ShowChapter(index);
                     });
                     total++;
@@ -779,7 +778,6 @@ namespace LycansMod.Grimoire
 
                 foreach (Preset preset in presets)
                 {
-                    Preset captured = preset;
                     bool active = preset.name == _selectedPreset;
                     string title = preset.BuiltIn ? S.Vanilla : preset.name;
                     string detail = preset.BuiltIn ? "  <size=70%><i>(" + S.BuiltIn + ")</i></size>"
@@ -788,7 +786,7 @@ namespace LycansMod.Grimoire
                     Button button = Ui.Button(list, title + detail, active ? Palette.Gold : new Color(0, 0, 0, 0),
                         active ? Palette.PaperLight : Palette.Ink, 18f, () =>
                     {
-                        _selectedPreset = captured.name;
+                        _selectedPreset = preset.name;
                         RebuildLeft();
                         RebuildRight();
                     });
@@ -833,7 +831,6 @@ namespace LycansMod.Grimoire
                 // OrderBy is stable, so display-name order is kept within each group.
                 foreach (ModConfigSection section in sections.OrderBy(GroupOf))
                 {
-                    ModConfigSection captured = section;
                     int group = GroupOf(section);
 
                     // headed starts at −1, so the first group always gets a heading.
@@ -854,7 +851,7 @@ namespace LycansMod.Grimoire
                     Button button = Ui.Button(list, title, active ? Palette.Gold : new Color(0, 0, 0, 0),
                         active ? Palette.PaperLight : Palette.Ink, 18f, () =>
                     {
-                        _selectedByChapter[Current.Id] = captured.ModName;
+                        _selectedByChapter[Current.Id] = section.ModName;
                         RebuildLeft();
                         RebuildRight();
                     });
