@@ -334,7 +334,7 @@ namespace LycansMod.SpectresMod
             _template.SetInt("_ZWrite", 0);
             _template.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
             _template.DisableKeyword("_ALPHATEST_ON");
-            _template.renderQueue = 3000;
+            _template.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
             _template.SetColor("_BaseColor", new Color(0.75f, 1f, 0.9f, 0.55f));
             _template.EnableKeyword("_EMISSION");
             _template.SetColor("_EmissionColor", new Color(0.35f, 0.75f, 0.6f) * 0.7f);
