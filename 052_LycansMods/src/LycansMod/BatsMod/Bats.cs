@@ -208,18 +208,18 @@ namespace LycansMod.BatsMod
                 Vector3? candle = LycansMods.Shared.CandleHooks.Nearest(b.Pos);
                 // A flame sends any swarm that isn't already fleeing into flight. While fleeing,
                 // the swarm ignores the flame until the mode ends.
-                if (candle.HasValue && b.Mode != 3) Flee(b, candle.Value, t);
+                if (candle.HasValue && b.Mode != BatState.Flee) Flee(b, candle.Value, t);
 
                 Vector3 to = b.Waypoint;
-                float speed = b.Mode == 3 ? 14f : 5f;
+                float speed = b.Mode == BatState.Flee ? 14f : 5f;
                 PlayerController target = b.Target >= 0 ? Player(b.Target) : null;
 
-                if ((b.Mode == 1 || b.Mode == 2) && target != null)
+                if ((b.Mode == BatState.Swoop || b.Mode == BatState.Berserk) && target != null)
                 {
                     // The swarm aims 1.5 m above the feet, while Strike measures from 1.2 m.
                     // Reaching the aim point puts the player well inside HitRadius.
                     to = target.transform.position + Vector3.up * 1.5f;
-                    speed = b.Mode == 2 ? 13f : 11f;
+                    speed = b.Mode == BatState.Berserk ? 13f : 11f;
                 }
 
                 // Movement happens only once the stun has expired. While stunned the swarm hangs
@@ -229,7 +229,7 @@ namespace LycansMod.BatsMod
 
                 // A swarm strikes only during play and when not stunned, so a swarm that was just
                 // pushed back can't claw in the same instant.
-                if ((b.Mode == 1 || b.Mode == 2) && play && !(t < b.StunUntil)) Strike(b, t);
+                if ((b.Mode == BatState.Swoop || b.Mode == BatState.Berserk) && play && !(t < b.StunUntil)) Strike(b, t);
 
                 state.Write(i, b.Pos, b.Mode, b.Target, b.Seed, b.Bats);
             }
@@ -263,16 +263,16 @@ namespace LycansMod.BatsMod
         private void Decide(Brain b, float t, bool play)
         {
             // Fin d'humeur.
-            if (b.Mode != 0 && (t >= b.ModeUntil || !play))
+            if (b.Mode != BatState.Roam && (t >= b.ModeUntil || !play))
             {
-                if (b.Mode == 2) Log.Info("[Bats] Nuée : fin du berserk.");
-                b.Mode = 0;
+                if (b.Mode == BatState.Berserk) Log.Info("[Bats] Nuée : fin du berserk.");
+                b.Mode = BatState.Roam;
                 b.Target = -1;
                 b.Waypoint = RandomWaypoint();
                 b.NextWaypoint = t + UnityEngine.Random.Range(8f, 16f);
             }
 
-            if (b.Mode == 0)
+            if (b.Mode == BatState.Roam)
             {
                 // Patrouille libre : point de vol suivant.
                 if (t >= b.NextWaypoint || Vector3.Distance(b.Pos, b.Waypoint) < 1.5f)
@@ -290,7 +290,7 @@ namespace LycansMod.BatsMod
                     PlayerController victim = Nearest(b.Pos, -1, 999f);
                     if (victim != null)
                     {
-                        b.Mode = 2;
+                        b.Mode = BatState.Berserk;
                         b.Target = victim.Index;
                         b.ModeUntil = t + Plugin.BerserkDuration;
                         b.LastHit.Clear();
@@ -306,7 +306,7 @@ namespace LycansMod.BatsMod
                     PlayerController victim = RandomNear(b.Pos, 45f);
                     if (victim != null)
                     {
-                        b.Mode = 1;
+                        b.Mode = BatState.Swoop;
                         b.Target = victim.Index;
                         b.ModeUntil = t + 7f;
                     }
@@ -319,7 +319,7 @@ namespace LycansMod.BatsMod
             PlayerController target = Player(b.Target);
             // Only berserk re-targets. A swoop whose target vanished keeps Target, and Think then
             // flies toward the waypoint.
-            if (b.Mode == 2 && (target == null || target.IsDead))
+            if (b.Mode == BatState.Berserk && (target == null || target.IsDead))
             {
                 PlayerController next = Nearest(b.Pos, -1, 999f);
                 b.Target = next != null ? next.Index : -1;
@@ -331,7 +331,7 @@ namespace LycansMod.BatsMod
             PlayerRegistry.ForEach(p =>
             {
                 // Un piqué déjà porté (ModeUntil ramené à t) ne frappe personne d'autre.
-                if (p == null || p.IsDead || (b.Mode == 1 && b.ModeUntil <= t)) return;
+                if (p == null || p.IsDead || (b.Mode == BatState.Swoop && b.ModeUntil <= t)) return;
                 if (Vector3.Distance(p.transform.position + Vector3.up * 1.2f, b.Pos) > HitRadius) return;
 
                 float last;
@@ -340,7 +340,7 @@ namespace LycansMod.BatsMod
                 if (b.LastHit.TryGetValue(p.Index, out last) && t - last < 3f) return;
 
                 b.LastHit[p.Index] = t;
-                bool berserk = b.Mode == 2;
+                bool berserk = b.Mode == BatState.Berserk;
                 Plugin.ServerBatHit(p, berserk);
                 if (Plugin.BatImpact >= 1)
                     ActionRequests.Broadcast(HitAction, p, berserk ? 1 : 0, Vector3.zero);
@@ -382,7 +382,7 @@ namespace LycansMod.BatsMod
             CustomAnimations.Play(player, "punching");
 
             float t = Time.time;
-            if (best.Mode == 2)
+            if (best.Mode == BatState.Berserk)
             {
                 best.Shoos++;
                 Vector3 away = best.Pos - player.transform.position;
@@ -411,10 +411,10 @@ namespace LycansMod.BatsMod
             foreach (Brain b in _brains)
             {
                 // A swarm already fleeing is skipped, so one panic isn't credited twice.
-                if (b.Mode == 3) continue;
+                if (b.Mode == BatState.Flee) continue;
                 if (Vector3.Distance(b.Pos, at) > range) continue;
                 // A shot or smoke calms berserk at once, with no three-shoo count.
-                if (b.Mode == 2) Achievements.ReportTo(by, "inc", "berserk_stopped", 1L);
+                if (b.Mode == BatState.Berserk) Achievements.ReportTo(by, "inc", "berserk_stopped", 1L);
                 Flee(b, at, t);
                 Achievements.ReportTo(by, "inc", "bats_shooed", 1L);
             }
@@ -422,7 +422,7 @@ namespace LycansMod.BatsMod
 
         private void Flee(Brain b, Vector3 from, float t)
         {
-            b.Mode = 3;
+            b.Mode = BatState.Flee;
             b.Target = -1;
             b.Shoos = 0;                   // les repoussées du berserk ne traînent jamais dans le suivant
             b.ModeUntil = t + 6f;
@@ -485,16 +485,16 @@ namespace LycansMod.BatsMod
                     s.Mode = mode;
                     // Seul le matériau suit l'humeur : le maillage reste partagé.
                     foreach (Bat b in s.Bats)
-                        b.Renderer.sharedMaterial = mode == 2 ? _berserkMaterial : _material;
+                        b.Renderer.sharedMaterial = mode == BatState.Berserk ? _berserkMaterial : _material;
 
                     if (s.Flutter != null)
                     {
-                        s.Flutter.pitch = mode == 2 ? 1.35f : 1f;
-                        s.Flutter.volume = mode == 2 ? 0.8f : 0.45f;
+                        s.Flutter.pitch = mode == BatState.Berserk ? 1.35f : 1f;
+                        s.Flutter.volume = mode == BatState.Berserk ? 0.8f : 0.45f;
                     }
 
-                    if (mode == 2) AudioManager.PlayPosition("BAT_BERSERK", s.Center, AudioManager.MixerTarget.SFX, 45f, 1f);
-                    else if (mode == 3) AudioManager.PlayPosition("BAT_FLEE", s.Center, AudioManager.MixerTarget.SFX, 40f, 0.9f);
+                    if (mode == BatState.Berserk) AudioManager.PlayPosition("BAT_BERSERK", s.Center, AudioManager.MixerTarget.SFX, 45f, 1f);
+                    else if (mode == BatState.Flee) AudioManager.PlayPosition("BAT_FLEE", s.Center, AudioManager.MixerTarget.SFX, 40f, 0.9f);
                 }
 
                 Animate(s, time, mode);
@@ -502,12 +502,12 @@ namespace LycansMod.BatsMod
                 // Le cri de la nuée : plus souvent en berserk, et seulement à portée d'oreille.
                 if (Time.time >= s.NextScreech)
                 {
-                    s.NextScreech = Time.time + (mode == 2
+                    s.NextScreech = Time.time + (mode == BatState.Berserk
                         ? UnityEngine.Random.Range(1.2f, 2.5f)
                         : UnityEngine.Random.Range(5f, 12f));
                     if (view != null && Vector3.Distance(s.Center, view.transform.position) < 32f)
-                        AudioManager.PlayPosition(mode == 2 ? "BAT_BERSERK" : "BAT_SCREECH", s.Center,
-                            AudioManager.MixerTarget.SFX, 30f, mode == 2 ? 0.8f : 0.45f);
+                        AudioManager.PlayPosition(mode == BatState.Berserk ? "BAT_BERSERK" : "BAT_SCREECH", s.Center,
+                            AudioManager.MixerTarget.SFX, 30f, mode == BatState.Berserk ? 0.8f : 0.45f);
                 }
             }
         }
@@ -515,8 +515,8 @@ namespace LycansMod.BatsMod
         private void Animate(Swarm s, float time, int mode)
         {
             // Rayon d'errance et rapidité des battements selon l'humeur.
-            float spread = mode == 3 ? 1.9f : (mode == 1 ? 0.35f : (mode == 0 ? 1f : 0.55f));
-            float flutter = mode == 3 ? 1.5f : (mode == 2 ? 1.6f : 1f);
+            float spread = mode == BatState.Flee ? 1.9f : (mode == BatState.Swoop ? 0.35f : (mode == BatState.Roam ? 1f : 0.55f));
+            float flutter = mode == BatState.Flee ? 1.5f : (mode == BatState.Berserk ? 1.6f : 1f);
             Camera view = View();
             Vector3 eye = view != null ? view.transform.position : s.Center;
 
@@ -809,7 +809,7 @@ namespace LycansMod.BatsMod
             Brain b = _instance._brains[0];
             PlayerController victim = Nearest(b.Pos, -1, 999f);
             if (victim == null) return;
-            b.Mode = 1;
+            b.Mode = BatState.Swoop;
             b.Target = victim.Index;
             b.ModeUntil = Time.time + 7f;
         }
@@ -820,7 +820,7 @@ namespace LycansMod.BatsMod
             Brain b = _instance._brains[0];
             PlayerController victim = Nearest(b.Pos, -1, 999f);
             if (victim == null) return;
-            b.Mode = 2;
+            b.Mode = BatState.Berserk;
             b.Target = victim.Index;
             b.ModeUntil = Time.time + Plugin.BerserkDuration;
             b.LastHit.Clear();
