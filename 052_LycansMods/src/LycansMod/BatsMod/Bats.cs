@@ -189,7 +189,7 @@ namespace LycansMod.BatsMod
         {
             // The cap of 8 must match the clamp in Show, or clients would drop swarms the host
             // still runs.
-            int want = Wanted() ? Mathf.Clamp(Plugin.BatSwarms, 0, 8) : 0;
+            int want = Wanted() ? Mathf.Clamp(Plugin.BatSwarms, 0, BatState.MaxSwarms) : 0;
             // Sans point de passage sur la carte, pas de nuée.
             if (want > 0 && !Waypoints()) want = 0;
 
@@ -443,7 +443,7 @@ namespace LycansMod.BatsMod
 
         private void Show(BatState state)
         {
-            int want = Mathf.Clamp(state.Count, 0, 8);
+            int want = Mathf.Clamp(state.Count, 0, BatState.MaxSwarms);
             // Prepare runs once. If the model can't load, _failed stops it retrying every frame,
             // and no swarm is ever created.
             if (want > 0 && _mesh == null && (_failed || !Prepare())) return;

@@ -39,10 +39,7 @@ public class Plugin : BaseUnityPlugin
     public static bool OnlyHalloween => _onlyHalloween == null || _onlyHalloween.Value;
     public static KeyCode ShooKey => _shooKey == null ? KeyCode.H : _shooKey.Value;
     public static bool BatSwoops => _batSwoops == null || _batSwoops.Value;
-    /// <summary>
-    /// The ceiling of 8 matches BatState.MaxSwarms.
-    /// </summary>
-    public static int BatSwarms => _batSwarms == null ? 3 : Mathf.Clamp(_batSwarms.Value, 0, 8);
+    public static int BatSwarms => _batSwarms == null ? 3 : Mathf.Clamp(_batSwarms.Value, 0, BatState.MaxSwarms);
     public static int BatsPerSwarm => _batsPerSwarm == null ? 6 : _batsPerSwarm.Value;
     public static int BatImpact => _batImpact == null ? 1 : Mathf.Clamp(_batImpact.Value, 0, 2);
     public static int BatDamage => _batDamage == null ? 8 : Mathf.Clamp(_batDamage.Value, 0, 100);
@@ -110,7 +107,7 @@ public class Plugin : BaseUnityPlugin
                 "Par défaut, seulement pendant la saison <b>Halloween</b>.")
             .AddBool("Seulement pendant Halloween", () => _onlyHalloween.Value,
                 v => _onlyHalloween.Value = v)
-            .AddInt("Nuées", () => _batSwarms.Value, v => _batSwarms.Value = v, 0, 8)
+            .AddInt("Nuées", () => _batSwarms.Value, v => _batSwarms.Value = v, 0, BatState.MaxSwarms)
             .AddInt("Chauves-souris par nuée", () => _batsPerSwarm.Value,
                 v => _batsPerSwarm.Value = v, 1, 20)
             .AddChoice("Impact", new[] { "Cosmétique", "Léger", "Dangereux" },
