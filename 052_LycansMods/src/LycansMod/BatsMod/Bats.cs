@@ -158,7 +158,7 @@ namespace LycansMod.BatsMod
         private static bool Wanted()
         {
             if (!Plugin.BatsOn || GameManager.State == null) return false;
-            if (Plugin.OnlyHalloween && SeasonHooks.Current != 4) return false;
+            if (Plugin.OnlyHalloween && SeasonHooks.Current != SeasonHooks.Halloween) return false;
 
             GameState.EGameState s = GameManager.State.Current;
             if (s != GameState.EGameState.Pregame && s != GameState.EGameState.Play)
