@@ -121,7 +121,7 @@ namespace LycansMod.Halloween
 
             // The season itself: season 4 while the add-on is on.
             SeasonHooks.PublishOverride(
-                () => Active ? 4 : -1,
+                () => Active ? SeasonHooks.Halloween : -1,
                 id => id >= PumpkinNight && id <= RedStorm ? 1f
                     : id == BloodMoon
                         ? Mathf.Max(0, _bloodMoonFactor.Value)
