@@ -36,7 +36,7 @@ public class Plugin : BaseUnityPlugin
             "werewolf",
             "Loup-garou",
             werewolf: true,
-            select: (index, selected) => service.SetPlayerWerewolfSkin(index, selected ? BaseSkinId : 0),
+            select: (index, selected) => service.SetPlayerWerewolfSkin(index, selected ? BaseSkinId : WerewolfAppearanceService.SkinIdNone),
             setVisible: service.SetReplacementVisible,
             setColor: service.SetColorIndex,
             animator: service.GetSkinAnimator);
