@@ -40,7 +40,7 @@ namespace LycansMod.SkinArcher
             PlayerSkins.RegisterCalibration("archer",
                 _core.GetManualScale, _core.SetManualScale,
                 _core.GetManualPosition, _core.SetManualPosition,
-                _core.GetManualCameraOffset, _core.SetManualCameraOffset, (Action<int>)_core.ToggleOriginalMeshVisibility, null);
+                _core.GetManualCameraOffset, _core.SetManualCameraOffset, _core.ToggleOriginalMeshVisibility, null);
             ModRegistry.Register(Guid, "skin:archer");
 
             Logger.LogInfo("Lycans Skin Archer 1.0.5 chargé.");
