@@ -81,7 +81,7 @@ namespace LycansMod.SecondeChancePotion
             var runner = player.Runner;
             // The departure sound plays at the old position, and the arrival sound plays at the
             // destination once it is chosen.
-            GameManager.Rpc_BroadcastFollowSound(runner, (NetworkString<_16>)"TELEPORT_START", player.transform.position, 20f, 1f);
+            GameManager.Rpc_BroadcastFollowSound(runner, "TELEPORT_START", player.transform.position, 20f, 1f);
             var candidates = Object.FindObjectsOfType<Loot>()
                 .Where(l => l != null && l.GetMapID() == GameManager.Instance.MapID && Vector3.Distance(l.transform.position, player.transform.position) > 25f)
                 .ToList();
@@ -91,7 +91,7 @@ namespace LycansMod.SecondeChancePotion
             Vector3 dest = candidates.Count > 0
                 ? candidates[UnityEngine.Random.Range(0, candidates.Count)].transform.position
                 : player.transform.position - player.transform.forward * 15f;
-            GameManager.Rpc_BroadcastFollowSound(runner, (NetworkString<_16>)"TELEPORT_END", dest, 20f, 1f);
+            GameManager.Rpc_BroadcastFollowSound(runner, "TELEPORT_END", dest, 20f, 1f);
             player.CharacterMovementHandler.TeleportData =
                 new NetworkTeleportData(dest, player.transform.rotation, true);
             // Climbing is cleared so the teleported player does not stay in a climbing state at
