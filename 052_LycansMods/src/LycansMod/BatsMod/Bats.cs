@@ -459,7 +459,7 @@ namespace LycansMod.BatsMod
             // same wing phases and orbits everywhere. Time.time is only the fallback when there is
             // no runner.
             float time = state.Object != null && state.Object.Runner != null
-                ? (float)state.Object.Runner.SimulationTime
+                ? state.Object.Runner.SimulationTime
                 : Time.time;
             Camera view = View();
 
