@@ -474,10 +474,10 @@ namespace LycansMod.BatsMod
                 if (seed != s.Seed) Build(s, seed, Mathf.Clamp(state.Bats(n), 1, 20), state.Position(n));
 
                 // On suit la position réseau en douceur ; au-delà de 25 m, on y saute.
-                Vector3 heading = state.Position(n);
-                s.Center = Vector3.Distance(s.Center, heading) > 25f
-                    ? heading
-                    : Vector3.Lerp(s.Center, heading, 1f - Mathf.Exp(-Time.deltaTime * 8f));
+                Vector3 netPosition = state.Position(n);
+                s.Center = Vector3.Distance(s.Center, netPosition) > 25f
+                    ? netPosition
+                    : Vector3.Lerp(s.Center, netPosition, 1f - Mathf.Exp(-Time.deltaTime * 8f));
                 s.Root.transform.position = s.Center;
 
                 if (mode != s.Mode)
@@ -546,8 +546,8 @@ namespace LycansMod.BatsMod
                 {
                     // orienté dans le sens du vol, penchant un peu dans le virage.
                     Quaternion target = Quaternion.LookRotation(velocity.normalized, Vector3.up);
-                    float yaw = Mathf.Clamp(Vector3.Dot(Vector3.Cross(b.Root.forward, velocity.normalized), Vector3.up) * 60f, -45f, 45f);
-                    b.Root.rotation = Quaternion.Slerp(b.Root.rotation, target * Quaternion.Euler(0f, 0f, -yaw), 10f * Time.deltaTime);
+                    float bank = Mathf.Clamp(Vector3.Dot(Vector3.Cross(b.Root.forward, velocity.normalized), Vector3.up) * 60f, -45f, 45f);
+                    b.Root.rotation = Quaternion.Slerp(b.Root.rotation, target * Quaternion.Euler(0f, 0f, -bank), 10f * Time.deltaTime);
                 }
 
                 // les ailes : battement asymétrique, la remontée plus courte que la descente.
