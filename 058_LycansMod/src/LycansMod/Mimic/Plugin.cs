@@ -185,7 +185,7 @@ namespace LycansMod.Mimic
             int maxHunger = GameManager.Instance.MaxHunger;
             // Loss is a share of the max bar, not of the current value: with 35 % and a max of
             // 100, any player holding 35 or less is emptied.
-            float loss = ((float)_damage.Value / 100f) * maxHunger;
+            float loss = (_damage.Value / 100f) * maxHunger;
             // Wolves are floored just above zero and are never killed here; only non-wolves can
             // die from the bite.
             if (player.IsWolf)
