@@ -171,10 +171,10 @@ namespace LycansMod.Mimic
         private static bool OnBeforeOpen(PlayerController player, int chest)
         {
             MimicState s = State;
-            bool s1 = s != null && s.Object != null && s.Object.IsValid;
-            Log.Info("[Mimic][Debug] Ouverture du coffre #" + (chest + 1) + " par " + ((player != null) ? player.PlayerData.Username : "?") + " : actif=" + Enabled + ", état réseau=" + s1 + ", Mimic=" + (s1 && s.IsMimic(chest)) + ".");
+            bool stateValid = s != null && s.Object != null && s.Object.IsValid;
+            Log.Info("[Mimic][Debug] Ouverture du coffre #" + (chest + 1) + " par " + ((player != null) ? player.PlayerData.Username : "?") + " : actif=" + Enabled + ", état réseau=" + stateValid + ", Mimic=" + (stateValid && s.IsMimic(chest)) + ".");
             // Any missing condition leaves the chest to open normally, even if its bit is set.
-            if (!Enabled || player == null || !s1 || !s.IsMimic(chest))
+            if (!Enabled || player == null || !stateValid || !s.IsMimic(chest))
             {
                 return false;
             }
