@@ -141,8 +141,8 @@ namespace LycansMod.Mimic
         private bool Animate(int c, Attack a, Transform root, Transform lid)
         {
             float t = Time.time - a.Start;
-            Vector3 neck = a.RootPos + Vector3.up * 0.5f;
-            if (!a.Roared) { a.Roared = true; AudioManager.PlayPosition("MIMIC_ROAR", neck, AudioManager.MixerTarget.SFX, 30f, 1f); }
+            Vector3 mouth = a.RootPos + Vector3.up * 0.5f;
+            if (!a.Roared) { a.Roared = true; AudioManager.PlayPosition("MIMIC_ROAR", mouth, AudioManager.MixerTarget.SFX, 30f, 1f); }
             while (a.Chomps < ChompTimes.Length && t >= ChompTimes[a.Chomps]) a.Chomps++;
             if (t >= AttackSeconds)
             {
@@ -153,7 +153,7 @@ namespace LycansMod.Mimic
             }
 
             // Up, out, three chomps, then settling back — each phase is its own curve.
-            float lidAngle, reach, lean, raise = 0f, out_ = 0f;
+            float lidAngle, reach, lean, raise = 0f, tongueOut = 0f;
             if (t < 0.25f)
             {
                 float k = t / 0.25f;
@@ -169,7 +169,7 @@ namespace LycansMod.Mimic
                 reach = Mathf.SmoothStep(0f, 1f, k);
                 raise = 0.08f + Mathf.Sin(k * Mathf.PI) * 0.3f;
                 lean = Mathf.Lerp(-12f, 10f, k);
-                out_ = k;
+                tongueOut = k;
             }
             else if (t < 1.2f)
             {
@@ -179,7 +179,7 @@ namespace LycansMod.Mimic
                 lidAngle = 8f + 67f * Mathf.Abs(Mathf.Cos(k * Mathf.PI * 3f));
                 reach = 1f;
                 lean = 10f;
-                out_ = 1f - k;
+                tongueOut = 1f - k;
             }
             else
             {
@@ -199,7 +199,7 @@ namespace LycansMod.Mimic
                 * Quaternion.Euler(lean, 0f, 0f);
 
             if (lid != null) lid.localRotation = lid.localRotation * Quaternion.Euler(-lidAngle, 0f, 0f);
-            ShowJaws(c, root, lid, true, out_);
+            ShowJaws(c, root, lid, true, tongueOut);
             return true;
         }
 
@@ -227,11 +227,11 @@ namespace LycansMod.Mimic
         private static Jaws BuildJaws(Transform root, Transform lid)
         {
             BoxCollider box = root.GetComponentInChildren<BoxCollider>(true);
-            Vector3 c = box != null ? box.center : new Vector3(0f, 0.4f, 0f);
-            Vector3 s = box != null ? box.size : new Vector3(1f, 0.8f, 0.6f);
+            Vector3 center = box != null ? box.center : new Vector3(0f, 0.4f, 0f);
+            Vector3 size = box != null ? box.size : new Vector3(1f, 0.8f, 0.6f);
             // Lid height in the chest's local space puts the gum line where the lid hinges.
-            float mouth = lid != null ? root.InverseTransformPoint(lid.position).y : c.y + s.y * 0.15f;
-            float inner = c.z + s.z * 0.42f;
+            float mouth = lid != null ? root.InverseTransformPoint(lid.position).y : center.y + size.y * 0.15f;
+            float inner = center.z + size.z * 0.42f;
 
             if (_toothMaterial == null)
             {
@@ -244,15 +244,15 @@ namespace LycansMod.Mimic
 
             Jaws jaws = new Jaws
             {
-                Lower = Row(root, "MimicTeethLower", c.x, s.x, mouth, inner, 1f),
-                Upper = Row(root, "MimicTeethUpper", c.x, s.x, mouth, inner, -1f)
+                Lower = Row(root, "MimicTeethLower", center.x, size.x, mouth, inner, 1f),
+                Upper = Row(root, "MimicTeethUpper", center.x, size.x, mouth, inner, -1f)
             };
             // Reparenting with world position kept lets the upper row swing with the lid.
             if (lid != null) jaws.Upper.transform.SetParent(lid, true);
 
             GameObject tongueRoot = new GameObject("MimicTongue");
             tongueRoot.transform.SetParent(root, false);
-            tongueRoot.transform.localPosition = new Vector3(c.x, mouth - 0.02f, c.z);
+            tongueRoot.transform.localPosition = new Vector3(center.x, mouth - 0.02f, center.z);
             GameObject tongue = GameObject.CreatePrimitive(PrimitiveType.Capsule);
             // Colliders are removed so the decorations cannot block players or raycasts.
             Object.Destroy(tongue.GetComponent<Collider>());
@@ -367,9 +367,9 @@ namespace LycansMod.Mimic
             if (eyes == null) _eyes[chest] = eyes = BuildEyes(root);
             if (eyes == null) return;
             // They blink out of phase with each other, or they read as one lamp.
-            float slow = Mathf.Repeat(Time.time + chest * 0.9f, 4.3f);
+            float blinkPhase = Mathf.Repeat(Time.time + chest * 0.9f, 4.3f);
             // Hidden 0.15s of every 4.3s cycle, which is the blink.
-            eyes.SetActive(slow >= 0.15f);
+            eyes.SetActive(blinkPhase >= 0.15f);
         }
 
         /// <summary>
