@@ -74,18 +74,18 @@ namespace LycansMod.SomnambulePotion
                 float t = player.Runner.Tick.Raw * player.Runner.DeltaTime;
                 // Floored at 1 s to prevent division by a tiny or zero period, even if the config
                 // is edited below the menu's 2 s.
-                float P = Mathf.Max(1f, _period.Value);
+                float periodLength = Mathf.Max(1f, _period.Value);
                 // Example: tick time 13.5 s with a 6 s period gives slot 2, entered at 12 s; with
                 // 2 s of walking it is driven until 14 s.
-                int period = Mathf.FloorToInt(t / P);
+                int slot = Mathf.FloorToInt(t / periodLength);
                 // Walking is capped at the period, so a walk setting longer than it means walking
                 // the whole time.
-                if (t - period * P > Mathf.Min(_walk.Value, P))
+                if (t - slot * periodLength > Mathf.Min(_walk.Value, periodLength))
                     return;
 
                 // Hash du palier et du numéro du buveur : une direction stable pour tout
                 // le monde, mais différente d'un joueur à l'autre.
-                float angle = Hash(period * 31 + player.Index) * Mathf.PI * 2f;
+                float angle = Hash(slot * 31 + player.Index) * Mathf.PI * 2f;
                 // A unit vector: the character is driven at full stick in that direction.
                 ctx.X = Mathf.Cos(angle);
                 ctx.Y = Mathf.Sin(angle);
