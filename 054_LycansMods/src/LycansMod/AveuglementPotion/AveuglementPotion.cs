@@ -97,23 +97,23 @@ namespace LycansMod.AveuglementPotion
             // stretched.
             if (_mask == null) { _mask = new Texture2D(256, 256, TextureFormat.RGBA32, false); _mask.wrapMode = TextureWrapMode.Clamp; }
 
-            const float texture = 256f;
+            const float textureSize = 256f;
             // La texture est dessinée 1,5 fois plus grande que l'écran : le pourcentage est
             // ramené à sa taille.
-            float outer = Mathf.Clamp01(_vision.Value / 100f / 1.5f) * (texture / 2f);
+            float outer = Mathf.Clamp01(_vision.Value / 100f / 1.5f) * (textureSize / 2f);
             // The fade band is 0.08 × 256 ≈ 20.5 texels wide beyond the clear radius, whatever the
             // vision setting.
-            float feather = outer + texture * 0.08f; // bord doux
+            float feather = outer + textureSize * 0.08f; // bord doux
 
-            Color32[] pixels = new Color32[(int)(texture * texture)];
-            for (int y = 0; y < texture; y++)
-                for (int x = 0; x < texture; x++)
+            Color32[] pixels = new Color32[(int)(textureSize * textureSize)];
+            for (int y = 0; y < textureSize; y++)
+                for (int x = 0; x < textureSize; x++)
                 {
-                    float d = Vector2.Distance(new Vector2(x + 0.5f, y + 0.5f), new Vector2(texture / 2f, texture / 2f));
+                    float d = Vector2.Distance(new Vector2(x + 0.5f, y + 0.5f), new Vector2(textureSize / 2f, textureSize / 2f));
                     // InverseLerp clamps, so pixels inside outer stay fully transparent and those
                     // past feather are fully black.
                     float t = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(outer, feather, d)); // 0 au centre, 255 autour
-                    pixels[(int)(y * texture + x)] = new Color32(0, 0, 0, (byte)(255 * t));
+                    pixels[(int)(y * textureSize + x)] = new Color32(0, 0, 0, (byte)(255 * t));
                 }
             _mask.SetPixels32(pixels);
             _mask.Apply();
