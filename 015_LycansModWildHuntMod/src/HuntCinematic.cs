@@ -467,7 +467,7 @@ internal sealed class HuntCinematic : MonoBehaviour
         m.SetInt("_ZWrite", 0);
         m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
         m.EnableKeyword("_EMISSION");
-        m.renderQueue = 3000;
+        m.renderQueue = (int)RenderQueue.Transparent;
         return m;
     }
 

@@ -386,7 +386,7 @@ namespace LycansMod.WildHuntMod
             });
             // With no candidate the target becomes -1. The log fires only when a real new player
             // is chosen.
-            int newTarget = best != null ? (int)best.Index : -1;
+            int newTarget = best != null ? best.Index : -1;
             if (newTarget != s.Target && best != null)
                 Log.Info("[WildHunt] La meute traque " + best.PlayerData.Username + ".");
             s.Target = newTarget;

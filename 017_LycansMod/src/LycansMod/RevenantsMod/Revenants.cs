@@ -436,8 +436,8 @@ namespace LycansMod.RevenantsMod
             _template.SetInt("_ZWrite", 0);
             _template.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
             _template.DisableKeyword("_ALPHATEST_ON");
-            // Queue 3000 draws after opaque geometry, as transparent blending needs.
-            _template.renderQueue = 3000;
+            // The transparent queue draws after opaque geometry, as transparent blending needs.
+            _template.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
             _template.EnableKeyword("_EMISSION");
             return true;
         }

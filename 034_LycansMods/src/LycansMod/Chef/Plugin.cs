@@ -5,7 +5,6 @@ using BepInEx.Configuration;
 using Fusion;
 using LycansMods.Shared;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace LycansMod.Chef
 {
@@ -227,7 +226,7 @@ namespace LycansMod.Chef
 		{
 			// Both sides are checked here and again in DoShare, because the request is applied
 			// later on the receiving side, where state may have changed.
-			if (IsChef(chef) && target != null && (Object)(object)target != (Object)(object)chef && !target.IsDead && State.ShareAmount > 0 && !(chef.Hunger <= 0f))
+			if (IsChef(chef) && target != null && target != chef && !target.IsDead && State.ShareAmount > 0 && !(chef.Hunger <= 0f))
 			{
 				return target.Hunger < GameManager.Instance.MaxHunger;
 			}
