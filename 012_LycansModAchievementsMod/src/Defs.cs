@@ -472,31 +472,31 @@ namespace LycansMod.AchievementsMod {
         static void ModAchievements() {
             // Each call registers a mod by its plugin GUID. The id is the Mod value that later
             // achievements point to.
-            du("mod_saboteur", "Saboteur", "⚠", "lycans.saboteur");
-            du("mod_barricade", "Barricades", "⚒", "lycans.barricade");
-            du("mod_merchant", "Marchand", "⚖", "lycans.merchant");
-            du("mod_judge", "Juge", "⚒", "lycans.judge");
-            du("mod_chests", "Coffres", "▣", "lycans.chests");
-            du("mod_mimic", "Mimic", "☠", "lycans.mimic");
-            du("mod_weather", "Météo", "☂", "lycans.weather");
-            du("mod_seasons", "Saisons", "❄", "lycans.seasons");
-            du("mod_moon", "Lune", "●", "lycans.moon");
-            du("mod_blood_moon", "Lune de sang", "◉", "lycans.blood-moon");
-            du("mod_halloween", "Halloween", "☠", "lycans.halloween");
-            du("mod_bats", "Chauves-souris", "☾", "lycans.bats");
-            du("mod_necromancer", "Nécromancien", "✠", "lycans.necromancer");
-            du("mod_spectres", "Spectres", "◌", "lycans.spectres");
-            du("mod_item_candle", "Bougie maudite", "♨", "lycans.item.candle");
-            du("mod_wild_hunt", "Chasse sauvage", "♞", "lycans.wild-hunt");
+            AddMod("mod_saboteur", "Saboteur", "⚠", "lycans.saboteur");
+            AddMod("mod_barricade", "Barricades", "⚒", "lycans.barricade");
+            AddMod("mod_merchant", "Marchand", "⚖", "lycans.merchant");
+            AddMod("mod_judge", "Juge", "⚒", "lycans.judge");
+            AddMod("mod_chests", "Coffres", "▣", "lycans.chests");
+            AddMod("mod_mimic", "Mimic", "☠", "lycans.mimic");
+            AddMod("mod_weather", "Météo", "☂", "lycans.weather");
+            AddMod("mod_seasons", "Saisons", "❄", "lycans.seasons");
+            AddMod("mod_moon", "Lune", "●", "lycans.moon");
+            AddMod("mod_blood_moon", "Lune de sang", "◉", "lycans.blood-moon");
+            AddMod("mod_halloween", "Halloween", "☠", "lycans.halloween");
+            AddMod("mod_bats", "Chauves-souris", "☾", "lycans.bats");
+            AddMod("mod_necromancer", "Nécromancien", "✠", "lycans.necromancer");
+            AddMod("mod_spectres", "Spectres", "◌", "lycans.spectres");
+            AddMod("mod_item_candle", "Bougie maudite", "♨", "lycans.item.candle");
+            AddMod("mod_wild_hunt", "Chasse sauvage", "♞", "lycans.wild-hunt");
             // This refers to mod_wild_hunt, which is registered on the line above.
             Registry.Add(new Def { Id = "h_trampled", Mod = "mod_wild_hunt", Icon = "♞", Rarity = Rarity.Common, Name = "Piétiné", Description = "Vous faire renverser par la Chasse sauvage.", Counter = "hunt_trampled", Goal = 1, Hidden = true, Hint = "Quand le cor sonne, mieux vaut un toit." });
-            du("mod_demon_car", "Ka Maudite", "🚗", "lycans.demon-car");
+            AddMod("mod_demon_car", "Ka Maudite", "🚗", "lycans.demon-car");
             Registry.Add(new Def { Id = "k_hit", Mod = "mod_demon_car", Icon = "🚗", Rarity = Rarity.Common, Name = "Délit de fuite", Description = "Te faire renverser par la Ka Maudite.", Counter = "ka_hit", Goal = 1, Hidden = true, Hint = "Méfie-toi des phares dans la nuit." });
             Registry.Add(new Def { Id = "k_devoured", Mod = "mod_demon_car", Icon = "🦷", Rarity = Rarity.Rare, Name = "Plein d'essence", Description = "Te faire dévorer par la Ka Maudite.", Counter = "ka_devoured", Goal = 1, Hidden = true, Hint = "À terre, ne reste pas sur sa route." });
             Registry.Add(new Def { Id = "k_stall", Mod = "mod_demon_car", Icon = "🔧", Rarity = Rarity.Epic, Name = "Contrôle technique", Description = "Faire caler la Ka Maudite au fusil.", Counter = "ka_stalled", Goal = 1 });
             Registry.Add(new Def { Id = "k_driver", Mod = "mod_demon_car", Icon = "☠", Rarity = Rarity.Rare, Name = "Permis de tuer", Description = "Prendre le volant de la Ka Maudite une fois mort.", Counter = "ka_driven", Goal = 1 });
             Registry.Add(new Def { Id = "k_roadkill", Mod = "mod_demon_car", Icon = "🏁", Rarity = Rarity.Epic, Name = "Chauffard d'outre-tombe", Description = "Dévorer un vivant au volant de la Ka Maudite.", Counter = "ka_driver_kills", Goal = 1 });
-            du("mod_revenants", "Revenants", "☠", "lycans.revenants");
+            AddMod("mod_revenants", "Revenants", "☠", "lycans.revenants");
             Registry.Add(new Def { Id = "r_haunter", Mod = "mod_revenants", Icon = "☠", Rarity = Rarity.Rare, Name = "Ça glace le sang", Description = "Frôler 5 vivants en revenant.", Counter = "revenant_touches", Goal = 5 });
             Registry.Add(new Def { Id = "r_poltergeist", Mod = "mod_revenants", Icon = "🚪", Rarity = Rarity.Common, Name = "Esprit frappeur", Description = "Faire grincer 3 portes en revenant.", Counter = "revenant_doors", Goal = 3 });
             Registry.Add(new Def { Id = "r_haunted", Mod = "mod_revenants", Icon = "❄", Rarity = Rarity.Common, Name = "Un frisson dans le dos", Description = "Être frôlé par un revenant.", Counter = "revenant_touched", Goal = 1, Hidden = true, Hint = "Les morts ne dorment pas toujours." });
@@ -560,17 +560,17 @@ namespace LycansMod.AchievementsMod {
         // Décrit toutes les statistiques et les badges de victoire de la carte Profil.
         static void Statistics() {
             // Général
-            dv("Général", "games_played", "Parties jouées", "number");
-            dv("Général", "games_won", "Victoires", "number");
-            dv("Général", "games_lost", "Défaites", "number");
+            AddStat("Général", "games_played", "Parties jouées", "number");
+            AddStat("Général", "games_won", "Victoires", "number");
+            AddStat("Général", "games_lost", "Défaites", "number");
             // Math.Max(1, …) avoids dividing by zero. With 0 games the rate is 0, and 7 wins in 10
             // games gives 0.7.
             Registry.AddStat(new StatDef { Group = "Général", Label = "Taux de victoire", Format = "percent",
                 Compute = g => (double)g("games_won") / Math.Max(1, g("games_played")) });
-            dv("Général", "playtime", "Temps de jeu", "duration");
-            dv("Général", "longest_game", "Plus longue partie", "duration");
-            dv("Général", "best_win_streak", "Meilleure série", "number");
-            dv("Général", "nights_survived", "Nuits survécues", "number");
+            AddStat("Général", "playtime", "Temps de jeu", "duration");
+            AddStat("Général", "longest_game", "Plus longue partie", "duration");
+            AddStat("Général", "best_win_streak", "Meilleure série", "number");
+            AddStat("Général", "nights_survived", "Nuits survécues", "number");
             // This is total playtime over games, with at least 1 game: 3600 s over 4 games gives
             // 900 s.
             Registry.AddStat(new StatDef { Group = "Général", Label = "Durée moyenne", Format = "duration",
@@ -584,42 +584,42 @@ namespace LycansMod.AchievementsMod {
                 foreach (LycansMods.Shared.ExtendedRole r in System.Enum.GetValues(typeof(LycansMods.Shared.ExtendedRole)))
                 { long v = Registry.Profile.Get("role_" + r); if (v > bv) { bv = v; best = r.ToString(); } }
                 return best != null ? RoleName(best) : "—"; } });
-            dw("Général", "Victoires par carte", "Le Village", "wins_map_1", "Le Château", "wins_map_2");
-            dw("Général", "Victoires par camp", "Village", "wins_village", "Lycans", "wins_lycans",
+            AddBarsStat("Général", "Victoires par carte", "Le Village", "wins_map_1", "Le Château", "wins_map_2");
+            AddBarsStat("Général", "Victoires par camp", "Village", "wins_village", "Lycans", "wins_lycans",
                 "Par la récolte", "wins_harvest", "Battle Royale", "wins_br");
             // Rôles
-            dw("Rôles", "Parties par rôle", "Villageois", "role_Villager", "Lycan", "role_Wolf", "Chasseur", "role_Hunter", "Alchimiste", "role_Alchemist");
-            dw("Rôles", "Victoires par rôle", "Villageois", "wins_role_Villager", "Lycan", "wins_role_Wolf", "Chasseur", "wins_role_Hunter", "Alchimiste", "wins_role_Alchemist");
+            AddBarsStat("Rôles", "Parties par rôle", "Villageois", "role_Villager", "Lycan", "role_Wolf", "Chasseur", "role_Hunter", "Alchimiste", "role_Alchemist");
+            AddBarsStat("Rôles", "Victoires par rôle", "Villageois", "wins_role_Villager", "Lycan", "wins_role_Wolf", "Chasseur", "wins_role_Hunter", "Alchimiste", "wins_role_Alchemist");
             Registry.AddStat(new StatDef { Group = "Rôles", Label = "Rôles joués (mods compris)", SetKey = "roles_played" });
             // Combat
-            dv("Combat", "kills_lycan", "Joueurs dévorés", "number");
-            dv("Combat", "deaths", "Morts", "number");
-            dv("Combat", "deaths_vote", "Éliminé au vote", "number");
-            dv("Combat", "deaths_starve", "Mort de faim", "number");
-            dv("Combat", "shots_fired", "Balles tirées", "number");
-            dv("Combat", "shots_hit", "Balles au but", "number");
+            AddStat("Combat", "kills_lycan", "Joueurs dévorés", "number");
+            AddStat("Combat", "deaths", "Morts", "number");
+            AddStat("Combat", "deaths_vote", "Éliminé au vote", "number");
+            AddStat("Combat", "deaths_starve", "Mort de faim", "number");
+            AddStat("Combat", "shots_fired", "Balles tirées", "number");
+            AddStat("Combat", "shots_hit", "Balles au but", "number");
             // Hits over shots, with at least one shot: 3 hits out of 12 gives 0.25.
             Registry.AddStat(new StatDef { Group = "Combat", Label = "Précision", Format = "percent", Compute = g => (double)g("shots_hit") / Math.Max(1, g("shots_fired")) });
-            dv("Combat", "lycans_shot", "Lycans abattus", "number");
-            dv("Combat", "villagers_shot", "Bavures", "number");
-            dv("Combat", "kills_ladder", "Proies sur échelle", "number");
-            dv("Combat", "transforms", "Transformations", "number");
-            dv("Combat", "locks_shot", "Cadenas détruits", "number");
+            AddStat("Combat", "lycans_shot", "Lycans abattus", "number");
+            AddStat("Combat", "villagers_shot", "Bavures", "number");
+            AddStat("Combat", "kills_ladder", "Proies sur échelle", "number");
+            AddStat("Combat", "transforms", "Transformations", "number");
+            AddStat("Combat", "locks_shot", "Cadenas détruits", "number");
             Registry.AddStat(new StatDef { Group = "Combat", Label = "Ratio meurtres / morts", Format = "ratio", Compute = g => (double)g("kills_total") / Math.Max(1, g("deaths")) });
             // Village
-            dv("Village", "harvest_points", "Points récoltés", "number");
-            dv("Village", "loots_picked", "Loots ramassés", "number");
-            dv("Village", "food_eaten", "Loots mangés", "number");
-            dv("Village", "gold_loots", "Loots dorés", "number");
-            dw("Village", "Loots par rareté", "Verts", "loot_r0", "Bleus", "loot_r1", "Roses", "loot_r2", "Dorés", "loot_r3");
-            dv("Village", "doors_used", "Portes ouvertes", "number");
-            dv("Village", "doors_kicked", "Coups de pied", "number");
-            dv("Village", "ladders_climbed", "Échelles grimpées", "number");
-            dv("Village", "portals_taken", "Portails pris", "number");
-            dv("Village", "items_used", "Objets utilisés", "number");
-            dv("Village", "trap_catches", "Joueurs piégés", "number");
-            dv("Village", "trapped", "Pris au piège", "number");
-            dv("Village", "trap_assists", "Complicités de piège", "number");
+            AddStat("Village", "harvest_points", "Points récoltés", "number");
+            AddStat("Village", "loots_picked", "Loots ramassés", "number");
+            AddStat("Village", "food_eaten", "Loots mangés", "number");
+            AddStat("Village", "gold_loots", "Loots dorés", "number");
+            AddBarsStat("Village", "Loots par rareté", "Verts", "loot_r0", "Bleus", "loot_r1", "Roses", "loot_r2", "Dorés", "loot_r3");
+            AddStat("Village", "doors_used", "Portes ouvertes", "number");
+            AddStat("Village", "doors_kicked", "Coups de pied", "number");
+            AddStat("Village", "ladders_climbed", "Échelles grimpées", "number");
+            AddStat("Village", "portals_taken", "Portails pris", "number");
+            AddStat("Village", "items_used", "Objets utilisés", "number");
+            AddStat("Village", "trap_catches", "Joueurs piégés", "number");
+            AddStat("Village", "trapped", "Pris au piège", "number");
+            AddStat("Village", "trap_assists", "Complicités de piège", "number");
             // All is the full list, so the stat can show which native items are still missing.
             Registry.AddStat(new StatDef { Group = "Village", Label = "Objets pris en main", SetKey = "item_types", All = NativeItems });
             // The full list is resolved only when read, and it is empty until the Village is
@@ -627,24 +627,24 @@ namespace LycansMod.AchievementsMod {
             Registry.AddStat(new StatDef { Group = "Village", Label = "Loots du Village", SetKey = "loot_1", AllFn = () => LootTypes(1) });
             Registry.AddStat(new StatDef { Group = "Village", Label = "Loots du Château", SetKey = "loot_2", AllFn = () => LootTypes(2) });
             // Vote & Alchimie
-            dv("Vote", "votes_cast", "Votes", "number");
-            dv("Vote", "votes_skipped", "Abstentions", "number");
-            dv("Vote", "votes_right", "Bons votes", "number");
-            dv("Vote", "votes_wrong", "Erreurs judiciaires", "number");
-            dv("Potions", "potions_drunk", "Potions bues", "number");
-            dv("Potions", "max_effects", "Effets en même temps (record)", "number");
-            dw("Potions", "Effets subis", "Positifs", "effects_positive", "Négatifs", "effects_negative", "Neutres", "effects_neutral");
+            AddStat("Vote", "votes_cast", "Votes", "number");
+            AddStat("Vote", "votes_skipped", "Abstentions", "number");
+            AddStat("Vote", "votes_right", "Bons votes", "number");
+            AddStat("Vote", "votes_wrong", "Erreurs judiciaires", "number");
+            AddStat("Potions", "potions_drunk", "Potions bues", "number");
+            AddStat("Potions", "max_effects", "Effets en même temps (record)", "number");
+            AddBarsStat("Potions", "Effets subis", "Positifs", "effects_positive", "Négatifs", "effects_negative", "Neutres", "effects_neutral");
             Registry.AddStat(new StatDef { Group = "Potions", Label = "Effets goûtés", SetKey = "potions_tasted" });
             // Divers
-            dv("Divers", "talk_seconds", "Temps de parole", "duration");
-            dv("Chapeaux", "hats_changed", "Changements de chapeau", "number");
+            AddStat("Divers", "talk_seconds", "Temps de parole", "duration");
+            AddStat("Chapeaux", "hats_changed", "Changements de chapeau", "number");
             // Every hat stat uses the same current key list as the hat achievements.
             Registry.AddStat(new StatDef { Group = "Chapeaux", Label = "Chapeaux essayés", SetKey = "hats_worn", AllFn = HatKeys });
             Registry.AddStat(new StatDef { Group = "Chapeaux", Label = "Parties terminées avec", SetKey = "hats_played", AllFn = HatKeys });
             Registry.AddStat(new StatDef { Group = "Chapeaux", Label = "Victoires avec", SetKey = "hats_won", AllFn = HatKeys });
             Registry.AddStat(new StatDef { Group = "Chapeaux", Label = "Défaites avec", SetKey = "hats_lost", AllFn = HatKeys });
             // Exploration
-            dv("Exploration", "distance_m", "Distance parcourue", "distance");
+            AddStat("Exploration", "distance_m", "Distance parcourue", "distance");
             Registry.AddStat(new StatDef { Group = "Exploration", Label = "Cartes jouées", SetKey = "maps_played", All = new[] { "Le Village", "Le Château" } });
             Registry.AddStat(new StatDef { Group = "Exploration", Label = "Météos vécues", SetKey = "weather_seen", All = Weathers });
             Registry.AddStat(new StatDef { Group = "Exploration", Label = "Saisons jouées", SetKey = "seasons_played", All = Seasons });
@@ -781,12 +781,12 @@ namespace LycansMod.AchievementsMod {
             Registry.Profile.Counters["completion_pct"] = t > 0 ? u * 100L / t : 0;
         }
 
-        internal static void du(string id, string name, string icon, string guid) { Registry.AddMod(new ModInfo { Id = id, Name = name, Icon = icon, Guid = guid }); }
-        internal static void dv(string group, string key, string label, string format = "number") {
+        internal static void AddMod(string id, string name, string icon, string guid) { Registry.AddMod(new ModInfo { Id = id, Name = name, Icon = icon, Guid = guid }); }
+        internal static void AddStat(string group, string key, string label, string format = "number") {
             Registry.AddStat(new StatDef { Group = group, Key = key, Label = label, Format = format });
         }
         // ("libellé", "clé", "libellé", "clé", …) : une barre horizontale à comparer.
-        internal static void dw(string group, string label, params string[] pairs) {
+        internal static void AddBarsStat(string group, string label, params string[] pairs) {
             var bars = new List<string[]>();
             // Labels and keys are read in pairs. A trailing unpaired label is ignored.
             for (int i = 0; i + 1 < pairs.Length; i += 2) bars.Add(new[] { pairs[i], pairs[i + 1] });
