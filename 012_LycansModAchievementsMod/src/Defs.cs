@@ -773,8 +773,7 @@ namespace LycansMod.AchievementsMod {
         /// run before they are evaluated.
         /// </summary>
         public static void UpdateMeta() {
-            // The renown value is truncated to a whole number by the cast.
-            Registry.Profile.Counters["renown"] = (long)Registry.Renown;
+            Registry.Profile.Counters["renown"] = Registry.Renown;
             int u, t; Registry.Totals(out u, out t);
             // This is an integer percentage rounded down: 37 of 120 gives 30. The long multiply
             // stays exact, and with no totals it gives 0.
