@@ -1,7 +1,6 @@
 using Fusion;
 using UnityEngine;
 using UnityEngine.Localization.Tables;
-using GameSettingsProvider = UnityEngine.Localization.Settings.LocalizationSettings;
 
 namespace LycansMod.HunterCanShotTrap
 {
