@@ -82,9 +82,9 @@ namespace LycansMod.DeadVoice
                 _listenLiving = _listenGhost = false;
             }
             bool hasLocal = local != null && local.Object != null && local.Object.IsValid;
-            bool inServer = hasLocal
+            bool inMatch = hasLocal
                 && GameManager.LocalGameState != GameState.EGameState.Pregame; // ne couper (ni rejoindre le canal d'écoute) que dans une VRAIE partie
-            bool dead = inServer && local.IsDead;
+            bool dead = inMatch && local.IsDead;
             // Applied only on the alive-to-dead edge, so a key toggle made while dead is kept on
             // later frames.
             if (dead && !_wasDead) _hearLiving = !_enabled.Value;       // à la mort : règle configurée
@@ -100,14 +100,14 @@ namespace LycansMod.DeadVoice
 
             // Groupe d'émission : vivants sur le canal des vivants, morts sur celui des morts ;
             // hors partie, aucun, sauf pour un joueur mort déjà placé sur le canal des morts.
-            byte interest = !inServer ? (hasLocal && local.IsDead && local.IsDeadChannel ? Ghost : (byte)0)
+            byte interest = !inMatch ? (hasLocal && local.IsDead && local.IsDeadChannel ? Ghost : (byte)0)
                 : dead ? Ghost : Living;
             // Written only on change to avoid resetting the recorder every frame.
             if (voices.Rec.InterestGroup != interest) voices.Rec.InterestGroup = interest;
 
             // Living players always hear the living; dead ones only after turning them back on;
             // outside a real game, nobody does.
-            bool wantLiving = inServer && (!dead || _hearLiving);              // entendre les vivants ou non
+            bool wantLiving = inMatch && (!dead || _hearLiving);              // entendre les vivants ou non
             bool wantGhost = dead;
             if (wantLiving != _listenLiving)
             {
