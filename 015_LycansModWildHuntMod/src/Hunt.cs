@@ -59,7 +59,7 @@ namespace LycansMod.WildHuntMod
         {
             int phase = Plugin.Phase;
             float warnT = Plugin.WarnTime;
-            bool riding = phase == 2, leaving = phase == 3 || phase == 4;
+            bool riding = phase == HuntState.Riding, leaving = phase == HuntState.Leaving || phase == HuntState.Ferry;
             bool visible = riding || leaving || warnT >= 5f;
             // With the pack hidden or no pack state from the plugin, everything is torn down and
             // the edge flags are reset. The next appearance then starts its ride and leave effects
@@ -100,7 +100,7 @@ namespace LycansMod.WildHuntMod
             else Follow(leaving ? Plugin.LeaveTime : -1f);
             // The horn and ice burst fire once, on entering phase 3. Entering phase 4 directly is
             // excluded, since that phase has its own return to the lantern.
-            if (leaving && !_wasLeaving && phase != 4) Leave();
+            if (leaving && !_wasLeaving && phase != HuntState.Ferry) Leave();
             _wasLeaving = leaving;
 
             Sounds(riding);
@@ -108,7 +108,7 @@ namespace LycansMod.WildHuntMod
             FlickerLights(riding || leaving);
             // Opacity for the look. In phase 4 it stays at 1 until LeaveTime reaches 4.5 and is 0
             // at 5.5. In phase 3 it falls linearly to 0 at LeaveTime 3.5, so at 1.75 it is 0.5.
-            Look(phase == 4 ? Mathf.Clamp01(1f - (Plugin.LeaveTime - 4.5f) / 1f)
+            Look(phase == HuntState.Ferry ? Mathf.Clamp01(1f - (Plugin.LeaveTime - 4.5f) / 1f)
                 : leaving ? Mathf.Clamp01(1f - Plugin.LeaveTime / 3.5f) : 1f);
         }
 
@@ -259,7 +259,7 @@ namespace LycansMod.WildHuntMod
                 float bank = Mathf.Clamp(Vector3.SignedAngle(_riders[i].forward, tangent, Vector3.up) * 2f, -25f, 25f);
                 Quaternion rot = Quaternion.LookRotation(tangent) * Quaternion.Euler(0f, 0f, -bank);
 
-                if (leaveT >= 0f && Plugin.Phase == 4)
+                if (leaveT >= 0f && Plugin.Phase == HuntState.Ferry)
                 {
                     // They break off their chase, head back to the lantern
                     // and dissolve into it, one by one.
@@ -376,9 +376,9 @@ namespace LycansMod.WildHuntMod
             {
                 // Proximity counts only while riding or in phase 3. The inner check makes phase 4
                 // never count.
-                if (riding || Plugin.Phase == 3)
+                if (riding || Plugin.Phase == HuntState.Leaving)
                 {
-                    if (Plugin.Phase != 4)
+                    if (Plugin.Phase != HuntState.Ferry)
                     {
                         float dist = Vector3.Distance(local.transform.position, _head);
                         near = Mathf.Clamp01(1f - dist / 28f);
@@ -653,7 +653,7 @@ namespace LycansMod.WildHuntMod
             // The chill: a thermometer at the top right - during the hunt and, afterwards,
             // for as long as it stays cold.
             int phase = Plugin.Phase;
-            bool active = phase == 1 || phase == 2;
+            bool active = phase == HuntState.Warning || phase == HuntState.Riding;
             float cold = WeatherHooks.Temperature;
             // NaN means the thermometer is hidden. It stays shown after the hunt for as long as
             // the reported temperature is at or below 4 °C.

@@ -118,7 +118,7 @@ namespace LycansMod.WildHuntMod
             ModConfigPanel.EnsureInstalled();
             ModNetworkHub.Register<HuntState>();
             // While any phase is non-zero, other mods see this event as active and wait.
-            EventLock.Publish("wild-hunt", () => Phase != 0);
+            EventLock.Publish("wild-hunt", () => Phase != HuntState.Idle);
             AudioBank.LoadEmbedded(typeof(Plugin).Assembly);
 
             Hunt.Install(gameObject);
@@ -148,7 +148,7 @@ namespace LycansMod.WildHuntMod
                 if (!Valid(s) || p == null) return CanMoveDecision.NoOpinion;
                 // Movement is denied during the cinematic, during the crossing (for everyone), and
                 // for a stunned player until StunUntil.
-                if (InCinematic || s.Phase == 4 || Now(s) < s.StunUntil(p.Index))
+                if (InCinematic || s.Phase == HuntState.Ferry || Now(s) < s.StunUntil(p.Index))
                     return CanMoveDecision.Deny;
                 return CanMoveDecision.NoOpinion;
             });
@@ -156,7 +156,7 @@ namespace LycansMod.WildHuntMod
             // Pas d'interaction pendant la cinématique ni la traversée.
             InteractRules.Before(InteractPriority, Name, ctx =>
             {
-                if (InCinematic || Phase == 4) ctx.Handled = true;
+                if (InCinematic || Phase == HuntState.Ferry) ctx.Handled = true;
             });
 
             // L'effet chez qui est renversé.
@@ -178,14 +178,14 @@ namespace LycansMod.WildHuntMod
 
             // The value is NaN outside the warning (phase 1) and the ride (phase 2).
             WeatherHooks.OverrideTemperature(
-                () => Phase == 1 || Phase == 2 ? Cold : float.NaN);
+                () => Phase == HuntState.Warning || Phase == HuntState.Riding ? Cold : float.NaN);
 
             AdminCommands.Register("Chasse sauvage", "Noter un ponton ici (regard vers l'eau)", Pontoons.RecordHere);
             AdminCommands.Register("Chasse sauvage", "Retirer le passeur (cette chasse)", () =>
             {
                 HuntState s = State;
                 // Only during the ride. Once a crossing has started, the ferry cannot be removed.
-                if (Valid(s) && s.Object.HasStateAuthority && s.Phase == 2 && s.FerryOn)
+                if (Valid(s) && s.Object.HasStateAuthority && s.Phase == HuntState.Riding && s.FerryOn)
                 {
                     s.FerryOn = false;
                     Log.Info("[WildHunt] Passeur retiré par l'hôte.");
@@ -197,7 +197,7 @@ namespace LycansMod.WildHuntMod
                 HuntState s = State;
                 // The ferry is withdrawn only if the deleted pontoon is the one it stands on,
                 // within 1.5 m.
-                if (removed.HasValue && Valid(s) && s.Object.HasStateAuthority && s.FerryOn && s.Phase == 2
+                if (removed.HasValue && Valid(s) && s.Object.HasStateAuthority && s.FerryOn && s.Phase == HuntState.Riding
                     && Vector3.Distance(s.FerryPos, removed.Value) < 1.5f)
                     s.FerryOn = false;
             });
@@ -218,7 +218,7 @@ namespace LycansMod.WildHuntMod
             {
                 HuntState s = State;
                 // Setting EndAt to now makes the next Update switch to the departure (phase 3).
-                if (Valid(s) && s.Object.HasStateAuthority && s.Phase == 2) s.EndAt = Now(s);
+                if (Valid(s) && s.Object.HasStateAuthority && s.Phase == HuntState.Riding) s.EndAt = Now(s);
             });
 
             Logger.LogInfo(Name + " " + Version + " chargé (actif=" + _enabled.Value + ").");
@@ -261,7 +261,7 @@ namespace LycansMod.WildHuntMod
             // _scheduled is on local Time.time, while every phase deadline uses Now(s), the
             // network time. Don't compare the two. A value of -1 means nothing is planned, hence
             // the > 0 test.
-            if (s.Phase == 0 && _scheduled > 0f && Time.time >= _scheduled && play)
+            if (s.Phase == HuntState.Idle && _scheduled > 0f && Time.time >= _scheduled && play)
             {
                 // Un autre événement est déjà en cours : plus tard.
                 string other = EventLock.OtherActive("wild-hunt");
@@ -274,9 +274,9 @@ namespace LycansMod.WildHuntMod
             }
             // Leaving gameplay mid-hunt drops straight to phase 0 and clears the target, the ferry
             // and the sacrificer. It returns so that no phase logic runs on this frame.
-            if (s.Phase != 0 && !play)
+            if (s.Phase != HuntState.Idle && !play)
             {
-                s.Phase = 0;
+                s.Phase = HuntState.Idle;
                 s.Target = -1;
                 s.FerryOn = false;
                 s.Sacrificer = -1;
@@ -284,25 +284,25 @@ namespace LycansMod.WildHuntMod
             }
             // The crossing freezes the hunt: no thinking, steering or trampling. EndFerry goes
             // straight to phase 0 and skips the phase 3 departure.
-            if (s.Phase == 4)
+            if (s.Phase == HuntState.Ferry)
             {
                 if (now >= s.FerryAt + FerrySeconds) EndFerry(s);
                 return;
             }
             // The warning lasts WarnSeconds. The ride duration is clamped to the same 20–240 s
             // range as the settings panel.
-            if (s.Phase == 1 && now >= s.RideAt)
+            if (s.Phase == HuntState.Warning && now >= s.RideAt)
             {
-                s.Phase = 2;
+                s.Phase = HuntState.Riding;
                 s.EndAt = now + Mathf.Clamp(_duration.Value, 20, 240);
                 _entry = true;
                 PlaceFerry(s);
             }
-            if (s.Phase == 2)
+            if (s.Phase == HuntState.Riding)
             {
                 if (now >= s.EndAt)
                 {
-                    s.Phase = 3;
+                    s.Phase = HuntState.Leaving;
                     s.LeaveAt = now;
                     s.Target = -1;
                     s.FerryOn = false;
@@ -314,7 +314,7 @@ namespace LycansMod.WildHuntMod
                 Trample(s, now);
             }
             // The departure lasts 3.5 s before returning to phase 0.
-            if (s.Phase == 3 && now >= s.LeaveAt + LeaveSeconds) s.Phase = 0;
+            if (s.Phase == HuntState.Leaving && now >= s.LeaveAt + LeaveSeconds) s.Phase = HuntState.Idle;
         }
 
         // La meute arrive de loin, d'une direction au hasard, droit sur le centre des loots.
@@ -344,7 +344,7 @@ namespace LycansMod.WildHuntMod
             // pack.
             s.Seed = Random.Range(1, int.MaxValue);
             s.RideAt = now + WarnSeconds;
-            s.Phase = 1;
+            s.Phase = HuntState.Warning;
             // Cooldowns and ignores from a previous hunt are cleared.
             NextHit.Clear(); _ignored = -1;
             Log.Info("[WildHunt] Le cor sonne : la Chasse sauvage arrive.");
@@ -578,14 +578,14 @@ namespace LycansMod.WildHuntMod
             HuntState s = State;
             // The host checks everything again itself: only a living player, during the ride
             // (phase 2), with the ferry present.
-            if (!Valid(s) || !s.Object.HasStateAuthority || p == null || p.IsDead || s.Phase != 2 || !s.FerryOn) return;
+            if (!Valid(s) || !s.Object.HasStateAuthority || p == null || p.IsDead || s.Phase != HuntState.Riding || !s.FerryOn) return;
             float now = Now(s);
             // A stunned player cannot board. The 5 m range is horizontal only, the same as for the
             // hold signal.
             if (now < s.StunUntil(p.Index)
                 || Flat(p.transform.position - s.FerryPos) > 5f) return;
 
-            s.Phase = 4;
+            s.Phase = HuntState.Ferry;
             s.Sacrificer = p.Index;
             s.FerryAt = now;
             // LeaveAt is set here too, because LeaveTime also counts from it in phase 4.
@@ -605,7 +605,7 @@ namespace LycansMod.WildHuntMod
             // The player is looked up before the state is cleared. The kill applies only if that
             // player is still alive at the end of the crossing.
             PlayerController who = s.Sacrificer >= 0 ? PlayerLookup.ByIndex(s.Sacrificer) : null;
-            s.Phase = 0;
+            s.Phase = HuntState.Idle;
             s.FerryOn = false;
             if (who != null && !who.IsDead) who.Rpc_Kill(Fusion.PlayerRef.None);
             s.Sacrificer = -1;
@@ -634,7 +634,7 @@ namespace LycansMod.WildHuntMod
                 HuntState s = State;
                 // The horn sounded at RideAt - WarnSeconds. Example: with RideAt = 120, at now =
                 // 105 this gives 105 - 100 = 5 s into the warning.
-                return Valid(s) && s.Phase == 1 ? Now(s) - (s.RideAt - WarnSeconds) : -1f;
+                return Valid(s) && s.Phase == HuntState.Warning ? Now(s) - (s.RideAt - WarnSeconds) : -1f;
             }
         }
 
@@ -646,10 +646,10 @@ namespace LycansMod.WildHuntMod
         internal static Vector3 Start { get { return State != null ? State.From : Vector3.zero; } }
         internal static Vector3 End { get { return State != null ? State.To : Vector3.zero; } }
         internal static int Phase { get { return Valid(State) ? State.Phase : 0; } }
-        internal static bool Riding { get { return Phase == 2; } }
-        internal static bool Warning { get { return Phase == 1; } }
-        internal static int Target { get { return Valid(State) && State.Phase == 2 ? State.Target : -1; } }
-        internal static float LeaveTime { get { return Valid(State) && (State.Phase == 3 || State.Phase == 4)
+        internal static bool Riding { get { return Phase == HuntState.Riding; } }
+        internal static bool Warning { get { return Phase == HuntState.Warning; } }
+        internal static int Target { get { return Valid(State) && State.Phase == HuntState.Riding ? State.Target : -1; } }
+        internal static float LeaveTime { get { return Valid(State) && (State.Phase == HuntState.Leaving || State.Phase == HuntState.Ferry)
             ? Now(State) - State.LeaveAt : -1f; } }
 
         internal static bool FerryOn(out Vector3 pos, out float yaw)
@@ -658,13 +658,13 @@ namespace LycansMod.WildHuntMod
             pos = Vector3.zero; yaw = 0f;
             // The ferry is reported only during the ride and the crossing, never during the
             // warning or the departure.
-            if (!Valid(s) || !s.FerryOn || (s.Phase != 2 && s.Phase != 4)) return false;
+            if (!Valid(s) || !s.FerryOn || (s.Phase != HuntState.Riding && s.Phase != HuntState.Ferry)) return false;
             pos = s.FerryPos; yaw = s.FerryYaw;
             return true;
         }
 
-        internal static float FerryTime { get { return Valid(State) && State.Phase == 4 ? Now(State) - State.FerryAt : -1f; } }
-        internal static int Sacrificer { get { return Valid(State) && State.Phase == 4 ? State.Sacrificer : -1; } }
+        internal static float FerryTime { get { return Valid(State) && State.Phase == HuntState.Ferry ? Now(State) - State.FerryAt : -1f; } }
+        internal static int Sacrificer { get { return Valid(State) && State.Phase == HuntState.Ferry ? State.Sacrificer : -1; } }
 
         internal static void RequestSacrifice(PlayerController local)
         {
@@ -676,13 +676,13 @@ namespace LycansMod.WildHuntMod
             ActionRequests.Request(HoldAction, local, 0, Vector3.zero);
         }
 
-        internal static float TimeLeft { get { return Valid(State) && State.Phase == 2 ? State.EndAt - Now(State) : 0f; } }
+        internal static float TimeLeft { get { return Valid(State) && State.Phase == HuntState.Riding ? State.EndAt - Now(State) : 0f; } }
 
         internal static bool Pack(out Vector3 head, out float yaw, out int seed)
         {
             HuntState s = State;
             head = Vector3.zero; yaw = 0f; seed = 0;
-            if (!Valid(s) || s.Phase == 0) return false;
+            if (!Valid(s) || s.Phase == HuntState.Idle) return false;
             head = s.PackPos; yaw = s.Yaw; seed = s.Seed;
             return true;
         }
