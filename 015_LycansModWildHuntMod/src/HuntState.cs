@@ -5,13 +5,13 @@ using UnityEngine;
 namespace LycansMod.WildHuntMod
 {
     // Layout: 0:Phase 1:RideAt 2-4:From 5-7:To 8:Seed 9-20:per-player stun-until 21-23:Pack 24:Yaw 25:Target 26:EndAt 27:LeaveAt 28-30:Ferry 31:FerryYaw 32:FerryOn 33:Sacrificer 34:FerryAt.
-    [NetworkBehaviourWeaved(35)]
+    [NetworkBehaviourWeaved(Words)]
     public sealed class HuntState : NetworkBehaviour
     {
         public const int MaxPlayers = 12;
         /// <summary>
-        /// Must equal the count passed to NetworkBehaviourWeaved. Any index at or beyond it falls
-        /// outside the replicated block.
+        /// The number of replicated words. Any index at or beyond it falls outside the replicated
+        /// block.
         /// </summary>
         public const int Words = 35;
         public const int Idle = 0, Warning = 1, Riding = 2, Leaving = 3, Ferry = 4;
