@@ -337,7 +337,7 @@ namespace LycansMod.WildHuntMod
         {
             // Boarding needs a living local player, a hunt in progress, a built boat, and a
             // horizontal distance of 4 m or less from the pier spot; height is ignored.
-            return local != null && !(bool)local.IsDead && Plugin.Riding && _root != null
+            return local != null && !local.IsDead && Plugin.Riding && _root != null
                    && Flat(local.transform.position - _pos) <= 4f;
         }
 
@@ -373,7 +373,7 @@ namespace LycansMod.WildHuntMod
             PlayerController local = PlayerController.Local;
             // The payer is left out here because their real model is hidden and replaced by the
             // baked double.
-            if (local != null && !(bool)local.IsDead && local != _victim) local.ShowThirdPersonModels(true);
+            if (local != null && !local.IsDead && local != _victim) local.ShowThirdPersonModels(true);
             MakeDouble();
 
             Log.Info("[WildHunt] Cinématique du passeur.");
@@ -383,7 +383,7 @@ namespace LycansMod.WildHuntMod
         {
             _running = false;
             PlayerController local = PlayerController.Local;
-            if (local != null && !(bool)local.IsDead) local.ShowThirdPersonModels(false);
+            if (local != null && !local.IsDead) local.ShowThirdPersonModels(false);
             // The victim's real model comes back for everyone except the victim themselves, whose
             // own view stays first person.
             if (_victim != null) _victim.ShowThirdPersonModels(_victim != local);

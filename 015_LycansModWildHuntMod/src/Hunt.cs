@@ -372,7 +372,7 @@ namespace LycansMod.WildHuntMod
         {
             PlayerController local = PlayerController.Local;
             float near = 0f, hunted = 0f;
-            if (local != null && !(bool)local.IsDead)
+            if (local != null && !local.IsDead)
             {
                 // Proximity counts only while riding or in phase 3. The inner check makes phase 4
                 // never count.
