@@ -338,7 +338,7 @@ namespace LycansMod.WildHuntMod
             // Boarding needs a living local player, a hunt in progress, a built boat, and a
             // horizontal distance of 4 m or less from the pier spot; height is ignored.
             return local != null && !local.IsDead && Plugin.Riding && _root != null
-                   && Flat(local.transform.position - _pos) <= 4f;
+                   && Flat(local.transform.position - _pos) <= Plugin.FerryReach;
         }
 
         private void Prompt()
@@ -613,7 +613,7 @@ namespace LycansMod.WildHuntMod
                 float t = Plugin.FerryTime;
                 // The bars grow in over 0.6 s and shrink over the 0.6 s before 17.5 s, up to 11 %
                 // of the screen height each.
-                float bar = Mathf.Clamp01(t / 0.6f) * Mathf.Clamp01((17.5f - t) / 0.6f) * h * 0.11f;
+                float bar = Mathf.Clamp01(t / 0.6f) * Mathf.Clamp01((Plugin.FerrySeconds - t) / 0.6f) * h * 0.11f;
                 GUI.color = Color.black;
                 GUI.DrawTexture(new Rect(0, 0, w, bar), Texture2D.whiteTexture);
                 GUI.DrawTexture(new Rect(0, h - bar, w, bar), Texture2D.whiteTexture);

@@ -109,7 +109,7 @@ namespace LycansMod.WildHuntMod
             // Opacity for the look. In phase 4 it stays at 1 until LeaveTime reaches 4.5 and is 0
             // at 5.5. In phase 3 it falls linearly to 0 at LeaveTime 3.5, so at 1.75 it is 0.5.
             Look(phase == HuntState.Ferry ? Mathf.Clamp01(1f - (Plugin.LeaveTime - 4.5f) / 1f)
-                : leaving ? Mathf.Clamp01(1f - Plugin.LeaveTime / 3.5f) : 1f);
+                : leaving ? Mathf.Clamp01(1f - Plugin.LeaveTime / Plugin.LeaveSeconds) : 1f);
         }
 
         private void Build(int seed)
@@ -278,7 +278,7 @@ namespace LycansMod.WildHuntMod
                 else if (leaveT >= 0f)
                 {
                     // They climb away, weaving, and are gone.
-                    float k = leaveT / 3.5f;
+                    float k = leaveT / Plugin.LeaveSeconds;
                     // Climb grows with the square of the leave time. At 2 s that is 18 units up,
                     // with a side weave whose reach grows over time.
                     here += Vector3.up * (leaveT * leaveT * 4.5f) + left * Mathf.Sin(leaveT * 3f + i) * leaveT * 2f;
@@ -661,7 +661,7 @@ namespace LycansMod.WildHuntMod
             {
                 // Without a weather reading it eases toward −10 °C during the hunt or 12 °C
                 // otherwise. When first shown it jumps straight to the reading.
-                float target = !float.IsNaN(cold) ? cold : active ? -10f : 12f;
+                float target = !float.IsNaN(cold) ? cold : active ? Plugin.Cold : 12f;
                 _shownTemp = float.IsNaN(_shownTemp)
                     ? (float.IsNaN(cold) ? 12f : cold)
                     : Mathf.Lerp(_shownTemp, target, 1f - Mathf.Exp(-Time.deltaTime / 0.8f));

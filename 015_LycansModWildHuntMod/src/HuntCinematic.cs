@@ -85,7 +85,7 @@ internal sealed class HuntCinematic : MonoBehaviour
     private void Update()
     {
         float t = Plugin.WarnTime;
-        bool inWindow = t >= 0f && t < 12f;
+        bool inWindow = t >= 0f && t < Plugin.CineSeconds;
 
         // Only start inside the first 2 s of the window. If the cue is joined late (t of 5, for
         // example), the scene is skipped rather than started halfway through.
@@ -253,8 +253,8 @@ internal sealed class HuntCinematic : MonoBehaviour
             if (!fires) continue;
             // Endpoints are sampled in the rift's local XY plane within 80% of the 7 m ring radius
             // (5.6 m). The LineRenderer uses local space, so the bolts follow the rift's spin.
-            Vector3 a = Random.insideUnitCircle * 7f * 0.8f;
-            Vector3 b = Random.insideUnitCircle * 7f * 0.8f;
+            Vector3 a = Random.insideUnitCircle * RiftRadius * 0.8f;
+            Vector3 b = Random.insideUnitCircle * RiftRadius * 0.8f;
             for (int i = 0; i < bolt.positionCount; i++)
             {
                 // positionCount must stay at 2 or more, or this division is by zero.
@@ -483,7 +483,7 @@ internal sealed class HuntCinematic : MonoBehaviour
         if (_running)
         {
             // Cadre glacé : voile bleuté et bandes noires d'entrée / sortie.
-            float bars = Mathf.Clamp01(t / 0.6f) * Mathf.Clamp01((12f - t) / 0.6f)
+            float bars = Mathf.Clamp01(t / 0.6f) * Mathf.Clamp01((Plugin.CineSeconds - t) / 0.6f)
                        * h * 0.11f;
             GUI.color = new Color(0.55f, 0.75f, 1f, 0.12f);
             GUI.DrawTexture(new Rect(0f, 0f, w, h), Texture2D.whiteTexture);
@@ -530,12 +530,12 @@ internal sealed class HuntCinematic : MonoBehaviour
         }
 
         // Hors scène : le compte à rebours + le feedback d'abri.
-        if (!_running && t >= 12f && PlayerController.Local != null
+        if (!_running && t >= Plugin.CineSeconds && PlayerController.Local != null
             && !PlayerController.Local.IsDead)
         {
-            // RiftHeight is reused here as a 20 s deadline. At t = 14.2, for example, CeilToInt
+            // The ride starts WarnSeconds (20 s) after the horn. At t = 14.2, for example, CeilToInt
             // gives 6 s.
-            int sec = Mathf.CeilToInt(RiftHeight - t);
+            int sec = Mathf.CeilToInt(Plugin.WarnSeconds - t);
             string info = _sheltered
                 ? T.Text("À l'abri ✓  — la Chasse passe dans " + sec + " s",
                          "Sheltered ✓  — the Hunt rides in " + sec + " s")

@@ -227,7 +227,7 @@ namespace LycansMod.WildHuntMod
         static bool Allowed()
         {
             return _enabled.Value
-                && (!_onlyHalloween.Value || SeasonHooks.Current == 4);
+                && (!_onlyHalloween.Value || SeasonHooks.Current == SeasonHooks.Halloween);
         }
 
         /// <summary>Un toit au-dessus : sous la couverture, on n'est pas vu.</summary>
