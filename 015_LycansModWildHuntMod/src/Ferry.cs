@@ -241,11 +241,11 @@ namespace LycansMod.WildHuntMod
 
             _beam = new GameObject("Beam").transform;
             _beam.SetParent(_root.transform, false);
-            Shader objects = Shader.Find("Sprites/Default");
+            Shader spriteShader = Shader.Find("Sprites/Default");
             // The render queues put the outer halo in the transparent range before the core, so
             // the core draws on top.
-            _beamOuter = new Material(objects) { renderQueue = 3100 };
-            _beamCore = new Material(objects) { renderQueue = 3101 };
+            _beamOuter = new Material(spriteShader) { renderQueue = 3100 };
+            _beamCore = new Material(spriteShader) { renderQueue = 3101 };
             // A Unity cylinder is 2 units tall, so a Y scale of 60 centred 60 m up makes a 120 m
             // column standing on the water line.
             Primitive(PrimitiveType.Cylinder, _beam, "Halo", _beamOuter, Vector3.up * 60f,
@@ -729,17 +729,17 @@ namespace LycansMod.WildHuntMod
             List<Vector3> v = new List<Vector3>();
             List<int> t = new List<int>();
             // The fixed seed gives the same ragged hem on every build.
-            System.Random seed = new System.Random(3);
+            System.Random rng = new System.Random(3);
 
             for (int i = 0; i < cuts.Length; i++)
             {
                 for (int j = 0; j <= cols; j++)
                 {
                     float a = 2f * Mathf.PI * j / cols;
-                    float hem = cuts[i][1] * (1f + (i == 0 ? (float)seed.NextDouble() * 0.2f : 0f));
+                    float hem = cuts[i][1] * (1f + (i == 0 ? (float)rng.NextDouble() * 0.2f : 0f));
                     // Only the bottom ring is ragged: every other vertex drops between 8 and 16
                     // cm, and the hem radius widens by up to 20 %.
-                    float y = cuts[i][0] - (i == 0 && j % 2 == 0 ? 0.08f + (float)seed.NextDouble() * 0.08f : 0f);
+                    float y = cuts[i][0] - (i == 0 && j % 2 == 0 ? 0.08f + (float)rng.NextDouble() * 0.08f : 0f);
                     // Z is scaled by 0.85 so the robe is a little flatter front to back than side
                     // to side.
                     v.Add(new Vector3(Mathf.Sin(a) * hem, y, Mathf.Cos(a) * hem * 0.85f));

@@ -123,9 +123,9 @@ namespace LycansMod.WildHuntMod
 
             _pack = new GameObject("WildHunt");
             // Seeded from the synced pack seed, so every client draws the same sizes and offsets.
-            // Flat must be called in the same order each time for those draws to match.
+            // RandomBetween must be called in the same order each time for those draws to match.
             System.Random rng = new System.Random(seed);
-            float Flat(float a, float b) => a + (float)rng.NextDouble() * (b - a);
+            float RandomBetween(float a, float b) => a + (float)rng.NextDouble() * (b - a);
             for (int i = 0; i < Riders; i++)
             {
                 bool leader = i == 0;
@@ -134,7 +134,7 @@ namespace LycansMod.WildHuntMod
 
                 Transform body = new GameObject("Body").transform;
                 body.SetParent(rider, false);
-                body.localScale = Vector3.one * (leader ? 3.2f : Flat(2f, 2.6f));
+                body.localScale = Vector3.one * (leader ? 3.2f : RandomBetween(2f, 2.6f));
                 body.localRotation = Quaternion.Euler(62f, 0f, 0f);
                 body.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
                 MeshRenderer mr = body.gameObject.AddComponent<MeshRenderer>();
@@ -146,11 +146,11 @@ namespace LycansMod.WildHuntMod
                 _riders.Add(rider);
                 // For the huntsman (i = 0) this gives a negative lag, but the leader's offset
                 // below ignores it. The riders behind him lag by 0.14, 0.23, 0.32 s and so on.
-                float lag = 0.14f + (i - 1) * 0.09f + Flat(0f, 0.05f);
+                float lag = 0.14f + (i - 1) * 0.09f + RandomBetween(0f, 0.05f);
                 // The huntsman leads on the path; the others spread to the sides at
                 // varying heights and trail behind him.
                 _offsets.Add(leader ? new Vector3(0f, 1.6f, 0f)
-                    : new Vector3(Flat(-3.8f, 3.8f), Flat(0.5f, 2.2f), lag));
+                    : new Vector3(RandomBetween(-3.8f, 3.8f), RandomBetween(0.5f, 2.2f), lag));
             }
             GameObject glow = new GameObject("Glow");
                 glow.transform.SetParent(_riders[0], false);
