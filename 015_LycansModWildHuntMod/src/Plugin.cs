@@ -645,7 +645,7 @@ namespace LycansMod.WildHuntMod
         internal static bool InCinematic { get { return WarnTime >= 0f && WarnTime < CineSeconds; } }
         internal static Vector3 Start { get { return State != null ? State.From : Vector3.zero; } }
         internal static Vector3 End { get { return State != null ? State.To : Vector3.zero; } }
-        internal static int Phase { get { return Valid(State) ? State.Phase : 0; } }
+        internal static int Phase { get { return Valid(State) ? State.Phase : HuntState.Idle; } }
         internal static bool Riding { get { return Phase == HuntState.Riding; } }
         internal static bool Warning { get { return Phase == HuntState.Warning; } }
         internal static int Target { get { return Valid(State) && State.Phase == HuntState.Riding ? State.Target : -1; } }
