@@ -427,7 +427,7 @@ internal sealed class Cinematic : MonoBehaviour
         // The live model is hidden before the copy is made, so the victim is never seen twice. End
         // restores the victim's visibility according to whether the victim is the local player.
         _victim.ShowThirdPersonModels(false);
-        if (best == null || best.sharedMesh == null) return;
+        if (best == null) return;
         var mesh = new Mesh();
         // BakeMesh bakes in the current pose and scale, so the Body transform below takes only
         // position and rotation, with unit scale.
