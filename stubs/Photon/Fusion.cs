@@ -49,6 +49,12 @@ namespace Fusion
         public bool TickAligned { get; set; } = true;
     }
 
+    /// <summary>What a delivered RPC knows of its sending: the player who sent it, None when this machine did.</summary>
+    public partial struct RpcInfo
+    {
+        public PlayerRef Source;
+    }
+
     [AttributeUsage(AttributeTargets.Method)]
     public sealed partial class NetworkRpcStaticWeavedInvokerAttribute : Attribute
     {

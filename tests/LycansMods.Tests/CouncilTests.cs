@@ -30,6 +30,9 @@ namespace LycansMods.Tests
             Assert.Equal((ProposalStatus.PendingHost, ModProposals.Hash(Spatula), ModProposals.Hash(Chance), 30f, 50f, Me),
                 (State.GetStatus(0), State.GetModHash(0), State.GetFieldHash(0), State.GetOldValueRaw(0), State.GetNewValueRaw(0), State.GetAuthorPlayerId(0)));
             Assert.True(Game.Logged(mark, "[ModProposalRouter] Proposition reçue, créneau 0 (auteur=" + Me + ")."));
+            ModProposalRouter.Rpc_SubmitProposal(LycansGame.Runner, ModProposals.Hash(Spatula), ModProposals.Hash(Chance), 30, 40, Game.Player("1").Ref, new RpcInfo { Source = Game.Player("Bruno").Ref });
+            Assert.Single(ModProposals.List());
+            Assert.True(Game.Logged(mark, "Proposition ignorée : l'auteur n'est pas l'expéditeur."));
             for (int i = 0; i < 5; i++) ModProposals.Submit(Spatula, Chance, 30, 60 + i);
             Assert.Equal(5, ModProposals.List().Count);
             Assert.True(Game.Logged(mark, "Proposition ignorée : plus de créneau libre."));
@@ -62,6 +65,11 @@ namespace LycansMods.Tests
             ModProposals.Vote(0, false);
             Assert.Equal((0, 1 << Me), (State.GetVotesFor(0), State.GetVotesAgainst(0)));
             Assert.True(Game.Logged(mark, "Vote reçu : créneau=0 joueur=" + Me + " pour=False"));
+            RpcInfo fromBruno = new RpcInfo { Source = Game.Player("Bruno").Ref };
+            ModProposalRouter.Rpc_CastVote(LycansGame.Runner, 0, Game.Player("1").Ref, true, fromBruno);
+            ModProposalRouter.Rpc_CastVote(LycansGame.Runner, 0, fromBruno.Source, true, fromBruno);
+            Assert.Equal((1 << fromBruno.Source.PlayerId, 1 << Me), (State.GetVotesFor(0), State.GetVotesAgainst(0)));
+            Assert.True(Game.Logged(mark, "Vote ignoré : le votant n'est pas l'expéditeur."));
         }
 
         [Fact]

@@ -21,10 +21,13 @@ namespace LycansMod.Council
 
         /// <summary>Envoyé par le client qui propose. Le serveur (autorité) range dans un créneau libre.</summary>
         [Rpc]
-        public static void Rpc_SubmitProposal(NetworkRunner runner, int modHash, int fieldHash, float oldValueRaw, float newValueRaw, PlayerRef authorRef)
+        public static void Rpc_SubmitProposal(NetworkRunner runner, int modHash, int fieldHash, float oldValueRaw, float newValueRaw, PlayerRef authorRef, RpcInfo info = default)
         {
             // Côté client, l'appel est transmis au serveur ; seul le serveur exécute la suite.
             if (!runner.IsServer) return;
+            // Un client ne propose qu'en son nom : l'auteur annoncé doit être l'expéditeur (aucun quand c'est l'hôte).
+            if (info.Source.IsRealPlayer && info.Source != authorRef)
+            { LycansMods.Shared.Log.Info("[ModProposalRouter] Proposition ignorée : l'auteur n'est pas l'expéditeur."); return; }
 
             // Garde-fou : une proposition n'est acceptée qu'avant la partie.
             try
@@ -42,10 +45,13 @@ namespace LycansMod.Council
 
         /// <summary>Envoyé par chaque client (y compris l'hôte). Le serveur consigne le vote du joueur dans le créneau.</summary>
         [Rpc]
-        public static void Rpc_CastVote(NetworkRunner runner, int slotIndex, PlayerRef voterRef, bool voteFor)
+        public static void Rpc_CastVote(NetworkRunner runner, int slotIndex, PlayerRef voterRef, bool voteFor, RpcInfo info = default)
         {
             // Côté client, l'appel est transmis au serveur ; seul le serveur exécute la suite.
             if (!runner.IsServer) return;
+            // Un client ne vote que pour lui-même : le votant annoncé doit être l'expéditeur (aucun quand c'est l'hôte).
+            if (info.Source.IsRealPlayer && info.Source != voterRef)
+            { LycansMods.Shared.Log.Info("[ModProposalRouter] Vote ignoré : le votant n'est pas l'expéditeur."); return; }
             try
             {
                 // Garde-fou : état indisponible ou partie lancée --> vote ignoré.
