@@ -88,11 +88,13 @@ namespace LycansMods.Tests
             foreach (string field in new[] { Chance, "Activé" })
             {
                 ModProposals.Submit(Spatula, field, 30, field == Chance ? 55 : 0);
-                Game.Run("frames 1"); // the council sees the slot leave Accepted before it is accepted again
                 ModProposals.HostDecide(0, true);
                 From("Bruno", true);
                 ModProposals.HostCloseVote(0);
                 Game.Run("frames 1");
+                Assert.Equal(ProposalStatus.Accepted, State.GetStatus(0)); // applied, and kept for the clients to see until the round starts
+                Game.Round();
+                Game.Run("state Pregame");
             }
             Assert.Equal((55, false), (chance.Value, Game.Config<bool>("lycans.item.spatula", "Général", "Active").Value));
             Assert.True(Game.Logged(mark, "Proposition acceptée appliquée : Lycans Spatula Item / Chance (%)"));

@@ -89,7 +89,7 @@ namespace LycansMod.Council
         }
 
         // Début de round : libère les créneaux PendingHost, Voting et Rejected sans rien appliquer.
-        // Les Accepted restent, ils sont libérés après application.
+        // Les Accepted, déjà appliqués, restent jusque-là pour que chaque client les voie passer.
         private static void CloseAllWithoutApplying()
         {
             ModProposalState state = ModProposalState.Instance;
@@ -98,6 +98,7 @@ namespace LycansMod.Council
             for (int slot = 0; slot < ModProposalState.SlotCount; slot++)
             {
                 ProposalStatus st = state.GetStatus(slot);
+                if (st == ProposalStatus.Accepted) state.Clear(slot);
                 if (st == ProposalStatus.PendingHost || st == ProposalStatus.Voting || st == ProposalStatus.Rejected)
                 {
                     state.Clear(slot);
@@ -169,7 +170,6 @@ namespace LycansMod.Council
                     LycansMods.Shared.Log.Info("[Council] Proposition acceptée appliquée : " + section.ModName + " / " + field.Label);
                 }
             }
-            if (IsHost()) state.Clear(slot);
         }
 
         /// <summary>Liste des créneaux occupés, noms/libellés résolus par comparaison de hashs sur le registre.</summary>
