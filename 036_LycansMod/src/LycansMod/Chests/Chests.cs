@@ -571,7 +571,7 @@ internal sealed class Chests : MonoBehaviour
 
     // Aiming is worked out only for the local, living, non-wolf player during local play with a
     // valid synced state.
-    if (p == null || p != PlayerController.Local || p.IsDead || p.IsWolf || !Plugin.Enabled || state == null || !state.Object.IsValid || GameManager.State.Current != GameState.EGameState.Play) return Aim.None;
+    if (p == null || p != PlayerController.Local || p.IsDead || p.IsWolf || !Plugin.Enabled || state == null || state.Object == null || !state.Object.IsValid || GameManager.State.Current != GameState.EGameState.Play) return Aim.None;
 
     Camera cam = p.LocalCameraHandler != null && p.LocalCameraHandler.LocalCamera != null ? p.LocalCameraHandler.LocalCamera : Camera.main;
 
