@@ -81,11 +81,14 @@ namespace LycansMods.Tests
             Assert.True(Game.Logged(mark, "[TrapRpcExtended] Demande de casse envoyée à l'autorité."));
             Assert.True(trap != null && alice.IsGunLoaded);
 
-            // On the host: a trap too far, a shooter who is no hunter, then the valid request.
+            // On the host: a trap too far, a shooter who is no hunter, the hunter named by another player, then the valid request.
             TrapBreakRouter.Rpc_RequestBreakTrap(runner, trap.transform.position + Vector3.right * 2f, alice.Ref);
-            TrapBreakRouter.Rpc_RequestBreakTrap(runner, trap.transform.position, LycansGame.Players.First(p => p.Role != PlayerController.PlayerRole.Hunter).Ref);
+            PlayerController other = LycansGame.Players.First(p => p.Role != PlayerController.PlayerRole.Hunter);
+            TrapBreakRouter.Rpc_RequestBreakTrap(runner, trap.transform.position, other.Ref);
+            TrapBreakRouter.Rpc_RequestBreakTrap(runner, trap.transform.position, alice.Ref, new Fusion.RpcInfo { Source = other.Ref });
             Assert.True(Game.Logged(mark, "aucun piège proche") && Game.Logged(mark, "tireur invalide"));
-            Assert.True(trap != null);
+            Game.Run("frames 1");
+            Assert.True(trap != null && alice.IsGunLoaded);
             TrapBreakRouter.Rpc_RequestBreakTrap(runner, trap.transform.position + Vector3.right, alice.Ref);
             Game.Run("frames 1");
             Assert.True(trap == null && !alice.IsGunLoaded);

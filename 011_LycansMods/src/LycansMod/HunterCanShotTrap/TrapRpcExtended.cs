@@ -17,7 +17,7 @@ namespace LycansMod.HunterCanShotTrap
         }
 
         [Rpc]
-        public static void Rpc_RequestBreakTrap(NetworkRunner runner, Vector3 trapPosition, PlayerRef shooterRef)
+        public static void Rpc_RequestBreakTrap(NetworkRunner runner, Vector3 trapPosition, PlayerRef shooterRef, RpcInfo info = default)
         {
             if (!runner.IsServer)
             {
@@ -37,7 +37,9 @@ namespace LycansMod.HunterCanShotTrap
                 }
 
                 PlayerController shooter = PlayerRegistry.GetPlayer(shooterRef);
+                // Un client ne tire qu'en son nom : le tireur annoncé doit être l'expéditeur (aucun quand c'est l'hôte).
                 if (shooter == null
+                    || (info.Source.IsRealPlayer && info.Source != shooterRef)
                     || shooter.Role != PlayerController.PlayerRole.Hunter
                     || !shooter.IsGunLoaded)
                 {
